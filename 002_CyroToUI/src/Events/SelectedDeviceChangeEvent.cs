@@ -1,0 +1,11 @@
+using Prism.Events;
+
+namespace CyroTo.UI.Events
+{
+    /// <summary>
+    /// The payload is SelectedDeviceChangeEventArgs; subscribe through a Prism event aggregator.
+    /// </summary>
+    public class SelectedDeviceChangeEvent : PubSubEvent<SelectedDeviceChangeEventArgs>
+    {
+    }
+}

@@ -1,0 +1,10 @@
+namespace CyroTo.UI.Wpf.Abstractions
+{
+    /// <summary>
+    /// Loads the panel's content.
+    /// </summary>
+    public interface ILoad
+    {
+        void LoadPanel();
+    }
+}

@@ -1,0 +1,20 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace CyroTo.UI.Wpf.Controls.Dialogs
+{
+	/// <summary>
+	/// ProgressDialog.xaml 的交互逻辑
+	/// </summary>
+	public partial class ProgressDialog : BasePopupControl
+	{
+		/// <summary>
+		/// Adds nothing to BasePopupControl; its markup holds only an empty grid.
+		/// </summary>
+		public ProgressDialog()
+		{
+			InitializeComponent();
+		}
+
+	}
+}

@@ -1,0 +1,8 @@
+using Prism.Events;
+
+namespace CalleVia.Events
+{
+    public class ManualRefreshEvent : PubSubEvent
+    {
+    }
+}

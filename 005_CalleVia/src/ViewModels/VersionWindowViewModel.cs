@@ -1,0 +1,7 @@
+namespace CalleVia.ViewModels;
+
+using CyroTo.UI.Wpf.Mvvm;
+
+public class VersionWindowViewModel : BaseViewModel
+{
+}

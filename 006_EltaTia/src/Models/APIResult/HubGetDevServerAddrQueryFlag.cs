@@ -1,0 +1,7 @@
+namespace EltaTia.Models.APIResult
+{
+    public enum HubGetDevServerAddrQueryFlag
+    {
+        Udp = 1, Websocket, History, Kafka, Mqtt
+    }
+}

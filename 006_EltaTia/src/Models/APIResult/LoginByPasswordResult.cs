@@ -1,0 +1,28 @@
+using Newtonsoft.Json;
+
+namespace EltaTia.Models.APIResult
+{
+	/// <summary>
+	/// Result of password login; the JSON field "utoken" maps to UTtoken.
+	/// </summary>
+	public class LoginByPasswordResult
+	{
+		[JsonProperty("uid")]
+		public long Uid { get; set; }
+
+		[JsonProperty("tel")]
+		public string Tel { get; set; }
+
+		[JsonProperty("email")]
+		public string Email { get; set; }
+
+		[JsonProperty("wechat_unionid")]
+		public string Wechat_Unionid { get; set; }
+
+		[JsonProperty("account")]
+		public string Account { get; set; }
+
+		[JsonProperty("utoken")]
+		public string UTtoken { get; set; }
+	}
+}

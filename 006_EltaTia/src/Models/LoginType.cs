@@ -1,0 +1,9 @@
+namespace EltaTia.Models
+{
+    public enum LoginType
+    {
+        UserPwd = 1,
+        PhoneEmail,
+        PhoneVCode,
+    }
+}

@@ -1,0 +1,12 @@
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet310lib.ATCommands {
+    /// <summary>
+    /// Reads the CLOUDS setting from the device.
+    /// </summary>
+    public class CLOUDS_Get_ATCommand : ATCommandInfo {
+        public override string Name => "get_clouds";
+        public override string CmdText => "AT+CLOUDS";
+        public override string Target => "plcnet310";
+    }
+}

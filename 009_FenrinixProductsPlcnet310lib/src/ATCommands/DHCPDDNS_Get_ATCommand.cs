@@ -1,0 +1,13 @@
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet310lib.ATCommands
+{
+    /// <summary>
+    /// Reads the DHCPDDNS setting from the device.
+    /// </summary>
+    public class DHCPDDNS_Get_ATCommand : ATCommandInfo {
+        public override string Name => "get_dhcpddns";
+        public override string CmdText => "AT+DHCPDDNS";
+        public override string Target => "plcnet310";
+    }
+}

@@ -1,0 +1,12 @@
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet310lib.ATCommands {
+    /// <summary>
+    /// Writes the DHCPDDNS setting to the device.
+    /// </summary>
+    public class DHCPDDNS_Set_ATCommand : ATCommandInfo {
+        public override string Name => "set_dhcpddns";
+        public override string CmdText => "AT+DHCPDDNS";
+        public override string Target => "plcnet310";
+    }
+}

@@ -1,0 +1,14 @@
+using System;
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet310lib.ATCommands {
+    /// <summary>
+    /// Obsolete with error set, so any code that refers to it fails to compile.
+    /// </summary>
+    [Obsolete("去掉",true)]
+    public class HWVER_Get_ATCommand : ATCommandInfo {
+        public override string Name => "get_hwver";
+        public override string CmdText => "AT+HWVER";
+        public override string Target => "plcnet310";
+    }
+}

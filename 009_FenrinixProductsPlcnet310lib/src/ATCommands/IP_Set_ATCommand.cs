@@ -1,0 +1,12 @@
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet310lib.ATCommands {
+    /// <summary>
+    /// Writes the IP setting to the device.
+    /// </summary>
+    public class IP_Set_ATCommand : ATCommandInfo {
+        public override string Name => "set_ip";
+        public override string CmdText => "AT+IP";
+        public override string Target => "plcnet310";
+    }
+}

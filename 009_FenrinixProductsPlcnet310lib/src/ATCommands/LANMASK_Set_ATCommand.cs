@@ -1,0 +1,12 @@
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet310lib.ATCommands {
+    /// <summary>
+    /// Writes the LAN mask setting to the device.
+    /// </summary>
+    public class LANMASK_Set_ATCommand : ATCommandInfo {
+        public override string Name => "set_lanmask";
+        public override string CmdText => "AT+LANMASK";
+        public override string Target => "plcnet310";
+    }
+}

@@ -1,0 +1,12 @@
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet310lib.ATCommands {
+    /// <summary>
+    /// Reads the MAC setting from the device.
+    /// </summary>
+    public class MAC_Get_ATCommand : ATCommandInfo {
+        public override string Name => "get_mac";
+        public override string CmdText => "AT+MAC";
+        public override string Target => "plcnet310";
+    }
+}

@@ -1,0 +1,9 @@
+namespace CyroTo.Authorization
+{
+    public enum LoginType
+    {
+        EmailOrPhone,
+        Phone,
+        UserName
+    }
+}

@@ -1,0 +1,8 @@
+namespace CyroTo.Events
+{
+    public enum MqttConnectedStatus
+    {
+        ConnectRepeat, 
+        Connected
+    }
+}

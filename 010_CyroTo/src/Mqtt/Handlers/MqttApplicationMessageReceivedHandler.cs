@@ -1,0 +1,17 @@
+using MQTTnet;
+using MQTTnet.Client.Receiving;
+using System;
+using System.Threading.Tasks;
+
+namespace CyroTo.Mqtt.Handlers;
+
+public class MqttApplicationMessageReceivedHandler : IMqttApplicationMessageReceivedHandler
+{
+    public EventHandler<MqttApplicationMessageReceivedEventArgs> @event;
+
+    public Task HandleApplicationMessageReceivedAsync(MqttApplicationMessageReceivedEventArgs e)
+    {
+        @event?.Invoke(this, e);
+        return Task.CompletedTask;
+    }
+}

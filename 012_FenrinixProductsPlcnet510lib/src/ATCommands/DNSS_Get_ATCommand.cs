@@ -1,0 +1,13 @@
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet510lib.ATCommands;
+
+/// <summary>
+/// Reads the DNSS setting.
+/// </summary>
+public class DNSS_Get_ATCommand : ATCommandInfo
+{
+    public override string Name => "get_dnss";
+    public override string CmdText => "AT+DNSS";
+    public override string Target => "plcnet510";
+}

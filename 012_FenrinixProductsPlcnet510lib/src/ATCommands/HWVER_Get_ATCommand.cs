@@ -1,0 +1,15 @@
+using System;
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet510lib.ATCommands;
+
+/// <summary>
+/// Obsolete with error set to true, so any use of this class fails to compile.
+/// </summary>
+[Obsolete("去掉",true)]
+public class HWVER_Get_ATCommand : ATCommandInfo
+{
+    public override string Name => "get_hwver";
+    public override string CmdText => "AT+HWVER";
+    public override string Target => "plcnet510";
+}

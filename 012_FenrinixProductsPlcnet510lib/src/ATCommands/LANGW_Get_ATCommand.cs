@@ -1,0 +1,15 @@
+using System;
+using CyroTo.Models.ATCommands;
+
+namespace Fenrinix.Products.Plcnet510lib.ATCommands;
+
+/// <summary>
+/// Obsolete as a warning only, so the class still compiles when used.
+/// </summary>
+[Obsolete]
+public class LANGW_Get_ATCommand : ATCommandInfo
+{
+    public override string Name => "get_langw";
+    public override string CmdText => "AT+LANGW";
+    public override string Target => "plcnet510";
+}

@@ -1,0 +1,15 @@
+namespace Fenrinix.Products.Plcnet510lib.ATCommands
+{
+    /// <summary>
+    /// PLCNET-510 私有云开关参数
+    /// </summary>
+    public class PrivHubEn_Get_ATCommand : CyroTo.Models.ATCommands.ATCommandInfo
+    {
+        /// <inheritdoc/>
+        public override string Name => "get_privhuben";
+        /// <inheritdoc/>
+        public override string CmdText => "AT+PrivHubEn";
+        /// <inheritdoc/>
+        public override string Target => CmdIndex.Name;
+    }
+}

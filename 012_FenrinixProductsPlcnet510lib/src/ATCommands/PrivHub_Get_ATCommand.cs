@@ -1,0 +1,15 @@
+namespace Fenrinix.Products.Plcnet510lib.ATCommands
+{
+    /// <summary>
+    /// PLCNET-510 私有云参数
+    /// </summary>
+    public class PrivHub_Get_ATCommand : CyroTo.Models.ATCommands.ATCommandInfo
+    {
+        /// <inheritdoc/>
+        public override string Name => "get_privhub";
+        /// <inheritdoc/>
+        public override string CmdText => "AT+PrivHub";
+        /// <inheritdoc/>
+        public override string Target => CmdIndex.Name;
+    }
+}

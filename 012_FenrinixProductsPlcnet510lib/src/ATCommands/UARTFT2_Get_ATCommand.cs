@@ -1,0 +1,15 @@
+namespace Fenrinix.Products.Plcnet510lib.ATCommands
+{
+    /// <summary>
+    /// PLCNET-510 串口2参数扩展
+    /// </summary>
+    public class UARTFT2_Get_ATCommand : CyroTo.Models.ATCommands.ATCommandInfo
+    {
+        /// <inheritdoc/>
+        public override string Name => "get_uartft2";
+        /// <inheritdoc/>
+        public override string CmdText => "AT+UARTFT2";
+        /// <inheritdoc/>
+        public override string Target => CmdIndex.Name;
+    }
+}

@@ -1,0 +1,15 @@
+namespace Fenrinix.Products.Plcnet510lib.ATCommands
+{
+    /// <summary>
+    /// PLCNET-510 WAN口工作模式
+    /// </summary>
+    public class WANMODE_Set_ATCommand : CyroTo.Models.ATCommands.ATCommandInfo
+    {
+        /// <inheritdoc/>
+        public override string Name => "set_wanmode";
+        /// <inheritdoc/>
+        public override string CmdText => "AT+WANMODE";
+        /// <inheritdoc/>
+        public override string Target => CmdIndex.Name;
+    }
+}

@@ -1,0 +1,15 @@
+namespace Fenrinix.Products.Plcnet510lib.ATCommands
+{
+    /// <summary>
+    /// PLCNET-510 WAN口DNS地址
+    /// </summary>
+    public class WANNS_Get_ATCommand : CyroTo.Models.ATCommands.ATCommandInfo
+    {
+        /// <inheritdoc/>
+        public override string Name => "get_wanns";
+        /// <inheritdoc/>
+        public override string CmdText => "AT+WANNS";
+        /// <inheritdoc/>
+        public override string Target => CmdIndex.Name;
+    }
+}

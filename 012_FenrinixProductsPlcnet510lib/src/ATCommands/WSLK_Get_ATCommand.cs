@@ -1,0 +1,15 @@
+namespace Fenrinix.Products.Plcnet510lib.ATCommands
+{
+    /// <summary>
+    /// PLCNET-510 WIFI STA连接状态
+    /// </summary>
+    public class WSLK_Get_ATCommand : CyroTo.Models.ATCommands.ATCommandInfo
+    {
+        /// <inheritdoc/>
+        public override string Name => "get_wslk";
+        /// <inheritdoc/>
+        public override string CmdText => "AT+WSLK";
+        /// <inheritdoc/>
+        public override string Target => CmdIndex.Name;
+    }
+}
