@@ -136,7 +136,7 @@ namespace CyroTo.Authorization
             private long refreshTick;
             public LoggerUserInternal(ILoggedUser user, CertAPI certAPI, CCLoginAPI cCLoginAPI, ISimpleLogger logger, UserTokenChangedEvent userTokenChangedEvent)
             {
-                this.State = UserState.NotActive;
+                this.State = UserState.Inited;
                 this.User = user;
                 this.certAPI = certAPI ?? throw new ArgumentNullException(nameof(certAPI));
                 this.cCLoginAPI = cCLoginAPI ?? throw new ArgumentNullException(nameof(cCLoginAPI));
@@ -148,7 +148,7 @@ namespace CyroTo.Authorization
             public UserState State { get; private set; }
             public void Active()
             {
-                this.State = UserState.Actived;
+                this.State = UserState.Active;
                 refreshTick = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 Thread thread = new Thread(RefreshTokenThread)
                 {
@@ -158,9 +158,9 @@ namespace CyroTo.Authorization
             }
             public void Deactive()
             {
-                if (State == UserState.Actived)
+                if (State == UserState.Active)
                 {
-                    this.State = UserState.Deactived;
+                    this.State = UserState.Deactive;
                     refreshTokenCTS.Cancel();
                 }
             }
@@ -179,7 +179,7 @@ namespace CyroTo.Authorization
                             {
                                 switch (User.LoggedType)
                                 {
-                                    case LoggedType.CloudAPI:
+                                    case LoggedType.Cert:
                                         if (User is LoginByPasswordResult)
                                         {
                                             (User as LoginByPasswordResult).UTtoken = await cCLoginAPI.RefreshToken(User.UToken, true);
@@ -189,7 +189,7 @@ namespace CyroTo.Authorization
                                             (User as LoginByVercodeResult).UTtoken = await cCLoginAPI.RefreshToken(User.UToken, true);
                                         }
                                         break;
-                                    case LoggedType.MPAPI:
+                                    case LoggedType.CloudConfiguration:
                                         if (User is LoginByCcUserResult)
                                         {
                                             (User as LoginByCcUserResult).Token = await cCLoginAPI.RefreshToken(User.UToken, true);
@@ -225,7 +225,7 @@ namespace CyroTo.Authorization
                             {
                                 switch (User.LoggedType)
                                 {
-                                    case LoggedType.CloudAPI:
+                                    case LoggedType.Cert:
                                         if (User is LoginByPasswordResult)
                                         {
                                             (User as LoginByPasswordResult).UTtoken = cCLoginAPI.RefreshToken(User.UToken, true).GetAwaiter().GetResult();
@@ -237,7 +237,7 @@ namespace CyroTo.Authorization
                                             userTokenChangedEvent.Publish(new EventArgs());
                                         }
                                         break;
-                                    case LoggedType.MPAPI:
+                                    case LoggedType.CloudConfiguration:
                                         if (User is LoginByCcUserResult)
                                         {
                                             (User as LoginByCcUserResult).Token = cCLoginAPI.RefreshToken(User.UToken, true).GetAwaiter().GetResult();

@@ -19,7 +19,7 @@ namespace CyroTo.CloudAPIs
         #region     declare
         private const string ROOT_PATH = "https://auth-service.example";
         private const string PLATFORM_ID = "YOUR_PLATFORM_ID";
-        private const ApiLang DEFAULT_LANG = ApiLang.en;
+        private const ApiLang DEFAULT_LANG = ApiLang.EN_US;
         private readonly MD5 md5;
         private readonly string platform_id;
         #endregion
@@ -60,9 +60,9 @@ namespace CyroTo.CloudAPIs
             InternalConfig cnfg = await configHelper.GetJsonFileConfigAsync<InternalConfig>("config");
             if (string.IsNullOrEmpty(cnfg.Lang))
             {
-                return ApiLang.en;
+                return ApiLang.EN_US;
             }
-            return cnfg.Lang.Equals("zh-CN") ? ApiLang.zh_CN : cnfg.Lang.Equals("en") ? ApiLang.en : ApiLang.en;
+            return cnfg.Lang.Equals("zh-CN") ? ApiLang.CH_ZN : cnfg.Lang.Equals("en") ? ApiLang.EN_US : ApiLang.EN_US;
         }
 
         /// <summary>

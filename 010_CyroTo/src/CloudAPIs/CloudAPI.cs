@@ -114,7 +114,7 @@ namespace CyroTo.CloudAPIs
         /// <param name="token"></param>
         /// <param name="seek"></param>
         /// <returns></returns>
-        public async Task<GetAllDeviceList> GetAllDeviceListAsync(string token, bool getTrans, string seek = "")
+        public async Task<GetAllDeviceList> GetAllDeviceListAsync(string token, bool getTrans = false, string seek = "")
         {
             #region 输入
 

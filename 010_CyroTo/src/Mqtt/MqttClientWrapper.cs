@@ -184,7 +184,7 @@ public class MqttClientWrapper
         if (userManager is not null)
         {
             var u = userManager.CurrentUser;
-            password = u.LoggedType == LoggedType.Token ? "t:" + u.UToken : "p:" + u.Password;
+            password = u.LoggedType == LoggedType.Cert ? "t:" + u.UToken : "p:" + u.Password;
             logger.Verbose("MqttClientWrapper use UserManager clientId", "DefaultVerbose");
         }
         else

@@ -84,13 +84,13 @@ public static class MqttUtil
         sb.Append('/');
         switch (mqttFunc)
         {
-            case MqttFunc._get_: sb.Append('t'); break;
-            case MqttFunc._property: sb.Append('h'); break;
-            case MqttFunc._event: sb.Append('e'); break;
-            case MqttFunc._method: sb.Append('m'); break;
-            case MqttFunc._at: sb.Append('a'); break;
-            case MqttFunc._app: sb.Append('p'); break;
-            case MqttFunc._request: sb.Append('d'); break;
+            case MqttFunc.Transmission: sb.Append('t'); break;
+            case MqttFunc.Heart: sb.Append('h'); break;
+            case MqttFunc.Edge: sb.Append('e'); break;
+            case MqttFunc.MAC: sb.Append('m'); break;
+            case MqttFunc.AT: sb.Append('a'); break;
+            case MqttFunc.Position: sb.Append('p'); break;
+            case MqttFunc.Device: sb.Append('d'); break;
             default:
                 throw new NotSupportedException(mqttFunc.ToString());
         }
@@ -101,8 +101,8 @@ public static class MqttUtil
         sb.Append('/');
         switch (mqttDirection)
         {
-            case MqttDirection._up_: sb.Append("u"); break;
-            case MqttDirection._down_: sb.Append("d"); break;
+            case MqttDirection.Up: sb.Append("u"); break;
+            case MqttDirection.Down: sb.Append("d"); break;
             default:
                 throw new NotSupportedException(mqttDirection.ToString());
         }
@@ -115,8 +115,8 @@ public static class MqttUtil
         sb.Append('/');
         switch (mqttFunc)
         {
-            case MqttAppFunc._status: sb.Append("status"); break;
-            case MqttAppFunc._data: sb.Append("data"); break;
+            case MqttAppFunc.Status: sb.Append("status"); break;
+            case MqttAppFunc.Data: sb.Append("data"); break;
             default:
                 throw new NotSupportedException(mqttFunc.ToString());
         }
@@ -130,8 +130,8 @@ public static class MqttUtil
         sb.Append('/');
         switch (mqttDirection)
         {
-            case MqttDirection._up_: sb.Append('u'); break;
-            case MqttDirection._down_: sb.Append('d'); break;
+            case MqttDirection.Up: sb.Append('u'); break;
+            case MqttDirection.Down: sb.Append('d'); break;
             default:
                 throw new NotSupportedException(mqttDirection.ToString());
         }

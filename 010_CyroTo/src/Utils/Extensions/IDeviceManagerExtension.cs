@@ -16,7 +16,7 @@ namespace CyroTo.Utils.Extensions
     {
         /// <summary>
         /// Sends through the cloud and throws FenrinixATErrorException when the parsed reply has
-        /// type Err, so callers only ever get a non-error result back.
+        /// type ERR, so callers only ever get a non-error result back.
         /// </summary>
         public static async Task<ATCommandResult> SendCloudATCmdParse(
             this IDeviceManager deviceManager,
@@ -24,7 +24,7 @@ namespace CyroTo.Utils.Extensions
             string cmd,
             TimeSpan timeout,
             Encoding encoding = null,
-            ATCommandResultType expectType = ATCommandResultType.Err | ATCommandResultType.Normal | ATCommandResultType.Number)
+            ATCommandResultType expectType = ATCommandResultType.ERR | ATCommandResultType.Success | ATCommandResultType.Query)
         {
             // The original command text is kept and passed to the parser so the reply can be
             // matched against what was sent.
@@ -46,7 +46,7 @@ namespace CyroTo.Utils.Extensions
             string cmd,
             TimeSpan timeout,
             Encoding encoding = null,
-            ATCommandResultType expectType = ATCommandResultType.Err | ATCommandResultType.Normal | ATCommandResultType.Number)
+            ATCommandResultType expectType = ATCommandResultType.ERR | ATCommandResultType.Success | ATCommandResultType.Query)
         {
             var old = cmd;
             var result = await deviceManager.SendCloudA_ATCmd(devId, cmd, timeout, encoding)
@@ -78,7 +78,7 @@ namespace CyroTo.Utils.Extensions
             string cmd,
             TimeSpan timeout,
             Encoding encoding = null,
-            ATCommandResultType expectType = ATCommandResultType.Err | ATCommandResultType.Normal | ATCommandResultType.Number)
+            ATCommandResultType expectType = ATCommandResultType.ERR | ATCommandResultType.Success | ATCommandResultType.Query)
         {
             var old = cmd;
             var result = await deviceManager.SendSocketATCmd(devId, cmd, timeout, encoding)
@@ -94,7 +94,7 @@ namespace CyroTo.Utils.Extensions
             string cmd,
             TimeSpan timeout,
             Encoding encoding = null,
-            ATCommandResultType expectType = ATCommandResultType.Err | ATCommandResultType.Normal | ATCommandResultType.Number)
+            ATCommandResultType expectType = ATCommandResultType.ERR | ATCommandResultType.Success | ATCommandResultType.Query)
         {
             var old = cmd;
             var result = await deviceManager.SendSocketATCmd(devId, cmd, timeout, encoding)
@@ -113,7 +113,7 @@ namespace CyroTo.Utils.Extensions
             string cmd,
             TimeSpan timeout,
             Encoding encoding = null,
-            ATCommandResultType expectType = ATCommandResultType.Err | ATCommandResultType.Normal | ATCommandResultType.Number)
+            ATCommandResultType expectType = ATCommandResultType.ERR | ATCommandResultType.Success | ATCommandResultType.Query)
         {
             var result = await SnedSocketJsonCore(deviceManager,
                                                   devId,
@@ -130,7 +130,7 @@ namespace CyroTo.Utils.Extensions
                 string cmd,
                 TimeSpan timeout,
                 Encoding encoding = null,
-                ATCommandResultType expectType = ATCommandResultType.Err | ATCommandResultType.Normal | ATCommandResultType.Number)
+                ATCommandResultType expectType = ATCommandResultType.ERR | ATCommandResultType.Success | ATCommandResultType.Query)
         {
             // Any exception, including not-found, parse failure and an Err reply, becomes (false,
             // null, e).
@@ -216,7 +216,7 @@ namespace CyroTo.Utils.Extensions
         /// </summary>
         private static Task<ATCommandResult> ThrowIfErr(ATCommandResult aTCommandResult)
         {
-            if (aTCommandResult.Type == ATCommandResultType.Err)
+            if (aTCommandResult.Type == ATCommandResultType.ERR)
             {
                 throw new FenrinixATErrorException("AT command return error", aTCommandResult);
             }

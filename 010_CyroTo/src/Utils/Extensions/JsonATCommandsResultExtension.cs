@@ -8,7 +8,7 @@ namespace CyroTo.Utils.Extensions
     public static class JsonATCommandsResultExtension
     {
         /// <summary>
-        /// Finds the one reply for cmd, case-insensitively, and parses it as Normal. Throws when no
+        /// Finds the one reply for cmd, case-insensitively, and parses it as Success (OK or Query). Throws when no
         /// reply matches and when parsing fails.
         /// </summary>
         public static ATCommandResult MatchResult(
@@ -25,7 +25,7 @@ namespace CyroTo.Utils.Extensions
                 throw new FenrinixATCommandResultNotFoundException(notMatchError);
             }
 
-            if (ATCommandResult.TryParseATResult(cmd, r.R, ATCommandResultType.Normal, out var res, out var ex))
+            if (ATCommandResult.TryParseATResult(cmd, r.R, ATCommandResultType.Success, out var res, out var ex))
             {
                 return res;
             }
@@ -56,7 +56,7 @@ namespace CyroTo.Utils.Extensions
                 return false;
             }
 
-            if (ATCommandResult.TryParseATResult(cmd, r.R, ATCommandResultType.Normal, out commandResult, out var ex))
+            if (ATCommandResult.TryParseATResult(cmd, r.R, ATCommandResultType.Success, out commandResult, out var ex))
             {
                 return true;
             }

@@ -24,11 +24,11 @@ namespace CyroTo.Utils.Extensions
             var bytes = (encoding ?? Encoding.UTF8).GetBytes(MqttUtil.CreateJsonATCmd(cmds));
             return mqttManager.PublishWait<MqttA_ATResult[]>(bytes,
                                                              devId,
-                                                             func: MqttFunc.A_ATReq,
-                                                             direction: MqttDirection.Device2Cloud,
+                                                             mqttFunc: MqttFunc.AT,
+                                                             mqttDirection: MqttDirection.Down,
                                                              timeout,
                                                              true,
-                                                             attempt: 3);
+                                                             repeatTimes: 3);
         }
     }
 }
