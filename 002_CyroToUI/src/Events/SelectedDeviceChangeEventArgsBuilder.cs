@@ -131,7 +131,7 @@ namespace CyroTo.UI.Events
             switch (argsType)
             {
                 case ArgsTypes.Remote:
-                    return new SelectedDeviceChangeEventArgs(deviceType, nodeId, devid, sn, mac, onlineStatus, SubDevTreeNodeType.Virtual, pluginName);
+                    return new SelectedDeviceChangeEventArgs(deviceType, nodeId, devid, sn, mac, onlineStatus, subDevTreeNodeType, pluginName);
                 case ArgsTypes.Local:
                     return new SelectedDeviceChangeEventArgs(deviceType, nodeId, sn, mac, iP, ver, pluginName);
                 default:

@@ -24,14 +24,14 @@ namespace CyroTo.UI.Events.Logs
         public ImmutableList<LogEventInline> InLines { get; protected set; }
 
         /// <summary>
-        /// Critical and Error share red. Verbose and any unlisted value fall through to gray.
+        /// Fatal and Error share red. Verbose and any unlisted value fall through to gray.
         /// </summary>
         protected static Color GetColor(TraceType traceType)
         {
             Color color;
             switch (traceType)
             {
-                case TraceType.Critical:
+                case TraceType.Fatal:
                 case TraceType.Error:
                     color = Colors.Red;
                     break;

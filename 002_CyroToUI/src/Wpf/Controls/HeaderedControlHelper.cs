@@ -57,13 +57,13 @@ namespace CyroTo.UI.Wpf.Controls
         DependencyProperty.RegisterAttached("HeaderSeparatorsGround", typeof(Brush), typeof(HeaderedControlHelper), new UIPropertyMetadata(Brushes.LightGray));
         [Category(nameof(CyroTo) + "." + nameof(UI))]
         [AttachedPropertyBrowsableForType(typeof(HeaderedContentControl))]
-        public static Brush GetIsHeaderSeparatorsGround(UIElement element)
+        public static Brush GetHeaderSeparatorsGround(UIElement element)
         {
             return (Brush)element.GetValue(HeaderSeparatorsGroundProperty);
         }
         [Category(nameof(CyroTo) + "." + nameof(UI))]
         [AttachedPropertyBrowsableForType(typeof(HeaderedContentControl))]
-        public static void SetIsHeaderSeparatorsGround(UIElement element, Brush value)
+        public static void SetHeaderSeparatorsGround(UIElement element, Brush value)
         {
             element.SetValue(HeaderSeparatorsGroundProperty, value);
         }
