@@ -12,7 +12,7 @@ namespace CyroTo.MEF.Abstractions
 		/// <summary>
 		/// 获取模块列表
 		/// </summary>
-		IDictionary<int, (Modules.ModuleAttribute main, Dictionary<string, object> modules)> GetModules();
+		IDictionary<int, (Modules.ModuleAttribute attr, Dictionary<string, object> meta)> GetModules();
 
 		/// <summary>
 		/// 相互程序集注册

@@ -108,16 +108,16 @@ namespace CyroTo.AutoUpdate
         /// <param name="url">下载地址</param>
         /// <param name="proxyUrl">代理Url</param>
         /// <param name="credential">是否需要凭据验证</param>
-        /// <param name="user"></param>
-        /// <param name="pwd"></param>
-        /// <param name="progress">下载进度回调</param>
+        /// <param name="login"></param>
+        /// <param name="passwd"></param>
+        /// <param name="progressAction">下载进度回调</param>
         /// <returns></returns>
-        public static async Task<string> DownloadFileFtp(Uri url, Uri proxyUrl, bool? credential, string user, string pwd, Action<long> progress = null)
+        public static async Task<string> DownloadFileFtp(Uri url, Uri proxyUrl = null, bool? credential = null, string login = null, string passwd = null, Action<long> progressAction = null)
         {
             NetworkCredential ftpCredential = null;
             if (credential == null || credential.Value)
             {
-                ftpCredential = new NetworkCredential(string.IsNullOrEmpty(user) ? FTP_USER : user, string.IsNullOrEmpty(pwd) ? FTP_PWD : pwd);
+                ftpCredential = new NetworkCredential(string.IsNullOrEmpty(login) ? FTP_USER : login, string.IsNullOrEmpty(passwd) ? FTP_PWD : passwd);
             }
             string fileName = Path.GetTempFileName() + Path.GetExtension(url.LocalPath);
             using var outputFileStream = File.Create(fileName, BUFFER_SIZE);
@@ -162,7 +162,7 @@ namespace CyroTo.AutoUpdate
                         var old = p;
                         p = recvCount * 100 / fileSize;
                         if (p > old)
-                            progress?.Invoke(p);
+                            progressAction?.Invoke(p);
                     } while (length > 0);
                 }
                 ArrayPool<byte>.Shared.Return(bytes);

@@ -29,7 +29,7 @@ namespace CyroTo.VirtualPort
 
             // All four commands publish master-to-device on the serial function and wait for a
             // status reply; the trailing true and 3 are passed the same way in each.
-            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Serial, MqttDirection.M2D, timeout, true, 3);
+            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Transmission, MqttDirection.Down, timeout, true, 3);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace CyroTo.VirtualPort
 
             var cmdByte = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(param));
 
-            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Serial, MqttDirection.M2D, timeout, true, 3);
+            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Transmission, MqttDirection.Down, timeout, true, 3);
 
         }
 
@@ -66,7 +66,7 @@ namespace CyroTo.VirtualPort
 
             var cmdByte = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(param));
 
-            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Serial, MqttDirection.M2D, timeout, true, 3);
+            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Transmission, MqttDirection.Down, timeout, true, 3);
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace CyroTo.VirtualPort
             };
             var cmdByte = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(param));
 
-            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Serial, MqttDirection.M2D, timeout, true, 3);
+            return mqttManager.PublishWaitStatus(cmdByte, devId, MqttFunc.Transmission, MqttDirection.Down, timeout, true, 3);
         }
     }
 }

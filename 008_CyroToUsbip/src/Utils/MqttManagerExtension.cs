@@ -44,7 +44,7 @@ namespace CyroTo.Usbip.Utils
             try
             {
                 var ret = await mqttManager.PublishWait<MqttU_MacResult>(sendbuf, devId,
-                    MqttFunc.ServiceRequest, MqttDirection.ToClient, timeout).ConfigureAwait(false);
+                    MqttFunc.MAC, MqttDirection.Down, timeout, true).ConfigureAwait(false);
                 return ret;
             }
             catch (FenrinixMqttErrorException)
@@ -72,7 +72,7 @@ namespace CyroTo.Usbip.Utils
             byte[] sendbuf = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(pub));
 
             var ret = mqttManager.PublishWait<MqttU_UsbResult>(sendbuf, devId,
-                MqttFunc.ServiceRequest, MqttDirection.ToClient, timeout);
+                MqttFunc.MAC, MqttDirection.Down, timeout, true);
             return ret;
         }
 
@@ -96,7 +96,7 @@ namespace CyroTo.Usbip.Utils
             byte[] sendbuf = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(pub));
 
             var ret = await mqttManager.PublishWaitRaw(sendbuf, devId,
-                MqttFunc.ServiceRequest, MqttDirection.ToClient, timeout);
+                MqttFunc.MAC, MqttDirection.Down, timeout, true);
             return ret.E;
         }
 
@@ -119,7 +119,7 @@ namespace CyroTo.Usbip.Utils
             byte[] sendbuf = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(pub));
 
             var ret = await mqttManager.PublishWaitRaw(sendbuf, devId,
-                MqttFunc.ServiceRequest, MqttDirection.ToClient, timeout);
+                MqttFunc.MAC, MqttDirection.Down, timeout, true);
             return ret.E;
         }
     }

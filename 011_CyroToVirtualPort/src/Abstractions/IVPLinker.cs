@@ -33,7 +33,7 @@ namespace CyroTo.VirtualPort.Abstractions
 
         bool CreateVirtualPort(string comport, string serialNum);
 
-        Task<bool> SyncSerialParam(string devId, TimeSpan timeout, object[] cmds);
+        Task<bool> SyncSerialParam(string devId, TimeSpan timeout, params object[] cmds);
 
         Task<string> CreateModem(string comport, string path);
 

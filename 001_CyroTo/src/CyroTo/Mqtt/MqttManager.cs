@@ -23,7 +23,6 @@ using Prism.Events;
 using CyroTo.Abstractions;
 using CyroTo.CloudAPIs;
 using CyroTo.Configurations;
-using CyroTo.CoreEvents;
 using CyroTo.DevicesIO.Configurations;
 using CyroTo.DevicesIO.Internals;
 using CyroTo.Events;
@@ -52,7 +51,7 @@ namespace CyroTo.Mqtt
                 ConfigHelper configHelper,
                 IUserManager userManager) :
                 base(LOG_GROUP, mqttUrl, user.Account,
-                    user.LoggedType == LoggedType.Token ? $"t:{user.UToken}" : $"p:{user.Password}",
+                    user.LoggedType == LoggedType.Cert ? $"t:{user.UToken}" : $"p:{user.Password}",
                     $"APP:{appTag}{user.Account}",
                     logger, cancellationToken,
                     configHelper,
@@ -85,7 +84,7 @@ namespace CyroTo.Mqtt
             }
             private void Mqtt_client_ConnectionClosed(object sender, MqttClientDisconnectedEventArgs e)
             {
-                mqttStatusChangedEvent.Publish(new MqttConnectStatusChangedEventArgs(MqttConnectedStatus.Unconnected));
+                mqttStatusChangedEvent.Publish(new MqttConnectStatusChangedEventArgs(MqttConnectedStatus.ConnectRepeat));
             }
             private void Mqtt_client_MqttMsgPublishReceived(
                 object sender, MqttApplicationMessageReceivedEventArgs e)
@@ -100,7 +99,7 @@ namespace CyroTo.Mqtt
                     // 设备状态
                     try
                     {
-                        var res = JsonConvert.DeserializeObject<AppMqttMessage>(
+                        var res = JsonConvert.DeserializeObject<MqttMessage>(
                               Encoding.UTF8.GetString(e.ApplicationMessage.Payload));
                         // Only the "online" function is acted on. C must hold deviceId, deviceName
                         // and an integer status, which is cast to DeviceMqttMessageStatus.
@@ -183,7 +182,7 @@ namespace CyroTo.Mqtt
         public async Task RegisterDevices(string[] deviceIds)
         {
             // 获取设备对应的MQTT服务器并分组
-            var hub_urls = (await hubAPI.GetDevServerAddr(deviceIds))
+            var hub_urls = (await hubAPI.GetDevServerAddr(deviceIds, HubGetDevServerAddrQueryFlag.Mqtt))
                 .GroupBy(i => i.Url)
                 .ToDictionary(i => i.Key, i => i.SelectMany(c => c.DeviceNos).Distinct());
             // 生成异步任务来启动对应的MQTT客户端
@@ -574,14 +573,14 @@ namespace CyroTo.Mqtt
         {
             var account = user.Account;
             // 监听账号服务器响应消息
-            await mqttClient.SubscribeAsync(MqttUtil.CreateAppTopic(account, MqttAppFunc.Proxy, MqttDirection.ServerToClient), MqttUtil.DEFAULT_QOS);
+            await mqttClient.SubscribeAsync(MqttUtil.CreateAppTopic(account, MqttAppFunc.Status, MqttDirection.Up), MqttUtil.DEFAULT_QOS);
             // 设置订阅设备监测消息
             var mqttConfig = await configHelper.GetJsonFileConfigAsync<MqttConfig>("mqtt");
             // Device notify topics are subscribed when connecting only if DynamicSubscribe is off
             // or there is no mqtt config at all. Otherwise callers subscribe per device.
             if (!(mqttConfig?.DynamicSubscribe ?? false))
             {
-                foreach (var dev in devs.Select(i => MqttUtil.CreateTopic(i, MqttFunc.Notify, MqttDirection.ServerToClient, appTag)).ToArray())
+                foreach (var dev in devs.Select(i => MqttUtil.CreateTopic(i, MqttFunc.Heart, MqttDirection.Up, appTag)).ToArray())
                 {
                     await mqttClient.SubscribeAsync(dev, MqttUtil.DEFAULT_QOS);
                 }

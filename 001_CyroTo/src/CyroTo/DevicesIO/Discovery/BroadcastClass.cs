@@ -19,7 +19,7 @@ namespace CyroTo.DevicesIO.Discovery
     /// </summary>
     internal class BroadcastClass
     {
-        private Socket socket;
+        private System.Net.Sockets.Socket socket;
         private Task SendTask;
         private Task ReceiveTask;
         private IPluginIndex pluginIndex;
@@ -57,7 +57,7 @@ namespace CyroTo.DevicesIO.Discovery
             this.broadcastPort = broadcastPort;
 
 
-            this.socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            this.socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             // Without the broadcast option, sending to the broadcast address fails.
             this.socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
             this.socket.Bind(new IPEndPoint(bindAddress, bindPort));
@@ -123,7 +123,7 @@ namespace CyroTo.DevicesIO.Discovery
                     var deviceType = list[4];
                     string appname = null;
                     // Replies whose device type has no installed plugin are ignored.
-                    var plugin = pluginIndex.MatchPlugin(deviceType, ref appname);
+                    var plugin = pluginIndex.MatchPlugin(deviceType, out appname);
                     if (plugin == null)
                     {
                         continue;
