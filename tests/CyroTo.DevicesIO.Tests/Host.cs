@@ -33,7 +33,7 @@ namespace CyroTo.DevicesIO.Tests
         public Host()
         {
             var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "Directory.Build.props"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            while (!File.Exists(Path.Combine(root, "CalleVia.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             var standInDir = Path.Combine(root, "stubs", "CloudStandIn");
             var dll = Directory.GetFiles(Path.Combine(standInDir, "bin"), "CloudStandIn.dll", SearchOption.AllDirectories).FirstOrDefault();
 
