@@ -8,7 +8,6 @@ using System.Composition;
 using CyroTo.MEF.Abstractions.Modules;
 using System.Threading.Tasks;
 using CyroTo.Abstractions;
-using CyroTo.Models.Entities;
 using CyroTo.UI.Wpf;
 using MahApps.Metro.Controls.Dialogs;
 using CyroTo.UI;
@@ -83,8 +82,8 @@ namespace Fenrinix.Products.Plcnet510lib
             // construct them when a tab is built.
             foreach (var attr in categoryIndex.GetCategories())
             {
-                containerBuilder.RegisterType(attr.attr.ViewType);
-                containerBuilder.RegisterType(attr.attr.ViewModelType);
+                containerBuilder.RegisterType(attr.Item1.ViewType);
+                containerBuilder.RegisterType(attr.Item1.ViewModelType);
             }
         }
 
@@ -129,18 +128,18 @@ namespace Fenrinix.Products.Plcnet510lib
             {
                 // Cloud-connected devices get the command through the cloud and directly linked
                 // ones through the socket; any other node type sends nothing.
-                if (devType == DevTreeNodeType.AsyncClient)
+                if (devType == DevTreeNodeType.Device)
                 {
                     await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), Encoding.UTF8,
                         ATCommandResultType.OK);
                 }
-                else if (devType == DevTreeNodeType.SyncClient)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), Encoding.UTF8,
                         ATCommandResultType.OK);
                 }
             }, showError: true,
-            parseException: ex =>
+            otherException: ex =>
             {
                 // Turns known AT command failures into localized messages; other exceptions fall
                 // back to their own message.
@@ -157,7 +156,7 @@ namespace Fenrinix.Products.Plcnet510lib
                         return ex.Message;
                 }
             },
-            doException: (ex, errorMessage) =>
+            exception: (ex, errorMessage) =>
             {
                 logger.Error("Send AT command failed!" + errorMessage, ex, nameof(Plcnet510Product));
             }

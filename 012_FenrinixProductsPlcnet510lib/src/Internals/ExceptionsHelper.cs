@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using CyroTo.Exceptions;
 using CyroTo.Models.ATCommands;
-using CyroTo.Models.Devices;
 using CyroTo.UI.Wpf;
 
 namespace Fenrinix.Products.Plcnet510lib.Internals;
@@ -13,7 +12,7 @@ internal static class ExceptionsHelper
     /// state selects the generic message for FenrinixATErrorException: 0 means read, 1 means write.
     /// Any other value falls back to the exception's own message.
     /// </summary>
-    public static string GetFriendlyError(Exception exception, int state)
+    public static string GetFriendlyError(this Exception exception, int state)
     {
         switch (exception)
         {

@@ -291,12 +291,12 @@ namespace CyroTo.DevicesIO
                 var adapterProperties = adapter.GetIPProperties();
 
                 // Addresses that are tentative, duplicate or deprecated are skipped, as are all
-                // IPv6 addresses.
+                // IPv6 addresses. Mono has no duplicate-address state: there every IPv4 address counts.
                 foreach (var anyIPAddressInformation in adapterProperties.UnicastAddresses)
                 {
                     // 确保只处理 IPv4 并且具有首选地址状态的单播地址
                     if (anyIPAddressInformation.Address.AddressFamily == AddressFamily.InterNetwork &&
-                        anyIPAddressInformation.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred)
+                        (Type.GetType("Mono.Runtime") != null || anyIPAddressInformation.DuplicateAddressDetectionState == DuplicateAddressDetectionState.Preferred))
                     {
                         // The address is returned together with its adapter so each broadcaster
                         // can log and bind by adapter name.

@@ -13,11 +13,11 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.Categories
         /// <summary>
         /// ID
         /// </summary>
-        internal const string ID_PROPERTY = nameof(CategoryAttribute.ID);
+        internal const string ID_PROPERTY = "ID";
         /// <summary>
         /// 排序
         /// </summary>
-        internal const string SORT_PROPERTY = nameof(CategoryAttribute.SORT);
+        internal const string SORT_PROPERTY = "SORT";
         /// <summary>
         /// 名称
         /// </summary>

@@ -1,4 +1,3 @@
-using Prism.Regions;
 
 using System;
 

@@ -340,10 +340,10 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
             // Only Cloud and Local can send; any other type gets a title from its enum name, but
             // the send switch below returns before anything is sent.
             switch (devType) {
-                case DevTreeNodeType.Cloud:
+                case DevTreeNodeType.Device:
                     title = "Cloud";
                     break;
-                case DevTreeNodeType.Local:
+                case DevTreeNodeType.LocalDevice:
                     title = "Local";
                     break;
                 default:
@@ -357,15 +357,15 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 ATCommandResult atResult;
 
                 switch (devType) {
-                    case DevTreeNodeType.Cloud:
-                        // Five seconds per command. AnySetSuccess accepts any successful set reply
+                    case DevTreeNodeType.Device:
+                        // Five seconds per command. OK accepts any successful set reply
                         // for a free-form command.
                         atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd,
-                            TimeSpan.FromSeconds(5), encoding, ATCommandResultType.AnySetSuccess);
+                            TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                         break;
-                    case DevTreeNodeType.Local:
+                    case DevTreeNodeType.LocalDevice:
                         atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd,
-                            TimeSpan.FromSeconds(5), encoding, ATCommandResultType.AnySetSuccess);
+                            TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                         break;
                     default:
                         return;
@@ -374,21 +374,21 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 PublishRecvLog(title, atCommandInput, atResult);
             }
             catch (System.Threading.Tasks.TaskCanceledException ex) {
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.SEND,
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send,
                     "error", "timeout", "", encoding, CyroTo.Events.TraceType.Error, false));
 
                 logger.Error("Send AT command timeout! " + TextUtil.ReplaceToEscapes(cmd), ex,
                     nameof(DeviceSettingPanelViewModel));
             }
             catch (AtResultNotMatchedException ex) {
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                     "error", "matcherror", ex.RawResult, encoding, CyroTo.Events.TraceType.Error, true));
 
                 logger.Error("Send AT command timeout! " + TextUtil.ReplaceToEscapes(cmd), ex,
                     nameof(DeviceSettingPanelViewModel));
             }
             catch (Exception ex) {
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.SEND,
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send,
                     "error", ex.Message, "", encoding, CyroTo.Events.TraceType.Error, false));
 
                 logger.Error("Send AT command failed! " + TextUtil.ReplaceToEscapes(cmd), ex,
@@ -415,10 +415,10 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
             string title = null;
             // A type other than Cloud or Local opens no dialog at all.
             switch (deviceType) {
-                case DevTreeNodeType.Cloud:
+                case DevTreeNodeType.Device:
                     title = "Cloud";
                     break;
-                case DevTreeNodeType.Local:
+                case DevTreeNodeType.LocalDevice:
                     title = "Local";
                     break;
                 default:
@@ -429,31 +429,31 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
             // sequence.
             await Application.Current.ShowEventBasedLogDialogTask("Read", async dialogLogEvent => {
                 switch (devType) {
-                    case DevTreeNodeType.Cloud:
+                    case DevTreeNodeType.Device:
                         await ReadCloudDevInfo(dialogLogEvent, title);
                         break;
-                    case DevTreeNodeType.Local:
+                    case DevTreeNodeType.LocalDevice:
                         await ReadLocalDevInfo(dialogLogEvent, title);
                         break;
                     default:
                         throw new NotSupportedException($"No device type with the value of {devType}!");
                 }
 
-            }, exception: (dialogLogEvent, ex) => {
+            }, otherException: (dialogLogEvent, ex) => {
                 string message;
                 // Maps the two AT result exceptions to localized messages and logs their raw
                 // reply. Any other exception shows its own message.
                 switch(ex) {
                     case AtResultNotMatchedException invalidEx:
                         dialogLogEvent.Publish(new RecvSendedLogEventArgs(
-                            DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+                            DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                             "error", "not match", invalidEx.RawResult, encoding,
                             CyroTo.Events.TraceType.Error, true));
                         message = (string)Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error");
                         break;
                     case AtResultTypeMatchException invalidEx:
                         dialogLogEvent.Publish(new RecvSendedLogEventArgs(
-                            DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+                            DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                             "error", "invalid", invalidEx.RawResult, encoding,
                             CyroTo.Events.TraceType.Error, true));
                         message = string.Format((string)Application.Current
@@ -462,7 +462,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                         break;
                     default:
                         dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId,
-                            MessageDirection.SEND, title, ex.Message, "", encoding, CyroTo.Events.TraceType.Error,
+                            MessageDirection.Send, title, ex.Message, "", encoding, CyroTo.Events.TraceType.Error,
                             false));
                         message = ex.Message;
                         break;
@@ -471,7 +471,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
 
                 return message;
 
-            }, otherException: (dialogLogEvent, ex, errorMessage) => {
+            }, exception: (dialogLogEvent, ex, errorMessage) => {
                 logger.Error("Send AT command failed!" + errorMessage, ex,
                 nameof(DeviceSettingPanelViewModel));
             });
@@ -484,10 +484,10 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
         private async void WriteCore(DevTreeNodeType deviceType) {
             string title = null;
             switch (deviceType) {
-                case DevTreeNodeType.Cloud:
+                case DevTreeNodeType.Device:
                     title = "Cloud";
                     break;
-                case DevTreeNodeType.Local:
+                case DevTreeNodeType.LocalDevice:
                     title = "Local";
                     break;
                 default:
@@ -498,27 +498,27 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
             // earlier setting has been accepted.
             await Application.Current.ShowEventBasedLogDialogTask("Write", async dialogLogEvent => {
                 switch (devType) {
-                    case DevTreeNodeType.Cloud:
+                    case DevTreeNodeType.Device:
                         await WriteCloudDevInfo(dialogLogEvent, title);
                         break;
-                    case DevTreeNodeType.Local:
+                    case DevTreeNodeType.LocalDevice:
                         await WriteLocalDevInfo(dialogLogEvent, title);
                         break;
                 }
 
-            }, exception: (dialogLogEvent, ex) => {
+            }, otherException: (dialogLogEvent, ex) => {
                 string message;
                 switch (ex) {
                     case AtResultNotMatchedException invalidEx:
                         dialogLogEvent.Publish(new RecvSendedLogEventArgs(
-                            DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+                            DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                             "error", "not match", invalidEx.RawResult, encoding,
                             CyroTo.Events.TraceType.Error, true));
                         message = (string)Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error");
                         break;
                     case AtResultTypeMatchException invalidEx:
                         dialogLogEvent.Publish(new RecvSendedLogEventArgs(
-                            DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+                            DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                             "error", "invalid", invalidEx.RawResult, encoding,
                             CyroTo.Events.TraceType.Error, true));
                         message = string.Format((string)Application.Current
@@ -527,7 +527,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                         break;
                     default:
                         dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId,
-                            MessageDirection.SEND, title, ex.Message, "", encoding, CyroTo.Events.TraceType.Error,
+                            MessageDirection.Send, title, ex.Message, "", encoding, CyroTo.Events.TraceType.Error,
                             false));
                         message = ex.Message;
                         break;
@@ -535,14 +535,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
 
                 return message;
 
-            }, otherException: (otherException, ex, errorMessage) => {
+            }, exception: (otherException, ex, errorMessage) => {
                 logger.Error("Send AT command failed!" + errorMessage, ex,
                     nameof(DeviceSettingPanelViewModel));
             });
         }
 
         private void PublishSendLog(string title, string message, string cmd) {
-            logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.SEND,
+            logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send,
                 title, message, cmd, encoding, CyroTo.Events.TraceType.Debug, true));
         }
 
@@ -552,20 +552,20 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
         private static void PublishSendLog(string title, string message, string cmd,
             IEventBasedLogEvent dialogLogEvent) {
 
-            dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.SEND,
+            dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send,
                 title, message, cmd, encoding, CyroTo.Events.TraceType.Debug, true));
         }
         /// <summary>
-        /// Logs a reply as normal only when its type consists of the Ok and HasQueryResult flags
+        /// Logs a reply as normal only when its type consists of the OK and Query flags
         /// alone; every other type is logged as an error that carries the device's error message.
         /// </summary>
         private void PublishRecvLog(string title, string cmdName, ATCommandResult atResult) {
-            if ((ATCommandResultType.Ok | ATCommandResultType.HasQueryResult).HasFlag(atResult.Type)) {
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+            if ((ATCommandResultType.OK | ATCommandResultType.Query).HasFlag(atResult.Type)) {
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                     title, cmdName, atResult.Raw, encoding, CyroTo.Events.TraceType.Debug, true));
             }
             else {
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                     title, cmdName + " error [" + atResult.ErrorMessage + "]", atResult.Raw, encoding,
                     CyroTo.Events.TraceType.Error, true));
             }
@@ -574,12 +574,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
         private static void PublishRecvLog(string title, string cmdName, ATCommandResult atResult,
             IEventBasedLogEvent dialogLogEvent) {
 
-            if ((ATCommandResultType.Ok | ATCommandResultType.HasQueryResult).HasFlag(atResult.Type)) {
-                dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+            if ((ATCommandResultType.OK | ATCommandResultType.Query).HasFlag(atResult.Type)) {
+                dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                     title, cmdName, atResult.Raw, encoding, CyroTo.Events.TraceType.Debug, true));
             }
             else {
-                dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.RECV,
+                dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv,
                     title, cmdName + " error [" + atResult.ErrorMessage + "]", atResult.Raw, encoding,
                     CyroTo.Events.TraceType.Error, true));
             }
@@ -595,7 +595,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_uart1", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_uart1", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 // The reply fields come in the order baud, data bits, parity, stop bits. Fewer
                 // than four fields or a field that does not parse throws, which ends the read.
@@ -610,7 +610,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_uart2", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_uart2", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 BaudRate2 = int.Parse(atResult.QueryResults[0]);
                 DataBits2 = int.Parse(atResult.QueryResults[1]);
@@ -622,7 +622,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_dhcpen", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_dhcpen", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 // The device flag is turned around here, e.g. a reply of 0 gives LanMode 1 and a
                 // reply of 1 gives LanMode 0.
@@ -633,7 +633,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_lanip", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_lanip", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 // The LAN address is required; a reply that does not parse ends the read with a
                 // FormatException.
@@ -650,7 +650,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_lanmask", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_lanmask", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 if (IPAddress.TryParse(atResult.QueryResults[0], out IPAddress lanMask)) {
                     LanMask = lanMask;
@@ -665,7 +665,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_wann", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_wann", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 // The comparison is exact and case-sensitive, and any text other than "DHCP"
                 // counts as static (1).
@@ -688,7 +688,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_dns", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_dns", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 // The DNS reply is not passed to the reply log, unlike the other steps.
                 if (IPAddress.TryParse(atResult.QueryResults[0], out IPAddress dns1)) {
@@ -707,7 +707,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                     .ToCmd(baudRate1, dataBits1, paritiy1, stopBits1, "NONE");
                 PublishSendLog(title, "set_uart1", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.AnySetSuccess);
+                    encoding, ATCommandResultType.OK);
                 PublishRecvLog(title, "set_uart1", atResult, dialogLogEvent);
             }
             {
@@ -715,16 +715,16 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                     .ToCmd(baudRate2, dataBits2, paritiy2, stopBits2, "NONE");
                 PublishSendLog(title, "set_uart2", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.AnySetSuccess);
+                    encoding, ATCommandResultType.OK);
                 PublishRecvLog(title, "set_uart2", atResult, dialogLogEvent);
             }
             {
                 var cmd = ATCmdIndex.Get("set_dhcpen", "plcnet510").ToCmd(lanMode);
                 PublishSendLog(title, "set_dhcpen", cmd, dialogLogEvent);
-                // The set commands after the serial ports expect HasQueryResult, whereas set_uart
-                // and reboot accept AnySetSuccess.
+                // The set commands after the serial ports expect Query, whereas set_uart
+                // and reboot accept OK.
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_dhcpen", atResult, dialogLogEvent);
             }
             // The static LAN address and mask are sent only when lanMode is 0, and after
@@ -733,13 +733,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("set_lanip", "plcnet510").ToCmd(lanIP);
                 PublishSendLog(title, "set_lanip", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanip", atResult, dialogLogEvent);
 
                 cmd = ATCmdIndex.Get("set_lanmask", "plcnet510").ToCmd(lanMask);
                 PublishSendLog(title, "set_lanmask", cmd, dialogLogEvent);
                 atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanmask", atResult, dialogLogEvent);
             }
             {
@@ -749,14 +749,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                     wanIP, wanMask, wanGW);
                 PublishSendLog(title, "set_wann", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_wann", atResult, dialogLogEvent);
             }
             {
                 var cmd = ATCmdIndex.Get("set_dns", "plcnet510").ToCmd(wanDNS1, wanDNS2);
                 PublishSendLog(title, "set_dns", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_dns", atResult, dialogLogEvent);
             }
             {
@@ -765,7 +765,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("reboot", "plcnet510").ToCmd();
                 PublishSendLog(title, "reboot", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.AnySetSuccess);
+                    encoding, ATCommandResultType.OK);
                 PublishRecvLog(title, "reboot", atResult, dialogLogEvent);
             }
         }
@@ -777,7 +777,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_uart1", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_uart1", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 BaudRate1 = int.Parse(atResult.QueryResults[0]);
                 DataBits1 = int.Parse(atResult.QueryResults[1]);
@@ -789,7 +789,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_uart2", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_uart2", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 BaudRate2 = int.Parse(atResult.QueryResults[0]);
                 DataBits2 = int.Parse(atResult.QueryResults[1]);
@@ -801,7 +801,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_dhcpen", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_dhcpen", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 LanMode = int.Parse(atResult.QueryResults[0]) == 0 ? 1 : 0;
                 PublishRecvLog(title, "get_dhcpen", atResult, dialogLogEvent);
@@ -810,7 +810,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_lanip", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_lanip", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 if (IPAddress.TryParse(atResult.QueryResults[0], out IPAddress lanIP)) {
                     LanIP = lanIP;
@@ -825,7 +825,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_lanmask", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_lanmask", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 if (IPAddress.TryParse(atResult.QueryResults[0], out IPAddress lanMask)) {
                     LanMask = lanMask;
@@ -840,7 +840,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_wann", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_wann", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 WanMode = atResult.QueryResults[0].Equals("DHCP") ? 0 : 1;
 
@@ -859,7 +859,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var cmd = ATCmdIndex.Get("get_dns", "plcnet510").ToCmd();
                 PublishSendLog(title, "get_dns", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
 
                 if (IPAddress.TryParse(atResult.QueryResults[0], out IPAddress dns1)) {
                     WanDNS1 = dns1;
@@ -876,7 +876,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                     .ToCmd(baudRate1, dataBits1, paritiy1, stopBits1, "NONE");
                 PublishSendLog(title, "set_uart1", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.AnySetSuccess);
+                    encoding, ATCommandResultType.OK);
                 PublishRecvLog(title, "set_uart1", atResult, dialogLogEvent);
             }
             {
@@ -884,27 +884,27 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                     .ToCmd(baudRate2, dataBits2, paritiy2, stopBits2, "NONE");
                 PublishSendLog(title, "set_uart2", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.AnySetSuccess);
+                    encoding, ATCommandResultType.OK);
                 PublishRecvLog(title, "set_uart2", atResult, dialogLogEvent);
             }
             {
                 var cmd = ATCmdIndex.Get("set_dhcpen", "plcnet510").ToCmd(lanMode);
                 PublishSendLog(title, "set_dhcpen", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_dhcpen", atResult, dialogLogEvent);
             }
             if (lanMode == 0) {
                 var cmd = ATCmdIndex.Get("set_lanip", "plcnet510").ToCmd(lanIP);
                 PublishSendLog(title, "set_lanip", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanip", atResult, dialogLogEvent);
 
                 cmd = ATCmdIndex.Get("set_lanmask", "plcnet510").ToCmd(lanMask);
                 PublishSendLog(title, "set_lanmask", cmd, dialogLogEvent);
                 atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanmask", atResult, dialogLogEvent);
             }
             {
@@ -912,21 +912,21 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                     wanIP, wanMask, wanGW);
                 PublishSendLog(title, "set_wann", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_wann", atResult, dialogLogEvent);
             }
             {
                 var cmd = ATCmdIndex.Get("set_dns", "plcnet510").ToCmd(wanDNS1, wanDNS2);
                 PublishSendLog(title, "set_dns", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.HasQueryResult);
+                    encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_dns", atResult, dialogLogEvent);
             }
             {
                 var cmd = ATCmdIndex.Get("reboot", "plcnet510").ToCmd();
                 PublishSendLog(title, "reboot", cmd, dialogLogEvent);
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
-                    encoding, ATCommandResultType.AnySetSuccess);
+                    encoding, ATCommandResultType.OK);
                 PublishRecvLog(title, "reboot", atResult, dialogLogEvent);
             }
         }

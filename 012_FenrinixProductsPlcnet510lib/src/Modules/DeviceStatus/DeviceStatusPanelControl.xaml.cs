@@ -12,7 +12,6 @@ using CyroTo.Models;
 using CyroTo.Models.ATCommands;
 using CyroTo.UI;
 using CyroTo.UI.Events;
-using CyroTo.UI.Localization;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Controls;
 using CyroTo.UI.Wpf.Controls.Dialogs;
@@ -130,14 +129,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceStatus
                     await Application.Current.ShowProgressDialogTask(
                        async delegate
                        {
-                           if (devType == DevTreeNodeType.CloudDev)
+                           if (devType == DevTreeNodeType.Device)
                            {
                                var devInfo = (Dev)tag;
                                // An OnlineStatus of 1 counts as online, and every other value
                                // shows as offline.
                                await LoadCloudDevInfo(devInfo.OnlineStatus == 1L, sn, devInfo.Mac);
                            }
-                           else if (devType == DevTreeNodeType.LocalDev)
+                           else if (devType == DevTreeNodeType.LocalDevice)
                            {
                                var discoverDev = (DiscoveredDevice)tag;
                                await LoadLocalDevInfo(discoverDev.Ver, sn, discoverDev.MAC);
@@ -170,9 +169,9 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceStatus
         {
             switch (e.Status)
             {
-                // The last-will message marks the device offline. Statuses other than LWT and
+                // The last-will (Offline) message marks the device offline. Statuses other than Offline and
                 // Online leave the text unchanged.
-                case DeviceMqttMessageStatus.LWT:
+                case DeviceMqttMessageStatus.Offline:
                     NetworkStatus = (string)Application.Current.FindResourceSafe("Status_Panel_NetworkType_Offline");
                     break;
                 case DeviceMqttMessageStatus.Online:
@@ -189,11 +188,11 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceStatus
             try
             {
                 pd = Application.Current.ShowProgressDialog(null);
-                if (e.DeviceType == DevTreeNodeType.CloudDev)
+                if (e.DeviceType == DevTreeNodeType.Device)
                 {
                     await LoadCloudDevInfo(e.OnlineStatus, e.Sn, e.Mac);
                 }
-                else if (e.DeviceType == DevTreeNodeType.LocalDev)
+                else if (e.DeviceType == DevTreeNodeType.LocalDevice)
                 {
                     await LoadLocalDevInfo(e.Ver, e.Sn, e.Mac);
                 }
@@ -266,10 +265,10 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceStatus
             const uint timeouts = 5;
 
             string getNetStatCmd = ATCmdIndex.Get("get_cloudol", "plcnet510").ToCmd();
-            var retNetStat = await deviceManager.TrySendSocketATCmdParse(sn, getNetStatCmd, TimeSpan.FromSeconds(timeouts), null, ATCommandResultType.All);
+            (bool OperateSuccess, ATCommandResult Result, Exception) retNetStat = await deviceManager.TrySendSocketATCmdParse(sn, getNetStatCmd, TimeSpan.FromSeconds(timeouts), null, ATCommandResultType.All);
             // The first query value is used only for a successful query-type reply. Any other
             // reply leaves the placeholder.
-            if (retNetStat.OperateSuccess && retNetStat.Result.Type == ATCommandResultType.QueryResult)
+            if (retNetStat.OperateSuccess && retNetStat.Result.Type == ATCommandResultType.Query)
             {
                 if (retNetStat.Result.QueryResults[0].Equals("0"))
                 {
@@ -290,8 +289,8 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceStatus
             // This runs after the online-state query whether or not that query succeeded. Each
             // command has its own 5-second timeout, so the worst case is about 10 seconds.
             string getNetmodeCmd = ATCmdIndex.Get("get_netmode", "plcnet510").ToCmd();
-            var retNetMode = await deviceManager.TrySendSocketATCmdParse(sn, getNetmodeCmd, TimeSpan.FromSeconds(timeouts), null, ATCommandResultType.All);
-            if (retNetMode.OperateSuccess && retNetMode.Result.Type == ATCommandResultType.QueryResult)
+            (bool OperateSuccess, ATCommandResult Result, Exception) retNetMode = await deviceManager.TrySendSocketATCmdParse(sn, getNetmodeCmd, TimeSpan.FromSeconds(timeouts), null, ATCommandResultType.All);
+            if (retNetMode.OperateSuccess && retNetMode.Result.Type == ATCommandResultType.Query)
             {
                 this.NetworkType = retNetMode.Result.QueryResults[0];
             }

@@ -73,7 +73,7 @@ public partial class DeviceTransmissionPanel : BaseUserControl
 }
 
 [Module(Id = 5, Sort = 4, Name = "Main_Tab_Header_Transmission", ViewModelType = typeof(DeviceTransmissionPanelViewModel),
-     ViewType = typeof(DeviceTransmissionPanel), Mode = ModuleMode.Single)]
+     ViewType = typeof(DeviceTransmissionPanel), Mode = ModuleMode.Online)]
 [ModuleMetadata("Icon_Res", "Main_Tab_Header_Transmission_Icon")]
 public class DeviceTransmissionPanelDefinition : ModuleDefinition
 {

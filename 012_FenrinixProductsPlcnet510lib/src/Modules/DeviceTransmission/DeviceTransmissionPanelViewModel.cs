@@ -162,7 +162,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 // 检查设备是否为Local
                 if (CyroTo.UI.Wpf.ApplicationExtensions.GetCurrentSelectedDeviceAndCanConnect(Application.Current, out var _, out var sn, out DevTreeNodeType devTreeNodeType, out object _, out bool? canConnect))
                 {
-                    if (devTreeNodeType == DevTreeNodeType.Local)
+                    if (devTreeNodeType == DevTreeNodeType.LocalDevice)
                     {
                         Application.Current.ShowMainWindowsMessageBox((string)Application.Current.FindResourceSafe("Transmission_Panel_Local_Device_Not_Support"), "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         return;
@@ -221,6 +221,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StopNet())
                         {
                             this.IsStartedNet = false;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.NetTransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedDarkButton");
                             this.EnableNetTransmissionBtnContent = (string)Application.Current.FindResourceSafe("Btn_Enable");
                         }
@@ -230,6 +231,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StartNet())
                         {
                             this.IsStartedNet = true;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.NetTransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedAccentButton");
                             this.EnableNetTransmissionBtnContent = (string)Application.Current.FindResourceSafe("Btn_Disable");
                             // The linker is saved only after a successful start. LoadPanel relies
@@ -382,7 +384,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 // 检查设备是否为Local
                 if (CyroTo.UI.Wpf.ApplicationExtensions.GetCurrentSelectedDeviceAndCanConnect(Application.Current, out var _, out var sn, out DevTreeNodeType devTreeNodeType, out object _, out bool? canConnect))
                 {
-                    if (devTreeNodeType == DevTreeNodeType.Local)
+                    if (devTreeNodeType == DevTreeNodeType.LocalDevice)
                     {
                         Application.Current.ShowMainWindowsMessageBox((string)Application.Current.FindResourceSafe("Transmission_Panel_Local_Device_Not_Support"), "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         return;
@@ -416,6 +418,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StopS1())
                         {
                             this.IsStarted1 = false;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.Serial1TransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedDarkButton");
                             this.EnableSerial1TransmissionContent = (string)Application.Current.FindResourceSafe("Btn_Enable");
                         }
@@ -425,6 +428,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StartS1())
                         {
                             this.IsStarted1 = true;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.Serial1TransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedAccentButton");
                             this.EnableSerial1TransmissionContent = (string)Application.Current.FindResourceSafe("Btn_Disable");
                             // All port settings are stored with the linker. LoadPanel restores the
@@ -789,7 +793,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 // 检查设备是否为Local
                 if (CyroTo.UI.Wpf.ApplicationExtensions.GetCurrentSelectedDeviceAndCanConnect(Application.Current, out var _, out var sn, out DevTreeNodeType devTreeNodeType, out object _, out bool? canConnect))
                 {
-                    if (devTreeNodeType == DevTreeNodeType.Local)
+                    if (devTreeNodeType == DevTreeNodeType.LocalDevice)
                     {
                         Application.Current.ShowMainWindowsMessageBox((string)Application.Current.FindResourceSafe("Transmission_Panel_Local_Device_Not_Support"), "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         return;
@@ -821,6 +825,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StopS2())
                         {
                             this.IsStarted2 = false;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.Serial2TransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedDarkButton");
                             this.EnableSerial2TransmissionContent = (string)Application.Current.FindResourceSafe("Btn_Enable");
                         }
@@ -830,6 +835,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StartS2())
                         {
                             this.IsStarted2 = true;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.Serial2TransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedAccentButton");
                             this.EnableSerial2TransmissionContent = (string)Application.Current.FindResourceSafe("Btn_Disable");
                             stateStorageManager.VPortState2.Save(this.currentSn, vPLinker2, SelectCom2Name, IsSyncBaudRate2, IsModem2, IsSerial2PackageEnable, Serial2PackageLength, Serial2PackageTime);
@@ -1122,7 +1128,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 // 检查设备是否为Local
                 if (CyroTo.UI.Wpf.ApplicationExtensions.GetCurrentSelectedDeviceAndCanConnect(Application.Current, out var _, out var sn, out DevTreeNodeType devTreeNodeType, out object _, out bool? canConnect))
                 {
-                    if (devTreeNodeType == DevTreeNodeType.Local)
+                    if (devTreeNodeType == DevTreeNodeType.LocalDevice)
                     {
                         Application.Current.ShowMainWindowsMessageBox((string)Application.Current.FindResourceSafe("Transmission_Panel_Local_Device_Not_Support"), "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                         return;
@@ -1171,6 +1177,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StopUsb(false))
                         {
                             this.IsStartedUsb = false;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.UsbTransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedDarkButton");
                             this.EnableUsbTransmissionBtnContent = (string)Application.Current.FindResourceSafe("Btn_Enable");
                             // The list is cleared only after a successful stop, so a failed stop
@@ -1183,6 +1190,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StartUsb())
                         {
                             this.IsStartedUsb = true;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.UsbTransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedAccentButton");
                             this.EnableUsbTransmissionBtnContent = (string)Application.Current.FindResourceSafe("Btn_Disable");
                             stateStorageManager.VUsbState.Save(this.currentSn, this.vULinker);
@@ -1315,6 +1323,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         if (await StopUsb(true))
                         {
                             this.IsStartedUsb = false;
+                            this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Publish(EventArgs.Empty);
                             this.UsbTransmissionBtnStyle = (Style)Application.Current.FindResourceSafe("MaterialDesignRaisedDarkButton");
                             this.EnableUsbTransmissionBtnContent = (string)Application.Current.FindResourceSafe("Btn_Enable");
                             this.UsbDevices.Clear();
@@ -1775,14 +1784,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                     (long, MqttA_MaddrResult) mqttParam;
                     // An environment-configured host skips the address query. Result code 0 then
                     // forces the M-broker path.
-                    if (string.IsNullOrEmpty(GlobalConstant.ENV_DIRECT_M_MQTT_HOST))
+                    if (string.IsNullOrEmpty(CyroTo.Utils.GlobalConstant.ENV_DIRECT_M_MQTT_HOST))
                     {
                         mqttParam = await Publish_MaddrCommand(sn);
                     }
                     else
                     {
                         this.logger.Warning("use direct m mqtt host", LOG_GROUP);
-                        mqttParam = (0, new MqttA_MaddrResult { Cmd = 80, AppTag = this.mqttManager.AppTag, Iptype = "mqtt", Mipaddr = GlobalConstant.ENV_DIRECT_M_MQTT_HOST, Mport = GlobalConstant.ENV_DIRECT_M_MQTT_PORT });
+                        mqttParam = (0, new MqttA_MaddrResult { Cmd = 80, AppTag = this.mqttManager.AppTag, Iptype = "mqtt", Mipaddr = CyroTo.Utils.GlobalConstant.ENV_DIRECT_M_MQTT_HOST, Mport = CyroTo.Utils.GlobalConstant.ENV_DIRECT_M_MQTT_PORT });
                     }
                     // Code 0 selects the separate M broker and 1 is a failure. Any other code
                     // falls back to the main MQTT connection.
@@ -1851,7 +1860,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                             GetLogGroup(),
                             new Uri($"{mqttParam.Item2.Iptype}://{mqttParam.Item2.Mipaddr}:{mqttParam.Item2.Mport}"),
                             username,
-                            this.userManager.CurrentUser.LoggedType == LoggedType.TOKEN ? $"t:{ this.userManager.CurrentUser.UToken}" : $"p:{ this.userManager.CurrentUser.Password}",
+                            this.userManager.CurrentUser.LoggedType == LoggedType.Cert ? $"t:{ this.userManager.CurrentUser.UToken}" : $"p:{ this.userManager.CurrentUser.Password}",
                             "APP:" + this.mqttManager.AppTag + username,
                             this.logger,
                             this.cts.Token,
@@ -1866,7 +1875,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
 
                         // Subscribes right after connecting. Mqtt_client_MqttClientConnected
                         // subscribes again after each reconnect.
-                        this.mqttClient.Client.SubscribeAsync(MqttUtil.CreateTopic(sn, MqttFunc.Net, MqttDirection.Dtu, mqttManager.AppTag), MqttUtil.DEFAULT_QOS).GetAwaiter().GetResult();
+                        this.mqttClient.Client.SubscribeAsync(MqttUtil.CreateTopic(sn, MqttFunc.MAC, MqttDirection.Up, mqttManager.AppTag), MqttUtil.DEFAULT_QOS).GetAwaiter().GetResult();
                         if (!this.mqttClient.IsAvailable)
                         {
                             throw new Exception((string)Application.Current.FindResourceSafe("Msg_Connect_M_MQTT_FAILED"));
@@ -1878,7 +1887,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         // The main connection may reconnect. The handler subscribes again each
                         // time, because a new session does not keep the earlier subscription.
                         this.mqttManager.OnConnected += Main_Mqtt_client_MqttClientConnected;
-                        await this.mqttManager.SubscribeTopic(sn + "_VALinker", sn, MqttFunc.Net, MqttDirection.Dtu, this.mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
+                        await this.mqttManager.SubscribeTopic(sn + "_VALinker", sn, MqttFunc.MAC, MqttDirection.Up, this.mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
                         this.logger.Verbose($"VA: connected to the main mqtt.", GetLogGroup());
                     }
 
@@ -1932,7 +1941,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                     {
                         try
                         {
-                            this.deviceManager.UnSubscribeTopic(sn + "_VALinker", sn, MqttFunc.Net, MqttDirection.Dtu);
+                            this.deviceManager.UnSubscribeTopic(sn + "_VALinker", sn, MqttFunc.MAC, MqttDirection.Up);
 
                             this.mqttManager.OnConnected -= Main_Mqtt_client_MqttClientConnected;
                         }
@@ -2082,11 +2091,11 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
             /// frames are checked on source address and ARP frames on sender address. Frames that
             /// are neither are forwarded.
             /// </summary>
-            private void device_OnPacketArrival(object sender, CaptureEventArgs e)
+            private void device_OnPacketArrival(object sender, PacketCapture e)
             {
                 try
                 {
-                    var packet = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+                    var packet = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
                     bool result = true;
                     var ipPacket = packet.Extract<PacketDotNet.IPPacket>();
                     if (ipPacket != null)
@@ -2104,7 +2113,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
 
                     if (result)
                     {
-                        TryAddData(e.Packet.Data);
+                        TryAddData(e.GetPacket().Data);
                     }
                 }
                 catch (Exception ex)
@@ -2201,7 +2210,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                     {
                         try
                         {
-                            await this.deviceManager.Publish(buf, sn, MqttFunc.Net, MqttDirection.App);
+                            await this.deviceManager.Publish(buf, sn, MqttFunc.MAC, MqttDirection.Down);
                             break;
                         }
                         catch (Exception ex)
@@ -2240,7 +2249,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
             private void Main_Mqtt_client_MqttClientConnected(object sender, EventArgs e)
             {
                 logger.Verbose($"Main_Mqtt_client_MqttClientConnected", GetLogGroup());
-                var task = mqttManager.SubscribeTopic(sn + "_VALinker", sn, MqttFunc.Net, MqttDirection.Dtu, this.mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
+                var task = mqttManager.SubscribeTopic(sn + "_VALinker", sn, MqttFunc.MAC, MqttDirection.Up, this.mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
             }
 
             #region M mqtt
@@ -2252,7 +2261,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
             /// </summary>
             private async Task PublishTaskMServer()
             {
-                string topic = MqttUtil.CreateTopic(sn, MqttFunc.Net, MqttDirection.App, this.mqttManager.AppTag);
+                string topic = MqttUtil.CreateTopic(sn, MqttFunc.MAC, MqttDirection.Down, this.mqttManager.AppTag);
                 foreach (var buf in publishTQueue.GetConsumingEnumerable())
                 {
                     while (!cts.IsCancellationRequested)
@@ -2332,7 +2341,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
             private void Mqtt_client_MqttClientConnected(object sender, MqttClientConnectedEventArgs e)
             {
                 logger.Information($"Mqtt_client_MqttClientConnected", GetLogGroup());
-                this.mqttClient.Client.SubscribeAsync(MqttUtil.CreateTopic(sn, MqttFunc.Net, MqttDirection.Dtu, mqttManager.AppTag), MqttUtil.DEFAULT_QOS).GetAwaiter().GetResult();
+                this.mqttClient.Client.SubscribeAsync(MqttUtil.CreateTopic(sn, MqttFunc.MAC, MqttDirection.Up, mqttManager.AppTag), MqttUtil.DEFAULT_QOS).GetAwaiter().GetResult();
             }
 
             private void Mqtt_client_ConnectionClosed(object sender, MqttClientDisconnectedEventArgs e)
@@ -2529,7 +2538,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
 
                     this.logger.Verbose($"VP: SubscribeTopic t.", LOG_GROUP);
                     mqttManager.OnConnected += Main_Mqtt_client_MqttClientConnected;
-                    deviceManager.SubscribeTopic(sn + "_VPLinker", sn, MqttFunc.VPort, MqttDirection.Dtu, this.OnReceived);
+                    deviceManager.SubscribeTopic(sn + "_VPLinker", sn, MqttFunc.Transmission, MqttDirection.Up, this.OnReceived);
                     this.logger.Verbose($"VP: SubscribeTopic t fin.", LOG_GROUP);
 
                     this.logger.Verbose($"VP: start PublishTask.", LOG_GROUP);
@@ -2559,7 +2568,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                     {
                         // The adapter-suffixed topic is unsubscribed as well as the port topic
                         // below.
-                        deviceManager.UnSubscribeTopic(sn + "_VALinker", sn, MqttFunc.Net, MqttDirection.Dtu);
+                        deviceManager.UnSubscribeTopic(sn + "_VALinker", sn, MqttFunc.MAC, MqttDirection.Up);
 
                         mqttManager.OnConnected -= Main_Mqtt_client_MqttClientConnected;
                     }
@@ -2620,7 +2629,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
 
                     try
                     {
-                        deviceManager.UnSubscribeTopic(sn + "_VPLinker", sn, MqttFunc.VPort, MqttDirection.Dtu);
+                        deviceManager.UnSubscribeTopic(sn + "_VPLinker", sn, MqttFunc.Transmission, MqttDirection.Up);
                     }
                     catch (Exception ex)
                     {
@@ -2793,7 +2802,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         {
                             try
                             {
-                                this.deviceManager.Publish(buf, sn, MqttFunc.VPort, MqttDirection.App).GetAwaiter().GetResult();
+                                this.deviceManager.Publish(buf, sn, MqttFunc.Transmission, MqttDirection.Down).GetAwaiter().GetResult();
                                 break;
                             }
                             catch (Exception ex)
@@ -2946,7 +2955,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
             private void Main_Mqtt_client_MqttClientConnected(object sender, EventArgs e)
             {
                 logger.Verbose($"Main_Mqtt_client_MqttClientConnected", LOG_GROUP);
-                deviceManager.SubscribeTopic(sn + "_VPLinker", sn, MqttFunc.VPort, MqttDirection.Dtu, this.OnReceived);
+                deviceManager.SubscribeTopic(sn + "_VPLinker", sn, MqttFunc.Transmission, MqttDirection.Up, this.OnReceived);
             }
 
             /// <summary>
@@ -2959,7 +2968,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 {
                     try
                     {
-                        this.deviceManager.Publish(buffer, sn, MqttFunc.VPort, MqttDirection.App).GetAwaiter().GetResult();
+                        this.deviceManager.Publish(buffer, sn, MqttFunc.Transmission, MqttDirection.Down).GetAwaiter().GetResult();
                         break;
                     }
                     catch (Exception ex)

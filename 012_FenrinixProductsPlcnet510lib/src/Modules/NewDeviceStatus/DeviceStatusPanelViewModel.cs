@@ -154,7 +154,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus
                     out var device,
                     out bool? canConnect
                     ) &&
-                    devType.Equals(DevTreeNodeType.AsyncClient)
+                    devType.Equals(DevTreeNodeType.Device)
                     && e.Sn.Equals(sn))
                 {
                     if (selected)

@@ -37,7 +37,9 @@ namespace CyroTo.Models.ATCommands
 
             foreach (var type in AppDomain.CurrentDomain.GetAssemblies().Where(i => !i.IsDynamic).SelectMany(GetTypes))
             {
-                if (type.IsAbstract || !typeof(ATCommandInfo).IsAssignableFrom(type) || type.GetConstructor(Type.EmptyTypes) == null) continue;
+                // A type whose base cannot load (a WPF control where WPF is absent, as on Mono) holds no command.
+                try { if (type.IsAbstract || !typeof(ATCommandInfo).IsAssignableFrom(type) || type.GetConstructor(Type.EmptyTypes) == null) continue; }
+                catch (TypeLoadException) { continue; }
                 var cmd = (ATCommandInfo)Activator.CreateInstance(type);
                 if (cmd.Name == name && cmd.Target == product)
                 {

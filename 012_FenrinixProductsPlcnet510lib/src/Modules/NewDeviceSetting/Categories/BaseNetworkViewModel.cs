@@ -87,12 +87,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             {
                 return;
             }
-            else if (devType == DevTreeNodeType.Cloud)
+            else if (devType == DevTreeNodeType.Device)
             {
                 var devInfo = ((Dev)tag);
                 this.LoadCloudDevInfo(_sn, devInfo.Mac);
             }
-            else if (devType == DevTreeNodeType.Local)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var devInfo = ((DiscoveredDevice)tag);
                 this.LoadLocalDevInfo(devInfo.Ver, _sn, devInfo.MAC);
@@ -126,30 +126,30 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             // A null online state is let through here, the same as in LoadPanel.
             if (isOnline.HasValue && !isOnline.Value)
             {
-                _ = Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe("Msg_Device_Must_Online") as string);
+                Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe("Msg_Device_Must_Online") as string);
                 return;
             }
             await Application.Current.ShowProgressDialogTask(async () =>
             {
                 this.Verify();
-                if (devType == DevTreeNodeType.Cloud)
+                if (devType == DevTreeNodeType.Device)
                 {
                     var devInfo = ((Dev)tag);
                     await this.WriteCloudDevInfo(_sn, devInfo.Mac);
                 }
-                else if (devType == DevTreeNodeType.Local)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     var devInfo = ((DiscoveredDevice)tag);
                     await this.WriteLocalDevInfo(_sn, devInfo.MAC);
                 }
-            }, null, (ex) => ex.GetFriendlyError(), (ex, errorMessage) => { logger.Error("Send AT command failed!" + errorMessage, ex, nameof(BaseNetworkViewModel)); });
+            }, null, (ex) => ex.GetFriendlyError(1), (ex, errorMessage) => { logger.Error("Send AT command failed!" + errorMessage, ex, nameof(BaseNetworkViewModel)); });
         }
         private void LoadCloudDevInfo(string sn, string mac)
         {
             var cmdPriority = ATCmdIndex.Get("get_netlevel", "plcnet510").ToCmd();
             // Blocks on the send with a five-second timeout.
             var result = deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, cmdPriority).ConfigureAwait(false).GetAwaiter().GetResult();
-            var resultPriority = result.MatchResult(cmdPriority, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "ntpzone"), "get netlevel");
+            var resultPriority = result.MatchResult(cmdPriority, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "netlevel"), "get netlevel");
 
             // Maps the reply text to the index, e.g. "WAN>LTE>WIFI" gives 3; any other reply falls
             // back to 0, the same as "WIFI>LTE>WAN".
@@ -169,7 +169,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         {
             var cmdPriority = ATCmdIndex.Get("get_netlevel", "plcnet510").ToCmd();
             var result = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, cmdPriority).ConfigureAwait(false).GetAwaiter().GetResult();
-            var resultPriority = result.MatchResult(cmdPriority, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "ntpzone"), "get netlevel");
+            var resultPriority = result.MatchResult(cmdPriority, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "netlevel"), "get netlevel");
 
             // This table must stay identical to the cloud table and to the inverse tables in both
             // write methods, or a read-then-write round trip would change the setting.
@@ -205,7 +205,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 _ => "WIFI>LTE>WAN"
             });
             // The reply is parsed as UTF-8 and split on CR and LF.
-            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.CR | ATCommandResultType.LF);
+            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
         }
 
         private async Task WriteLocalDevInfo(string sn, string mac)
@@ -223,7 +223,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 5 => "LTE>WAN>WIFI",
                 _ => "WIFI>LTE>WAN"
             });
-            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.CR | ATCommandResultType.LF);
+            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
         }
 
 
@@ -260,12 +260,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // value is written back unchanged.
                     dict.GetValueFromSetting<int>("System_Priority", (v) => this.Priority = v);
                     this.Verify();
-                    if (devType == DevTreeNodeType.Cloud)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var devInfo = ((Dev)tag);
                         await this.WriteCloudDevInfo(_sn, devInfo.Mac);
                     }
-                    else if (devType == DevTreeNodeType.Local)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var devInfo = ((DiscoveredDevice)tag);
                         await this.WriteLocalDevInfo(_sn, devInfo.MAC);

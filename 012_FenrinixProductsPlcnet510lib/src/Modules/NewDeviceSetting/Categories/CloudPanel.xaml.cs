@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using CyroTo.UI.Wpf.Controls;
-using CyroTo.UI.Wpf.Views;
 using Prism.Events;
 using CyroTo.Configurations;
 using System.Composition;

@@ -86,14 +86,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             // still tries to read.
             if (isOnline == false) { return; }
 
-            // Device types other than CloudDev and LocalDiscovered load nothing and keep the
+            // Device types other than Device and LocalDevice load nothing and keep the
             // cleared panel.
-            if (DevTreeNodeType.CloudDev == devType)
+            if (DevTreeNodeType.Device == devType)
             {
                 var dev = (Dev)tag;
                 LoadCloudDevInfo(_sn, dev.Mac);
             }
-            else if (DevTreeNodeType.LocalDiscovered == devType)
+            else if (DevTreeNodeType.LocalDevice == devType)
             {
                 var device = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(device.Ver, _sn, device.MAC);
@@ -125,7 +125,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
 
                     return Task.CompletedTask;
 
-                }, null, null, null, true, mute: true, false, waitForPreviousTask: 1000);
+                }, null, null, null, true, showProgress: true, false, minExecTime: 1000);
             }
         }
 
@@ -135,7 +135,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         {
             if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out var _, out var _sn, out var devType, out var tag, out var isOnline))
             {
-                if (isOnline == false) { Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe("Msg_Device_Must_Online"), ""); return; }
+                if (isOnline == false) { Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"), ""); return; }
 
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
@@ -143,23 +143,23 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // through the same friendly-error and logging path as a failed send.
                     Verify();
 
-                    if (DevTreeNodeType.CloudDev == devType)
+                    if (DevTreeNodeType.Device == devType)
                     {
                         var dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
 
                     }
-                    else if (DevTreeNodeType.LocalDiscovered == devType)
+                    else if (DevTreeNodeType.LocalDevice == devType)
                     {
                         var device = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, device.MAC);
 
                     }
 
-                }, null, ex => ex.GetFriendlyError(), (ex, errorMessage) =>
+                }, null, ex => ex.GetFriendlyError(1), (ex, errorMessage) =>
                 {
                     logger.Error("Send AT command failed!" + errorMessage, ex);
-                }, true, mute: true, false, waitForPreviousTask: 1000);
+                }, true, showProgress: true, false, minExecTime: 1000);
             }
         }
 
@@ -171,14 +171,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             var cres0 = deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), cmds: new[] { cmd1, cmd2 }).ConfigureAwait(false).GetAwaiter().GetResult();
             // Both commands go out in one batch; each result is then picked out by its own
             // command, and a missing result raises the resource message naming the key.
-            ATCommandResult cres = cres0.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
+            ATCommandResult cres = cres0.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
 
             // Any answer other than ON or OFF leaves FenrinixPrivate at the false set by
             // ClearPanel.
             if (cres.QueryResults[0].Equals("ON")) { FenrinixPrivate = true; }
             else if (cres.QueryResults[0].Equals("OFF")) { FenrinixPrivate = false; }
 
-            ATCommandResult cres2 = cres0.MatchResult(cmd2, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
+            ATCommandResult cres2 = cres0.MatchResult(cmd2, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
 
             // The privhub query returns host first and port second; fewer than two values makes
             // the indexer throw.
@@ -192,14 +192,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             var cmd2 = ATCmdIndex.Get("get_privhub", "plcnet510").ToCmd();
 
             var cres0 = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), cmds: new[] { cmd1, cmd2 }).ConfigureAwait(false).GetAwaiter().GetResult();
-            ATCommandResult cres = cres0.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
+            ATCommandResult cres = cres0.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
 
             // Same rule as the cloud path: only ON and OFF change the flag, anything else keeps
             // the cleared false.
             if (cres.QueryResults[0].Equals("ON")) { FenrinixPrivate = true; }
             else if (cres.QueryResults[0].Equals("OFF")) { FenrinixPrivate = false; }
 
-            ATCommandResult cres2 = cres0.MatchResult(cmd2, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
+            ATCommandResult cres2 = cres0.MatchResult(cmd2, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
 
             // Host is element 0 and port element 1 of the privhub answer, matching the order the
             // set command writes them.
@@ -215,13 +215,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         {
             if (fenrinixPrivate)
             {
-                ThrowHelper.CheckNullOrEmpty(host, string.Format(Application.Current.FindResourceSafe("Dict_String_Template_CanNot_Empty"), (string)Application.Current.FindResourceSafe("Dict_Host")));
+                ThrowHelper.CheckNullOrEmpty(host, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), (string)Application.Current.FindResourceSafe<string>("Dict_Host")));
 
-                ThrowHelper.CheckStartEndWhitespaceChars(host, string.Format(Application.Current.FindResourceSafe("Dict_String_Template_Invalid"), (string)Application.Current.FindResourceSafe("Dict_Host")));
+                ThrowHelper.CheckStartEndWhitespaceChars(host, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Invalid"), (string)Application.Current.FindResourceSafe<string>("Dict_Host")));
 
                 // Port must parse as an integer from 1 to 65535, so "0", "65536" or "abc" are
                 // rejected; the label's trailing colon is trimmed for the message.
-                ThrowHelper.CheckInt32(port, string.Format(Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), ((string)Application.Current.FindResourceSafe("Setting_Panel_Cloud_Port")).Trim(':'), "1-65535"), 1, 65535);
+                ThrowHelper.CheckInt32(port, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Integer"), ((string)Application.Current.FindResourceSafe<string>("Setting_Panel_Cloud_Port")).Trim(':'), "1-65535"), 1, 65535);
             }
         }
 
@@ -324,12 +324,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // governs whether host and port are checked.
                     Verify();
 
-                    if (DevTreeNodeType.CloudDev == devType)
+                    if (DevTreeNodeType.Device == devType)
                     {
                         var dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (DevTreeNodeType.LocalDiscovered == devType)
+                    else if (DevTreeNodeType.LocalDevice == devType)
                     {
                         var device = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, device.MAC);

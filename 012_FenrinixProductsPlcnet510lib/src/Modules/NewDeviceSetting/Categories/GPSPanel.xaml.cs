@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Prism.Events;
 using CyroTo.Abstractions;
-using CyroTo.Attributes;
 using CyroTo.Configurations;
 using CyroTo.Models;
 using CyroTo.Models.APIResult;
@@ -156,12 +155,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             if (isOnline.HasValue && !isOnline.Value)
                 return;
 
-            if (devType == DevTreeNodeType.Interface)
+            if (devType == DevTreeNodeType.Device)
             {
                 var dev = (Dev)tag;
                 LoadCloudDevInfo(_sn, dev.Mac);
             }
-            else if (devType == DevTreeNodeType.DiscoveredDevice)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var dev = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(dev.Ver, _sn, dev.MAC);
@@ -201,25 +200,25 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 // Writing needs a device known to be online; an unknown status is allowed through.
                 if (isOnline.HasValue && !isOnline.Value)
                 {
-                    Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe("Msg_Device_Must_Online"), "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"), "", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     return;
                 }
 
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
                     Verify();
-                    if (devType == DevTreeNodeType.Interface)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.DiscoveredDevice)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var dev = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, dev.MAC);
                     }
                 }
-                , ex => ExceptionsHelper.GetFriendlyError(ex, 1)
+                , null, ex => ExceptionsHelper.GetFriendlyError(ex, 1)
                 , (ex, errorMessage) =>
                 {
                     var msg = "Send AT command failed!";
@@ -237,7 +236,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             // answer to the single command sent.
             var as_result = deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, getPositioning).ConfigureAwait(false).GetAwaiter().GetResult();
             var atcmd_result = as_result.MatchResult(getPositioning,
-                string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "positioning"),
+                string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "positioning"),
                 "get positioning");
             // The device code maps to the combo box index; an unknown code gives -1, which leaves
             // the combo box with no selection and makes Verify reject a later write or export.
@@ -249,7 +248,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             var getRuningParamsCmd = ATCmdIndex.Get("get_positioning", "plcnet510").ToCmd();
             var p2p_result = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, getRuningParamsCmd).ConfigureAwait(false).GetAwaiter().GetResult();
             var atcmd_result = p2p_result.MatchResult(getRuningParamsCmd,
-               string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "positioning"), "get positioning");
+               string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "positioning"), "get positioning");
             SelectedMode = GetPositioning(atcmd_result.QueryResults[0]);
         }
 
@@ -331,12 +330,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // SelectedMode is kept and written back unchanged.
                     dict.GetValueFromSetting<int>($"GPS_selectedMode", o => SelectedMode = o);
                     Verify();
-                    if (devType == DevTreeNodeType.Interface)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var dev = (Dev)tag;
                         await WriteCloudDevInfo(sn, dev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.DiscoveredDevice)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var dev = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(sn, dev.MAC);

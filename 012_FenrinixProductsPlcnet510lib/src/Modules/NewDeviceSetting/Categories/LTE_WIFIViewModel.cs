@@ -114,7 +114,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             ClearPanel();
             // A null isOnline is treated as connectable. Only an explicit false stops the load.
             if (isOnline.HasValue && !isOnline.Value) { return; }
-            if (devType == DevTreeNodeType.Cloud)
+            if (devType == DevTreeNodeType.Device)
             {
                 // For cloud nodes the tag must be a Dev, and for local nodes a DiscoveredDevice.
                 // Any other type makes the cast throw InvalidCastException.
@@ -122,7 +122,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 LoadCloudDevInfo(_sn, dev.Mac);               
 
             }
-            else if (devType == DevTreeNodeType.Local)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 DiscoveredDevice dev = (DiscoveredDevice)tag;
 
@@ -163,7 +163,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             object tag = default;
             bool? isOnline = default;
             if (Application.Current
-                .GetCurrentSelectedDeviceAndCanConnect(ref msg, ref _sn, ref devType, ref tag, ref isOnline))
+                .GetCurrentSelectedDeviceAndCanConnect(out msg, out _sn, out devType, out tag, out isOnline))
             {
                 Application.Current.ShowWhenThrowError(() => LoadPanel(_sn, devType, tag, isOnline));
             }
@@ -176,7 +176,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             object tag = default;
             bool? isOnline = default;
             if(Application.Current
-                .GetCurrentSelectedDeviceAndCanConnect(ref msg, ref _sn, ref devType, ref tag, ref isOnline))
+                .GetCurrentSelectedDeviceAndCanConnect(out msg, out _sn, out devType, out tag, out isOnline))
             {
                await Application.Current.ShowProgressDialogTask(() =>
                {
@@ -194,7 +194,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             object tag = default;
             bool? isOnline = default;
             if (Application.Current.
-               GetCurrentSelectedDeviceAndCanConnect(ref msg, ref _sn, ref devType, ref tag, ref isOnline))
+               GetCurrentSelectedDeviceAndCanConnect(out msg, out _sn, out devType, out tag, out isOnline))
             {
                 // Only an explicit offline state is refused here. A null isOnline goes on to the
                 // write.
@@ -210,17 +210,17 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // through the same error handler as a failed AT command. No command is sent
                     // when validation fails.
                     Verify();
-                    if (devType == DevTreeNodeType.Cloud)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.Local)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var dev = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, dev.MAC);
                     }
-                }, ex => Internals.ExceptionsHelper.GetFriendlyError(ex), (ex, errorMessage) =>
+                }, null, ex => Internals.ExceptionsHelper.GetFriendlyError(ex, 1), (ex, errorMessage) =>
                 {
                     logger.Error("Send AT command failed!" + errorMessage, ex, "LTE_WIFIViewModel");
                 });
@@ -410,17 +410,17 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     .FormatTo(Application.Current.FindResourceSafe("Setting_Access_Point"), "0-64"), 0, 64);
                 ThrowHelper.CheckCharacter(ap, Application.Current.FindResourceSafe<string>("Dict_String_Template_Character_Invalid")
                     .FormatTo(Application.Current.FindResourceSafe("Setting_Access_Point"), Application.Current.FindResourceSafe("Dict_String_Template_Character_Letters_Num_Underline_Asterisk")),
-                    ThrowHelper.Characters.Letters_Num_Underline_Asterisk);
+                    ThrowHelper.Characters.Letters | ThrowHelper.Characters.Numbers | ThrowHelper.Characters.Underline | ThrowHelper.Characters.Asterisk);
                 ThrowHelper.CheckLength(userName, Application.Current.FindResourceSafe<string>("Dict_String_Template_Length")
                     .FormatTo(Application.Current.FindResourceSafe("Setting_User_Name"), "0-64"), 0, 64);
                 ThrowHelper.CheckCharacter(userName, Application.Current.FindResourceSafe<string>("Dict_String_Template_Character_Invalid")
                     .FormatTo(Application.Current.FindResourceSafe("Setting_User_Name"), Application.Current.FindResourceSafe("Dict_String_Template_Character_Letters_Num_Underline_Asterisk")),
-                    ThrowHelper.Characters.Letters_Num_Underline_Asterisk);
+                    ThrowHelper.Characters.Letters | ThrowHelper.Characters.Numbers | ThrowHelper.Characters.Underline | ThrowHelper.Characters.Asterisk);
                 ThrowHelper.CheckLength(password, Application.Current.FindResourceSafe<string>("Dict_String_Template_Length")
                     .FormatTo(Application.Current.FindResourceSafe("Status_Panel_LTE_WIFI_Password"), "0-64"), 0, 64);
                 ThrowHelper.CheckCharacter(password, Application.Current.FindResourceSafe<string>("Dict_String_Template_Character_Invalid")
                     .FormatTo(Application.Current.FindResourceSafe("Status_Panel_LTE_WIFI_Password"), Application.Current.FindResourceSafe("Dict_String_Template_Character_Letters_Num_Underline_Asterisk")),
-                    ThrowHelper.Characters.Letters_Num_Underline_Asterisk);
+                    ThrowHelper.Characters.Letters | ThrowHelper.Characters.Numbers | ThrowHelper.Characters.Underline | ThrowHelper.Characters.Asterisk);
             }
             if (wifiEnable)
             {
@@ -437,7 +437,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                         .FormatTo(Application.Current.FindResourceSafe("Dict_Password"), "8-32"), 8, 32);
                     ThrowHelper.CheckCharacter(wifi_Pwd, Application.Current.FindResourceSafe<string>("Dict_String_Template_Character_Invalid")
                         .FormatTo(Application.Current.FindResourceSafe("Dict_Password"), Application.Current.FindResourceSafe("Dict_String_Template_Character_Letters_Num_Underline")),
-                        ThrowHelper.Characters.Letters_Num_Underline);
+                        ThrowHelper.Characters.Letters | ThrowHelper.Characters.Numbers | ThrowHelper.Characters.Underline);
 
                 }
                 else if (wifi_Mode.Equals("wwan"))
@@ -573,7 +573,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 object tag = default;
                 bool? isOnline = default;
                 if (Application.Current
-               .GetCurrentSelectedDeviceAndCanConnect(ref msg, ref _sn, ref devType, ref tag, ref isOnline))
+               .GetCurrentSelectedDeviceAndCanConnect(out msg, out _sn, out devType, out tag, out isOnline))
                 {
                     LoadPanel(_sn, devType, tag, isOnline);
                     Verify();
@@ -622,7 +622,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 object tag = default;
                 bool? isOnline = default;
                 if (Application.Current
-               .GetCurrentSelectedDeviceAndCanConnect(ref msg, ref _sn, ref devType, ref tag, ref isOnline))
+               .GetCurrentSelectedDeviceAndCanConnect(out msg, out _sn, out devType, out tag, out isOnline))
                 {
                     // Each key is applied only through GetValueFromSetting's callback. A key that
                     // is absent may leave the current value unchanged.
@@ -644,13 +644,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     Verify();
                     // A node type that is neither Cloud nor Local completes without writing
                     // anything.
-                    if (devType == DevTreeNodeType.Cloud)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
                         return;
                     }
-                    else if (devType == DevTreeNodeType.Local)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var dev = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, dev.MAC);

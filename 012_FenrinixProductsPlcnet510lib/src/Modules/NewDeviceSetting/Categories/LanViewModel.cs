@@ -1,4 +1,5 @@
 using System;
+using System.Windows;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Input;
@@ -128,11 +129,11 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
       Task.Run( () =>
       {
         // Waits one second on a pool thread before querying the selected device. The fin callback
-        // is marshalled back to the UI thread through App.Current.Invoke and runs whether Active
+        // is marshalled back to the UI thread through Application.Current.Invoke and runs whether Active
         // succeeded or threw.
         Task.Delay( 1000 ).Wait();
         Active();
-      } ).ContinueWith( t => App.Current.Invoke( fin ) );
+      } ).ContinueWith( t => Application.Current.Invoke( fin ) );
     }
 
     void ICategoryViewModel.Deactivate()
@@ -151,7 +152,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
       {
         return;
       }
-      if ( devType == DevTreeNodeType.Cloud )
+      if ( devType == DevTreeNodeType.Device )
       {
         // The tag's runtime type has to match devType: Dev for a cloud node, DiscoveredDevice for
         // a local one, or the cast throws InvalidCastException. Any other devType leaves the panel
@@ -160,7 +161,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
 
         LoadCloudDevInfo( _sn, t.Mac );
       }
-      else if ( devType == DevTreeNodeType.Local )
+      else if ( devType == DevTreeNodeType.LocalDevice )
       {
         var t = ( DiscoveredDevice ) tag;
 
@@ -178,17 +179,17 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
 
     private void Active()
     {
-      if ( App.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var _sn, out var devType, out var tag, out var isOnline ) )
+      if ( Application.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var _sn, out var devType, out var tag, out var isOnline ) )
       {
-        App.Current.ShowWhenThrowError( () => LoadPanel( _sn, devType, tag, isOnline ) );
+        Application.Current.ShowWhenThrowError( () => LoadPanel( _sn, devType, tag, isOnline ) );
       }
     }
 
     private async Task Read( object e )
     {
-      if ( App.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var _sn, out var devType, out var tag, out var isOnline ) )
+      if ( Application.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var _sn, out var devType, out var tag, out var isOnline ) )
       {
-        await App.Current.ShowProgressDialogTask( () =>
+        await Application.Current.ShowProgressDialogTask( () =>
         {
           LoadPanel( _sn, devType, tag, isOnline );
           return Task.CompletedTask;
@@ -207,15 +208,15 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
       // results. A missing reply makes MatchResult report the Msg_AT_Command_Not_Found_Result text
       // bound to the key name.
       MqttA_ATResult[] ret = deviceManager.SendCloudA_ATCmds( sn, TimeSpan.FromSeconds(5), null, cmdget3, cmdget1, cmdget2,cmdget4 ).ConfigureAwait( false ).GetAwaiter().GetResult();
-      var parse1 = ret.MatchResult( cmdget1, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "lanip" ), "get lanip" );
+      var parse1 = ret.MatchResult( cmdget1, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "lanip" ), "get lanip" );
       LAN_IP = parse1.QueryResults[0];
-      var parse2 = ret.MatchResult( cmdget2, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "lanmask" ), "get lanmask" );
+      var parse2 = ret.MatchResult( cmdget2, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "lanmask" ), "get lanmask" );
       LAN_Mask = parse2.QueryResults[0];
-      var parse3 = ret.MatchResult( cmdget4, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "dhcpddns" ), "get dhcpddns" );
+      var parse3 = ret.MatchResult( cmdget4, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "dhcpddns" ), "get dhcpddns" );
       // The dhcpddns reply has to carry at least two values, DNS1 then DNS2. With fewer, indexing
       // throws IndexOutOfRangeException after LAN_IP and LAN_Mask have already been set.
       DNS1 = parse3.QueryResults[0]; DNS2 = parse3.QueryResults[1];
-      var parse4 = ret.MatchResult( cmdget3, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "dhcpen" ), "get dhcpen" );
+      var parse4 = ret.MatchResult( cmdget3, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "dhcpen" ), "get dhcpen" );
       // Parsed last, so a non-numeric DHCP reply throws FormatException only after the address
       // fields are already filled.
       LAN_DHCP =int.Parse( parse4.QueryResults[0] );
@@ -230,13 +231,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
       // Same batch as the cloud path, sent over the local socket JSON channel. The ver and mac
       // arguments are not used in building the commands.
       MqttA_ATResult[] ret = deviceManager.SendSocketJsonATCmds( sn, TimeSpan.FromSeconds( 5 ), null, cmdget3, cmdget1, cmdget2,cmdget4 ).ConfigureAwait( false ).GetAwaiter().GetResult();
-      var parse1 = ret.MatchResult( cmdget1, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "lanip" ), "get lanip" );
+      var parse1 = ret.MatchResult( cmdget1, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "lanip" ), "get lanip" );
       LAN_IP = parse1.QueryResults[0];
-      var parse2 = ret.MatchResult( cmdget2, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "lanmask" ), "get lanmask" );
+      var parse2 = ret.MatchResult( cmdget2, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "lanmask" ), "get lanmask" );
       LAN_Mask = parse2.QueryResults[0];
-      var parse3 = ret.MatchResult( cmdget4, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "dhcpddns" ), "get dhcpddns" );
+      var parse3 = ret.MatchResult( cmdget4, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "dhcpddns" ), "get dhcpddns" );
       DNS1 = parse3.QueryResults[0]; DNS2 = parse3.QueryResults[1];
-      var parse4 = ret.MatchResult( cmdget3, (string)App.Current.FindResourceSafe( "Msg_AT_Command_Not_Found_Result" ).Bind( "dhcpen" ), "get dhcpen" );
+      var parse4 = ret.MatchResult( cmdget3, (string)Application.Current.FindResourceSafe<string>( "Msg_AT_Command_Not_Found_Result" ).FormatTo( "dhcpen" ), "get dhcpen" );
       LAN_DHCP = int.Parse( parse4.QueryResults[0] );
     }
 
@@ -248,36 +249,36 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
     /// </summary>
     private void Verify()
     {
-      ThrowHelper.CheckIpAddress( lAN_IP, ( string ) App.Current.FindResourceSafe( "Dict_String_IPAddress_Invalid" ).Bind( "IP" ));
-      ThrowHelper.CheckIpAddress( lAN_Mask, (string)App.Current.FindResourceSafe( "Dict_String_IPAddress_Invalid" ).Bind( ( ( string ) App.Current.FindResourceSafe( "Status_Panel_Net_Mask" ) ).Trim(':') ));
-      ThrowHelper.CheckIpAddress( dns1, (string)App.Current.FindResourceSafe( "Dict_String_IPAddress_Invalid" ).Bind( "DNS1" ));
-      ThrowHelper.CheckIpAddress( dns2, (string)App.Current.FindResourceSafe( "Dict_String_IPAddress_Invalid" ).Bind( "DNS2" ),true );
+      ThrowHelper.CheckIpAddress( lAN_IP, ( string ) Application.Current.FindResourceSafe<string>( "Dict_String_IPAddress_Invalid" ).FormatTo( "IP" ));
+      ThrowHelper.CheckIpAddress( lAN_Mask, (string)Application.Current.FindResourceSafe<string>( "Dict_String_IPAddress_Invalid" ).FormatTo( ( ( string ) Application.Current.FindResourceSafe( "Status_Panel_Net_Mask" ) ).Trim(':') ));
+      ThrowHelper.CheckIpAddress( dns1, (string)Application.Current.FindResourceSafe<string>( "Dict_String_IPAddress_Invalid" ).FormatTo( "DNS1" ));
+      ThrowHelper.CheckIpAddress( dns2, (string)Application.Current.FindResourceSafe<string>( "Dict_String_IPAddress_Invalid" ).FormatTo( "DNS2" ),true );
     }
 
     private async Task Write( object e )
     {
-      if ( App.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var sn, out var devType, out var tag, out var isOnline ) )
+      if ( Application.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var sn, out var devType, out var tag, out var isOnline ) )
       {
         // Unlike reading, writing tells the user when the device is offline instead of silently
         // doing nothing. A null isOnline still goes ahead.
         if ( isOnline != null && isOnline == false )
         {
-          App.Current.ShowMainWindowsMessageBox( ( string ) App.Current.FindResourceSafe( "Msg_Device_Must_Online" ), "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk );
+          Application.Current.ShowMainWindowsMessageBox( ( string ) Application.Current.FindResourceSafe( "Msg_Device_Must_Online" ), "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk );
           return;
         }
 
-        await App.Current.ShowProgressDialogTask( async () =>
+        await Application.Current.ShowProgressDialogTask( async () =>
         {
           // Runs inside the progress task, so an invalid address stops the write before any
           // command is sent. The error is turned into a friendly message and logged by the
           // handlers below.
           Verify();
-          if ( devType == DevTreeNodeType.Cloud )
+          if ( devType == DevTreeNodeType.Device )
           {
             var t = ( Dev ) tag;
             await WriteCloudDevInfo( sn, t.Mac );
           }
-          else if ( devType == DevTreeNodeType.Local )
+          else if ( devType == DevTreeNodeType.LocalDevice )
           {
             var t = ( DiscoveredDevice ) tag;
             await WriteLocalDevInfo( sn, t.MAC );
@@ -298,19 +299,19 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
     {
       string cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_lanip), "plcnet510").ToCmd( LAN_IP );
       await this.deviceManager.SendCloudATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
 
       cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_lanmask), "plcnet510" ).ToCmd( LAN_Mask );
       await this.deviceManager.SendCloudATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
 
       cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_dhcpddns), "plcnet510" ).ToCmd( DNS1, DNS2 );
       await this.deviceManager.SendCloudATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
 
       cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_dhcpen), "plcnet510" ).ToCmd( LAN_DHCP );
       await this.deviceManager.SendCloudATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
     }
 
     /// <summary>
@@ -321,19 +322,19 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
     {
       string cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_lanip), "plcnet510").ToCmd( LAN_IP );
       await this.deviceManager.SendSocketJsonATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
 
       cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_lanmask), "plcnet510" ).ToCmd( LAN_Mask );
       await this.deviceManager.SendSocketJsonATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
 
       cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_dhcpddns), "plcnet510" ).ToCmd( DNS1, DNS2 );
       await this.deviceManager.SendSocketJsonATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
 
       cmd = ATCmdIndex.Get( nameof( ATCmdIndex.Keys.set_dhcpen), "plcnet510" ).ToCmd( LAN_DHCP );
       await this.deviceManager.SendSocketJsonATCmdParse( sn, cmd, TimeSpan.FromSeconds( 5 ), encoding,
-        ATCommandResultType.NormalRet );
+        ATCommandResultType.OK );
     }
 
     #region 导入导出
@@ -346,7 +347,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         // Export reads fresh values from the device, not what is currently on screen. An offline
         // device leaves the fields empty, and Verify then rejects them unless CheckIpAddress
         // accepts an empty value.
-        if ( App.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var _sn, out var devType, out var tag, out var isOnline ) )
+        if ( Application.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var _sn, out var devType, out var tag, out var isOnline ) )
         {
           LoadPanel( _sn, devType, tag, isOnline );
           Verify();
@@ -367,7 +368,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         {
           // Thrown when no device is selected or it cannot connect. Because it runs inside
           // Task.Run, callers see it as a faulted task.
-          throw new Exception( App.Current.FindResourceSafe<string>( "Msg_Device_Must_Online" ) );
+          throw new Exception( Application.Current.FindResourceSafe<string>( "Msg_Device_Must_Online" ) );
         }
       } );
     }
@@ -376,7 +377,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
     {
       return Task.Run( async () =>
       {
-        if ( App.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var sn, out var devType, out var tag, out _ ) )
+        if ( Application.Current.GetCurrentSelectedDeviceAndCanConnect( out _, out var sn, out var devType, out var tag, out _ ) )
         {
           // Keys must match the ones written by Export. The callback only runs when
           // GetValueFromSetting finds a usable value, so a missing key keeps whatever the panel
@@ -392,12 +393,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
           // Write.
           this.Verify();
           //写入。
-          if ( devType == DevTreeNodeType.Cloud )
+          if ( devType == DevTreeNodeType.Device )
           {
             var t = ( Dev ) tag;
             await WriteCloudDevInfo( sn, t.Mac );
           }
-          else if ( devType == DevTreeNodeType.Local )
+          else if ( devType == DevTreeNodeType.LocalDevice )
           {
             var t = ( DiscoveredDevice ) tag;
             await WriteLocalDevInfo( sn, t.MAC );
@@ -405,7 +406,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         }
         else
         {
-          throw new Exception( App.Current.FindResourceSafe<string>( "Msg_Device_Must_Online" ) );
+          throw new Exception( Application.Current.FindResourceSafe<string>( "Msg_Device_Must_Online" ) );
         }
       } );
     }

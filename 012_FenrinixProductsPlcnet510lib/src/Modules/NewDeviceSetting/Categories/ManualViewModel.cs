@@ -85,13 +85,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             // model raises a message box, the rest go to the log.
             if (!Application.Current.GetCurrentSelectedDeviceAndCanConnect(out string id, out string model, out DevTreeNodeType type, out object instance, out bool? isOnline))
             {
-                PublishErrorLog(MessageDirection.Sended, (string)Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
+                PublishErrorLog(MessageDirection.Send, (string)Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
                 return;
             }
             // A null online state is treated as online, so sending proceeds.
             if (isOnline.HasValue && !isOnline.Value)
             {
-                PublishErrorLog(MessageDirection.Sended, (string)Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
+                PublishErrorLog(MessageDirection.Send, (string)Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
                 return;
             }
             if (string.IsNullOrEmpty(model))
@@ -116,7 +116,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 // timeout; any other node type returns after the send has already been logged.
                 switch (type)
                 {
-                    case DevTreeNodeType.DeviceCloud:
+                    case DevTreeNodeType.Device:
                         {
                             (bool p, ATCommandResult r, Exception ex) = await this.deviceManager.TrySendCloudATCmdParseRaw(model, cmd, TimeSpan.FromSeconds(10), encoding);
 
@@ -134,7 +134,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                             }
                         }
                         break;
-                    case DevTreeNodeType.DeviceLocal:
+                    case DevTreeNodeType.LocalDevice:
                         {
                             (bool p, ATCommandResult r, Exception ex) = await this.deviceManager.TrySendSocketJsonATCmdParseRaw(model, cmd, TimeSpan.FromSeconds(10), encoding);
                             Thread.SpinWait(2);
@@ -154,17 +154,17 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             }
             catch (TaskCanceledException tex)
             {
-                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, "Timeout", TraceType.Error));
+                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Timeout", TraceType.Error));
                 this.logger.Error($"Recvive AT command timeout! {cmd.ReplaceToEscapes()}", tex, nameof(ManualViewModel));
             }
             catch (AtResultNotMatchedException mex)
             {
-                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, mex.RawResult.ReplaceToEscapes(), TraceType.Error));
+                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, mex.RawResult.ReplaceToEscapes(), TraceType.Error));
                 this.logger.Error($"AT command match failed! {cmd.ReplaceToEscapes()} recv:[{mex.RawResult.ReplaceToEscapes()}]", mex, nameof(ManualViewModel));
             }
             catch (JsonWriterException jex)
             {
-                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, "Cmd serialize failed!", TraceType.Error));
+                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Cmd serialize failed!", TraceType.Error));
                 this.logger.Error($"AT command json serialize failed! {cmd.ReplaceToEscapes()}", jex, nameof(ManualViewModel));
             }
             catch (FenrinixMqttMessageDeserializeException dex)
@@ -173,24 +173,24 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 // characters, which is shown inside brackets.
                 if (dex.Message.StartsWith("raw:"))
                 {
-                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, $"Cmd deserialize failed![{dex.Message.Substring(4)}]", TraceType.Error));
+                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, $"Cmd deserialize failed![{dex.Message.Substring(4)}]", TraceType.Error));
                 }
                 else
                 {
-                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, $"Cmd deserialize failed!", TraceType.Error));
+                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, $"Cmd deserialize failed!", TraceType.Error));
                 }
                 this.logger.Error($"AT command json deserialize failed! {cmd.ReplaceToEscapes()}", dex, nameof(ManualViewModel));
             }
             catch (FenrinixATCommandParseException ex)
             {
-                this.PublishErrorLog(MessageDirection.Received, ex.Message);
+                this.PublishErrorLog(MessageDirection.Recv, ex.Message);
                 this.logger.Error($"AT command json parse failed! {cmd.ReplaceToEscapes()}", ex, nameof(ManualViewModel));
             }
             catch (Exception ex)
             {
                 // Unclassified failures are logged under the sent direction, unlike the reply-side
                 // errors above.
-                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Sended, ex.Message, TraceType.Error));
+                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Send, ex.Message, TraceType.Error));
                 this.logger.Error($"some error! {cmd.ReplaceToEscapes()}", ex, nameof(ManualViewModel));
             }
         }
@@ -211,12 +211,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         }
         private void PublishErrorLog(MessageDirection messageDirection, string error)
         {
-            this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, messageDirection, error, TraceType.Warn));
+            this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, messageDirection, error, TraceType.Warning));
         }
 
         private void PublishSendLog(string cmd)
         {
-            this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Sended, cmd, TraceType.Info));
+            this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Send, cmd, TraceType.Information));
         }
         /// <summary>
         /// A non-standard result is reparsed as ATS unless the command is one of the known
@@ -225,30 +225,30 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         private void PublishRecvLog(string cmd, ATCommandResult atResult)
         {
             ATCommandResult result;
-            if (atResult.Type == ATCommandResultType.NOTSTANDARD && !IsNotStandardCommand(cmd))
+            if (atResult.Type == ATCommandResultType.Raw && !IsNotStandardCommand(cmd))
             {
-                result = ATCommandResult.ParseATResult(cmd, atResult.Raw, ATCommandResultType.ATS);
+                result = ATCommandResult.ParseATResult(cmd, atResult.Raw, ATCommandResultType.All);
             }
             else
             {
                 result = atResult;
             }
 
-            if (result.Type == ATCommandResultType.NOTSTANDARD)
+            if (result.Type == ATCommandResultType.Raw)
             {
-                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, result.Raw, TraceType.Info));
+                this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, result.Raw, TraceType.Information));
             }
             else
             {
                 // Types covered by the AT flag are shown as info; other classified types are shown
                 // as errors.
-                if (ATCommandResultType.AT.HasFlag(result.Type))
+                if (ATCommandResultType.Success.HasFlag(result.Type))
                 {
-                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, result.Raw, TraceType.Info));
+                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, result.Raw, TraceType.Information));
                 }
                 else
                 {
-                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Received, result.Raw, TraceType.Error));
+                    this.logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, result.Raw, TraceType.Error));
                 }
             }
         }

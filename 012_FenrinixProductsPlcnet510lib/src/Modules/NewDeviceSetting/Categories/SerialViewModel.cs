@@ -11,6 +11,7 @@ using System.Windows.Input;
 using CyroTo.Abstractions;
 using CyroTo.Exceptions;
 using CyroTo.Models;
+using APIResult = CyroTo.Models.APIResult;
 using CyroTo.Models.ATCommands;
 using CyroTo.UI.Abstractions;
 using CyroTo.UI.Wpf;
@@ -201,7 +202,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             {
 
             }
-            else if (devType == DevTreeNodeType.MQTTDevice)
+            else if (devType == DevTreeNodeType.Device)
             {
                 // The tag's runtime type follows devType. An MQTT node carries APIResult.Dev and a
                 // socket node carries DiscoveredDevice, so the cast fails if a node type and tag
@@ -209,7 +210,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 var i = (APIResult.Dev)tag;
                 LoadCloudDevInfo(i.OnlineStatus == 1, _sn, i.Mac);
             }
-            else if (devType == DevTreeNodeType.SocketDevice)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var d = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(d.Ver, _sn, d.MAC);
@@ -276,17 +277,17 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // Its exception therefore reaches the error handler below, and nothing is
                     // written if a field is out of range.
                     Verify();
-                    if (devType == DevTreeNodeType.MQTTDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var d = (APIResult.Dev)tag;
                         await WriteCloudDevInfo(_sn, d.Mac);
                     }
-                    else if (devType == DevTreeNodeType.SocketDevice)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var d = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, d.MAC);
                     }
-                }, (ex) => ex.GetFriendlyError(1), (ex, errorMessage) =>
+                }, null, (ex) => ex.GetFriendlyError(1), (ex, errorMessage) =>
                 {
                     // logger is not null-checked in the constructor, so a null logger would fail
                     // here when a write error is reported.
@@ -486,7 +487,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         private static System.Text.Encoding encoding = System.Text.Encoding.UTF8;
         public Task<IDictionary<string, object>> Export()
         {
-            return Task.Run(() =>
+            return Task.Run<IDictionary<string, object>>(() =>
             {
                 if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
                 {
@@ -556,12 +557,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // before any command is sent.
                     Verify();
 
-                    if (devType == DevTreeNodeType.MQTTDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var d = (APIResult.Dev)tag;
                         await WriteCloudDevInfo(_sn, d.Mac);
                     }
-                    else if (devType == DevTreeNodeType.SocketDevice)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var d = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, d.MAC);

@@ -19,7 +19,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
     /// </summary>
     [Category(typeof(ThirdCloudPanel), typeof(ThirdCloudViewModel))]
     [CategoryMetadata("ID", "{298E001B-6469-4252-8491-A0A8794BDE27}")]
-    [CategoryMetadata("SORT", (uint)9)]
+    [CategoryMetadata("SORT", 9)]
     [CategoryMetadata("NAME", "ThirdCloud")]
     [CategoryMetadata("RESOURCES_KEY", "Category_Tab_Header_Setting_ThirdCloud")]
     [CategoryMetadata("MODULE", "DeviceSetting")]

@@ -162,7 +162,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             // dialog and blocks this background thread until the page loads.
             if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out var _sn, out var devType, out var tag, out var isOnline))
             {
-                if (devType == DevTreeNodeType.Terminal)
+                if (devType == DevTreeNodeType.Device)
                 {
                     //属于加载云端数据。
                     this.CreateLoadTaskCompletionSource();
@@ -184,7 +184,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                         this.DisplayPlaceHolderInfo(200);
                     });
                 }
-                else if (devType == DevTreeNodeType.Local)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     this.DisplayPlaceHolderInfo(-2);
                 }
@@ -201,14 +201,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         }
 
         /// <summary>
-        /// Reloads the panel for the currently selected device. Only Terminal devices load the
-        /// portal; Local devices get -2 and anything else or no selection gets -1.
+        /// Reloads the panel for the currently selected device. Only cloud (Device) nodes load the
+        /// portal; LocalDevice nodes get -2 and anything else or no selection gets -1.
         /// </summary>
         private async Task Read(object e)
         {
             if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out var _sn, out var devType, out var tag, out var isOnline))
             {
-                if (devType == DevTreeNodeType.Terminal)
+                if (devType == DevTreeNodeType.Device)
                 {
                     //属于加载云端数据。
                     this.CreateLoadTaskCompletionSource();
@@ -225,7 +225,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                         this.DisplayPlaceHolderInfo(200);
                     });
                 }
-                else if (devType == DevTreeNodeType.Local)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     this.DisplayPlaceHolderInfo(-2);
                 }

@@ -17,7 +17,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
     /// </summary>
     [Category(typeof(TimePanel), typeof(TimeViewModel))]
     [CategoryMetadata("ID", "{FEAB1E41-6D0C-4931-8916-F99E667257D2}")]
-    [CategoryMetadata("SORT", (uint)7)]
+    [CategoryMetadata("SORT", 7)]
     [CategoryMetadata("NAME", "System")]
     [CategoryMetadata("RESOURCES_KEY", "Category_Tab_Header_Setting_Time")]
     [CategoryMetadata("MODULE", "DeviceSetting")]

@@ -175,14 +175,14 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
         }
 
         // The tag is cast by node type. Device nodes carry a Dev and go through the cloud.
-        // Communicator nodes carry a DiscoveredDevice and go through the local network. Any other
+        // LocalDevice nodes carry a DiscoveredDevice and go through the local network. Any other
         // node type reads nothing.
         if (devType == DevTreeNodeType.Device)
         {
             var dev = (Dev)tag;
             LoadCloudDevInfo(_sn, dev.Mac);
         }
-        else if (devType == DevTreeNodeType.Communicator)
+        else if (devType == DevTreeNodeType.LocalDevice)
         {
             var device = (DiscoveredDevice)tag;
             LoadLocalDevInfo(device.Ver, _sn, device.MAC);
@@ -217,11 +217,11 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             // Loading runs synchronously inside the progress dialog action. The returned task is
             // already complete.
             await Application.Current.ShowProgressDialogTask(
-                action: () =>
+                func: () =>
                 {
                     LoadPanel(_sn, devType, tag, isOnline);
                     return Task.CompletedTask;
-                }, keepAlive: true, noClean: true);
+                }, showError: true, showProgress: true);
         }
     }
 
@@ -234,13 +234,13 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             if (isOnline != null && !isOnline.Value)
             {
                 Application.Current.ShowMainWindowsMessageBox(
-                    Application.Current.FindResourceSafe("Msg_Device_Must_Online"), "",
+                    Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"), "",
                     MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;
             }
 
             await Application.Current.ShowProgressDialogTask(
-                action: async () =>
+                func: async () =>
                 {
                     // Runs inside the progress action so that a validation failure shows up as a
                     // dialog error instead of escaping the command.
@@ -251,17 +251,17 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
                         var dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.Communicator)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var device = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, device.MAC);
                     }
                 },
-                errorBack: ex => ExceptionsHelper.GetFriendlyError(ex, 1),
-                extendErrorBack: (ex, errorMessage) =>
+                otherException: ex => ExceptionsHelper.GetFriendlyError(ex, 1),
+                exception: (ex, errorMessage) =>
                 {
                     logger.Error("Send AT command failed!" + errorMessage, ex, nameof(TimeViewModel));
-                }, keepAlive: true, noClean: true);
+                }, showError: true, showProgress: true);
         }
     }
 
@@ -282,7 +282,7 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             if (isOnline != null && !isOnline.Value)
             {
                 Application.Current.ShowMainWindowsMessageBox(
-                    Application.Current.FindResourceSafe("Msg_Device_Must_Online"), "",
+                    Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"), "",
                     MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;
             }
@@ -293,7 +293,7 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
                 if (dbManager.CheckSnState(_sn))
                 {
                     Application.Current.ShowMainWindowsMessageBox(
-                        Application.Current.FindResourceSafe(
+                        Application.Current.FindResourceSafe<string>(
                             "Main_Can_Not_Reboot_Because_Transmission"), "",
                         MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     return;
@@ -314,27 +314,27 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             if (MessageBoxResult.OK == Application.Current.ShowWindowsConfirm(sb.ToString(), ""))
             {
                 await Application.Current.ShowProgressDialogTask(
-                    action: async () =>
+                    func: async () =>
                     {
                         if (devType == DevTreeNodeType.Device)
                         {
                             var dev = (Dev)tag;
                             await RebootCloudDevice(_sn, dev.Mac);
                         }
-                        else if (devType == DevTreeNodeType.Communicator)
+                        else if (devType == DevTreeNodeType.LocalDevice)
                         {
                             var device = (DiscoveredDevice)tag;
                             await RebootLocalDevice(_sn, device.MAC);
                         }
                     },
-                    errorBack: exception =>
+                    otherException: exception =>
                     {
                         return GetATCommandFriendlyError(exception);
                     },
-                    extendErrorBack: (ex, errorMessage) =>
+                    exception: (ex, errorMessage) =>
                     {
                         logger.Error("Send AT command failed!" + errorMessage, ex, nameof(TimeViewModel));
-                    }, keepAlive: true, noClean: true);
+                    }, showError: true, showProgress: true);
             }
         }
     }
@@ -347,7 +347,7 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             if (isOnline != null && !isOnline.Value)
             {
                 Application.Current.ShowMainWindowsMessageBox(
-                     Application.Current.FindResourceSafe("Msg_Device_Must_Online"), "",
+                     Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"), "",
                      MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;
             }
@@ -355,31 +355,31 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             // Factory reset also asks for confirmation, and only an online or local device gets
             // this far.
             if (MessageBoxResult.OK == Application.Current.ShowWindowsConfirm(
-                    Application.Current.FindResourceSafe(
+                    Application.Current.FindResourceSafe<string>(
                         "Setting_Panel_Time_Confirm_Reset"), ""))
             {
                 await Application.Current.ShowProgressDialogTask(
-                    action: async () =>
+                    func: async () =>
                     {
                         if (devType == DevTreeNodeType.Device)
                         {
                             var dev = (Dev)tag;
                             await ResetCloudDevice(_sn, dev.Mac);
                         }
-                        else if (devType == DevTreeNodeType.Communicator)
+                        else if (devType == DevTreeNodeType.LocalDevice)
                         {
                             var device = (DiscoveredDevice)tag;
                             await ResetLocalDevice(_sn, device.MAC);
                         }
                     },
-                    errorBack: exception =>
+                    otherException: exception =>
                     {
                         return GetATCommandFriendlyError(exception);
                     },
-                    extendErrorBack: (ex, errorMessage) =>
+                    exception: (ex, errorMessage) =>
                     {
                         logger.Error("Send AT command failed!" + errorMessage, ex, nameof(TimeViewModel));
-                    }, keepAlive: true, noClean: true);
+                    }, showError: true, showProgress: true);
             }
         }
     }
@@ -395,9 +395,9 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
         switch (ex)
         {
             case AtResultNotMatchedException notMatched:
-                return string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error"), notMatched.Cmd);
+                return string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Result_Match_Error"), notMatched.Cmd);
             case AtResultTypeMatchException typeMatch:
-                return string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Result_Type_Invalid"), typeMatch.Cmd, typeMatch.ATCommandResult.Raw.Trim('\r', '\n'));
+                return string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Result_Type_Invalid"), typeMatch.Cmd, typeMatch.ATCommandResult.Raw.Trim('\r', '\n'));
             default:
                 return ex.Message;
         }
@@ -416,16 +416,16 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
         var results =
             deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, cmds).ConfigureAwait(false).GetAwaiter().GetResult();
         var ntpzoneResult =
-            results.MatchResult(ATCmdzone, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
+            results.MatchResult(ATCmdzone, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
         // Takes the first query value only. MatchResult is given a not-found message for when the
         // reply has no result for this command.
         Zone = ntpzoneResult.QueryResults[0];
         var ntpsvrResult =
-            results.MatchResult(ATCmdntpsvr, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ntpsvr"), "get ntpsvr");
+            results.MatchResult(ATCmdntpsvr, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "ntpsvr"), "get ntpsvr");
         NTPHost = ntpsvrResult.QueryResults[0];
 
         var searchkeyResult =
-            results.MatchResult(ATCmdsearchkey, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "searchkey"), "get searchkey");
+            results.MatchResult(ATCmdsearchkey, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "searchkey"), "get searchkey");
         SearchKey = searchkeyResult.QueryResults[0];
     }
 
@@ -440,14 +440,14 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
         var results =
            deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, cmds).ConfigureAwait(false).GetAwaiter().GetResult();
         var ntpzoneResult =
-            results.MatchResult(ATCmdzone, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
+            results.MatchResult(ATCmdzone, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
         Zone = ntpzoneResult.QueryResults[0];
         var ntpsvrResult =
-            results.MatchResult(ATCmdntpsvr, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ntpsvr"), "get ntpsvr");
+            results.MatchResult(ATCmdntpsvr, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "ntpsvr"), "get ntpsvr");
         NTPHost = ntpsvrResult.QueryResults[0];
 
         var searchkeyResult =
-           results.MatchResult(ATCmdsearchkey, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "searchkey"), "get searchkey");
+           results.MatchResult(ATCmdsearchkey, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "searchkey"), "get searchkey");
         SearchKey = searchkeyResult.QueryResults[0];
     }
     /// <summary>
@@ -457,18 +457,18 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
     {
         // A zone is required on every write. These checks throw, and the message they carry is
         // what the progress dialog shows to the user.
-        ThrowHelper.CheckNullOrEmpty(zone, string.Format(Application.Current.FindResourceSafe("Dict_String_Template_CanNot_Empty"), Application.Current.FindResourceSafe("Dict_Time_Zone")));
+        ThrowHelper.CheckNullOrEmpty(zone, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), Application.Current.FindResourceSafe<string>("Dict_Time_Zone")));
 
         if (autoEnable)
         {
-            ThrowHelper.CheckNullOrEmpty(nTPHost, string.Format(Application.Current.FindResourceSafe("Dict_String_Template_CanNot_Empty"), Application.Current.FindResourceSafe("Dict_Host")));
+            ThrowHelper.CheckNullOrEmpty(nTPHost, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), Application.Current.FindResourceSafe<string>("Dict_Host")));
             // The host may not have leading or trailing whitespace. The device takes the value as
             // given.
-            ThrowHelper.CheckStartEndWhitespaceChars(nTPHost, string.Format(Application.Current.FindResourceSafe("Dict_String_Template_Invalid"), Application.Current.FindResourceSafe("Dict_Host")));
+            ThrowHelper.CheckStartEndWhitespaceChars(nTPHost, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Invalid"), Application.Current.FindResourceSafe<string>("Dict_Host")));
 
             // The interval must parse as an Int32 from 1 to 86400 seconds, which is up to one day.
             // The default "3600" is one hour.
-            ThrowHelper.CheckInt32(uPTM, string.Format(Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), Application.Current.FindResourceSafe("Dict_Time"), "1-86400"), min: 1, max: 86400);
+            ThrowHelper.CheckInt32(uPTM, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Integer"), Application.Current.FindResourceSafe<string>("Dict_Time"), "1-86400"), min: 1, max: 86400);
         }
 
         // An empty search keyword is replaced with the default one instead of failing the check.
@@ -487,26 +487,26 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             // If a later command fails, the earlier ones have already been applied on the device.
             var cmd = ATCmdIndex.Get("set_ntpzone", "plcnet510").ToCmd(zone);
             await deviceManager.SendCloudATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
         if (autoEnable)
         {
             // Sends the host together with the sync interval in a single command.
             var cmd = ATCmdIndex.Get("set_ntpsvr", "plcnet510").ToCmd(nTPHost, uPTM);
             await deviceManager.SendCloudATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
         else
         {
             var cmd = ATCmdIndex.Get("set_ntpsvr", "plcnet510").ToCmd(string.IsNullOrEmpty(NTPHost) ? "ntp.ntsc.ac.cn" : NTPHost, 0);
             await deviceManager.SendCloudATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
 
         {
             var cmd = ATCmdIndex.Get("set_searchkey", "plcnet510").ToCmd(SearchKey);
             await deviceManager.SendCloudATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
 
     }
@@ -518,26 +518,26 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
             // local socket JSON channel.
             var cmd = ATCmdIndex.Get("set_ntpzone", "plcnet510").ToCmd(zone);
             await deviceManager.SendSocketJsonATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
 
         if (autoEnable)
         {
             var cmd = ATCmdIndex.Get("set_ntpsvr", "plcnet510").ToCmd(nTPHost, uPTM);
             await deviceManager.SendSocketJsonATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
         else
         {
             var cmd = ATCmdIndex.Get("set_ntpsvr", "plcnet510").ToCmd(string.IsNullOrEmpty(NTPHost) ? "ntp.ntsc.ac.cn" : NTPHost, 0);
             await deviceManager.SendSocketJsonATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
 
         {
             var cmd = ATCmdIndex.Get("set_searchkey", "plcnet510").ToCmd(SearchKey);
             await deviceManager.SendSocketJsonATCmdParse(sn, cmd,
-                        encoding: encoding);
+                        timeout: TimeSpan.FromSeconds(5), encoding: encoding);
         }
 
     }
@@ -548,28 +548,28 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
         // cloud channel and local devices use the socket JSON channel.
         var cmd = ATCmdIndex.Get("reboot", "plcnet510").ToCmd();
         await deviceManager.SendCloudATCmdParse(sn, cmd,
-                    encoding: encoding);
+                    timeout: TimeSpan.FromSeconds(5), encoding: encoding);
     }
 
     private async Task RebootLocalDevice(string sn, string mac)
     {
         var cmd = ATCmdIndex.Get("reboot", "plcnet510").ToCmd();
         await deviceManager.SendSocketJsonATCmdParse(sn, cmd,
-                    encoding: encoding);
+                    timeout: TimeSpan.FromSeconds(5), encoding: encoding);
     }
 
     private async Task ResetCloudDevice(string sn, string mac)
     {
         var cmd = ATCmdIndex.Get("reset", "plcnet510").ToCmd();
         await deviceManager.SendCloudATCmdParse(sn, cmd,
-                    encoding: encoding);
+                    timeout: TimeSpan.FromSeconds(5), encoding: encoding);
     }
 
     private async Task ResetLocalDevice(string sn, string mac)
     {
         var cmd = ATCmdIndex.Get("reset", "plcnet510").ToCmd();
         await deviceManager.SendSocketJsonATCmdParse(sn, cmd,
-                    encoding: encoding);
+                    timeout: TimeSpan.FromSeconds(5), encoding: encoding);
     }
 
     private void LoadZones()
@@ -1088,7 +1088,7 @@ internal class TimeViewModel : BaseViewModel, ICategoryViewModel, IChangeLang, I
                     var dev = (Dev)tag;
                     await WriteCloudDevInfo(_sn, dev.Mac);
                 }
-                else if (devType == DevTreeNodeType.Communicator)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     var device = (DiscoveredDevice)tag;
                     await WriteLocalDevInfo(_sn, device.MAC);

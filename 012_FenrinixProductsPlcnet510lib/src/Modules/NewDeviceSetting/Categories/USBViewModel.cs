@@ -176,12 +176,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
 
             switch (devType)
             {
-                case DevTreeNodeType.CloudDev:
+                case DevTreeNodeType.Device:
                     Dev cloudDev = (Dev)tag;
                     LoadCloudDevInfo(_sn, cloudDev.Mac);
                     break;
 
-                case DevTreeNodeType.LocalDev:
+                case DevTreeNodeType.LocalDevice:
                     DiscoveredDevice localDev = (DiscoveredDevice)tag;
                     LoadLocalDevInfo(localDev.Ver, _sn, localDev.MAC);
                     break;
@@ -255,14 +255,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
                     Verify();
-                    if (devType == DevTreeNodeType.CloudDev)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         Dev cloudDev = (Dev)tag;
                         await ExportCloudDevInfo(_sn, cloudDev.Mac);
                         await Task.Delay(3000);
                         await LoadCloudDevInfoAsync(_sn, cloudDev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.LocalDev)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         DiscoveredDevice localDev = (DiscoveredDevice)tag;
                         await ExportLocalDevInfo(_sn, localDev.MAC);
@@ -295,14 +295,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
                     Verify();
-                    if (devType == DevTreeNodeType.CloudDev)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         Dev cloudDev = (Dev)tag;
                         await PullCloudDevInfo(_sn, cloudDev.Mac);
                         await Task.Delay(3000);
                         await LoadCloudDevInfoAsync(_sn, cloudDev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.LocalDev)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         DiscoveredDevice localDev = (DiscoveredDevice)tag;
                         await PullLocalDevInfo(_sn, localDev.MAC);
@@ -373,26 +373,26 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             // The argument "1" starts an export. Any result other than Pass is treated as a
             // failure.
             string cmd = ATCmdIndex.Get("set_usbexp", "plcnet510").ToCmd("1");
-            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Pass);
+            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
         }
 
         private async Task ExportLocalDevInfo(string sn, string mac)
         {
             string cmd = ATCmdIndex.Get("set_usbexp", "plcnet510").ToCmd("1");
-            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Pass);
+            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
         }
 
         private async Task PullCloudDevInfo(string sn, string mac)
         {
             // The argument "1" asks the device to eject the drive itself.
             string cmd = ATCmdIndex.Get("set_selfexitusb", "plcnet510").ToCmd("1");
-            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Pass);
+            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
         }
 
         private async Task PullLocalDevInfo(string sn, string mac)
         {
             string cmd = ATCmdIndex.Get("set_selfexitusb", "plcnet510").ToCmd("1");
-            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Pass);
+            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
         }
 
         /// <summary>

@@ -10,24 +10,18 @@ using AsyncAwaitBestPractices.MVVM;
 using MahApps.Metro.Controls.Dialogs;
 using Fenrinix.Products.Plcnet510lib.Internals;
 using Fenrinix.Products.Plcnet510lib.Modules.Categories;
-using Fenrinix.Products.Plcnet510lib.Modules.DeviceTree;
 using CyroTo.Abstractions;
-using CyroTo.DevProd;
 using CyroTo.Exceptions;
 using CyroTo.Models;
-using CyroTo.Models.APIBody;
 using CyroTo.Models.APIResult;
 using CyroTo.Models.ATCommands;
-using CyroTo.Models.FirmwareUpgrade;
 using CyroTo.UI.Abstractions;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Mvvm;
 using CyroTo.UI.Wpf.Mvvm.Models;
 using CyroTo.UI.Wpf.Mvvm.ViewModels;
 using CyroTo.Usbip;
-using CyroTo.Usbip.Generic;
 using CyroTo.Utils;
-using CyroTo.Utils.Abstractions;
 using CyroTo.Utils.Extensions;
 
 namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
@@ -189,7 +183,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 return Task.CompletedTask;
             },
             null,
-            (ex) => ExceptionsHelper.GetFriendlyError(ex),
+            (ex) => ExceptionsHelper.GetFriendlyError(ex, 0),
             (ex, errorMessage) =>
             {
                 this.logger.Error("Send AT command failed!" + errorMessage, ex, nameof(WanViewModel));
@@ -221,17 +215,17 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // there and reported through the friendly-error and logging callbacks instead
                     // of escaping Write.
                     this.Verify();
-                    if (devType == DevTreeNodeType.CloudDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var dev = (Dev)tag!;
                         await this.WriteCloudDevInfo(_sn, dev.Mac).ConfigureAwait(false);
                     }
-                    else if (devType == DevTreeNodeType.DiscoveredDevice)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var dev = (DiscoveredDevice)tag!;
                         await this.WriteLocalDevInfo(_sn, dev.MAC).ConfigureAwait(false);
                     }
-                }, null, (ex) => ExceptionsHelper.GetFriendlyError(ex), (ex, errorMessage) =>
+                }, null, (ex) => ExceptionsHelper.GetFriendlyError(ex, 1), (ex, errorMessage) =>
                 {
                     this.logger.Error("Send AT command failed!" + errorMessage, ex, nameof(WanViewModel));
                 }, true, true, false, 1000);
@@ -280,12 +274,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 if (isOnline.HasValue && isOnline.Value == false) return;
                 // Device types other than cloud and discovered leave the panel cleared and send no
                 // command.
-                if (devType == DevTreeNodeType.CloudDevice)
+                if (devType == DevTreeNodeType.Device)
                 {
                     var i = (Dev)tag!;
                     LoadCloudDevInfo(_sn, i.Mac);
                 }
-                else if (devType == DevTreeNodeType.DiscoveredDevice)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     var i = (DiscoveredDevice)tag!;
                     LoadLocalDevInfo(i.Ver, _sn, i.MAC);
@@ -327,14 +321,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         {
             var cmd0 = ATCmdIndex.Get("get_wanmode", "plcnet510").ToCmd();
             var r0 = this.deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd0]).ConfigureAwait(false).GetAwaiter().GetResult();
-            var macro0 = r0.MatchResult(cmd0, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanmode"), "get wanmode");
+            var macro0 = r0.MatchResult(cmd0, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanmode"), "get wanmode");
             // Takes the first query result as the mode string without checking it against the
             // entries in Modes.
             WAN_Mode = macro0.QueryResults[0]!;
 
             var cmd1 = ATCmdIndex.Get("get_wandhcp", "plcnet510").ToCmd();
             var r1 = this.deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd1]).ConfigureAwait(false).GetAwaiter().GetResult();
-            var macro1 = r1.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wandhcp"), "get wandhcp");
+            var macro1 = r1.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wandhcp"), "get wandhcp");
             // int.Parse throws when the reply is not an integer, and that exception ends the load.
             Dhcp = int.Parse(macro1.QueryResults[0]!);
 
@@ -348,12 +342,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 // The address and DNS queries go out in one batch, and each reply is matched to
                 // its own command.
                 var r21 = this.deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd21, cmd22]).ConfigureAwait(false).GetAwaiter().GetResult();
-                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanns"), "get wanns");
+                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanns"), "get wanns");
                 WAN_IP = macro21.QueryResults[0]!;
                 WAN_Mask = macro21.QueryResults[1]!;
                 WAN_GW = macro21.QueryResults[2]!;
 
-                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnss"), "get dnss");
+                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnss"), "get dnss");
                 WAN_DNS1 = macro22.QueryResults[0]!;
                 WAN_DNS2 = macro22.QueryResults[1]!;
             }
@@ -362,12 +356,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 var cmd21 = ATCmdIndex.Get("get_wannd", "plcnet510").ToCmd();
                 var cmd22 = ATCmdIndex.Get("get_dnsd", "plcnet510").ToCmd();
                 var r21 = this.deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd21, cmd22]).ConfigureAwait(false).GetAwaiter().GetResult();
-                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wannd"), "get wannd");
+                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wannd"), "get wannd");
                 WAN_IP = macro21.QueryResults[0]!;
                 WAN_Mask = macro21.QueryResults[1]!;
                 WAN_GW = macro21.QueryResults[2]!;
 
-                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnsd"), "get dnsd");
+                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnsd"), "get dnsd");
                 WAN_DNS1 = macro22.QueryResults[0]!;
                 WAN_DNS2 = macro22.QueryResults[1]!;
             }
@@ -384,13 +378,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 var cmd0 = ATCmdIndex.Get("get_wanmode", "plcnet510").ToCmd();
                 // Blocks on the socket call with the same 5-second timeout as the cloud path.
                 var r0 = this.deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd0]).ConfigureAwait(false).GetAwaiter().GetResult();
-                var macro0 = r0.MatchResult(cmd0, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanmode"), "get wanmode");
+                var macro0 = r0.MatchResult(cmd0, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanmode"), "get wanmode");
                 WAN_Mode = macro0.QueryResults[0]!;
             }
             {
                 var cmd1 = ATCmdIndex.Get("get_wandhcp", "plcnet510").ToCmd();
                 var r1 = this.deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd1]).ConfigureAwait(false).GetAwaiter().GetResult();
-                var macro1 = r1.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wandhcp"), "get wandhcp");
+                var macro1 = r1.MatchResult(cmd1, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wandhcp"), "get wandhcp");
                 Dhcp = int.Parse(macro1.QueryResults[0]!);
             }
             // The same rule as the cloud path: 0 reads the static values, any other value reads
@@ -400,12 +394,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 var cmd21 = ATCmdIndex.Get("get_wanns", "plcnet510").ToCmd();
                 var cmd22 = ATCmdIndex.Get("get_dnss", "plcnet510").ToCmd();
                 var r21 = this.deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd21, cmd22]).ConfigureAwait(false).GetAwaiter().GetResult();
-                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanns"), "get wanns");
+                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wanns"), "get wanns");
                 WAN_IP = macro21.QueryResults[0]!;
                 WAN_Mask = macro21.QueryResults[1]!;
                 WAN_GW = macro21.QueryResults[2]!;
 
-                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnss"), "get dnss");
+                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnss"), "get dnss");
                 WAN_DNS1 = macro22.QueryResults[0]!;
                 WAN_DNS2 = macro22.QueryResults[1]!;
             }
@@ -414,12 +408,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 var cmd21 = ATCmdIndex.Get("get_wannd", "plcnet510").ToCmd();
                 var cmd22 = ATCmdIndex.Get("get_dnsd", "plcnet510").ToCmd();
                 var r21 = this.deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, [cmd21, cmd22]).ConfigureAwait(false).GetAwaiter().GetResult();
-                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wannd"), "get wannd");
+                var macro21 = r21.MatchResult(cmd21, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "wannd"), "get wannd");
                 WAN_IP = macro21.QueryResults[0]!;
                 WAN_Mask = macro21.QueryResults[1]!;
                 WAN_GW = macro21.QueryResults[2]!;
 
-                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnsd"), "get dnsd");
+                var macro22 = r21.MatchResult(cmd22, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Msg_AT_Command_Not_Found_Result), "dnsd"), "get dnsd");
                 WAN_DNS1 = macro22.QueryResults[0]!;
                 WAN_DNS2 = macro22.QueryResults[1]!;
             }
@@ -436,13 +430,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
             {
                 if (Dhcp == 0)
                 {
-                    ThrowHelper.CheckIpAddress(WAN_IP, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Dict_String_IPAddress_Invalid), "IP"));
-                    ThrowHelper.CheckIpAddress(WAN_Mask, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Dict_String_IPAddress_Invalid), Application.Current.FindResourceSafe(DictKeysExtensions.Status_Panel_Net_Mask).Trim(':')));
-                    ThrowHelper.CheckIpAddress(WAN_GW, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Dict_String_IPAddress_Invalid), Application.Current.FindResourceSafe(DictKeysExtensions.Status_Panel_Net_GW).Trim(':')));
-                    ThrowHelper.CheckIpAddress(WAN_DNS1, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Dict_String_IPAddress_Invalid), "DNS1"));
+                    ThrowHelper.CheckIpAddress(WAN_IP, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Dict_String_IPAddress_Invalid), "IP"));
+                    ThrowHelper.CheckIpAddress(WAN_Mask, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Dict_String_IPAddress_Invalid), Application.Current.FindResourceSafe<string>(DictKeysExtensions.Status_Panel_Net_Mask).Trim(':')));
+                    ThrowHelper.CheckIpAddress(WAN_GW, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Dict_String_IPAddress_Invalid), Application.Current.FindResourceSafe<string>(DictKeysExtensions.Status_Panel_Net_GW).Trim(':')));
+                    ThrowHelper.CheckIpAddress(WAN_DNS1, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Dict_String_IPAddress_Invalid), "DNS1"));
                     // The extra true argument applies only to DNS2 and lets its check differ from
                     // the other four addresses.
-                    ThrowHelper.CheckIpAddress(WAN_DNS2, string.Format(Application.Current.FindResourceSafe(DictKeysExtensions.Dict_String_IPAddress_Invalid), "DNS2"), true);
+                    ThrowHelper.CheckIpAddress(WAN_DNS2, string.Format(Application.Current.FindResourceSafe<string>(DictKeysExtensions.Dict_String_IPAddress_Invalid), "DNS2"), true);
                 }
             }
         }
@@ -573,12 +567,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                     // import sends no command.
                     this.Verify();
 
-                    if (devType == DevTreeNodeType.CloudDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var dev = (Dev)tag!;
                         await this.WriteCloudDevInfo(_sn, dev.Mac).ConfigureAwait(false);
                     }
-                    else if (devType == DevTreeNodeType.DiscoveredDevice)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var dev = (DiscoveredDevice)tag!;
                         await this.WriteLocalDevInfo(_sn, dev.MAC).ConfigureAwait(false);

@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using CyroTo.Abstractions;
-using CyroTo.Enums;
 using CyroTo.Models.ATCommands;
-using CyroTo.UI.Config;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Controls;
 using CyroTo.UI.Wpf.Mvvm;
@@ -177,12 +175,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             {
                 return;
             }
-            if (devType == DevTreeNodeType.云端设备)
+            if (devType == DevTreeNodeType.Device)
             {
                 var dev = (CyroTo.Models.APIResult.Dev)tag;
                 this.LoadCloudDevInfo(dev.OnlineStatus == 1, _sn, dev.Mac);
             }
-            else if (devType == DevTreeNodeType.本地设备)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var dev = (CyroTo.Models.DiscoveredDevice)tag;
                 this.LoadLocalDevInfo(dev.Ver, _sn, dev.MAC);
@@ -218,16 +216,16 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
 
             var results = deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, atWanMode, atLanip, atLanMask, atdhcpen, atpassthrough).ConfigureAwait(false).GetAwaiter().GetResult();
             // 0 lanip
-            var lanipResult = results.MatchResult(atLanip, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanip"), "get lanip");
+            var lanipResult = results.MatchResult(atLanip, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "lanip"), "get lanip");
             // Only the first query value is used. A reply with no values throws an index error.
             this.LAN_IP = lanipResult.QueryResults[0];
             // 1 lanmask
-            var maskResult = results.MatchResult(atLanMask, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanmask"), "get lanmask");
+            var maskResult = results.MatchResult(atLanMask, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "lanmask"), "get lanmask");
             this.LAN_Mask = maskResult.QueryResults[0];
             // 2 lan gw
             this.LAN_GW = LAN_IP;
             // 3 wanmode
-            var wanModeResult = results.MatchResult(atWanMode, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "wanmode"), "get wanmode");
+            var wanModeResult = results.MatchResult(atWanMode, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "wanmode"), "get wanmode");
             this.WAN_Mode = wanModeResult.QueryResults[0];
             // Any mode other than "wan" or "lan" leaves the WAN fields as they were, which is
             // dashes after a clean load.
@@ -247,7 +245,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
                 this.WAN_GW = this.LAN_GW;
             }
             // 4 透传状态
-            var transmissionResult = results.MatchResult(atpassthrough, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
+            var transmissionResult = results.MatchResult(atpassthrough, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
             this.DisplayTransmissionStatus(transmissionResult.QueryResults[0]);
         }
 
@@ -266,15 +264,15 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             // The ver and mac values are passed in but are not used here.
             var results = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, atWanMode, atLanip, atLanMask, atdhcpen, atpassthrough).ConfigureAwait(false).GetAwaiter().GetResult();
             // 0 lanip
-            var lanipResult = results.MatchResult(atLanip, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanip"), "get lanip");
+            var lanipResult = results.MatchResult(atLanip, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "lanip"), "get lanip");
             this.LAN_IP = lanipResult.QueryResults[0];
             // 1 lanmask
-            var maskResult = results.MatchResult(atLanMask, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanmask"), "get lanmask");
+            var maskResult = results.MatchResult(atLanMask, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "lanmask"), "get lanmask");
             this.LAN_Mask = maskResult.QueryResults[0];
             // 2 lan gw
             this.LAN_GW = LAN_IP;
             // 3 wanmode
-            var wanModeResult = results.MatchResult(atWanMode, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "wanmode"), "get wanmode");
+            var wanModeResult = results.MatchResult(atWanMode, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "wanmode"), "get wanmode");
             this.WAN_Mode = wanModeResult.QueryResults[0];
             if (wan_Mode.Equals("wan"))
             {/// 联网模式
@@ -288,7 +286,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
                 this.WAN_GW = this.LAN_GW;
             }
             // 4 透传状态
-            var transmissionResult = results.MatchResult(atpassthrough, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
+            var transmissionResult = results.MatchResult(atpassthrough, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
             this.DisplayTransmissionStatus(transmissionResult.QueryResults[0]);
         }
 
@@ -304,11 +302,11 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             }
             else if (transmissionStatusNet.Equals("1"))
             {
-                this.Net_Transmission = Application.Current.FindResourceSafe("Common_Open");
+                this.Net_Transmission = Application.Current.FindResourceSafe<string>("Common_Open");
             }
             else
             {
-                this.Net_Transmission = Application.Current.FindResourceSafe("Common_Close");
+                this.Net_Transmission = Application.Current.FindResourceSafe<string>("Common_Close");
             }
             this.transmissionstatus_stateNet = transmissionStatusNet;
         }
@@ -328,7 +326,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
         /// </summary>
         private void CloudDev_4_DhcpIfIsWanMode(string sn)
         {
-            var (isSuccess, parsedResult, e) = this.deviceManager.TrySendCloudATCmdParse(sn, ATCmdIndex.Get("get_wandhcp", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.FenrinixJson).ConfigureAwait(false).GetAwaiter().GetResult();
+            var (isSuccess, parsedResult, e) = this.deviceManager.TrySendCloudATCmdParse(sn, ATCmdIndex.Get("get_wandhcp", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query).ConfigureAwait(false).GetAwaiter().GetResult();
             if (isSuccess)
             {
                 // Throws when the value is not an integer. Values other than 0 or 1 set neither
@@ -336,13 +334,13 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
                 int isEnabled = int.Parse(parsedResult.QueryResults[0]);
                 if (isEnabled == 0)
                 {
-                    this.WAN_DHCP = Application.Current.FindResourceSafe("Btn_Disable");
+                    this.WAN_DHCP = Application.Current.FindResourceSafe<string>("Btn_Disable");
                     // With DHCP off, the static WAN settings are read through get_wanns.
                     this.CloudDev_5_4wannsif0(sn);
                 }
                 else if (isEnabled == 1)
                 {
-                    this.WAN_DHCP = Application.Current.FindResourceSafe("Btn_Enable");
+                    this.WAN_DHCP = Application.Current.FindResourceSafe<string>("Btn_Enable");
                     // With DHCP on, the addresses come from get_wannd.
                     this.CloudDev_6_4wanndif1(sn);
                 }
@@ -357,7 +355,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
         /// </summary>
         private void CloudDev_6_4wanndif1(string sn)
         {
-            var (isSuccess1, parsedResult1, e1) = this.deviceManager.TrySendCloudATCmdParse(sn, ATCmdIndex.Get("get_wannd", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.FenrinixJson).ConfigureAwait(false).GetAwaiter().GetResult();
+            var (isSuccess1, parsedResult1, e1) = this.deviceManager.TrySendCloudATCmdParse(sn, ATCmdIndex.Get("get_wannd", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query).ConfigureAwait(false).GetAwaiter().GetResult();
             if (isSuccess1)
             {
                 // Expects at least three values, in the order IP, mask, gateway. Fewer values
@@ -376,7 +374,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
         /// </summary>
         private void CloudDev_5_4wannsif0(string sn)
         {
-            var (isSuccess2, parsedResult2, e2) = this.deviceManager.TrySendCloudATCmdParse(sn, ATCmdIndex.Get("get_wanns", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.FenrinixJson).ConfigureAwait(false).GetAwaiter().GetResult();
+            var (isSuccess2, parsedResult2, e2) = this.deviceManager.TrySendCloudATCmdParse(sn, ATCmdIndex.Get("get_wanns", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query).ConfigureAwait(false).GetAwaiter().GetResult();
             if (isSuccess2)
             {
                 this.WAN_IP = parsedResult2.QueryResults[0];
@@ -393,7 +391,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
         /// </summary>
         private void LocalDev_4_DhcpIfIsWanMode(string sn)
         {
-            var (isSuccess, parsedResult, e) = this.deviceManager.TrySendSocketJsonATCmdParse(sn, ATCmdIndex.Get("get_wandhcp", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.FenrinixJson).ConfigureAwait(false).GetAwaiter().GetResult();
+            var (isSuccess, parsedResult, e) = this.deviceManager.TrySendSocketJsonATCmdParse(sn, ATCmdIndex.Get("get_wandhcp", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query).ConfigureAwait(false).GetAwaiter().GetResult();
             if (isSuccess)
             {
                 // Same rule as the cloud path: the value must parse as an integer, and only 0 or 1
@@ -401,12 +399,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
                 int isEnabled = int.Parse(parsedResult.QueryResults[0]);
                 if (isEnabled == 0)
                 {
-                    this.WAN_DHCP = Application.Current.FindResourceSafe("Btn_Disable");
+                    this.WAN_DHCP = Application.Current.FindResourceSafe<string>("Btn_Disable");
                     this.LocalDev_5_4wannsif0(sn);
                 }
                 else if (isEnabled == 1)
                 {
-                    this.WAN_DHCP = Application.Current.FindResourceSafe("Btn_Enable");
+                    this.WAN_DHCP = Application.Current.FindResourceSafe<string>("Btn_Enable");
                     this.LocalDev_6_4wanndif1(sn);
                 }
             }
@@ -420,7 +418,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
         /// </summary>
         private void LocalDev_6_4wanndif1(string sn)
         {
-            var (isSuccess1, parsedResult1, e1) = this.deviceManager.TrySendSocketJsonATCmdParse(sn, ATCmdIndex.Get("get_wannd", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.FenrinixJson).ConfigureAwait(false).GetAwaiter().GetResult();
+            var (isSuccess1, parsedResult1, e1) = this.deviceManager.TrySendSocketJsonATCmdParse(sn, ATCmdIndex.Get("get_wannd", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query).ConfigureAwait(false).GetAwaiter().GetResult();
             if (isSuccess1)
             {
                 this.WAN_IP = parsedResult1.QueryResults[0];
@@ -437,7 +435,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
         /// </summary>
         private void LocalDev_5_4wannsif0(string sn)
         {
-            var (isSuccess2, parsedResult2, e2) = this.deviceManager.TrySendSocketJsonATCmdParse(sn, ATCmdIndex.Get("get_wanns", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.FenrinixJson).ConfigureAwait(false).GetAwaiter().GetResult();
+            var (isSuccess2, parsedResult2, e2) = this.deviceManager.TrySendSocketJsonATCmdParse(sn, ATCmdIndex.Get("get_wanns", "plcnet510").ToCmd(), TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query).ConfigureAwait(false).GetAwaiter().GetResult();
             if (isSuccess2)
             {
                 this.WAN_IP = parsedResult2.QueryResults[0];

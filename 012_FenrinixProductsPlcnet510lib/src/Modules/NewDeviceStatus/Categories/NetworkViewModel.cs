@@ -199,7 +199,7 @@ internal class NetworkViewModel : BaseViewModel, ICategoryViewModel
 				{
 					LoadPanel(noClean, _sn, devType, tag, isOnline);
 					return Task.CompletedTask;
-				}, errorMessage: ex =>
+				}, otherException: ex =>
 				{
 					// Turns AT matching failures into localized messages. The type-mismatch
 					// message also shows the raw reply with trailing CR/LF removed; any other
@@ -215,10 +215,10 @@ internal class NetworkViewModel : BaseViewModel, ICategoryViewModel
 							_ex.ATCommandResult.Raw.Trim('\r', '\n')),
 						_ => ex.Message
 					};
-				}, errorCallback: (ex, errorMessage) =>
+				}, exception: (ex, errorMessage) =>
 				{
 					logger.Error("Send AT command failed!" + errorMessage, ex, nameof(NetworkViewModel));
-				}, showErrorDialog: showError, showProgressDialog: showProgress).ConfigureAwait(false)
+				}, showError: showError, showProgress: showProgress).ConfigureAwait(false)
 				.GetAwaiter().GetResult();
 	}
 
@@ -260,14 +260,14 @@ internal class NetworkViewModel : BaseViewModel, ICategoryViewModel
 			return;
 		}
 
-		if (devType == DevTreeNodeType.Dev)
+		if (devType == DevTreeNodeType.Device)
 		{
 			// The cast relies on devType matching the tag's actual type; a mismatch throws
 			// InvalidCastException.
 			var _tag = (Dev)tag;
 			LoadCloudDevInfo(_tag.OnlineStatus == 1, _sn, _tag.Mac);
 		}
-		else if (devType == DevTreeNodeType.EquipmentInfo)
+		else if (devType == DevTreeNodeType.LocalDevice)
 		{
 			var _tag = (DiscoveredDevice)tag;
 			LoadLocalDevInfo(_tag.Ver, _sn, _tag.MAC);
@@ -438,18 +438,18 @@ internal class NetworkViewModel : BaseViewModel, ICategoryViewModel
 
 			await Application.Current.ShowProgressDialogTask(async () =>
 				{
-					if (devType == DevTreeNodeType.Dev)
+					if (devType == DevTreeNodeType.Device)
 					{
 						var _tag = (Dev)tag;
 						// "c" selects the Fenrinix cloud and "p" the private cloud; see PingCloud.
 						await PingCloud(obj.ToString());
 					}
-					else if (devType == DevTreeNodeType.EquipmentInfo)
+					else if (devType == DevTreeNodeType.LocalDevice)
 					{
 						var _tag = (DiscoveredDevice)tag;
 						await PingLocal(obj.ToString());
 					}
-				}, errorMessage: ex =>
+				}, otherException: ex =>
 				{
 					return ex switch
 					{
@@ -462,10 +462,10 @@ internal class NetworkViewModel : BaseViewModel, ICategoryViewModel
 							_ex.ATCommandResult.Raw.Trim('\r', '\n')),
 						_ => ex.Message
 					};
-				}, errorCallback: (ex, errorMessage) =>
+				}, exception: (ex, errorMessage) =>
 				{
 					logger.Error("Send AT command failed!" + errorMessage, ex, nameof(NetworkViewModel));
-				}, showErrorDialog: true, showProgressDialog: true);
+				}, showError: true, showProgress: true);
 		}
 	}
 

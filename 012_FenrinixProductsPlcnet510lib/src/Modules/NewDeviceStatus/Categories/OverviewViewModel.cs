@@ -100,12 +100,12 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out var e, out var _sn, out var devType, out var tag, out var isOnline))
             {
                 // LoadPanel runs synchronously inside the task body, which returns an already
-                // completed task. delay_ms is passed through to the progress dialog as 1000.
+                // completed task. minExecTime is passed through to the progress dialog as 1000.
                 Application.Current.ShowProgressDialogTask(() =>
                 {
                     LoadPanel(noClean, _sn, devType, tag, isOnline);
                     return Task.CompletedTask;
-                }, showError: showError, showProgress: showProgress, delay_ms: 1000).ConfigureAwait(false).GetAwaiter().GetResult();
+                }, showError: showError, showProgress: showProgress, minExecTime: 1000).ConfigureAwait(false).GetAwaiter().GetResult();
             }
         }
 
@@ -146,7 +146,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             // so the device is still queried live.
             bool offline = isOnline.HasValue && !isOnline.Value;
 
-            if (devType == DevTreeNodeType.Network)
+            if (devType == DevTreeNodeType.Device)
             {
                 var dev = (Dev)tag;
                 // The offline-mode loader always runs first so the panel shows what the device
@@ -161,7 +161,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
                     LoadCloudDevInfo(_sn, dev.Mac);
                 }
             }
-            else if (devType == DevTreeNodeType.Local)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var dev = (DiscoveredDevice)tag;
                 LoadLocalDevInfoOfflineMode(dev.Ver, _sn, dev.MAC);
@@ -210,7 +210,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
 
             // MatchResult is given a localized "not found" message naming the command; every later
             // line reads index 0 directly, so at least one query result is expected.
-            ATCommandResult ret_ver = returnAll.MatchResult(getVerCmd, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ver"), api: "get ver");
+            ATCommandResult ret_ver = returnAll.MatchResult(getVerCmd, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ver"), parseError: "get ver");
             Ver = ret_ver.QueryResults[0];
 
             ATCommandResult ret_gettime = returnAll.MatchResult(getTimeCmd, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "gettime"), "get gettime");

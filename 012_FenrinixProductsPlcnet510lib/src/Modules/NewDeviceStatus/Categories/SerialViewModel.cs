@@ -129,14 +129,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             if (isOnline != null && !isOnline.Value)
             {
             }
-            else if (devType == DevTreeNodeType.Cloud)
+            else if (devType == DevTreeNodeType.Device)
             {
                 // tag must be a Dev for cloud nodes and a DiscoveredDevice for local ones, or the
                 // cast throws.
                 var dev = (Dev)tag;
                 LoadCloudDevInfo(dev.OnlineStatus == 1, _sn, dev.Mac);
             }
-            else if (devType == DevTreeNodeType.Local)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var disDev = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(disDev.Ver, _sn, disDev.MAC);
@@ -199,7 +199,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             var cmd5 = ATCmdIndex.Get("get_uartft2", "plcnet510").ToCmd();
             var cmd6 = ATCmdIndex.Get("get_passthrough", "plcnet510").ToCmd();
 
-            var result = deviceManager.SendCloudA_ATCmds(sn, cmds: new[] { cmd1, cmd2, cmd3, cmd4, cmd5, cmd6 }).ConfigureAwait(false).GetAwaiter().GetResult();
+            var result = deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, cmds: new[] { cmd1, cmd2, cmd3, cmd4, cmd5, cmd6 }).ConfigureAwait(false).GetAwaiter().GetResult();
             var getUart1hmiResult = result.MatchResult(cmd1, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart1hmi"), "get uart1hmi");
             // The role code is 0 for PLC and 1 for HMI; any other value leaves the previous text,
             // and a non-numeric reply throws FormatException.
@@ -255,7 +255,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus.Categories
             var cmd5 = ATCmdIndex.Get("get_uartft2", "plcnet510").ToCmd();
             var cmd6 = ATCmdIndex.Get("get_passthrough", "plcnet510").ToCmd();
 
-            var result = deviceManager.SendSocketJsonATCmds(sn, cmds: new[] { cmd1, cmd2, cmd3, cmd4, cmd5, cmd6 }).ConfigureAwait(false).GetAwaiter().GetResult();
+            var result = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, cmds: new[] { cmd1, cmd2, cmd3, cmd4, cmd5, cmd6 }).ConfigureAwait(false).GetAwaiter().GetResult();
             var getUart1hmiResult = result.MatchResult(cmd1, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart1hmi"), "get uart1hmi");
             int h1 = int.Parse(getUart1hmiResult.QueryResults[0]);
             if (h1 == 0)
