@@ -31,12 +31,12 @@ namespace Fenrinix.Products.Plcnet310lib.Internals
         {
             // Trailing and leading CR and LF are trimmed so the raw reply sits on one line inside
             // the message.
-            return string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Result_Type_Invalid"), rtmEx.Cmd, rtmEx.ATCommandResult.Raw.Trim(new char[] { '\r', '\n' }));
+            return string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Result_Type_Invalid"), rtmEx.Cmd, rtmEx.ATCommandResult.Raw.Trim(new char[] { '\r', '\n' }));
         }
 
         private static string GetAtResultNotMatchedExceptionFriendlyError(AtResultNotMatchedException rnmEx)
         {
-            return string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error"), rnmEx.Cmd);
+            return string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Result_Match_Error"), rnmEx.Cmd);
         }
 
         /// <summary>
@@ -47,11 +47,11 @@ namespace Fenrinix.Products.Plcnet310lib.Internals
         {
             if (state == 0)
             {
-                return Application.Current.FindResourceSafe("MSG_AT_Read_ERROR");
+                return Application.Current.FindResourceSafe<string>("MSG_AT_Read_ERROR");
             }
             else if (state == 1)
             {
-                return Application.Current.FindResourceSafe("MSG_AT_Write_ERROR");
+                return Application.Current.FindResourceSafe<string>("MSG_AT_Write_ERROR");
             }
             else
             {

@@ -6,9 +6,7 @@ using System.Windows.Controls;
 using Prism.Events;
 using CyroTo.Configurations;
 using CyroTo.MEF.Abstractions.Modules;
-using CyroTo.UI.Wpf.Commons;
 using CyroTo.UI.Wpf.Controls;
-using CyroTo.UI.Wpf.Messages;
 namespace Fenrinix.Products.Plcnet310lib.Modules.DeviceTransmission
 {
     /// <summary>
@@ -84,7 +82,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.DeviceTransmission
         }
     }
 
-    [Module(Id = 5, Sort = 4, Name = "Main_Tab_Header_Transmission", ViewType = typeof(DeviceTransmissionPanel), ViewModelType = typeof(DeviceTransmissionPanelViewModel), Mode = ModuleMode.Singleton)]
+    [Module(Id = 5, Sort = 4, Name = "Main_Tab_Header_Transmission", ViewType = typeof(DeviceTransmissionPanel), ViewModelType = typeof(DeviceTransmissionPanelViewModel), Mode = ModuleMode.Online)]
     [ModuleMetadata("Icon_Res", "Main_Tab_Header_Transmission_Icon")]
     public class DeviceTransmissionPanelDefinition : ModuleDefinition
     {

@@ -4,10 +4,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using AsyncAwaitBestPractices.MVVM;
-using Prism.Ioc;
 using Fenrinix.Products.Plcnet310lib.Internals;
 using Fenrinix.Products.Plcnet310lib.Modules.Categories;
-using Fenrinix.Products.Plcnet310lib.Services;
 using CyroTo.Abstractions;
 using CyroTo.Exceptions;
 using CyroTo.Models;
@@ -99,13 +97,13 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
             if (isOnline != null && isOnline == false)
                 return;
 
-            if (devType == DevTreeNodeType.Cloud)
+            if (devType == DevTreeNodeType.Device)
             {
                 var sel = (Dev)tag;
                 LoadCloudDevInfo(_sn, sel.Mac);
 
             }
-            else if (devType == DevTreeNodeType.Local)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var sel = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(sel.Ver, _sn, sel.MAC);
@@ -147,7 +145,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
                 // Only an explicit false blocks the write; a null online state still proceeds.
                 if (isOnline == false)
                 {
-                    _ = Application.Current.ShowMainWindowsMessageBox((string)Application.Current.FindResourceSafe("Msg_Device_Must_Online"), "",
+                    Application.Current.ShowMainWindowsMessageBox((string)Application.Current.FindResourceSafe("Msg_Device_Must_Online"), "",
                         MessageBoxButton.OK, MessageBoxImage.Asterisk);
                     return;
                 }
@@ -157,21 +155,21 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
                     // through the dialog's error handler instead of escaping Write.
                     Verify();
 
-                    if (devType == DevTreeNodeType.Cloud)
+                    if (devType == DevTreeNodeType.Device)
                     {
 
                         var sel = (Dev)tag;
                         await WriteCloudDevInfo(_sn, sel.Mac).ConfigureAwait(false);
 
                     }
-                    else if (devType == DevTreeNodeType.Local)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var sel = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, sel.MAC).ConfigureAwait(false);
                     }
 
                 }, null,
-                                        ex => ex.GetFriendlyError(), (ex, errorMessage) => logger.Error("Send AT command failed!" + errorMessage, ex, nameof(LanViewModel)),
+                                        ex => ExceptionsHelper.GetFriendlyError(ex, 1), (ex, errorMessage) => logger.Error("Send AT command failed!" + errorMessage, ex, nameof(LanViewModel)),
                                         true, true).ConfigureAwait(false);
             }
         }
@@ -302,23 +300,23 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
                 {
                     // Values are assigned to backing fields, bypassing SetProperty, so the panel
                     // shows no change notification for imported values.
-                    dict.GetValueFromSetting("Lan_lAN_IP", v => { lAN_IP = v; });
-                    dict.GetValueFromSetting("Lan_lAN_Mask", v => { lAN_Mask = v; });
-                    dict.GetValueFromSetting("Lan_dns1", v => { dns1 = v; });
-                    dict.GetValueFromSetting("Lan_dns2", v => { dns2 = v; });
+                    dict.GetValueFromSetting<string>("Lan_lAN_IP", v => { lAN_IP = v; });
+                    dict.GetValueFromSetting<string>("Lan_lAN_Mask", v => { lAN_Mask = v; });
+                    dict.GetValueFromSetting<string>("Lan_dns1", v => { dns1 = v; });
+                    dict.GetValueFromSetting<string>("Lan_dns2", v => { dns2 = v; });
                     // A key absent from the dictionary leaves the current field value in place,
                     // which is then validated and written along with the rest.
-                    dict.GetValueFromSetting("Lan_lAN_DHCP", v => { lAN_DHCP = v; });
+                    dict.GetValueFromSetting<int>("Lan_lAN_DHCP", v => { lAN_DHCP = v; });
                     Verify();
 
-                    if (devType == DevTreeNodeType.Cloud)
+                    if (devType == DevTreeNodeType.Device)
                     {
 
                         var sel = (Dev)tag;
                         await WriteCloudDevInfo(_sn, sel.Mac).ConfigureAwait(false);
 
                     }
-                    else if (devType == DevTreeNodeType.Local)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var sel = (DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, sel.MAC).ConfigureAwait(false);

@@ -2,7 +2,6 @@ using Prism.Events;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using CyroTo.Common;
 using CyroTo.Configurations;
 using CyroTo.UI.Wpf.Controls;
 

@@ -4,8 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CyroTo.Configurations;
 using CyroTo.UI.Wpf.Controls;
-using CyroTo.UI.Wpf.Models;
-using CyroTo.UI.Wpf.Themes;
 
 namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
 {

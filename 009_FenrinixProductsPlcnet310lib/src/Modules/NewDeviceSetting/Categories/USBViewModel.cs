@@ -174,13 +174,13 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
             if (isOnline.HasValue == true && isOnline.Value == false)
                 return;
 
-            if (devType == Mvvm.Models.DevTreeNodeType.CLOUD)
+            if (devType == Mvvm.Models.DevTreeNodeType.Device)
             {
                 var cloudDev = (Dev)tag;
 
                 this.LoadCloudDevInfo(_sn, cloudDev.Mac);
             }
-            else if (devType == Mvvm.Models.DevTreeNodeType.LOCAL)
+            else if (devType == Mvvm.Models.DevTreeNodeType.LocalDevice)
             {
                 var _dev = (DiscoveredDevice)tag;
 
@@ -284,7 +284,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
                 {
                     this.Verify();
 
-                    if (devType == Mvvm.Models.DevTreeNodeType.CLOUD)
+                    if (devType == Mvvm.Models.DevTreeNodeType.Device)
                     {
                         var cloudDev = (Dev)tag;
 
@@ -294,7 +294,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
                         await Threads.Task.Delay(3000);
                         await this.LoadCloudDevInfoAsync(_sn, cloudDev.Mac);
                     }
-                    else if (devType == Mvvm.Models.DevTreeNodeType.LOCAL)
+                    else if (devType == Mvvm.Models.DevTreeNodeType.LocalDevice)
                     {
                         var _dev = (DiscoveredDevice)tag;
 
@@ -335,7 +335,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
                 {
                     this.Verify();
 
-                    if (devType == Mvvm.Models.DevTreeNodeType.CLOUD)
+                    if (devType == Mvvm.Models.DevTreeNodeType.Device)
                     {
                         var cloudDev = (Dev)tag;
 
@@ -343,7 +343,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
                         await Threads.Task.Delay(3000);
                         await this.LoadCloudDevInfoAsync(_sn, cloudDev.Mac);
                     }
-                    else if (devType == Mvvm.Models.DevTreeNodeType.LOCAL)
+                    else if (devType == Mvvm.Models.DevTreeNodeType.LocalDevice)
                     {
                         var _dev = (DiscoveredDevice)tag;
 

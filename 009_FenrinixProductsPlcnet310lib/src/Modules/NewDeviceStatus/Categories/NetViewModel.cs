@@ -7,8 +7,6 @@ using CyroTo.Configurations;
 using CyroTo.Models;
 using CyroTo.Models.APIResult;
 using CyroTo.Models.ATCommands;
-using CyroTo.UI.Converters;
-using CyroTo.UI.Enums;
 using CyroTo.UI.Events;
 using CyroTo.UI.Wpf.Mvvm;
 using CyroTo.UI.Wpf.Mvvm.Models;
@@ -181,12 +179,12 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
 
             // tag must match the node type, a Dev for cloud nodes and a DiscoveredDevice for local
             // ones, or the cast throws.
-            if (devType is DevTreeNodeType.CloudDev)
+            if (devType is DevTreeNodeType.Device)
             {
                 Dev dev = (Dev)tag;
                 LoadCloudDevInfo(dev.OnlineStatus == 1, _sn, dev.Mac);
             }
-            else if (devType is DevTreeNodeType.LocalDev)
+            else if (devType is DevTreeNodeType.LocalDevice)
             {
                 DiscoveredDevice dev = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(dev.Ver, _sn, dev.MAC);
@@ -259,7 +257,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
                 string dhcpen_wan = ATCmdIndex.Get("get_wandhcp", "plcnet310").ToCmd();
                 var taskdhcpen = deviceManager.TrySendCloudATCmdParse(sn, dhcpen_wan, TimeSpan.FromSeconds(5),
                                         encoding: encoding);
-                var resultdhcpen = taskdhcpen.ConfigureAwait(false).GetAwaiter().GetResult();
+                (bool Success, ATCommandResult Result, Exception ex) resultdhcpen = taskdhcpen.ConfigureAwait(false).GetAwaiter().GetResult();
                 if (resultdhcpen.Success)
                 {
                     // int.Parse throws on a non-numeric reply; values other than 0 or 1 leave the
@@ -288,7 +286,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
 
                     var task_params_get_wandhcp_wan = deviceManager.TrySendCloudATCmdParse(sn, params_get_wandhcp_wan, TimeSpan.FromSeconds(5),
                                           encoding: encoding);
-                    var result_params_get_wandhcp_wan = task_params_get_wandhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
+                    (bool Success, ATCommandResult Result, Exception ex) result_params_get_wandhcp_wan = task_params_get_wandhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
                     if (result_params_get_wandhcp_wan.Success)
                     {
                         WAN_IP = result_params_get_wandhcp_wan.Result.QueryResults[0];
@@ -306,7 +304,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
 
                     var task_params_get_wanndhcp_wan = deviceManager.TrySendCloudATCmdParse(sn, params_get_wanndhcp_wan, TimeSpan.FromSeconds(5),
                                           encoding: encoding);
-                    var result_params_get_wanndhcp_wan = task_params_get_wanndhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
+                    (bool Success, ATCommandResult Result, Exception ex) result_params_get_wanndhcp_wan = task_params_get_wanndhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
                     if (result_params_get_wanndhcp_wan.Success)
                     {
                         WAN_IP = result_params_get_wanndhcp_wan.Result.QueryResults[0];
@@ -363,7 +361,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
                 string dhcpen_wan = ATCmdIndex.Get("get_wandhcp", "plcnet310").ToCmd();
                 var taskdhcpen = deviceManager.TrySendSocketJsonATCmdParse(sn, dhcpen_wan, TimeSpan.FromSeconds(5),
                                         encoding: encoding);
-                var resultdhcpen = taskdhcpen.ConfigureAwait(false).GetAwaiter().GetResult();
+                (bool Success, ATCommandResult Result, Exception ex) resultdhcpen = taskdhcpen.ConfigureAwait(false).GetAwaiter().GetResult();
                 if (resultdhcpen.Success)
                 {
                     int dhcpwan_enable = int.Parse(resultdhcpen.Result.QueryResults[0]);
@@ -390,7 +388,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
 
                     var task_params_get_wandhcp_wan = deviceManager.TrySendSocketJsonATCmdParse(sn, params_get_wandhcp_wan, TimeSpan.FromSeconds(5),
                                           encoding: encoding);
-                    var result_params_get_wandhcp_wan = task_params_get_wandhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
+                    (bool Success, ATCommandResult Result, Exception ex) result_params_get_wandhcp_wan = task_params_get_wandhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
                     if (result_params_get_wandhcp_wan.Success)
                     {
                         WAN_IP = result_params_get_wandhcp_wan.Result.QueryResults[0];
@@ -408,7 +406,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
 
                     var task_params_get_wanndhcp_wan = deviceManager.TrySendSocketJsonATCmdParse(sn, params_get_wanndhcp_wan, TimeSpan.FromSeconds(5),
                                           encoding: encoding);
-                    var result_params_get_wanndhcp_wan = task_params_get_wanndhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
+                    (bool Success, ATCommandResult Result, Exception ex) result_params_get_wanndhcp_wan = task_params_get_wanndhcp_wan.ConfigureAwait(false).GetAwaiter().GetResult();
                     if (result_params_get_wanndhcp_wan.Success)
                     {
                         WAN_IP = result_params_get_wanndhcp_wan.Result.QueryResults[0];

@@ -7,7 +7,7 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories;
 /// Registers the network tab of the device status module; SORT 1 sets its position and
 /// RESOURCES_KEY names the header text resource.
 /// </summary>
-[Category(typeof(NetworkPanel), typeof(NetworkViewModel))]
+[Category(typeof(NetworkPanel), typeof(NetViewModel))]
 [CategoryMetadata("ID", @"{D7598B3E-A437-4015-9530-A47778D7C2B5}")]
 [CategoryMetadata("SORT", 1)]
 [CategoryMetadata("NAME", @"Network")]

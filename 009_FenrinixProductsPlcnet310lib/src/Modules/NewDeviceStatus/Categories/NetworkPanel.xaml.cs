@@ -6,8 +6,6 @@ using CyroTo.Models;
 using CyroTo.Models.APIResult;
 using CyroTo.UI.Events;
 using CyroTo.UI.Wpf.Controls;
-using CyroTo.UI.Wpf.Mvvm.Events;
-using EventDeviceConnectExtendNotify = CyroTo.UI.Wpf.Mvvm.Events.EventDeviceConnectExtendNotify;
 
 namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
 {

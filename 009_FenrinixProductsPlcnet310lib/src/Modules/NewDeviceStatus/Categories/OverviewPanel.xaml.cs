@@ -1,11 +1,9 @@
 using Prism.Events;
 using CyroTo.Configurations;
 using CyroTo.UI.Wpf.Controls;
-using Fenrinix.Products.Plcnet310lib.Modules.Profile;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Fenrinix.Products.Plcnet310lib.Utilities;
 
 namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceStatus.Categories
 {
