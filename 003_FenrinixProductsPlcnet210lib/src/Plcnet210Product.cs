@@ -14,22 +14,15 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using CyroTo;
 using CyroTo.Abstractions;
-using CyroTo.Common;
-using CyroTo.Common.Extensions;
 using CyroTo.Configurations;
 using CyroTo.MEF.Abstractions;
 using CyroTo.Models.ATCommands;
 using CyroTo.UI;
-using CyroTo.UI.PlcCoding.Models;
-using CyroTo.UI.PlcCoding.Utils;
-using CyroTo.UI.PlcCoding.Utils.Converters;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Abstractions;
 using CyroTo.UI.Wpf.Controls;
 using CyroTo.UI.Wpf.Controls.Dialogs;
 using CyroTo.UI.Wpf.Domain;
-using CyroTo.UI.Wpf.Events;
-using CyroTo.UI.Wpf.Events.Arguments;
 using CyroTo.UI.Wpf.Mvvm;
 using CyroTo.UI.Wpf.Mvvm.Models;
 using CyroTo.UI.Wpf.Mvvm.ViewModels;
@@ -68,7 +61,7 @@ namespace Fenrinix.Products.Plcnet210lib
             ).ToDictionary(attr => attr.attr.Id);
         }
 
-        public IDictionary<int, (CyroTo.MEF.Abstractions.Modules.ModuleAttribute attr, Dictionary<string, object> metas)> GetModules()
+        public IDictionary<int, (CyroTo.MEF.Abstractions.Modules.ModuleAttribute attr, Dictionary<string, object> meta)> GetModules()
         {
             return modules;
         }
@@ -82,8 +75,8 @@ namespace Fenrinix.Products.Plcnet210lib
 
             foreach (var category in categoryIndex.GetCategories())
             {
-                _ = containerBuilder.RegisterType(category.attr.ViewType);
-                _ = containerBuilder.RegisterType(category.attr.ViewModelType);
+                _ = containerBuilder.RegisterType(category.Attribute.ViewType);
+                _ = containerBuilder.RegisterType(category.Attribute.ViewModelType);
             }
         }
 
@@ -125,12 +118,12 @@ namespace Fenrinix.Products.Plcnet210lib
 
             await Application.Current.ShowProgressDialogTask(async () =>
             {
-                if (devType == DevTreeNodeType.CloudNode)
+                if (devType == DevTreeNodeType.Device)
                 {
                     _ = await deviceManager
                         .SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), Encoding.UTF8);
                 }
-                else if (devType == DevTreeNodeType.SocketNode)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     _ = await deviceManager
                         .SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), Encoding.UTF8);

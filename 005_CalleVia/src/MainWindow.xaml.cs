@@ -17,6 +17,7 @@ using CyroTo.UI;
 using CyroTo.UI.Events;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Abstractions;
+using CyroTo.UI.Wpf.Mvvm;
 using CyroTo.UI.Wpf.Mvvm.ViewModels;
 using CalleVia.Controls;
 using CalleVia.Controls.Tests;

@@ -11,7 +11,6 @@ using Autofac;
 using CyroTo;
 using CyroTo.Abstractions;
 using CyroTo.Configurations;
-using CyroTo.Configurations.Abstractions;
 using CyroTo.DependencyInjection;
 using CalleVia.Configurations;
 using CalleVia.ViewModels;
@@ -24,7 +23,7 @@ using System.Security.Principal;
 using CyroTo.DevicesIO.DependencyInjection;
 using CyroTo.MEF.Abstractions;
 using CyroTo.MEF.Abstractions.Modules;
-using CyroTo.VirtualPort.Utils;
+using CyroTo.VirtualPort;
 
 namespace CalleVia
 {
@@ -267,6 +266,7 @@ namespace CalleVia
             // from the built container.
             globalHelper.AutofacContainerHost.Resolve<ConfigHelper>().AddJsonFileConfig<CustomConfig>("custom", $"custom.json", true);
             globalHelper.AutofacContainerHost.Resolve<ConfigHelper>().AddJsonFileConfig<ThirdCloudConfig>("3rdcloud", $"3rdcloud.json", true);
+            globalHelper.AutofacContainerHost.Resolve<ConfigHelper>().AddJsonFileConfig<LoginConfig>("login", $"login.json", true);
 
             globalHelper.AutofacContainerHost.Logger.Information("AutofacContainerHost load app logger");
             logger = globalHelper.AutofacContainerHost.Resolve<ISimpleLogger>();

@@ -32,13 +32,13 @@ namespace Fenrinix.Products.Plcnet210lib.Internals
         static string GetAtResultTypeMatchExceptionFriendlyError(AtResultTypeMatchException rtmEx)
         {
             // The raw reply is trimmed of CR and LF so the message does not carry the line ends.
-            return string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Result_Type_Invalid"),
+            return string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Result_Type_Invalid"),
                 rtmEx.Cmd, rtmEx.ATCommandResult.Raw.Trim('\r', '\n'));
         }
 
         static string GetAtResultNotMatchedExceptionFriendlyError(AtResultNotMatchedException rnmEx)
         {
-            return string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error"), rnmEx.Cmd);
+            return string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error"), rnmEx.Cmd);
             
         }
 
@@ -48,11 +48,11 @@ namespace Fenrinix.Products.Plcnet210lib.Internals
             // known.
             if (state == 0)
             {
-                return Application.Current.FindResourceSafe("MSG_AT_Read_ERROR");
+                return (string)Application.Current.FindResourceSafe("MSG_AT_Read_ERROR");
             }
             else if (state == 1)
             {
-                return Application.Current.FindResourceSafe("MSG_AT_Write_ERROR");
+                return (string)Application.Current.FindResourceSafe("MSG_AT_Write_ERROR");
             }
             return fenrinixATErrorException.Message;
         }

@@ -115,12 +115,12 @@ namespace CalleVia.Controls
                         Application.Current.Invoke(() =>
                         {
                             btn_Check.IsEnabled = true;
-                            txt_CheckedStatus.Text = result.note;
+                            txt_CheckedStatus.Text = result.version;
                         });
 
                         // Installs only after the user confirms. Declining leaves state 2, so the
                         // user can check again.
-                        if (Application.Current.ShowWindowsConfirm(this, string.Format((string)Application.Current.FindResourceSafe("Main_Update_Confirm"), result.note), "") == MessageBoxResult.OK)
+                        if (Application.Current.ShowWindowsConfirm(this, string.Format((string)Application.Current.FindResourceSafe("Main_Update_Confirm"), result.version), "") == MessageBoxResult.OK)
                         {
                             // Upgrading is refused while the main form cannot close. The state
                             // stays 2.
@@ -152,7 +152,7 @@ namespace CalleVia.Controls
                         Application.Current.Invoke(() =>
                         {
                             btn_Check.IsEnabled = true;
-                            txt_CheckedStatus.Text = result.note;
+                            txt_CheckedStatus.Text = result.version;
                         });
 
                         if (!GlobalHelper.Default.CanMainFormClose())

@@ -8,7 +8,7 @@ namespace CalleVia.Internals
 {
     internal static class ExceptionsHelper
     {
-        public static string GetFriendlyError(Exception exception)
+        public static string GetFriendlyError(this Exception exception)
         {
             switch (exception)
             {

@@ -8,7 +8,6 @@ using CyroTo;
 using CyroTo.Abstractions;
 using CyroTo.CloudAPIs;
 using CyroTo.Models.APIResult;
-using CyroTo.Settings;
 using CyroTo.UI;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Domain;

@@ -70,7 +70,7 @@ namespace CalleVia.ViewModels
             // sent.
             if (manager.CheckSnState(sn))
             {
-                Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe("Main_Can_Not_Reboot_Because_Transmission"));
+                Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe<string>("Main_Can_Not_Reboot_Because_Transmission"));
               
                 return;
             }
@@ -83,7 +83,7 @@ namespace CalleVia.ViewModels
             {
                 return;
             }
-            (string SN, DevTreeNodeType PNodeType) parameter = (sn, DevTreeNodeType.DEV);
+            (string SN, DevTreeNodeType PNodeType) parameter = (sn, DevTreeNodeType.Device);
             string fullName = GlobalHelper.Default.GetCurrentPlugin();
            
             // Command code 101 goes to the plugin currently selected, looked up by its full name.
@@ -116,11 +116,11 @@ namespace CalleVia.ViewModels
                 // The main window's DataContext is read on the UI thread and must implement
                 // IExportable, or the cast throws.
                 var dict = await ((IExportable)Application.Current.Invoke(() => Application.Current.MainWindow.DataContext)).Export();
-                if (devType == DevTreeNodeType.DEV)
+                if (devType == DevTreeNodeType.Device)
                 {
                     dict.Add("version", GlobalHelper.Default.GetCurrentPlugin() + "@" + ((CyroTo.Models.APIResult.Dev)tag).DeviceStatus.Version);
                 }
-                else if (devType == DevTreeNodeType.SUBDEV)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     dict.Add("version", GlobalHelper.Default.GetCurrentPlugin() + "@" + ((DiscoveredDevice)tag).Ver);
                 }
@@ -163,10 +163,10 @@ namespace CalleVia.ViewModels
                 // "version" entry throws here.
                 string[] ver1 = ((string)jobject["version"]).Split('@');
                 // A plugin mismatch always rejects the file, and a firmware mismatch rejects it
-                // for DEV and SUBDEV; other node types skip the firmware check.
+                // for Device and LocalDevice; other node types skip the firmware check.
                 if (GlobalHelper.Default.GetCurrentPlugin() == ver1[0])
                 {
-                    if (devType == DevTreeNodeType.DEV)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         if (((CyroTo.Models.APIResult.Dev)tag).DeviceStatus.Version != ver1[1])
                         {
@@ -175,7 +175,7 @@ namespace CalleVia.ViewModels
                             throw new Exception(Application.Current.FindResourceSafe<string>("Setting_File_Not_Match"));
                         }
                     }
-                    else if (devType == DevTreeNodeType.SUBDEV)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         if (((DiscoveredDevice)tag).Ver != ver1[1])
                         {

@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 
-using CyroTo.Common;
 using CyroTo.Models;
 using CyroTo.Models.APIResult;
 using CyroTo.UI;
@@ -27,12 +26,10 @@ public class DeviceBaseTreeNode : BaseTreeNode
         this.owner = owner ?? throw new ArgumentNullException(nameof(owner));
     }
 
-    public DevTreeNodeType NodeType { get; set; }
-
     /// <summary>
-    /// Every node type other than Folder is treated as a leaf.
+    /// Every node type other than Group is treated as a leaf.
     /// </summary>
-    public override bool IsLeaf => NodeType != DevTreeNodeType.Folder;
+    public override bool IsLeaf => NodeType != DevTreeNodeType.Group;
 
     /// <summary>
     /// A grouping whose Key is the parent device's Devid; the matching item becomes the node and

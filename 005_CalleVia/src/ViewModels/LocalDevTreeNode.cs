@@ -95,7 +95,7 @@ namespace CalleVia.ViewModels
             }
 
             var sn = ((DiscoveredDevice)this.Tag).Sn;
-            var node = (sn, DevTreeNodeType.LocalDev);
+            var node = (sn, DevTreeNodeType.LocalDevice);
             var curPlugin = GlobalHelper.Default.GetCurrentPlugin();
             // Reboot is sent as fast-call code 101 to the current plugin, passing this node's
             // serial number and the local device type.
@@ -194,11 +194,11 @@ namespace CalleVia.ViewModels
                     // The main window's data context is taken as IExportable and asked for the
                     // settings; the cast throws if that view model does not implement it.
                     var par = await ((IExportable)Application.Current.Invoke(()=> Application.Current.MainWindow.DataContext)).Export();
-                    if (devType == DevTreeNodeType.CloudDev)
+                    if (devType == DevTreeNodeType.Device)
                     {
-                        par.Add("version", GlobalHelper.Default.GetCurrentPlugin() + '@' + ((APIResult.Dev)tag).DeviceStatus.Version);
+                        par.Add("version", GlobalHelper.Default.GetCurrentPlugin() + '@' + ((CyroTo.Models.APIResult.Dev)tag).DeviceStatus.Version);
                     }
-                    else if (devType == DevTreeNodeType.LocalDev) 
+                    else if (devType == DevTreeNodeType.LocalDevice) 
                     {
                         // For any device type other than cloud or local no "version" key is
                         // written, and importing such a file fails on the missing key.
@@ -259,14 +259,14 @@ namespace CalleVia.ViewModels
                     // the plugin name is compared.
                     if (curPluginName == paramsSettingsPluginName)
                     {
-                        if (devType == DevTreeNodeType.CloudDev)
+                        if (devType == DevTreeNodeType.Device)
                         {
-                            if (((APIResult.Dev)tag).DeviceStatus.Version != paramsSettingsVersion)
+                            if (((CyroTo.Models.APIResult.Dev)tag).DeviceStatus.Version != paramsSettingsVersion)
                             {
                                 throw new Exception(Application.Current.FindResourceSafe<string>("Setting_File_Not_Match"));
                             }
                         }
-                        else if (devType == DevTreeNodeType.LocalDev)
+                        else if (devType == DevTreeNodeType.LocalDevice)
                         {
                             if (((DiscoveredDevice)tag).Ver != paramsSettingsVersion)
                             {

@@ -105,7 +105,7 @@ namespace CalleVia.ViewModels
                     AutoLogin = autoLogin;
                     switch (loginType)
                     {
-                        case LoginType.CertLogin:
+                        case LoginType.EmailOrPhone:
                             if (certLoginEn)
                             {
                                 // CertIndex and CcIndex start at -1, so unless the view assigns
@@ -115,7 +115,7 @@ namespace CalleVia.ViewModels
                                 EmailPhone_Pwd = item2;
                             }
                             break;
-                        case LoginType.CcAccount:
+                        case LoginType.UserName:
                             if (ccLoginEn)
                             {
                                 SelectedTab1 = CcIndex;
@@ -138,7 +138,7 @@ namespace CalleVia.ViewModels
                     // 自动登录1：登录方式个数为：两种登录方式都存在
                     if (certLoginEn && ccLoginEn)
                     {
-                        if (loginType == LoginType.CertLogin || loginType == LoginType.CcAccount)
+                        if (loginType == LoginType.EmailOrPhone || loginType == LoginType.UserName)
                         {
                             // Login reads selectedTab1, which was set inside the Invoke above; it
                             // runs only after that Invoke returns.
@@ -148,14 +148,14 @@ namespace CalleVia.ViewModels
                     // 自动登录2：登录方式个数为：只开启一种登录方式
                     else if (certLoginEn)
                     {
-                        if (loginType == LoginType.CertLogin)
+                        if (loginType == LoginType.EmailOrPhone)
                         {
                             Login(null);
                         }
                     }
                     else if(ccLoginEn)
                     {
-                        if (loginType == LoginType.CcAccount)
+                        if (loginType == LoginType.UserName)
                         {
                             Login(null);
                         }
@@ -211,7 +211,7 @@ namespace CalleVia.ViewModels
                 {
                     if (selectedTab2 == 0)
                     {
-                        loginType = LoginType.CertLogin;
+                        loginType = LoginType.EmailOrPhone;
                         account = emailPhone;
                         key = EmailPhone_Pwd;
                     }
@@ -219,7 +219,7 @@ namespace CalleVia.ViewModels
                     {
                         // Only tab 0 (password) and tab 1 (SMS code) exist under the certificate
                         // tab; any other sub-tab returns silently.
-                        loginType = LoginType.VerificationCode;
+                        loginType = LoginType.Phone;
                         account = phone;
                         key = phone_Captchad;
                         // The SMS path gives its own captcha-specific message; the generic empty
@@ -233,7 +233,7 @@ namespace CalleVia.ViewModels
                 }
                 else if (selectedTab1 == CcIndex)
                 {
-                    loginType = LoginType.CcAccount;
+                    loginType = LoginType.UserName;
                     account = userName;
                     key = userName_Pwd;
                 }
@@ -256,7 +256,7 @@ namespace CalleVia.ViewModels
 
                     // Only password-based logins are saved; SMS codes are single-use, so a
                     // verification-code login is never remembered.
-                    if (loginType == LoginType.CertLogin || loginType == LoginType.CcAccount)
+                    if (loginType == LoginType.EmailOrPhone || loginType == LoginType.UserName)
                     {
                         // Reads the backing fields at the time the task runs, so the checkbox
                         // state after the delay decides whether credentials and the auto-login

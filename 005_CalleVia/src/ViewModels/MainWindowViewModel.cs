@@ -293,7 +293,7 @@ namespace CalleVia.ViewModels
                                 {
                                     NodeId = $"g_{p.Id}",
                                     Caption = p.ProjectName,
-                                    NodeType = DevTreeNodeType.Project,
+                                    NodeType = DevTreeNodeType.Group,
                                     CreateTime = time,
                                     Children = new ObservableCollection<BaseTreeNode>((devs_group_lp.TryGetValue(p.Id, out var g) ? g.Select(d => DeviceBaseTreeNode.CreateDeviceNode(this, d, time)).ToList() : new List<DevTreeNode>()))
                                 };
@@ -399,7 +399,7 @@ namespace CalleVia.ViewModels
                                 {
                                     NodeId = $"g_{devg.First().First().GroupId}",
                                     Caption = devg.First().First().GroupName,
-                                    NodeType = DevTreeNodeType.Project,
+                                    NodeType = DevTreeNodeType.Group,
                                     Children = new ObservableCollection<BaseTreeNode>(devg.Select(d => DeviceBaseTreeNode.CreateDeviceNode(this, d, 0)).ToList())
                                 };
                                 rGroup.Children.Add(gNode);
@@ -653,11 +653,11 @@ namespace CalleVia.ViewModels
                     var d = (Dev)model.Tag;
                     if (newValue is SubDevTreeNode)
                     {
-                        eb.WithRemote(model.NodeType, model.NodeId, d.Devid, d.Sn, d.Mac, d.DeviceStatus.Version, d.OnlineStatus, SubDevTreeNodeType.Sub);
+                        eb.WithRemote(model.NodeType, model.NodeId, d.Devid, d.Sn, d.Mac, d.DeviceStatus.Version, d.OnlineStatus, SubDevTreeNodeType.Virtual);
                     }
                     else 
                     {
-                        eb.WithRemote(model.NodeType, model.NodeId, d.Devid, d.Sn, d.Mac, d.DeviceStatus.Version, d.OnlineStatus, SubDevTreeNodeType.Dev);
+                        eb.WithRemote(model.NodeType, model.NodeId, d.Devid, d.Sn, d.Mac, d.DeviceStatus.Version, d.OnlineStatus, SubDevTreeNodeType.Physical);
                         eb.WithSubDev(d.VirtuaDevices);
                     }
                 }
@@ -709,14 +709,14 @@ namespace CalleVia.ViewModels
                                 var od = (Dev)((DeviceBaseTreeNode)oldvalue).Tag;
                                 foreach (var v in new string[] { od.Devid }.Concat(od.VirtuaDevices.Select(i => i.Devid)).Distinct())
                                 {
-                                    mqttManager.UnSubscribeTopic(v, MqttFunc.Post, MqttDirection.Up, mqttManager.AppTag).GetAwaiter().GetResult();
+                                    mqttManager.UnSubscribeTopic(v, MqttFunc.Heart, MqttDirection.Up, mqttManager.AppTag).GetAwaiter().GetResult();
                                 }
                             }
                             if (eb.IsOnline)
                             {
                                 foreach (var v in eb.Devids)
                                 {
-                                    mqttManager.SubscribeTopic(v, MqttFunc.Post, MqttDirection.Up, mqttManager.AppTag).GetAwaiter().GetResult();
+                                    mqttManager.SubscribeTopic(v, MqttFunc.Heart, MqttDirection.Up, mqttManager.AppTag).GetAwaiter().GetResult();
                                 }
                             }
                         }
@@ -762,7 +762,7 @@ namespace CalleVia.ViewModels
         {
             if (!string.IsNullOrEmpty(newVersionBadged))
             {
-                var r = Application.Current.ShowWindowsConfirm(Application.Current.FindResourceSafe("Main_Update_Confirm"));
+                var r = Application.Current.ShowWindowsConfirm(Application.Current.FindResourceSafe<string>("Main_Update_Confirm"));
                 if (r == MessageBoxResult.OK)
                 {
                     await updateManager.StartUpdate();
@@ -773,7 +773,7 @@ namespace CalleVia.ViewModels
         {
             switch (e.MqttConnectedStatus)
             {
-                case MqttConnectedStatus.Disconnected:
+                case MqttConnectedStatus.ConnectRepeat:
                     {
                         SetFooterStatus("MQTT reconnect...", 2);
                         break;
@@ -834,7 +834,7 @@ namespace CalleVia.ViewModels
                                 if(d != null) d.OnlineStatus = 0;
                             }
                             logger.Verbose($"MainWindowViewModel:DeviceStatusChanged before notice {e.Sn} {e.Status}", "DefaultVerbose");
-                            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe("Notice_DeviceStatus"), e.DeviceName, Application.Current.FindResourceSafe("Status_Panel_NetworkType_Offline"))));
+                            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe<string>("Notice_DeviceStatus"), e.DeviceName, Application.Current.FindResourceSafe("Status_Panel_NetworkType_Offline"))));
                             break;
                         }
                     case DeviceMqttMessageStatus.Online:
@@ -846,7 +846,7 @@ namespace CalleVia.ViewModels
                                 if (d != null) d.OnlineStatus = 1;
                             }
                             logger.Verbose($"MainWindowViewModel:DeviceStatusChanged before notice {e.Sn} {e.Status}", "DefaultVerbose");
-                            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe("Notice_DeviceStatus"), e.DeviceName, Application.Current.FindResourceSafe("Status_Panel_NetworkType_Online"))));
+                            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe<string>("Notice_DeviceStatus"), e.DeviceName, Application.Current.FindResourceSafe("Status_Panel_NetworkType_Online"))));
                             break;
                         }
                 }
@@ -861,11 +861,11 @@ namespace CalleVia.ViewModels
         {
             if(leftTreeEnable)
             {
-                eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe("Notice_Left_Tree_Disable"), Application.Current.FindResourceSafe("Dict_Transmission_Start"))));
+                eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe<string>("Notice_Left_Tree_Disable"), Application.Current.FindResourceSafe("Dict_Transmission_Start"))));
             }
             else
             {
-                eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe("Notice_Left_Tree_Enable"), Application.Current.FindResourceSafe("Dict_Transmission_Stop"))));
+                eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe<string>("Notice_Left_Tree_Enable"), Application.Current.FindResourceSafe("Dict_Transmission_Stop"))));
             }
             Application.Current.Invoke(() => LeftTreeEnable = !leftTreeEnable);
         }
@@ -890,7 +890,7 @@ namespace CalleVia.ViewModels
                 {
                     var localGroup = LocalDevicesRoot.FindByNodeId("g_local");
 
-                    if (localGroup.FindChildrenByNodeId(MainTreeNodeIdBuilder.BuildLocalDeviceNodeId(device.Id), out var ldNode))
+                    if (localGroup.FindChildrenByNodeId(MainTreeNodeIdBuilder.BuildLocalDeviceNodeId(device.Sn), out var ldNode))
                     {
                         // 如果节点已存在，则更新现有节点的信息
                         Application.Current.Invoke(() =>
@@ -1050,7 +1050,7 @@ namespace CalleVia.ViewModels
         /// </summary>
         private IEnumerable<MetroTabItem> BuildTabList(App app, IProductPlugin plugin)
         {
-            return app.GetModules().Concat(((IDictionary<int, (ModuleAttribute meta, Dictionary<string, object> dict)>)plugin.GetModules()).Values.AsEnumerable()).Where(a => a.meta.Enable).OrderBy(a => a.meta.Sort)
+            return app.GetModules().Concat<(ModuleAttribute meta, Dictionary<string, object> dict)>(((IDictionary<int, (ModuleAttribute meta, Dictionary<string, object> dict)>)plugin.GetModules()).Values.AsEnumerable()).Where(a => a.meta.Enable).OrderBy(a => a.meta.Sort)
                     .Select(a =>
                     {
                         var view = GlobalHelper.Default.AutofacContainerHost.Resolve(a.meta.ViewType);
@@ -1083,19 +1083,19 @@ namespace CalleVia.ViewModels
         /// </summary>
         public async Task<IDictionary<string, object>> Export()
         {
-            if (!Application.Current.GetCurrentSelectedDeviceAndCanConnect(out var selectedSn, out var selectedNodeId,
+            if (!Application.Current.GetCurrentSelectedDeviceAndCanConnect(out var selectedNodeId, out var selectedSn,
                 out DevTreeNodeType selectedNodeType, out var selectedObj, out var selectedConnected))
             {
-                throw new Exception(Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
+                throw new Exception(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
             }
             if (selectedConnected.HasValue && !selectedConnected.Value)
             {
-                throw new Exception(Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
+                throw new Exception(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
             }
             string ver;
             switch (selectedNodeType)
             {
-                case DevTreeNodeType.Dev:
+                case DevTreeNodeType.Device:
                     ver = (selectedObj as Dev).DeviceStatus.Version;
                     break;
                 case DevTreeNodeType.LocalDevice:
@@ -1114,19 +1114,19 @@ namespace CalleVia.ViewModels
         /// </summary>
         public async Task Import(IDictionary<string, object> dict)
         {
-            if (!Application.Current.GetCurrentSelectedDeviceAndCanConnect(out var selectedSn, out var selectedNodeId,
+            if (!Application.Current.GetCurrentSelectedDeviceAndCanConnect(out var selectedNodeId, out var selectedSn,
                 out DevTreeNodeType selectedNodeType, out var selectedObj, out var selectedConnected))
             {
-                throw new Exception(Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
+                throw new Exception(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
             }
             if (selectedConnected.HasValue && !selectedConnected.Value)
             {
-                throw new Exception(Application.Current.FindResourceSafe("Msg_Device_Must_Online"));
+                throw new Exception(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
             }
             string ver;
             switch (selectedNodeType)
             {
-                case DevTreeNodeType.Dev:
+                case DevTreeNodeType.Device:
                     ver = (selectedObj as Dev).DeviceStatus.Version;
                     break;
                 case DevTreeNodeType.LocalDevice:

@@ -13,30 +13,21 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CyroTo.Abstractions;
-using CyroTo.AutoUpdate.Abstractions;
-using CyroTo.AutoUpdate.Domain;
-using CyroTo.Common.ExtensionMethods;
-using CyroTo.Common.Utils;
 using CyroTo.Events;
 using CyroTo.MEF.Abstractions;
 using CyroTo.MEF.Abstractions.Modules;
 using CyroTo.Models;
 using CyroTo.Models.APIResult;
 using CyroTo.UI;
-using CyroTo.UI.Enums;
 using CyroTo.UI.Events;
-using CyroTo.UI.Events.Args;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Abstractions;
 using CyroTo.UI.Wpf.Controls;
 using CyroTo.UI.Wpf.Domain;
 using CyroTo.UI.Wpf.Mvvm.Models;
 using CyroTo.UI.Wpf.Mvvm.ViewModels;
-using CyroTo.UI.Wpf.Enums;
-using CyroTo.UI.Wpf.Services;
 using CyroTo.Utils;
 using CalleVia.Controls.Dialogs;
-using CalleVia.Resources;
 using static CyroTo.UI.Wpf.Mvvm.ViewModels.BaseMainWindowViewModel;
 using CyroTo.UI.Abstractions;
 using HeaderedControlHelper = CyroTo.UI.Wpf.Controls.HeaderedControlHelper;
@@ -170,7 +161,7 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
                 throw new Exception(current.FindResourceSafe<string>(nameof(Resources.Msg_Device_Must_Online)));
             }
             var ver = clientType switch {
-                DevTreeNodeType.CloudDevice => ((Dev)client!).DeviceStatus.Version,
+                DevTreeNodeType.Device => ((Dev)client!).DeviceStatus.Version,
                 DevTreeNodeType.LocalDevice => ((DiscoveredDevice)client!).Ver,
                 _ => throw new NotSupportedException(),
             };
@@ -190,7 +181,7 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
                 throw new Exception(current.FindResourceSafe<string>(nameof(Resources.Msg_Device_Must_Online)));
             }
             var ver = clientType switch {
-                DevTreeNodeType.CloudDevice => ((Dev)client!).DeviceStatus.Version,
+                DevTreeNodeType.Device => ((Dev)client!).DeviceStatus.Version,
                 DevTreeNodeType.LocalDevice => ((DiscoveredDevice)client!).Ver,
                 _ => throw new NotSupportedException(),
             };
@@ -286,11 +277,11 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
             var tag = (Dev)node.Tag!;
             if (newValue is SubDevTreeNode) {
                 selectedDeviceChangeEventArgsbuilder.WithRemote(node.NodeType, node.NodeId, tag.Devid, tag.Sn, tag.Mac,
-                    tag.DeviceStatus.Version, tag.OnlineStatus, SubDevTreeNodeType.SubDevice);
+                    tag.DeviceStatus.Version, tag.OnlineStatus, SubDevTreeNodeType.Virtual);
             }
             else {
                 selectedDeviceChangeEventArgsbuilder.WithRemote(node.NodeType, node.NodeId, tag.Devid, tag.Sn, tag.Mac,
-                    tag.DeviceStatus.Version, tag.OnlineStatus, SubDevTreeNodeType.None);
+                    tag.DeviceStatus.Version, tag.OnlineStatus, SubDevTreeNodeType.Physical);
             }
         }
         else if (newValue is LocalDevTreeNode) {
@@ -383,11 +374,11 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
     /// </summary>
     private void LeftTreeEnableSwitch(EventArgs e) {
         if (leftTreeEnable) {
-            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe(nameof(Resources.Notice_Left_Tree_Disable)),
+            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Notice_Left_Tree_Disable)),
             Application.Current.FindResourceSafe(nameof(Resources.Dict_Transmission_Start)))));
         }
         else {
-            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe(nameof(Resources.Notice_Left_Tree_Enable)),
+            eventAggregator.GetEvent<NoticeEvent>().Publish(new NoticeEventArgs(string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Notice_Left_Tree_Enable)),
             Application.Current.FindResourceSafe(nameof(Resources.Dict_Transmission_Stop)))));
         }
         Application.Current.Invoke(() => LeftTreeEnable = !leftTreeEnable);
@@ -402,9 +393,9 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
             lock (LocalDevicesRootLocker) {
                 BaseTreeNode? ldNode;
                 var localGroup = LocalDevicesRoot!.FindByNodeId("g_local")!;
-                // Node ids are derived from device.Id, so a rediscovered device overwrites its
+                // Node ids are derived from device.Sn, so a rediscovered device overwrites its
                 // caption and Tag in place.
-                if (localGroup.FindChildrenByNodeId(Internals.MainTreeNodeIdBuilder.BuildLocalDeviceNodeId(device.Id), out ldNode)) {
+                if (localGroup.FindChildrenByNodeId(Internals.MainTreeNodeIdBuilder.BuildLocalDeviceNodeId(device.Sn), out ldNode)) {
                     //更新
 #pragma warning disable CS8603 // 可能返回 null 引用。
                     Application.Current.Invoke(() => {
@@ -519,9 +510,9 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
     }
 
     private IEnumerable<MetroTabItem> BuildTabList(App app, IProductPlugin plugin) {
-        // App-level modules and plugin modules are merged, filtered to enabled Normal-mode ones,
+        // App-level modules and plugin modules are merged, filtered to enabled Offline-mode ones,
         // and ordered by Sort, so shared tabs interleave with product tabs.
-        return app.GetModules().Concat(plugin.GetModules().Values.AsEnumerable()).Where(a => a.Item1.Enable && a.Item1.Mode.HasFlag(ModuleMode.Normal)).OrderBy(a => a.Item1.Sort)
+        return app.GetModules().Concat(plugin.GetModules().Values.AsEnumerable()).Where(a => a.Item1.Enable && a.Item1.Mode.HasFlag(ModuleMode.Offline)).OrderBy(a => a.Item1.Sort)
             .Select(a => {
                 var content = GlobalHelper.Default.AutofacContainerHost.Resolve(a.Item1.ViewType);
                 (content as UserControl)!.DataContext = GlobalHelper.Default.AutofacContainerHost.Resolve(a.Item1.ViewModelType);

@@ -21,7 +21,7 @@ using CyroTo.UI.Wpf.Domain;
 using CyroTo.UI.Wpf.Mvvm;
 using CyroTo.Utils;
 using CyroTo.VirtualPcap.Utils;
-using CyroTo.VirtualPort.Utils;
+using CyroTo.VirtualPort;
 using CalleVia.Utils;
 
 public class StartingViewModel : BaseViewModel

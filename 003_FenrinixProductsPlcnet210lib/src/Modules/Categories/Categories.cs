@@ -3,8 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using CyroTo.Common.Controls.MefHelpers;
-using CyroTo.Common.interfaces;
 using CyroTo.Configurations;
 using CyroTo.UI;
 

@@ -2,10 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Composition;
 using CyroTo.MEF;
-using CyroTo.DS;
-using CyroTo.Enums;
-using CyroTo.Common.Enums;
-using CyroTo.Components;
 
 namespace Fenrinix.Products.Plcnet210lib.Modules.Categories
 { 
@@ -36,11 +32,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.Categories
         /// Each result pairs a category attribute with its metadata dictionary, keyed by the names
         /// in CategoryMetadataConstant.
         /// </summary>
-        IEnumerable<(CategoryAttribute, Dictionary<string, object>)> GetCategories();
-        IEnumerable<(CategoryAttribute, Dictionary<string, object>)> GetCategories(string module);
+        IEnumerable<(CategoryAttribute Attribute, Dictionary<string, object> Metadata)> GetCategories();
+        IEnumerable<(CategoryAttribute Attribute, Dictionary<string, object> Metadata)> GetCategories(string module);
 
         CategoryItem GetCategoryItem(object id);
-        CategoryItem GetCategoryItem((CategoryAttribute, Dictionary<string, object>) ca);
+        CategoryItem GetCategoryItem((CategoryAttribute Attribute, Dictionary<string, object> Metadata) ca);
 
         IEnumerable<CategoryItem> GetCategoryItems(string module);
     }

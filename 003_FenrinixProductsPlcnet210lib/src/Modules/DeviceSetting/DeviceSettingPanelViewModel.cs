@@ -428,10 +428,10 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             string title = null;
             switch (devType)
             {
-                case DevTreeNodeType.Cloud:
+                case DevTreeNodeType.Device:
                     title = "Cloud";
                     break;
-                case DevTreeNodeType.Local:
+                case DevTreeNodeType.LocalDevice:
                     title = "Local";
                     break;
                 default:
@@ -445,15 +445,15 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
                 PublishSendLog(title, atCommandInput, cmd);
                 switch (devType)
                 {
-                    case DevTreeNodeType.Cloud:
+                    case DevTreeNodeType.Device:
                         // The manual send accepts OK, ERROR and QR replies, so an ERROR reply is
                         // logged as a received error entry instead of being thrown as a type
                         // mismatch. Each send waits five seconds.
-                        var resultCloud = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+                        var resultCloud = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
                         PublishRecvLog(title, atCommandInput, resultCloud);
                         break;
-                    case DevTreeNodeType.Local:
-                        var resultLocal = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+                    case DevTreeNodeType.LocalDevice:
+                        var resultLocal = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
                         PublishRecvLog(title, atCommandInput, resultLocal);
                         break;
                     default:
@@ -464,19 +464,19 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             {
                 // A timeout surfaces as TaskCanceledException and is logged as a failed send with
                 // the text "timeout".
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Sended, "error", "timeout", "", encoding, TraceType.Log, false));
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send, "error", "timeout", "", encoding, TraceType.Information, false));
                 logger.Error("Send AT command timeout! " + cmd.ReplaceToEscapes(), ex, nameof(DeviceSettingPanelViewModel));
             }
             catch (AtResultNotMatchedException ex)
             {
                 // A reply that matched no expected pattern is logged as received, with the raw
                 // reply attached, so the user can see what the device actually sent.
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "matcherror", ex.RawResult, encoding, TraceType.Log, true));
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "matcherror", ex.RawResult, encoding, TraceType.Information, true));
                 logger.Error("Send AT command timeout! " + cmd.ReplaceToEscapes(), ex, nameof(DeviceSettingPanelViewModel));
             }
             catch (Exception ex)
             {
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Sended, "error", ex.Message, "", encoding, TraceType.Log, false));
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send, "error", ex.Message, "", encoding, TraceType.Information, false));
                 logger.Error("Send AT command failed! " + cmd.ReplaceToEscapes(), ex, nameof(DeviceSettingPanelViewModel));
             }
         }
@@ -496,10 +496,10 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             string title = null;
             switch (deviceType)
             {
-                case DevTreeNodeType.Cloud:
+                case DevTreeNodeType.Device:
                     title = "Cloud";
                     break;
-                case DevTreeNodeType.Local:
+                case DevTreeNodeType.LocalDevice:
                     title = "Local";
                     break;
                 default:
@@ -512,10 +512,10 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             {
                 switch (devType)
                 {
-                    case DevTreeNodeType.Cloud:
+                    case DevTreeNodeType.Device:
                         await ReadCloudDevInfo(dialogLogEvent, title);
                         break;
-                    case DevTreeNodeType.Local:
+                    case DevTreeNodeType.LocalDevice:
                         await ReadLocalDevInfo(dialogLogEvent, title);
                         break;
                     default:
@@ -532,17 +532,17 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
                 // command name and the result type it actually got.
                 if (ex is AtResultNotMatchedException matchEx)
                 {
-                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "not match", matchEx.RawResult, encoding, TraceType.Log, true));
+                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "not match", matchEx.RawResult, encoding, TraceType.Information, true));
                     return System.Windows.Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error") as string;
                 }
                 else if(ex is AtResultTypeMatchException invalidEx)
                 {
-                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "invalid", invalidEx.RawResult, encoding, TraceType.Log, true));
+                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "invalid", invalidEx.RawResult, encoding, TraceType.Information, true));
                     return string.Format(System.Windows.Application.Current.FindResourceSafe("Msg_AT_Command_Result_Type_Invalid") as string, invalidEx.ATCommandResult.CmdName, invalidEx.ATCommandResult.Type);
                 }
                 else
                 {
-                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Sended, title, ex.Message, "", encoding, TraceType.Log, false));
+                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send, title, ex.Message, "", encoding, TraceType.Information, false));
                     return ex.Message;
                 }
             }, (dialogLogEvent, ex, errorMessage) =>
@@ -558,10 +558,10 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             string title = null;
             switch (deviceType)
             {
-                case DevTreeNodeType.Cloud:
+                case DevTreeNodeType.Device:
                     title = "Cloud";
                     break;
-                case DevTreeNodeType.Local:
+                case DevTreeNodeType.LocalDevice:
                     title = "Local";
                     break;
                 default:
@@ -573,10 +573,10 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
                 // completes as if the write had succeeded.
                 switch (devType)
                 {
-                    case DevTreeNodeType.Cloud:
+                    case DevTreeNodeType.Device:
                         await WriteCloudDevInfo(dialogLogEvent, title);
                         break;
-                    case DevTreeNodeType.Local:
+                    case DevTreeNodeType.LocalDevice:
                         await WriteLocalDevInfo(dialogLogEvent, title);
                         break;
                 }
@@ -584,17 +584,17 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             {
                 if (ex is AtResultNotMatchedException matchEx)
                 {
-                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "not match", matchEx.RawResult, encoding, TraceType.Log, true));
+                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "not match", matchEx.RawResult, encoding, TraceType.Information, true));
                     return System.Windows.Application.Current.FindResourceSafe("Msg_AT_Command_Result_Match_Error") as string;
                 }
                 else if (ex is AtResultTypeMatchException invalidEx)
                 {
-                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "invalid", invalidEx.RawResult, encoding, TraceType.Log, true));
+                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, "error", "invalid", invalidEx.RawResult, encoding, TraceType.Information, true));
                     return string.Format(System.Windows.Application.Current.FindResourceSafe("Msg_AT_Command_Result_Type_Invalid") as string, invalidEx.ATCommandResult.CmdName, invalidEx.ATCommandResult.Type);
                 }
                 else
                 {
-                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Sended, title, ex.Message, "", encoding, TraceType.Log, false));
+                    dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send, title, ex.Message, "", encoding, TraceType.Information, false));
                     return ex.Message;
                 }
             }, (otherException, ex, errorMessage) =>
@@ -605,11 +605,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
         private void PublishSendLog(string title, string message, string cmd)
         {
-            logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Sended, title, message, cmd, encoding, TraceType.Debug, true));
+            logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send, title, message, cmd, encoding, TraceType.Debug, true));
         }
         private static void PublishSendLog(string title, string message, string cmd, IEventBasedLogEvent dialogLogEvent)
         {
-            dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Sended, title, message, cmd, encoding, TraceType.Debug, true));
+            dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Send, title, message, cmd, encoding, TraceType.Debug, true));
         }
 
         private void PublishRecvLog(string title, string cmdName, ATCommandResult atResult)
@@ -617,25 +617,25 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             // OR-ing OK and QR makes a mask; HasFlag is true when every bit of the received type
             // lies inside that mask, so OK and QR log at Debug level and anything else, such as
             // ERROR, logs at Log level with the device's error message appended.
-            if ((ATCommandResultType.OK | ATCommandResultType.QR).HasFlag(atResult.Type))
+            if ((ATCommandResultType.OK | ATCommandResultType.Query).HasFlag(atResult.Type))
             {
                 logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, title, cmdName, atResult.Raw, encoding, TraceType.Debug, true));
             }
             else
             {
-                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, title, cmdName + " error [" + atResult.ErrorMessage + "]", atResult.Raw, encoding, TraceType.Log, true));
+                logEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, title, cmdName + " error [" + atResult.ErrorMessage + "]", atResult.Raw, encoding, TraceType.Information, true));
             }
         }
 
         private static void PublishRecvLog(string title, string cmdName, ATCommandResult atResult, IEventBasedLogEvent dialogLogEvent)
         {
-            if ((ATCommandResultType.OK | ATCommandResultType.QR).HasFlag(atResult.Type))
+            if ((ATCommandResultType.OK | ATCommandResultType.Query).HasFlag(atResult.Type))
             {
                 dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, title, cmdName, atResult.Raw, encoding, TraceType.Debug, true));
             }
             else
             {
-                dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, title, cmdName + " error [" + atResult.ErrorMessage + "]", atResult.Raw, encoding, TraceType.Log, true));
+                dialogLogEvent.Publish(new RecvSendedLogEventArgs(DeviceSettingPanel.LogEventId, MessageDirection.Recv, title, cmdName + " error [" + atResult.ErrorMessage + "]", atResult.Raw, encoding, TraceType.Information, true));
             }
         }
 
@@ -643,7 +643,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
         {
             var atCmd = ATCmdIndex.Get("get_uart1", "plcnet210").ToCmd();
             PublishSendLog(title, "get_uart1", atCmd, dialogLogEvent);
-            var uart1ARepuslt = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var uart1ARepuslt = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             // The uart query answer is read by position: index 0 baud rate, 1 data bits, 2 parity
             // as a single character, 3 stop bits. int.Parse and char.Parse throw on any other
             // shape, and fewer than four fields throw an index error, which aborts the rest of the
@@ -653,13 +653,13 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_uart2", "plcnet210").ToCmd();
             PublishSendLog(title, "get_uart2", atCmd, dialogLogEvent);
-            var uart2Result = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var uart2Result = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             BaudRate2 = int.Parse(uart2Result.QueryResults[0]); DataBits2 = int.Parse(uart2Result.QueryResults[1]); Paritiy2 = char.Parse(uart2Result.QueryResults[2]); StopBits2 = int.Parse(uart2Result.QueryResults[3]);
             PublishRecvLog(title, "get_uart2", uart2Result, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("get_dhcpen", "plcnet210").ToCmd();
             PublishSendLog(title, "get_dhcpen", atCmd, dialogLogEvent);
-            var lanDhcpenResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanDhcpenResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             // The device flag is inverted for the UI: a nonzero answer gives LanMode 0, zero gives
             // LanMode 1. Write sends LanMode itself, not the inverse, and Write sends LAN IP and
             // mask only when LanMode is 0.
@@ -668,7 +668,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_lanip", "plcnet210").ToCmd();
             PublishSendLog(title, "get_lanip", atCmd, dialogLogEvent);
-            var lanIPResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanIPResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             // An unparsable LAN IP or mask aborts the whole read with a FormatException, unlike
             // the WAN and DNS fields below, which just keep their previous value when unparsable.
             if (IPAddress.TryParse(lanIPResult.QueryResults[0], out var result1))
@@ -683,7 +683,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_lanmask", "plcnet210").ToCmd();
             PublishSendLog(title, "get_lanmask", atCmd, dialogLogEvent);
-            var lanMaskResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanMaskResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             if (IPAddress.TryParse(lanMaskResult.QueryResults[0], out var result2))
             {
                 LanMask = result2;
@@ -696,7 +696,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_wann", "plcnet210").ToCmd();
             PublishSendLog(title, "get_wann", atCmd, dialogLogEvent);
-            var wanResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var wanResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             // Only the exact text "DHCP" (case-sensitive) maps to mode 0; any other answer is
             // treated as static mode 1. The answer carries IP, mask and gateway at indexes 1 to 3.
             WanMode = wanResult.QueryResults[0].Equals("DHCP") ? 0 : 1;
@@ -715,7 +715,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_dns", "plcnet210").ToCmd();
             PublishSendLog(title, "get_dns", atCmd, dialogLogEvent);
-            var dnsResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var dnsResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             // The dns answer is not passed to PublishRecvLog, so its receive entry never appears
             // in the dialog log.
             if (IPAddress.TryParse(dnsResult.QueryResults[0], out var result6))
@@ -734,12 +734,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             // model and cannot be changed from the panel.
             var atCmd = ATCmdIndex.Get("set_uart1", "plcnet210").ToCmd(BaudRate1, DataBits1, Paritiy1, StopBits1, "NONE");
             PublishSendLog(title, "set_uart1", atCmd, dialogLogEvent);
-            var uart1Result = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+            var uart1Result = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
             PublishRecvLog(title, "set_uart1", uart1Result, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("set_uart2", "plcnet210").ToCmd(BaudRate2, DataBits2, Paritiy2, StopBits2, "NONE");
             PublishSendLog(title, "set_uart2", atCmd, dialogLogEvent);
-            var uart2Result = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+            var uart2Result = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
             PublishRecvLog(title, "set_uart2", uart2Result, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("set_dhcpen", "plcnet210").ToCmd(lanMode);
@@ -747,7 +747,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             // From here on the write accepts only a QR result, while the uart and reboot commands
             // also accept OK and ERROR; a plain OK reply to one of these set commands would fail
             // the result type match and stop the sequence.
-            var lanDhcpenResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanDhcpenResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             PublishRecvLog(title, "set_dhcpen", lanDhcpenResult, dialogLogEvent);
 
             // In LAN mode 0 the address and mask are written; in mode 1 they are skipped, leaving
@@ -756,12 +756,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             {
                 atCmd = ATCmdIndex.Get("set_lanip", "plcnet210").ToCmd(lanIP);
                 PublishSendLog(title, "set_lanip", atCmd, dialogLogEvent);
-                var lanIpResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+                var lanIpResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanip", lanIpResult, dialogLogEvent);
 
                 atCmd = ATCmdIndex.Get("set_lanmask", "plcnet210").ToCmd(lanMask);
                 PublishSendLog(title, "set_lanmask", atCmd, dialogLogEvent);
-                var lanMaskResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+                var lanMaskResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanmask", lanMaskResult, dialogLogEvent);
             }
 
@@ -769,12 +769,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             // a read are still null when passed to ToCmd.
             atCmd = ATCmdIndex.Get("set_wann", "plcnet210").ToCmd(wanMode == 0 ? "DHCP" : "STATIC", wanIP, wanMask, wanGW);
             PublishSendLog(title, "set_wann", atCmd, dialogLogEvent);
-            var wanResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var wanResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             PublishRecvLog(title, "set_wann", wanResult, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("set_dns", "plcnet210").ToCmd(wanDNS1, wanDNS2);
             PublishSendLog(title, "set_dns", atCmd, dialogLogEvent);
-            var dnsResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var dnsResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             PublishRecvLog(title, "set_dns", dnsResult, dialogLogEvent);
 
             // Reboot is sent last so every setting above is already stored before the device
@@ -782,7 +782,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             // partly applied and not yet active.
             atCmd = ATCmdIndex.Get("reboot", "plcnet210").ToCmd();
             PublishSendLog(title, "reboot", atCmd, dialogLogEvent);
-            var rebootResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+            var rebootResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
             PublishRecvLog(title, "reboot", rebootResult, dialogLogEvent);
         }
 
@@ -790,25 +790,25 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
         {
             var atCmd = ATCmdIndex.Get("get_uart1", "plcnet210").ToCmd();
             PublishSendLog(title, "get_uart1", atCmd, dialogLogEvent);
-            var uart1ARepuslt = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var uart1ARepuslt = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             BaudRate1 = int.Parse(uart1ARepuslt.QueryResults[0]); DataBits1 = int.Parse(uart1ARepuslt.QueryResults[1]); Paritiy1 = char.Parse(uart1ARepuslt.QueryResults[2]); StopBits1 = int.Parse(uart1ARepuslt.QueryResults[3]);
             PublishRecvLog(title, "get_uart1", uart1ARepuslt, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("get_uart2", "plcnet210").ToCmd();
             PublishSendLog(title, "get_uart2", atCmd, dialogLogEvent);
-            var uart2Result = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var uart2Result = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             BaudRate2 = int.Parse(uart2Result.QueryResults[0]); DataBits2 = int.Parse(uart2Result.QueryResults[1]); Paritiy2 = char.Parse(uart2Result.QueryResults[2]); StopBits2 = int.Parse(uart2Result.QueryResults[3]);
             PublishRecvLog(title, "get_uart2", uart2Result, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("get_dhcpen", "plcnet210").ToCmd();
             PublishSendLog(title, "get_dhcpen", atCmd, dialogLogEvent);
-            var lanDhcpenResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanDhcpenResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             LanMode = int.Parse(lanDhcpenResult.QueryResults[0]) != 0 ? 0 : 1;
             PublishRecvLog(title, "get_dhcpen", lanDhcpenResult, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("get_lanip", "plcnet210").ToCmd();
             PublishSendLog(title, "get_lanip", atCmd, dialogLogEvent);
-            var lanIPResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanIPResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             if (IPAddress.TryParse(lanIPResult.QueryResults[0], out var result1))
             {
                 LanIP = result1;
@@ -821,7 +821,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_lanmask", "plcnet210").ToCmd();
             PublishSendLog(title, "get_lanmask", atCmd, dialogLogEvent);
-            var lanMaskResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanMaskResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             if (IPAddress.TryParse(lanMaskResult.QueryResults[0], out var result2))
             {
                 LanMask = result2;
@@ -834,7 +834,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_wann", "plcnet210").ToCmd();
             PublishSendLog(title, "get_wann", atCmd, dialogLogEvent);
-            var wanResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var wanResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             WanMode = wanResult.QueryResults[0].Equals("DHCP") ? 0 : 1;
             if (IPAddress.TryParse(wanResult.QueryResults[1], out var result3))
             {
@@ -852,7 +852,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
 
             atCmd = ATCmdIndex.Get("get_dns", "plcnet210").ToCmd();
             PublishSendLog(title, "get_dns", atCmd, dialogLogEvent);
-            var dnsResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var dnsResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             if (IPAddress.TryParse(dnsResult.QueryResults[0], out var result6))
             {
                 WanDNS1 = result6;
@@ -867,45 +867,45 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
         {
             var atCmd = ATCmdIndex.Get("set_uart1", "plcnet210").ToCmd(BaudRate1, DataBits1, Paritiy1, StopBits1, "NONE");
             PublishSendLog(title, "set_uart1", atCmd, dialogLogEvent);
-            var uart1Result = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+            var uart1Result = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
             PublishRecvLog(title, "set_uart1", uart1Result, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("set_uart2", "plcnet210").ToCmd(BaudRate2, DataBits2, Paritiy2, StopBits2, "NONE");
             PublishSendLog(title, "set_uart2", atCmd, dialogLogEvent);
-            var uart2Result = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+            var uart2Result = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
             PublishRecvLog(title, "set_uart2", uart2Result, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("set_dhcpen", "plcnet210").ToCmd(lanMode);
             PublishSendLog(title, "set_dhcpen", atCmd, dialogLogEvent);
-            var lanDhcpenResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var lanDhcpenResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             PublishRecvLog(title, "set_dhcpen", lanDhcpenResult, dialogLogEvent);
 
             if (lanMode == 0)
             {
                 atCmd = ATCmdIndex.Get("set_lanip", "plcnet210").ToCmd(lanIP);
                 PublishSendLog(title, "set_lanip", atCmd, dialogLogEvent);
-                var lanIpResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+                var lanIpResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanip", lanIpResult, dialogLogEvent);
 
                 atCmd = ATCmdIndex.Get("set_lanmask", "plcnet210").ToCmd(lanMask);
                 PublishSendLog(title, "set_lanmask", atCmd, dialogLogEvent);
-                var lanMaskResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+                var lanMaskResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
                 PublishRecvLog(title, "set_lanmask", lanMaskResult, dialogLogEvent);
             }
 
             atCmd = ATCmdIndex.Get("set_wann", "plcnet210").ToCmd(wanMode == 0 ? "DHCP" : "STATIC", wanIP, wanMask, wanGW);
             PublishSendLog(title, "set_wann", atCmd, dialogLogEvent);
-            var wanResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var wanResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             PublishRecvLog(title, "set_wann", wanResult, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("set_dns", "plcnet210").ToCmd(wanDNS1, wanDNS2);
             PublishSendLog(title, "set_dns", atCmd, dialogLogEvent);
-            var dnsResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.QR);
+            var dnsResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
             PublishRecvLog(title, "set_dns", dnsResult, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("reboot", "plcnet210").ToCmd();
             PublishSendLog(title, "reboot", atCmd, dialogLogEvent);
-            var rebootResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERROR | ATCommandResultType.QR);
+            var rebootResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK | ATCommandResultType.ERR | ATCommandResultType.Query);
             PublishRecvLog(title, "reboot", rebootResult, dialogLogEvent);
         }
     }

@@ -116,26 +116,26 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceStatus
                 await Application.Current.ShowProgressDialogTask(
                     async () =>
                     {
-                        if (this.devType == DevTreeNodeType.Cloud)
+                        if (this.devType == DevTreeNodeType.Device)
                         {
                             // The tag cast must match the device type: a cloud node carries a Dev,
                             // a local virtual-COM node a DiscoveredDevice.
                             var dev = (CyroTo.Models.APIResult.Dev)tag;
                             await this.LoadCloudDevInfo(dev.OnlineStatus == 1, sn, dev.Mac);
                         }
-                        else if (this.devType == DevTreeNodeType.DiscoveredDeviceVCom)
+                        else if (this.devType == DevTreeNodeType.LocalDevice)
                         {
                             var dev = (CyroTo.Models.DiscoveredDevice)tag;
                             await this.LoadLocalDevInfo(dev.Ver, sn, dev.MAC);
                         }
                     },
-                    progresscompleted: null,
-                    exceptionmessage: null,
-                    exceptioncatch: null,
-                    showcancel: true,
-                    exceptionfinally: true,
-                    hideslient: false,
-                    delay: 1000);
+                    timeOut: null,
+                    otherException: null,
+                    exception: null,
+                    showError: true,
+                    showProgress: true,
+                    parallel: false,
+                    minExecTime: 1000);
             }
         }
 
@@ -179,11 +179,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceStatus
             try
             {
                 pd = Application.Current.ShowProgressDialog();
-                if (e.DeviceType == DevTreeNodeType.Cloud)
+                if (e.DeviceType == DevTreeNodeType.Device)
                 {
                     await this.LoadCloudDevInfo(e.OnlineStatus, e.Sn, e.Mac);
                 }
-                else if (e.DeviceType == DevTreeNodeType.DiscoveredDeviceVCom)
+                else if (e.DeviceType == DevTreeNodeType.LocalDevice)
                 {
                     await this.LoadLocalDevInfo(e.Ver, e.Sn, e.Mac);
                 }
@@ -242,10 +242,10 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceStatus
             Mac = formartmac;
             TransmissionStatus = "------";
             var r1 = await this.deviceManager.TrySendSocketATCmdParse(sn,
-                CyroTo.Models.ATCommands.ATCmdIndex.Get("get_cloudol", "plcnet210").ToCmd(), TimeSpan.FromSeconds(5), null, CyroTo.Models.ATCommands.ATCommandResultType.单次查询结果);
+                CyroTo.Models.ATCommands.ATCmdIndex.Get("get_cloudol", "plcnet210").ToCmd(), TimeSpan.FromSeconds(5), null, CyroTo.Models.ATCommands.ATCommandResultType.Query);
             // Only a single-query reply is accepted; "0" means offline, "1" online, and any other
             // value is shown raw inside unknown<>.
-            if (r1.Item1 && r1.Item2.Type == CyroTo.Models.ATCommands.ATCommandResultType.单次查询结果)
+            if (r1.Item1 && r1.Item2.Type == CyroTo.Models.ATCommands.ATCommandResultType.Query)
             {
                 if (r1.Item2.QueryResults[0].Equals("0"))
                 {
@@ -261,8 +261,8 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceStatus
             // The network mode query runs even when the online query failed, each with its own 5
             // second timeout.
             var r2 = await this.deviceManager.TrySendSocketATCmdParse(sn,
-                CyroTo.Models.ATCommands.ATCmdIndex.Get("get_netmode", "plcnet210").ToCmd(), TimeSpan.FromSeconds(5), null, CyroTo.Models.ATCommands.ATCommandResultType.单次查询结果);
-            if (r2.Item1 && r2.Item2.Type == CyroTo.Models.ATCommands.ATCommandResultType.单次查询结果)
+                CyroTo.Models.ATCommands.ATCmdIndex.Get("get_netmode", "plcnet210").ToCmd(), TimeSpan.FromSeconds(5), null, CyroTo.Models.ATCommands.ATCommandResultType.Query);
+            if (r2.Item1 && r2.Item2.Type == CyroTo.Models.ATCommands.ATCommandResultType.Query)
             {
                 NetworkType = r2.Item2.QueryResults[0];
             }

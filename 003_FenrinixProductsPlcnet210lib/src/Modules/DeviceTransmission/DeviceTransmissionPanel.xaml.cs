@@ -80,7 +80,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
     Name = "Main_Tab_Header_Transmission",
     ViewModelType = typeof(DeviceTransmissionPanelViewModel),
     ViewType = typeof(DeviceTransmissionPanel),
-    Mode = ModuleMode.Base)]
+    Mode = ModuleMode.Online)]
     [ModuleMetadata("Icon_Res", "Main_Tab_Header_Transmission_Icon")]
 
     public class DeviceTransmissionPanelDefinition : ModuleDefinition

@@ -34,7 +34,6 @@ using CyroTo.VirtualPcap.Models.APIResult;
 using CyroTo.VirtualPcap.Utils;
 using CyroTo.VirtualPort.Abstractions;
 using CyroTo.VirtualPort.Confirgration;
-using CyroTo.VirtualPort.Models;
 using static CyroTo.VirtualPcap.Utils.MqttManagerExtension;
 
 namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
@@ -187,13 +186,13 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
             DevTreeNodeType type = default;
             object path = null;
             bool? canConnect = null;
-            if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(ref guid, ref sn, ref type, ref path, ref canConnect))
+            if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out guid, out sn, out type, out path, out canConnect))
             {
                 // A network link saved for this serial number is shown as running, and its saved
                 // serial number is restored into currentSn.
                 if (stateStorageManager.VNetAdpState.CheckRunning(sn))
                 {
-                    stateStorageManager.VNetAdpState.GetParams(ref currentSn);
+                    stateStorageManager.VNetAdpState.GetParams(out currentSn);
                     IsStartedNet = true;
                     NetTransmissionBtnStyle = Application.Current.FindResourceSafe("MaterialDesignRaisedAccentButton") as Style;
                     EnableNetTransmissionBtnContent = Application.Current.FindResourceSafe("Btn_Disable") as string;
@@ -298,7 +297,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                 DevTreeNodeType type = default;
                 object path = null;
                 bool? ccs = null;
-                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(ref guid, ref sn, ref type, ref path, ref ccs))
+                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out guid, out sn, out type, out path, out ccs))
                 {
                     if (type == DevTreeNodeType.LocalDevice)
                     {
@@ -516,7 +515,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                 DevTreeNodeType type = default;
                 object path = null;
                 bool? ccs = null;
-                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(ref guid, ref sn, ref type, ref path, ref ccs))
+                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out guid, out sn, out type, out path, out ccs))
                 {
                     if (type == DevTreeNodeType.LocalDevice)
                     {
@@ -791,7 +790,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                 DevTreeNodeType type = default;
                 object path = null;
                 bool? ccs = null;
-                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(ref guid, ref sn, ref type, ref path, ref ccs))
+                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out guid, out sn, out type, out path, out ccs))
                 {
                     if (type == DevTreeNodeType.LocalDevice)
                     {
@@ -1119,7 +1118,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                 {
                     logger.Verbose($"VA: get the M mqtt's host.", GetLogGroup());
                     (long, MqttA_MaddrResult) mqttParam;
-                    if (string.IsNullOrEmpty(GlobalConstant.ENV_DIRECT_M_MQTT_HOST))
+                    if (string.IsNullOrEmpty(CyroTo.Utils.GlobalConstant.ENV_DIRECT_M_MQTT_HOST))
                     {
                         mqttParam = await Publish_MaddrCommand(sn);
                     }
@@ -1131,8 +1130,8 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                             Cmd = 80,
                             AppTag = mqttManager.AppTag,
                             Iptype = "mqtt",
-                            Mipaddr = GlobalConstant.ENV_DIRECT_M_MQTT_HOST,
-                            Mport = GlobalConstant.ENV_DIRECT_M_MQTT_PORT
+                            Mipaddr = CyroTo.Utils.GlobalConstant.ENV_DIRECT_M_MQTT_HOST,
+                            Mport = CyroTo.Utils.GlobalConstant.ENV_DIRECT_M_MQTT_PORT
                         });
                     }
                     // A result code of 0 selects the dedicated M broker and 1 aborts the start.
@@ -1173,7 +1172,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                     // from the shared static dictionary under the same key.
                     if (virtualPcapManager.StartPcapCapture(sn, mqttA_MacResult.Ipaddr, mqttA_MacResult.Netmask))
                     {
-                        if (!CyroTo.VirtualPcap.VirtualPcap.VirtualPcapCapture.Virtualpacps.TryGetValue(sn, out virtualPcap))
+                        if (!CyroTo.VirtualPcap.VirtualPcap.VirtualPcapCapture.VirtualPcapCapture.Virtualpacps.TryGetValue(sn, out virtualPcap))
                         {
                             throw new ArgumentException("Can not found vitrul pcap!");
                         }
@@ -1194,12 +1193,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                     if (useMServer)
                     {
                         logger.Verbose($"VA: connect to the M mqtt.", GetLogGroup());
-                        string topic = MqttUtil.CreateTopic(sn, MqttFunc.VS, MqttDirection.Server2Device, mqttManager.AppTag);
+                        string topic = MqttUtil.CreateTopic(sn, MqttFunc.MAC, MqttDirection.Up, mqttManager.AppTag);
                         var acc = userManager.CurrentUser.Account;
                         // The password is the auto-login token prefixed "t:", or the password
                         // prefixed "p:". The client id is "APP:" followed by the app tag and the
                         // account.
-                        mqttClient = new MqttClientWrapper(GetLogGroup(), new Uri($"{mqttParam.Item2.Iptype}://{mqttParam.Item2.Mipaddr}:{mqttParam.Item2.Mport}"), acc, userManager.CurrentUser.LoggedType == LoggedType.ByTokenAuto ? "t:" + userManager.CurrentUser.UToken : "p:" + userManager.CurrentUser.Password, "APP:" + mqttManager.AppTag + acc, logger, cts.Token, configHelper,userManager);
+                        mqttClient = new MqttClientWrapper(GetLogGroup(), new Uri($"{mqttParam.Item2.Iptype}://{mqttParam.Item2.Mipaddr}:{mqttParam.Item2.Mport}"), acc, userManager.CurrentUser.LoggedType == LoggedType.Cert ? "t:" + userManager.CurrentUser.UToken : "p:" + userManager.CurrentUser.Password, "APP:" + mqttManager.AppTag + acc, logger, cts.Token, configHelper,userManager);
                         mqttClient.OnReceived += Mqtt_client_MqttMsgPublishReceived;
                         mqttClient.OnConnected += Mqtt_client_MqttClientConnected;
                         mqttClient.OnDisconnected += Mqtt_client_ConnectionClosed;
@@ -1218,7 +1217,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                         // On the main connection, reconnects also re-subscribe through this
                         // handler. Close removes it.
                         mqttManager.OnConnected += Main_Mqtt_client_MqttClientConnected;
-                        await mqttManager.SubscribeTopic($"{sn}_VALinker", sn, MqttFunc.VS, MqttDirection.Server2Device, mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
+                        await mqttManager.SubscribeTopic($"{sn}_VALinker", sn, MqttFunc.MAC, MqttDirection.Up, mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
                         logger.Verbose($"VA: connected to the main mqtt.", GetLogGroup());
                     }
 
@@ -1273,7 +1272,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                     {
                         try
                         {
-                            deviceManager.UnSubscribeTopic($"{sn}_VALinker", sn, MqttFunc.VS, MqttDirection.Server2Device);
+                            deviceManager.UnSubscribeTopic($"{sn}_VALinker", sn, MqttFunc.MAC, MqttDirection.Up);
                             mqttManager.OnConnected -= Main_Mqtt_client_MqttClientConnected;
                         }
                         catch (Exception ex)
@@ -1408,11 +1407,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                 }
             }
 
-            private void device_OnPacketArrival(object sender, SharpPcap.CaptureEventArgs e)
+            private void device_OnPacketArrival(object sender, SharpPcap.PacketCapture e)
             {
                 try
                 {
-                    var p = PacketDotNet.Packet.ParsePacket(e.Packet.LinkLayerType, e.Packet.Data);
+                    var p = PacketDotNet.Packet.ParsePacket(e.GetPacket().LinkLayerType, e.GetPacket().Data);
                     var ok = true;
                     var ip = p.Extract<PacketDotNet.IPPacket>();
                     if (ip != null)
@@ -1430,7 +1429,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                     }
                     if (ok)
                     {
-                        TryAddData(e.Packet.Data);
+                        TryAddData(e.GetPacket().Data);
                     }
                 }
                 catch (Exception ex)
@@ -1513,7 +1512,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                     {
                         try
                         {
-                            await deviceManager.Publish(buf, sn, MqttFunc.VS, MqttDirection.Device2Server);
+                            await deviceManager.Publish(buf, sn, MqttFunc.MAC, MqttDirection.Down);
                             break;
                         }
                         catch (Exception ex)
@@ -1549,11 +1548,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
             private void Main_Mqtt_client_MqttClientConnected(object sender, EventArgs e)
             {
                 logger.Verbose($"Main_Mqtt_client_MqttClientConnected", GetLogGroup());
-                mqttManager.SubscribeTopic($"{sn}_VALinker", sn, MqttFunc.VS, MqttDirection.Server2Device, mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
+                mqttManager.SubscribeTopic($"{sn}_VALinker", sn, MqttFunc.MAC, MqttDirection.Up, mqttManager.AppTag, Mqtt_client_MqttMsgPublishReceived);
             }
             private async Task PublishTaskMServer()
             {
-                var topic = MqttUtil.CreateTopic(sn, MqttFunc.VS, MqttDirection.Device2Server, mqttManager.AppTag);
+                var topic = MqttUtil.CreateTopic(sn, MqttFunc.MAC, MqttDirection.Down, mqttManager.AppTag);
                 foreach (var buf in publishTQueue.GetConsumingEnumerable())
                 {
                     while (!cts.IsCancellationRequested)
@@ -1622,7 +1621,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
             private void Mqtt_client_MqttClientConnected(object sender, MQTTnet.Client.Connecting.MqttClientConnectedEventArgs e)
             {
                 logger.Information($"Mqtt_client_MqttClientConnected", GetLogGroup());
-                string topic = MqttUtil.CreateTopic(sn, MqttFunc.VS, MqttDirection.Server2Device, mqttManager.AppTag);
+                string topic = MqttUtil.CreateTopic(sn, MqttFunc.MAC, MqttDirection.Up, mqttManager.AppTag);
                 mqttClient.Client.SubscribeAsync(topic, MqttUtil.DEFAULT_QOS).GetAwaiter().GetResult();
             }
             private void Mqtt_client_ConnectionClosed(object sender, MQTTnet.Client.Disconnecting.MqttClientDisconnectedEventArgs e)
@@ -1810,7 +1809,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                     mqttManager.OnConnected += Main_Mqtt_client_MqttClientConnected;
                     // The subscription key "{sn}_VPLinker" is the one the reconnect handler
                     // reuses.
-                    deviceManager.SubscribeTopic($"{sn}_VPLinker", sn, MqttFunc.VSUART, MqttDirection.Server2Device, OnReceived);
+                    deviceManager.SubscribeTopic($"{sn}_VPLinker", sn, MqttFunc.Transmission, MqttDirection.Up, OnReceived);
                     logger.Verbose($"VP: SubscribeTopic t fin.", LOG_GROUP);
 
                     logger.Verbose($"VP: start PublishTask.", LOG_GROUP);
@@ -1838,7 +1837,6 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
 
                     try
                     {
-                        deviceManager.UnSubscribeTopic($"{sn}_VALinker", sn, MqttFunc.VS, MqttDirection.Server2Device);
                         mqttManager.OnConnected -= Main_Mqtt_client_MqttClientConnected;
                     }
                     catch (Exception ex)
@@ -1903,7 +1901,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                     {
                         // This removes the VSUART subscription added in Start under the key
                         // "{sn}_VPLinker".
-                        deviceManager.UnSubscribeTopic($"{sn}_VPLinker", sn, MqttFunc.VSUART, MqttDirection.Server2Device);
+                        deviceManager.UnSubscribeTopic($"{sn}_VPLinker", sn, MqttFunc.Transmission, MqttDirection.Up);
                     }
                     catch (Exception ex)
                     {
@@ -2109,7 +2107,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                         {
                             try
                             {
-                                deviceManager.Publish(buf, sn, MqttFunc.VSUART, MqttDirection.Device2Server).GetAwaiter().GetResult();
+                                deviceManager.Publish(buf, sn, MqttFunc.Transmission, MqttDirection.Down).GetAwaiter().GetResult();
                                 break;
                             }
                             catch (Exception ex)
@@ -2250,7 +2248,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
             private void Main_Mqtt_client_MqttClientConnected(object sender, EventArgs e)
             {
                 logger.Verbose($"Main_Mqtt_client_MqttClientConnected", LOG_GROUP);
-                deviceManager.SubscribeTopic($"{sn}_VPLinker", sn, MqttFunc.VSUART, MqttDirection.Server2Device, OnReceived);
+                deviceManager.SubscribeTopic($"{sn}_VPLinker", sn, MqttFunc.Transmission, MqttDirection.Up, OnReceived);
             }
 
             private void ToPublished(byte[] buffer)
@@ -2261,7 +2259,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
                 {
                     try
                     {
-                        deviceManager.Publish(buffer, sn, MqttFunc.VSUART, MqttDirection.Device2Server).GetAwaiter().GetResult();
+                        deviceManager.Publish(buffer, sn, MqttFunc.Transmission, MqttDirection.Down).GetAwaiter().GetResult();
                         break;
                     }
                     catch (Exception ex)

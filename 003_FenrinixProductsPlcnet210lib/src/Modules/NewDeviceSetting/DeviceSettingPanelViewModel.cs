@@ -257,7 +257,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting
             {
                 return;
             }
-            viewModel.Load();
+            viewModel.Load(false);
         }
         private void DeactivateCurrentCategory()
         {

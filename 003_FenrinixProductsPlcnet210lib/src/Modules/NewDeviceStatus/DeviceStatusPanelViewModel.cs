@@ -105,7 +105,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus
 
                 // Only DeviceConnected status events get through, so the panel reloads when the
                 // device comes online.
-                _ = eventAggregator.GetEvent<DeviceStatusChangedEvent>().Subscribe(DeviceStatusOnlineChanged, ThreadOption.BackgroundThread, keepSubscriberReferenceAlive: true, s => s.Status == DeviceMqttMessageStatus.DeviceConnected);
+                _ = eventAggregator.GetEvent<DeviceStatusChangedEvent>().Subscribe(DeviceStatusOnlineChanged, ThreadOption.BackgroundThread, keepSubscriberReferenceAlive: true, s => s.Status == DeviceMqttMessageStatus.Online);
 
                 loadTimerCTS = new CancellationTokenSource();
                 loadTimer = LoadTimerTask();
@@ -336,11 +336,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus
                 if (disposing)
                 {
                     // dispose managed state (managed objects)
-                    _ = eventAggregator.GetEvent<SelectedDeviceChangeEvent>().Unsubscribe(OnSelectedDevice);
+                    eventAggregator.GetEvent<SelectedDeviceChangeEvent>().Unsubscribe(OnSelectedDevice);
 
-                    _ = eventAggregator.GetEvent<SelectedTabChangeEvent>().Unsubscribe(OnTabSelected);
+                    eventAggregator.GetEvent<SelectedTabChangeEvent>().Unsubscribe(OnTabSelected);
 
-                    _ = eventAggregator.GetEvent<DeviceStatusChangedEvent>().Unsubscribe(DeviceStatusOnlineChanged);
+                    eventAggregator.GetEvent<DeviceStatusChangedEvent>().Unsubscribe(DeviceStatusOnlineChanged);
 
                     // Cancelling ends the timer loop at its next check.
                     loadTimerCTS?.Cancel();

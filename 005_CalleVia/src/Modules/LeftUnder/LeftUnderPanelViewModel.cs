@@ -210,7 +210,7 @@ namespace CalleVia.Modules.LeftUnder
                 }
                 else
                 {
-                    var tokenArg = userManager.CurrentUser.LoggedType == LoggedType.Account ? $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account} {userManager.CurrentUser.RawPassword}" :
+                    var tokenArg = userManager.CurrentUser.LoggedType == LoggedType.CloudConfiguration ? $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account} {userManager.CurrentUser.RawPassword}" :
                                             $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account} {userManager.CurrentUser.UToken}";
 
                     SetAutoStart(@"opcserver86", true);

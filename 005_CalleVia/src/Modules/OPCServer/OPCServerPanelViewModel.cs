@@ -91,7 +91,7 @@ namespace CalleVia.Modules.OPCServer
                 {
                     string token = userManager.CurrentUser.LoggedType switch
                     {
-                        LoggedType.Password =>
+                        LoggedType.CloudConfiguration =>
                                    $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account} {userManager.CurrentUser.Password}",
                         _ =>
                                    $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account} {userManager.CurrentUser.UToken}",

@@ -81,14 +81,14 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 // tries to load.
                 if (isOnline.HasValue && !isOnline.Value) return;
 
-                if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.WAN)
+                if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.Device)
                 {
                     // The tag type depends on the tree node kind: cloud nodes carry an API device
                     // record, local nodes a discovered device.
                     var dev = (CyroTo.Models.APIResult.Dev)tag;
                     LoadCloudDevInfo(_sn, dev.Mac);
                 }
-                else if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.LAN)
+                else if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.LocalDevice)
                 {
                     var dev = (CyroTo.Models.DiscoveredDevice)tag;
                     
@@ -140,19 +140,19 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 {
 
                     Verify();
-                    if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.WAN)
+                    if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.Device)
                     {
                         var dev = (CyroTo.Models.APIResult.Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.LAN)
+                    else if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.LocalDevice)
                     {
                         var dev = (CyroTo.Models.DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, dev.MAC);
                     }
 
 
-                }, null, (ex) => { return ex.GetFriendlyError(); }, (ex, errorMessage) =>
+                }, null, (ex) => { return ExceptionsHelper.GetFriendlyError(ex, 1); }, (ex, errorMessage) =>
                 {
                     // Failures are logged with the friendly message and the exception; the dialog
                     // shows the friendly text.
@@ -178,7 +178,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             // Blocks on the cloud call; this runs inside the progress dialog or a worker task, and
             // the command times out after 5 seconds.
             var res = deviceManager.SendCloudA_ATCmds(sn, timeSpan, null, cmds).ConfigureAwait(false).GetAwaiter().GetResult()
-                .MatchResult(cmds[0], string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "ntpzone"), "get netlevel");
+                .MatchResult(cmds[0], string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "netlevel"), "get netlevel");
 
             // Any reply other than the two known strings falls back to 0, so an unexpected answer
             // shows as cellular-first rather than failing.
@@ -206,7 +206,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             var cmds = all.Select(a => a.ToCmd()).ToArray();
             // Same query as the cloud path, sent over the local network socket.
             var res = deviceManager.SendSocketJsonATCmds(sn, timeSpan, null, cmds).ConfigureAwait(false).GetAwaiter().GetResult()
-                .MatchResult(cmds[0], string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "ntpzone"), "get netlevel");
+                .MatchResult(cmds[0], string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result") as string, "netlevel"), "get netlevel");
             
             switch (res.QueryResults[0])
             {
@@ -239,7 +239,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             var cmd =  s3 ;
             // The reply type passed here is the result the parser should accept for a set command
             // that returns no query values.
-            await deviceManager.SendCloudATCmdParse(sn, cmd, timeSpan, encoding, CyroTo.Models.ATCommands.ATCommandResultType.MissingParameter);
+            await deviceManager.SendCloudATCmdParse(sn, cmd, timeSpan, encoding, CyroTo.Models.ATCommands.ATCommandResultType.OK);
 
 
         }
@@ -254,7 +254,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
 
             var cmd = s3;
-            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, timeSpan, encoding, CyroTo.Models.ATCommands.ATCommandResultType.MissingParameter); ;
+            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, timeSpan, encoding, CyroTo.Models.ATCommands.ATCommandResultType.OK); ;
 
         }
 
@@ -301,12 +301,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                     dict.GetValueFromSetting<int>("System_Priority", (v) => { Priority = v; });
 
                     Verify();
-                    if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.WAN)
+                    if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.Device)
                     {
                         var dev = (CyroTo.Models.APIResult.Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.LAN)
+                    else if (devType == CyroTo.UI.Wpf.Mvvm.Models.DevTreeNodeType.LocalDevice)
                     {
                         var dev = (CyroTo.Models.DiscoveredDevice)tag;
                         await WriteLocalDevInfo(_sn, dev.MAC);

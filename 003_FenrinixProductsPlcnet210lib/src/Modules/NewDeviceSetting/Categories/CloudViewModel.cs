@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Threading.Tasks;
 using System;
 using CyroTo.UI.Abstractions;
@@ -102,7 +103,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             {
                 // ContinueWith runs whether Active succeeded or threw, so fin always runs, and
                 // always on the UI thread.
-                App.Current.Invoke(fin);
+                Application.Current.Invoke(fin);
             });
         }
 
@@ -123,7 +124,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             {
                 return;
             }
-            if (devType == DevTreeNodeType.CloudDevice)
+            if (devType == DevTreeNodeType.Device)
             {
                 CyroTo.Models.APIResult.Dev dev = (CyroTo.Models.APIResult.Dev)tag;
                 this.LoadCloudDevInfo(_sn, dev.Mac);
@@ -143,9 +144,9 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
         }
         private void Active()
         {
-            if (App.Current.GetCurrentSelectedDeviceAndCanConnect(out string _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
+            if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out string _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
             {
-                App.Current.ShowWhenThrowError(() =>
+                Application.Current.ShowWhenThrowError(() =>
                 {
                     LoadPanel(_sn, devType, tag, isOnline);
                 });
@@ -154,9 +155,9 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
         private async Task Read(object e)
         {
-            if (App.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
+            if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
             {
-                await App.Current.ShowProgressDialogTask(() =>
+                await Application.Current.ShowProgressDialogTask(() =>
                 {
                     LoadPanel(_sn, devType, tag, isOnline);
                     return Task.CompletedTask;
@@ -165,21 +166,21 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
         }
         private async Task Write(object obj)
         {
-            if (App.Current.GetCurrentSelectedDeviceAndCanConnect(out string _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
+            if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out string _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
             {
                 // A null online state counts as online, so the write is attempted.
                 if (isOnline is not null && !isOnline.Value)
                 {
-                    _ = App.Current.ShowMainWindowsMessageBox((string)App.Current.FindResourceSafe("Msg_Device_Must_Online"), "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
+                    Application.Current.ShowMainWindowsMessageBox((string)Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"), "", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Asterisk);
                 }
                 else
                 {
-                    await App.Current.ShowProgressDialogTask(() =>
+                    await Application.Current.ShowProgressDialogTask(() =>
                     {
                         // Validation runs inside the progress task, so its exception goes through
                         // the friendly-error mapping and the logger below, like a failed send.
                         Verify();
-                        if (devType == DevTreeNodeType.CloudDevice)
+                        if (devType == DevTreeNodeType.Device)
                         {
                             CyroTo.Models.APIResult.Dev dev = (CyroTo.Models.APIResult.Dev)tag;
                             return WriteCloudDevInfo(_sn, dev.Mac);
@@ -209,7 +210,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             // Both queries go in one cloud call with a five second timeout. MatchResult then picks
             // each reply by its command.
             var result = deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, cmdGetPrivhuben, cmdGetPrivhub).ConfigureAwait(false).GetAwaiter().GetResult();
-            var resultPrivhuben = result.MatchResult(cmdGetPrivhuben, string.Format(App.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
+            var resultPrivhuben = result.MatchResult(cmdGetPrivhuben, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
             // If the device answers with neither ON nor OFF, the flag keeps the false value set by
             // ClearPanel. LoadPanel always clears before this method runs.
             if (resultPrivhuben.QueryResults[0].Equals("ON"))
@@ -220,7 +221,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             {
                 FenrinixPrivate = false;
             }
-            var resultPrivhub = result.MatchResult(cmdGetPrivhub, string.Format(App.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
+            var resultPrivhub = result.MatchResult(cmdGetPrivhub, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
             // The privhub reply holds the host at index 0 and the port at index 1. Both are shown
             // exactly as received, with no checks.
             Host = resultPrivhub.QueryResults[0];
@@ -236,7 +237,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             // This is the same pair of queries as the cloud path, sent over the local socket JSON
             // channel.
             var result = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, cmdGetPrivhuben, cmdGetPrivhub).ConfigureAwait(false).GetAwaiter().GetResult();
-            var resultPrivhuben = result.MatchResult(cmdGetPrivhuben, string.Format(App.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
+            var resultPrivhuben = result.MatchResult(cmdGetPrivhuben, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhuben"), "get privhuben");
             if (resultPrivhuben.QueryResults[0].Equals("ON"))
             {
                 FenrinixPrivate = true;
@@ -245,7 +246,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             {
                 FenrinixPrivate = false;
             }
-            var resultPrivhub = result.MatchResult(cmdGetPrivhub, string.Format(App.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
+            var resultPrivhub = result.MatchResult(cmdGetPrivhub, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "privhub"), "get privhub");
             Host = resultPrivhub.QueryResults[0];
             Port = resultPrivhub.QueryResults[1];
         }
@@ -260,11 +261,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             // text in them is accepted and never sent.
             if (fenrinixPrivate)
             {
-                CyroTo.Exceptions.ThrowHelper.CheckNullOrEmpty(host, string.Format(App.Current.FindResourceSafe("Dict_String_Template_CanNot_Empty"), App.Current.FindResourceSafe("Dict_Host")));
-                CyroTo.Exceptions.ThrowHelper.CheckStartEndWhitespaceChars(host, string.Format(App.Current.FindResourceSafe("Dict_String_Template_Invalid"), App.Current.FindResourceSafe("Dict_Host")));
+                CyroTo.Exceptions.ThrowHelper.CheckNullOrEmpty(host, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_CanNot_Empty"), Application.Current.FindResourceSafe<string>("Dict_Host")));
+                CyroTo.Exceptions.ThrowHelper.CheckStartEndWhitespaceChars(host, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Invalid"), Application.Current.FindResourceSafe<string>("Dict_Host")));
                 // The port must parse as an Int32 from 1 to 65535. For example, "8080" passes, but
                 // "0", "70000" and "abc" throw with the range message.
-                CyroTo.Exceptions.ThrowHelper.CheckInt32(port, string.Format(App.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), App.Current.FindResourceSafe("Setting_Panel_Cloud_Port").Trim(':'), "1-65535"), 1, 65535);
+                CyroTo.Exceptions.ThrowHelper.CheckInt32(port, string.Format(Application.Current.FindResourceSafe<string>("Dict_String_Template_Out_Of_Range_Integer"), Application.Current.FindResourceSafe<string>("Setting_Panel_Cloud_Port").Trim(':'), "1-65535"), 1, 65535);
             }
         }
 
@@ -275,16 +276,16 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 // The switch is sent first and each send is awaited. If enabling fails, the host
                 // and port are never sent.
                 var cmd = ATCmdIndex.Get("set_privhuben", "plcnet210").ToCmd("ON");
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Sueecss);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Success);
                 cmd = ATCmdIndex.Get("set_privhub", "plcnet210").ToCmd(host, port);
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Sueecss);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Success);
             }
             else
             {
                 // Turning the private server off sends only the switch. The host and port already
                 // stored on the device are left as they are.
                 var cmd = ATCmdIndex.Get("set_privhuben", "plcnet210").ToCmd("OFF");
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Sueecss);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Success);
             }
         }
         private async Task WriteLocalDevInfo(string sn, string mac)
@@ -292,14 +293,14 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             if (fenrinixPrivate)
             {
                 var cmd = ATCmdIndex.Get("set_privhuben", "plcnet210").ToCmd("ON");
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Sueecss);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Success);
                 cmd = ATCmdIndex.Get("set_privhub", "plcnet210").ToCmd(host, port);
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Sueecss);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Success);
             }
             else
             {
                 var cmd = ATCmdIndex.Get("set_privhuben", "plcnet210").ToCmd("OFF");
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Sueecss);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Success);
             }
 
         }
@@ -312,7 +313,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
         {
             return Task.Run<IDictionary<string, object>>(() =>
             {
-                if (App.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
+                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
                 {
                     // Export reloads from the device, so it writes out the device's current
                     // values, not unsaved edits in the panel. If those values fail validation, the
@@ -332,7 +333,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 {
                     // Raised when no connectable device is selected. It reaches the caller as the
                     // faulted state of the returned task.
-                    throw new Exception(App.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
+                    throw new Exception(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
                 }
             });
         }
@@ -340,7 +341,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
         {
             return Task.Run(async () =>
             {
-                if (App.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
+                if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
                 {
                     // The imported values overwrite the panel properties before validation. If
                     // validation throws, the panel keeps the imported values and nothing is sent.
@@ -350,7 +351,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
                     Verify();
                     // Any other node type is validated but nothing is written.
-                    if (devType == DevTreeNodeType.CloudDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         CyroTo.Models.APIResult.Dev dev = (CyroTo.Models.APIResult.Dev)tag;
                         await this.WriteCloudDevInfo(_sn, dev.Mac);
@@ -363,7 +364,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 }
                 else
                 {
-                    throw new Exception(App.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
+                    throw new Exception(Application.Current.FindResourceSafe<string>("Msg_Device_Must_Online"));
                 }
             });
         }

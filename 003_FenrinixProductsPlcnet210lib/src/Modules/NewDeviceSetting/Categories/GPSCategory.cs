@@ -17,13 +17,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using CyroTo.Utils.Extensions;
 using CyroTo.UI.Wpf.Controls;
-using CyroTo.UI.Wpf.Platform;
 using CyroTo.UI.Abstractions;
 using CyroTo.UI.Wpf.Mvvm.ViewModels;
 using CyroTo.UI.Wpf;
 using CyroTo.Models.APIResult;
 using static CyroTo.UI.Wpf.Utils.Exceptions;
-using CyroTo.Models.Objects;
 using System.Security.Cryptography.X509Certificates;
 using CyroTo.Utils;
 using System.Runtime.CompilerServices;
@@ -93,7 +91,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
         IDeviceManager deviceManager
         , ISimpleLogger logger)
     {
-        // The logger is not null-checked, so errorHandler in Write would throw if a null logger
+        // The logger is not null-checked, so the exception callback in Write would throw if a null logger
         // was injected.
         this.deviceManager = deviceManager ?? throw new ArgumentNullException(nameof(deviceManager));
         this.logger = logger;
@@ -174,7 +172,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
             var dev = (Dev)tag!;
             this.LoadCloudDevInfo(_sn, dev.Mac);
         }
-        else if (devType == DevTreeNodeType.DirectDevice)
+        else if (devType == DevTreeNodeType.LocalDevice)
         {
             var dev = (DiscoveredDevice)tag!;
             this.LoadLocalDevInfo(dev.Ver!, _sn, dev.MAC!);
@@ -190,7 +188,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
     {
         if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out var _sn, out var devType, out var tag, out var isOnline))
         {
-            Application.Current.ShowWhenThrowError(() => { this.LoadPanel(_sn!, devType!.Value, tag, isOnline); });
+            Application.Current.ShowWhenThrowError(() => { this.LoadPanel(_sn!, devType, tag, isOnline); });
         }
     }
 
@@ -200,7 +198,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
         {
             await Application.Current.ShowProgressDialogTask(async () =>
             {
-                this.LoadPanel(_sn!, devType!.Value, tag, isOnline);
+                this.LoadPanel(_sn!, devType, tag, isOnline);
                 await Task.CompletedTask;
             });
         }
@@ -218,22 +216,22 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
             }
             await Application.Current.ShowProgressDialogTask(async () =>
             {
-                // Verify runs inside the progress task, so its exception goes through exConvert
-                // and errorHandler instead of escaping to the command.
+                // Verify runs inside the progress task, so its exception goes through otherException
+                // and exception instead of escaping to the command.
                 this.Verify();
                 if (devType == DevTreeNodeType.Device)
                 {
                     var dev = (Dev)tag!;
                     await this.WriteCloudDevInfo(_sn!, dev.Mac);
                 }
-                else if (devType == DevTreeNodeType.DirectDevice)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     var dev = (DiscoveredDevice)tag!;
                     await this.WriteLocalDevInfo(_sn!, dev.MAC!);
                 }
             }
-            , exConvert: ex => ExceptionsHelper.GetFriendlyError(ex, 1)
-            , errorHandler: (ex, errorMessage) =>
+            , otherException: ex => ExceptionsHelper.GetFriendlyError(ex, 1)
+            , exception: (ex, errorMessage) =>
             {
                 this.logger.Error("Send AT command failed!" + errorMessage, ex, nameof(GPSViewModel));
             });
@@ -266,7 +264,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
         // and export until the operator picks mode 0 again.
         if (this.selectedMode != 0)
         {
-            throw Throw(nameof(L.Dict_String_Template_CanNot_Empty), nameof(L.Setting_Panel_GPS_Mode_Name));
+            throw Throw(nameof(LanguageAbstractions.L.Dict_String_Template_CanNot_Empty), nameof(LanguageAbstractions.L.Setting_Panel_GPS_Mode_Name));
         }
     }
 
@@ -275,13 +273,13 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
         var a1 = ATCmdIndex.Get("set_positioning", "plcnet210").ToCmd(this.ConvertToPositioning(this.selectedMode));
         // The parsed reply is discarded, so success depends only on the call not throwing.
         // StartsWith selects how the reply is matched.
-        _ = await this.deviceManager.SendCloudATCmdParse(sn, a1, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.StartsWith);
+        _ = await this.deviceManager.SendCloudATCmdParse(sn, a1, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
     }
 
     private async Task WriteLocalDevInfo(string sn, string mac)
     {
         var a1 = ATCmdIndex.Get("set_positioning", "plcnet210").ToCmd(this.ConvertToPositioning(this.selectedMode));
-        _ = await this.deviceManager.SendSocketJsonATCmdParse(sn, a1, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.StartsWith);
+        _ = await this.deviceManager.SendSocketJsonATCmdParse(sn, a1, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
     }
 
     /// <summary>
@@ -341,7 +339,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
                 // The panel is loaded first so that selectedMode holds the device's current value
                 // before the online check and Verify. If the device is offline, LoadPanel has only
                 // reset the mode to 0 before this throws.
-                this.LoadPanel(sn!, devType!.Value, tag, isOnline);
+                this.LoadPanel(sn!, devType, tag, isOnline);
                 if (isOnline.HasValue && isOnline.Value == false)
                 {
                     throw new ArgumentException(Application.Current.FindResourceSafe("Msg_Device_Must_Online")!.To<string>());
@@ -380,7 +378,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
                     var dev = (Dev)tag!;
                     await this.WriteCloudDevInfo(sn!, dev.Mac);
                 }
-                else if (devType == DevTreeNodeType.DirectDevice)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     var dev = (DiscoveredDevice)tag!;
                     await this.WriteLocalDevInfo(sn!, dev.MAC!);

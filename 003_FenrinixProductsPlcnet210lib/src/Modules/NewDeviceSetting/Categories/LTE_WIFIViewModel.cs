@@ -10,14 +10,12 @@ using CyroTo.UI.Abstractions;
 using CyroTo.UI.Wpf.Mvvm.Models;
 using CyroTo.Utils;
 using CyroTo.Utils.Extensions;
-using Fenrinix.Products.Plcnet210lib.Utils;
 using Fenrinix.Products.Plcnet210lib.Internals;
 using CyroTo.UI.Wpf.Mvvm;
 using Microsoft;
 using AsyncAwaitBestPractices.MVVM;
 using System.Windows.Input;
 using System.Threading.Tasks;
-using Fenrinix.Products.Plcnet210lib.Models;
 using Ookii.Dialogs.Wpf;
 using System.Windows;
 using System.Text;
@@ -131,13 +129,13 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 return;
             }
 
-            if (devType == DevTreeNodeType.Cloud)
+            if (devType == DevTreeNodeType.Device)
             {
                 //load cloud device info
                 var dev = (Dev)tag;
                 LoadCloudDevInfo(_sn, dev.Mac);
             }
-            else if (devType == DevTreeNodeType.Local)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 //load local device info
                 var discoveredDevice = (DiscoveredDevice)tag;
@@ -179,7 +177,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                     LoadPanel(_sn, devType, tag, isOnline);
                     return Task.CompletedTask;
 
-                }, showErrorMessage: true);
+                }, showError: true);
             }
         }
 
@@ -192,7 +190,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 // Only an explicit false stops the write; null still proceeds.
                 if (isOnline == false)
                 {
-                    Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe<string>(nameof(Resources.Msg_Device_Must_Online)), string.Empty, MessageBoxButton.OK, MessageBoxImage.Information);
+                    Application.Current.ShowMainWindowsMessageBox(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Msg_Device_Must_Online)), string.Empty, MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
 
@@ -202,14 +200,14 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                     // the error handler and nothing is sent.
                     Verify();
 
-                    if (devType == DevTreeNodeType.Cloud)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         //write cloud device info
                         var dev = (Dev)tag;
 
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.Local)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         //write local device info
                         var discoveredDevice = (DiscoveredDevice)tag;
@@ -229,14 +227,14 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             string get_apn = ATCmdIndex.Get(nameof(get_apn), "plcnet210").ToCmd();
             MqttA_ATResult[] results = deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, new string[] { get_apn, get_ltesw }).ConfigureAwait(false).GetAwaiter().GetResult();
 
-            ATCommandResult get_ltesw_result = results.MatchResult(get_ltesw, string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Msg_AT_Command_Not_Found_Result)), "ltesw"), "get ltesw");
+            ATCommandResult get_ltesw_result = results.MatchResult(get_ltesw, string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Msg_AT_Command_Not_Found_Result)), "ltesw"), "get ltesw");
             // The first query field must be an integer; exactly 1 means enabled, any other number
             // means disabled, and a non-numeric value throws FormatException.
             LTEEnable = int.Parse(get_ltesw_result.QueryResults[0]) == 1;
 
             // Only ltesw is required; a missing apn result leaves the APN fields at the values
             // ClearPanel set.
-            if (results.TryMatchResult(get_apn, string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Msg_AT_Command_Not_Found_Result)), "apn"), "get apn",
+            if (results.TryMatchResult(get_apn, string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Msg_AT_Command_Not_Found_Result)), "apn"), "get apn",
                 out var get_apn_result, out _))
             {
                 // The apn reply is read by position: 0 enable flag, 1 access point, 2 user, 3
@@ -255,12 +253,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             string get_apn = ATCmdIndex.Get(nameof(get_apn), "plcnet210").ToCmd();
             MqttA_ATResult[] results = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), null, new string[] { get_apn, get_ltesw }).ConfigureAwait(false).GetAwaiter().GetResult();
 
-            ATCommandResult get_ltesw_result = results.MatchResult(get_ltesw, string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Msg_AT_Command_Not_Found_Result)), "ltesw"), "get ltesw");
+            ATCommandResult get_ltesw_result = results.MatchResult(get_ltesw, string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Msg_AT_Command_Not_Found_Result)), "ltesw"), "get ltesw");
             LTEEnable = int.Parse(get_ltesw_result.QueryResults[0]) == 1;
 
             // As on the cloud path, a missing apn result is tolerated and leaves the cleared
             // defaults.
-            if (results.TryMatchResult(get_apn, string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Msg_AT_Command_Not_Found_Result)), "apn"), "get apn",
+            if (results.TryMatchResult(get_apn, string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Msg_AT_Command_Not_Found_Result)), "apn"), "get apn",
                 out var get_apn_result, out _))
             {
                 APNEnable = int.Parse(get_apn_result.QueryResults[0]) == 1;
@@ -281,17 +279,17 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 {
 
                     // Each of the three fields allows 0 to 64 characters, so empty values pass.
-                    ThrowHelper.CheckLength(ap, string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Length)), Application.Current.FindResourceSafe<string>(nameof(Resources.Setting_Access_Point)), "0-64"), 0, 64);
+                    ThrowHelper.CheckLength(ap, string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Length)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Setting_Access_Point)), "0-64"), 0, 64);
                     ThrowHelper.CheckCharacter(ap,
-                        string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Character_Invalid)), Application.Current.FindResourceSafe<string>(nameof(Resources.Setting_Access_Point)), Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Character_Letters_Num_Underline_Asterisk))), ThrowHelper.Characters.All);
+                        string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Character_Invalid)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Setting_Access_Point)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Character_Letters_Num_Underline_Asterisk))), ThrowHelper.Characters.Letters | ThrowHelper.Characters.Numbers | ThrowHelper.Characters.Underline | ThrowHelper.Characters.Asterisk);
 
-                    ThrowHelper.CheckLength(userName, string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Length)), Application.Current.FindResourceSafe<string>(nameof(Resources.Setting_User_Name)), "0-64"), 0, 64);
+                    ThrowHelper.CheckLength(userName, string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Length)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Setting_User_Name)), "0-64"), 0, 64);
                     ThrowHelper.CheckCharacter(userName,
-                        string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Character_Invalid)), Application.Current.FindResourceSafe<string>(nameof(Resources.Setting_User_Name)), Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Character_Letters_Num_Underline_Asterisk))), ThrowHelper.Characters.All);
+                        string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Character_Invalid)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Setting_User_Name)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Character_Letters_Num_Underline_Asterisk))), ThrowHelper.Characters.Letters | ThrowHelper.Characters.Numbers | ThrowHelper.Characters.Underline | ThrowHelper.Characters.Asterisk);
 
-                    ThrowHelper.CheckLength(password, string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Length)), Application.Current.FindResourceSafe<string>(nameof(Resources.Status_Panel_LTE_WIFI_Password)), "0-64"), 0, 64);
+                    ThrowHelper.CheckLength(password, string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Length)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Status_Panel_LTE_WIFI_Password)), "0-64"), 0, 64);
                     ThrowHelper.CheckCharacter(password,
-                        string.Format(Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Character_Invalid)), Application.Current.FindResourceSafe<string>(nameof(Resources.Status_Panel_LTE_WIFI_Password)), Application.Current.FindResourceSafe<string>(nameof(Resources.Dict_String_Template_Character_Letters_Num_Underline_Asterisk))), ThrowHelper.Characters.All);
+                        string.Format(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Character_Invalid)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Status_Panel_LTE_WIFI_Password)), Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Dict_String_Template_Character_Letters_Num_Underline_Asterisk))), ThrowHelper.Characters.Letters | ThrowHelper.Characters.Numbers | ThrowHelper.Characters.Underline | ThrowHelper.Characters.Asterisk);
                 }
             }
         }
@@ -385,7 +383,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 }
                 else
                 {
-                    throw new Exception(Application.Current.FindResourceSafe<string>(nameof(Resources.Msg_Device_Must_Online)));
+                    throw new Exception(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Msg_Device_Must_Online)));
                 }
 
             });
@@ -412,14 +410,14 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                     // the fields and checks them only when both LTE and APN are enabled.
                     Verify();
 
-                    if (devType == DevTreeNodeType.Cloud)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         //write cloud device info
                         var dev = (Dev)tag;
 
                         await WriteCloudDevInfo(_sn, dev.Mac);
                     }
-                    else if (devType == DevTreeNodeType.Local)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         //write local device info
                         var discoveredDevice = (DiscoveredDevice)tag;
@@ -429,7 +427,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 }
                 else
                 {
-                    throw new Exception(Application.Current.FindResourceSafe<string>(nameof(Resources.Msg_Device_Must_Online)));
+                    throw new Exception(Application.Current.FindResourceSafe<string>(nameof(Properties.Resources.Msg_Device_Must_Online)));
                 }
             });
         }

@@ -18,8 +18,6 @@ using System.Windows.Input;
 using CyroTo.UI.Wpf;
 using CyroTo.UI.Wpf.Mvvm;
 using CyroTo.UI.Wpf.Mvvm.ViewModels;
-using CyroTo.ViewModels.Shared;
-using CyroTo.Utils.TCPAssist;
 using Fenrinix.Products.Plcnet210lib.Modules.Categories;
 using Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories;
 using AsyncAwaitBestPractices.MVVM;
@@ -47,7 +45,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
         private void PublishErrorLog(MessageDirection messageDirection, string error)
         {
-            logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, messageDirection, error, TraceType.Exception));
+            logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, messageDirection, error, TraceType.Error));
         }
 
         private void PublishSendLog(string cmd)
@@ -74,29 +72,29 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             ATCommandResult result;
             // A raw reply carries no expected result, so it is parsed here as a code result unless
             // the command is listed above.
-            if (atResult.Type == ATCommandResultType.FullRaw && !InRawList(cmd))  //透传因为不包含预期结果，这里做个自动解析
+            if (atResult.Type == ATCommandResultType.Raw && !InRawList(cmd))  //透传因为不包含预期结果，这里做个自动解析
             {
-                result = ATCommandResult.ParseATResult(cmd, atResult.Raw, ATCommandResultType.Code);
+                result = ATCommandResult.ParseATResult(cmd, atResult.Raw, ATCommandResultType.All);
             }
             else
             {
                 result = atResult;
             }
 
-            if (result.Type == ATCommandResultType.FullRaw) //透传
+            if (result.Type == ATCommandResultType.Raw) //透传
             {
                 logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, result.Raw, TraceType.Debug));
                 return;
             }
             // Failed or unmatched results are shown as debug lines; only successful parsed results
             // use the data style.
-            if ((ATCommandResultType.MethodFailedByRaw | ATCommandResultType.RawNotMatched).HasFlag(result.Type))
+            if (ATCommandResultType.ERR.HasFlag(result.Type))
             {
                 logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, result.Raw, TraceType.Debug));
                 return;
             }
 
-            logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, result.Raw, TraceType.Data));
+            logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, result.Raw, TraceType.Information));
         }
         #endregion
 
@@ -183,11 +181,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 // channel; any other node type is dropped after the send has already been logged.
                 switch (nodeType)
                 {
-                    case DevTreeNodeType.Fenrinix_Cloud_Gateway_Connection:
+                    case DevTreeNodeType.Device:
                          // Both channels wait up to 10 seconds and encode the command as UTF-8.
                          tpResult = await deviceManager.TrySendCloudATCmdParseRaw(macAddress, revIp, TimeSpan.FromSeconds(10), encoding);
                         break;
-                    case DevTreeNodeType.Fenrinix_Cloud_Terminal_Connection:
+                    case DevTreeNodeType.LocalDevice:
                         tpResult = await deviceManager.TrySendSocketJsonATCmdParseRaw(macAddress, revIp, TimeSpan.FromSeconds(10), encoding);
                         break;
                     default:
@@ -208,18 +206,18 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             }
             catch (System.Threading.Tasks.TaskCanceledException tcex)
             {
-                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Timeout", TraceType.Data));
+                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Timeout", TraceType.Information));
 
                 logger.Error($"Recvive AT command timeout! {revIp.ReplaceToEscapes()}", tcex, nameof(ManualViewModel));
             }
             catch (AtResultNotMatchedException atex)
             {
-                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, atex.RawResult.ReplaceToEscapes(), TraceType.Data));
+                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, atex.RawResult.ReplaceToEscapes(), TraceType.Information));
                 logger.Error($"AT command match failed! {revIp.ReplaceToEscapes()} recv:[{atex.RawResult.ReplaceToEscapes()}]", atex, nameof(ManualViewModel));
             }
             catch (JsonWriterException jex)
             {
-                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Cmd serialize failed!", TraceType.Data));
+                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Cmd serialize failed!", TraceType.Information));
                 logger.Error($"AT command json serialize failed! {revIp.ReplaceToEscapes()}", jex, nameof(ManualViewModel));
             }
             catch (FenrinixMqttMessageDeserializeException jex)
@@ -228,11 +226,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 // shown in brackets.
                 if (jex.Message.StartsWith("raw:"))
                 {
-                    logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, $"Cmd deserialize failed![{jex.Message.Substring(4)}]", TraceType.Data));
+                    logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, $"Cmd deserialize failed![{jex.Message.Substring(4)}]", TraceType.Information));
                 }
                 else
                 {
-                    logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Cmd deserialize failed!", TraceType.Data));
+                    logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Recv, "Cmd deserialize failed!", TraceType.Information));
                 }
                 logger.Error($"AT command json deserialize failed! {revIp.ReplaceToEscapes()}", jex, nameof(ManualViewModel));
             }
@@ -243,7 +241,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             }
             catch (Exception ex)
             {
-                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Send, ex.Message, TraceType.Data)); //本地消息
+                logEvent.Publish(new SimpleRecvSendedLogEventArgs(ManualPanel.LogEventId, MessageDirection.Send, ex.Message, TraceType.Information)); //本地消息
                 logger.Error($"some error! {revIp.ReplaceToEscapes()}", ex, nameof(ManualViewModel));
             }
         }

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using AsyncAwaitBestPractices.MVVM;
-using Prism.Commands;
 using CyroTo.Abstractions;
 using CyroTo.Exceptions;
 using CyroTo.Models;
@@ -153,7 +152,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
             switch (devType)
             {
-                case DevTreeNodeType.CloudDev:
+                case DevTreeNodeType.Device:
                     {
                         // The tag's runtime type must match devType. A mismatched tag throws
                         // InvalidCastException here.
@@ -162,7 +161,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                     }
                     break;
 
-                case DevTreeNodeType.LocalDev:
+                case DevTreeNodeType.LocalDevice:
                     {
                         var dev = (DiscoveredDevice)tag;
                         LoadLocalDevInfo(dev.Ver!, _sn!, dev.MAC!);
@@ -246,14 +245,14 @@ out _, out var _sn, out var devType, out var tag, out var isOnline);
 
                         switch (devType)
                         {
-                            case DevTreeNodeType.CloudDev:
+                            case DevTreeNodeType.Device:
                                 {
                                     var dev = (Dev)tag;
                                     await WriteCloudDevInfo(_sn!, dev.Mac!);
                                 }
                                 break;
 
-                            case DevTreeNodeType.LocalDev:
+                            case DevTreeNodeType.LocalDevice:
                                 {
                                     var dev = (DiscoveredDevice)tag;
                                     await WriteLocalDevInfo(_sn!, dev.MAC!);
@@ -265,7 +264,7 @@ out _, out var _sn, out var devType, out var tag, out var isOnline);
                         }
                     }, null, ex =>
                     {
-                        var s = ExceptionsHelper.GetFriendlyError(ex);
+                        var s = ExceptionsHelper.GetFriendlyError(ex, 1);
                         return s;
                     }, (ex, errorMessage) =>
                     {
@@ -386,10 +385,10 @@ out _, out var _sn, out var devType, out var tag, out var isOnline);
         /// </summary>
         private void Verify()
         {
-            mtu1.CheckInt32(string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART1_MTU"), "1-2000"), 1, 2000);
-            interval1.CheckInt32(string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART1_Interval"), "5-1000"), 5, 1000);
-            mtu2.CheckInt32(string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART2_MTU"), "1-2000"), 1, 2000);
-            interval2.CheckInt32(string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART2_Interval"), "5-1000"), 5, 1000);
+            CheckInt32(mtu1, string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART1_MTU"), "1-2000"), 1, 2000);
+            CheckInt32(interval1, string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART1_Interval"), "5-1000"), 5, 1000);
+            CheckInt32(mtu2, string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART2_MTU"), "1-2000"), 1, 2000);
+            CheckInt32(interval2, string.Format((String)Application.Current.FindResourceSafe("Dict_String_Template_Out_Of_Range_Integer"), (String)Application.Current.FindResourceSafe("Dict_UART2_Interval"), "5-1000"), 5, 1000);
         }
 
         /// <summary>
@@ -528,14 +527,14 @@ out _, out var _sn, out var devType, out var tag, out var isOnline);
 
                     switch (devType)
                     {
-                        case DevTreeNodeType.CloudDev:
+                        case DevTreeNodeType.Device:
                             {
                                 var dev = (Dev)tag;
                                 await WriteCloudDevInfo(_sn!, dev.Mac!);
                             }
                             break;
 
-                        case DevTreeNodeType.LocalDev:
+                        case DevTreeNodeType.LocalDevice:
                             {
                                 var dev = (DiscoveredDevice)tag;
                                 await WriteLocalDevInfo(_sn!, dev.MAC!);

@@ -156,7 +156,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             // message.
             if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out string _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
             {
-                if (devType == DevTreeNodeType.PortDev)
+                if (devType == DevTreeNodeType.Device)
                 {
                     this.CreateLoadTaskCompletionSource();
                     this.DisplayPlaceHolderInfo(-3);
@@ -178,7 +178,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 }
                 else
                 {
-                    if (devType == DevTreeNodeType.LocalDev)
+                    if (devType == DevTreeNodeType.LocalDevice)
                     {
                         this.DisplayPlaceHolderInfo(-2);
                         return;
@@ -193,7 +193,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
         {
             if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out _, out string _sn, out DevTreeNodeType devType, out object tag, out bool? isOnline))
             {
-                if (devType == DevTreeNodeType.PortDev)
+                if (devType == DevTreeNodeType.Device)
                 {
                     this.CreateLoadTaskCompletionSource();
                     this.DisplayPlaceHolderInfo(-3);
@@ -211,7 +211,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 }
                 else
                 {
-                    if (devType == DevTreeNodeType.LocalDev)
+                    if (devType == DevTreeNodeType.LocalDevice)
                     {
                         this.DisplayPlaceHolderInfo(-2);
                         return;

@@ -1,8 +1,6 @@
 using Autofac;
 using AsyncAwaitBestPractices;
 using AsyncAwaitBestPractices.MVVM;
-using Prism.Commands;
-using Prism.Mvvm;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -158,7 +156,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 return;
             }
 
-            if (devType == DevTreeNodeType.CloudDevice)
+            if (devType == DevTreeNodeType.Device)
             {
                 // The tag's runtime type depends on the node type. A cloud node carries a Dev, and
                 // a local node carries a DiscoveredDevice.
@@ -227,7 +225,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
                     Verify();
-                    if (devType == DevTreeNodeType.CloudDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         Dev dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);
@@ -292,7 +290,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 }
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
-                    if (devType == DevTreeNodeType.CloudDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         Dev dev = (Dev)tag;
                         await RebootCloudDevice(_sn, dev.Mac);
@@ -345,7 +343,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 }
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
-                    if (devType == DevTreeNodeType.CloudDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         Dev dev = (Dev)tag;
                         await ResetCloudDevice(_sn, dev.Mac);
@@ -693,7 +691,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                     // is replaced by the default before it is sent.
                     Verify();
 
-                    if (devType == DevTreeNodeType.CloudDevice)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         Dev dev = (Dev)tag;
                         await WriteCloudDevInfo(_sn, dev.Mac);

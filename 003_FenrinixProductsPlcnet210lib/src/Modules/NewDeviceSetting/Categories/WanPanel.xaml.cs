@@ -1,16 +1,9 @@
-using CommonServiceLocator;
 using Prism.Events;
 using System.Windows;
 using System.Windows.Controls;
 using CyroTo;
-using CyroTo.Base;
-using CyroTo.Common.Base;
 using CyroTo.Configurations;
-using CyroTo.Events.Notifys;
-using CyroTo.Products.Protocol.ReliableTransport.Models.Frames;
-using CyroTo.Products.Protocol.ReliableTransport.Models.Packets;
 using CyroTo.UI.Wpf.Controls;
-using CyroTo.VirtualPort.Models;
 
 namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 {

@@ -302,14 +302,14 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 // load. The panel is still cleared first.
                 if (isOnline != null && !((bool)isOnline)) return;
 
-                if (devType == DevTreeNodeType.OnCloud)
+                if (devType == DevTreeNodeType.Device)
                 {
                     // The tag has to be a Dev for cloud nodes and a DiscoveredDevice for
                     // discovered nodes. Any other node type leaves the cleared defaults in place.
                     var devic = (tag as Dev);
                     LoadCloudDevInfo(_sn, devic.Mac);
                 }
-                else if (devType == DevTreeNodeType.Discovered)
+                else if (devType == DevTreeNodeType.LocalDevice)
                 {
                     var devic = (tag as DiscoveredDevice);
                     LoadLocalDevInfo(devic.Ver, _sn, devic.MAC);
@@ -401,11 +401,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
                     switch (devType)
                     {
-                        case DevTreeNodeType.OnCloud:
+                        case DevTreeNodeType.Device:
                             var devic = (tag as Dev);
                             await WriteCloudDevInfo(deviceSn, devic.Mac);
                             break;
-                        case DevTreeNodeType.Discovered:
+                        case DevTreeNodeType.LocalDevice:
                             var devic2 = (tag as DiscoveredDevice);
                             await WriteLocalDevInfo(deviceSn, devic2.MAC);
                             break;
@@ -414,9 +414,9 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                     }
                 }, null, (ex) =>
                 {
-                    // The user is shown only the last message of the exception chain. The full
-                    // error goes to the log in the next callback.
-                    return ExceptionsHelper.GetFriendlyError(ex, Core.FridendlyErrorDisplayMode.OnlyLastMessage);
+                    // The user is shown the friendly write error. The full error goes to the log in
+                    // the next callback.
+                    return ExceptionsHelper.GetFriendlyError(ex, 1);
                 }, (ex, errorMessage) =>
                 {
                     logger.Error("Send AT command failed!" + errorMessage, ex, "WanViewModel");
@@ -674,38 +674,38 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             string cmd;
             // 格式：at+wanmode=[wan/lan<CR>][LF]
             cmd = ATCmdIndex.Get("set_wanmode", "plcnet210").ToCmd(this.wAN_Mode);
-            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+            await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
 
             if (wAN_Mode.Equals("wan", StringComparison.OrdinalIgnoreCase))
             {
                 // 格式：at+wandhcp=[0/1<CR>][LF]：设定wan口DHCP开启0/1
                 cmd = ATCmdIndex.Get("set_wandhcp", "plcnet210").ToCmd(this.dhcp);
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 if (dhcp == 0)
                 {
                     // 格式：at+wanns=[ip,netmask,gateway<CR>][LF]：wan口静态IP   
                     cmd = ATCmdIndex.Get("set_wanns", "plcnet210").ToCmd(this.wAN_IP, this.wAN_Mask, this.wAN_GW);
-                    await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                    await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
 
                     // 格式：at+dnss=[DNS1,DNS2<CR>][LF]：dns静态IP    
                     cmd = ATCmdIndex.Get("set_dnss", "plcnet210").ToCmd(this.wAN_DNS1, this.wAN_DNS2);
-                    await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                    await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 }
             }
             else if (wAN_Mode.Equals("lan", StringComparison.OrdinalIgnoreCase))
             {
                 // 格式：at+dhcpen=[0/1<CR>][LF]：lan口DHCP开启
                 cmd = ATCmdIndex.Get("set_dhcpen", "plcnet210").ToCmd(this.dhcp);
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 // 格式：at+lanip=[ip<CR>][LF]：lan口静态IP
                 cmd = ATCmdIndex.Get("set_lanip", "plcnet210").ToCmd(this.wAN_IP);
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 // 格式：at+lanmask=[netmask<CR>][LF]：lan口子网掩码
                 cmd = ATCmdIndex.Get("set_lanmask", "plcnet210").ToCmd(this.wAN_Mask);
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 // 格式：at+dhcpddns=[DNS1,DNS2<CR>][LF]：DHCP的dns
                 cmd = ATCmdIndex.Get("set_dhcpddns", "plcnet210").ToCmd(this.wAN_DNS1, this.wAN_DNS2);
-                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendCloudATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
             }
         }
         /// <summary>
@@ -717,38 +717,38 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
             string cmd;
             // 格式：at+wanmode=[wan/lan<CR>][LF]
             cmd = ATCmdIndex.Get("set_wanmode", "plcnet210").ToCmd(this.wAN_Mode);
-            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+            await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
 
             if (wAN_Mode.Equals("wan", StringComparison.OrdinalIgnoreCase))
             {
                 // 格式：at+wandhcp=[0/1<CR>][LF]：设定wan口DHCP开启0/1
                 cmd = ATCmdIndex.Get("set_wandhcp", "plcnet210").ToCmd(this.dhcp);
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 if (dhcp == 0)
                 {
                     // 格式：at+wanns=[ip,netmask,gateway<CR>][LF]：wan口静态IP   
                     cmd = ATCmdIndex.Get("set_wanns", "plcnet210").ToCmd(this.wAN_IP, this.wAN_Mask, this.wAN_GW);
-                    await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                    await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
 
                     // 格式：at+dnss=[DNS1,DNS2<CR>][LF]：dns静态IP    
                     cmd = ATCmdIndex.Get("set_dnss", "plcnet210").ToCmd(this.wAN_DNS1, this.wAN_DNS2);
-                    await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                    await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 }
             }
             else if (wAN_Mode.Equals("lan", StringComparison.OrdinalIgnoreCase))
             {
                 // 格式：at+dhcpen=[0/1<CR>][LF]：lan口DHCP开启
                 cmd = ATCmdIndex.Get("set_dhcpen", "plcnet210").ToCmd(this.dhcp);
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 // 格式：at+lanip=[ip<CR>][LF]：lan口静态IP
                 cmd = ATCmdIndex.Get("set_lanip", "plcnet210").ToCmd(this.wAN_IP);
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 // 格式：at+lanmask=[netmask<CR>][LF]：lan口子网掩码
                 cmd = ATCmdIndex.Get("set_lanmask", "plcnet210").ToCmd(this.wAN_Mask);
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
                 // 格式：at+dhcpddns=[DNS1,DNS2<CR>][LF]：DHCP的dns
                 cmd = ATCmdIndex.Get("set_dhcpddns", "plcnet210").ToCmd(this.wAN_DNS1, this.wAN_DNS2);
-                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.JsonResult);
+                await deviceManager.SendSocketJsonATCmdParse(sn, cmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
             }
         }
 
@@ -857,11 +857,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
                     switch (devType)
                     {
-                        case DevTreeNodeType.OnCloud:
+                        case DevTreeNodeType.Device:
                             var devic = (tag as Dev);
                             await WriteCloudDevInfo(deviceSn, devic.Mac);
                             break;
-                        case DevTreeNodeType.Discovered:
+                        case DevTreeNodeType.LocalDevice:
                             var devic2 = (tag as DiscoveredDevice);
                             await WriteLocalDevInfo(deviceSn, devic2.MAC);
                             break;

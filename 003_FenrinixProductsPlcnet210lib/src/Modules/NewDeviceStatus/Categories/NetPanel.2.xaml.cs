@@ -10,7 +10,6 @@ using CyroTo.UI.Wpf.Mvvm.Models;
 using CyroTo.Models.APIResult;
 using System.Windows;
 using CyroTo.Utils.Extensions;
-using CyroTo.UI.Wpf.Dialogs;
 using CyroTo.Abstractions;
 using CyroTo.Models;
 using CyroTo.Models.ATCommands;
@@ -196,13 +195,13 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             // The type of tag depends on devType: Cloud carries a Dev and Local carries a
             // DiscoveredDevice. Casting to the wrong one throws InvalidCastException. Any other
             // node type loads nothing.
-            if (devType == DevTreeNodeType.Cloud)
+            if (devType == DevTreeNodeType.Device)
             {
                 Dev dev = (Dev)tag;
                 LoadCloudDevInfo(dev.OnlineStatus == 1, _sn, dev.Mac);
                 return;
             }
-            if (devType == DevTreeNodeType.Local)
+            if (devType == DevTreeNodeType.LocalDevice)
             {
                 DiscoveredDevice dev = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(dev.Ver, _sn, dev.MAC);
@@ -279,12 +278,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             void LoadWanWanMode()
             {
                 string wandhcpCmd = ATCmdIndex.Get("get_wandhcp", "plcnet210").ToCmd(Array.Empty<object>());//DHCP 获取 
-                var dhcpRet = deviceManager.TrySendCloudATCmdParse(
+                (bool success, ATCommandResult result, Exception exception) dhcpRet = deviceManager.TrySendCloudATCmdParse(
                                   sn,
                                   wandhcpCmd,
                                   TimeSpan.FromSeconds(5),
                                   encoding,
-                                  ATCommandResultType.Both).ConfigureAwait(false).GetAwaiter().GetResult();
+                                  ATCommandResultType.Success).ConfigureAwait(false).GetAwaiter().GetResult();
                 if (dhcpRet.success)
                 {
                     // int.Parse throws FormatException if the reply is not numeric. Values other
@@ -330,11 +329,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 }
                 //参数2 校验
                 ATCommandResult lanipResult = rets.MatchResult(lanipCmd, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanip"), "get lanip");
-                WAN_IP = lanipResult.QueryResults[0];
+                LAN_IP = lanipResult.QueryResults[0];
                 //参数3 校验
                 ATCommandResult lanmaskResult = rets.MatchResult(lanmaskCmd, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanmask"), "get lanmask");
-                WAN_Mask = lanmaskResult.QueryResults[0];
-                WAN_GW = WAN_IP;
+                LAN_Mask = lanmaskResult.QueryResults[0];
+                LAN_GW = LAN_IP;
             }
 
             // The reply must hold at least three query results, in the order IP, mask, gateway.
@@ -343,12 +342,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             {
                 string wannd = ATCmdIndex.Get("get_wannd", "plcnet210").ToCmd(Array.Empty<object>());//dhcp 开启后参数 ip mask gw
                 //读取内容
-                var retValue = deviceManager.TrySendCloudATCmdParse(
+                (bool success, ATCommandResult result, Exception exception) retValue = deviceManager.TrySendCloudATCmdParse(
                                    sn,
                                    wannd,
                                    TimeSpan.FromSeconds(5),
                                    encoding,
-                                   ATCommandResultType.Both).ConfigureAwait(false).GetAwaiter().GetResult();
+                                   ATCommandResultType.Success).ConfigureAwait(false).GetAwaiter().GetResult();
                 if (retValue.success)
                 {
                     WAN_IP = retValue.result.QueryResults[0];
@@ -366,12 +365,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             void LoadDhcpDisable()
             {
                 string wanns = ATCmdIndex.Get("get_wanns", "plcnet210").ToCmd(Array.Empty<object>());//dhcp 关闭后参数 ip mask gw
-                var retValue = deviceManager.TrySendCloudATCmdParse(
+                (bool success, ATCommandResult result, Exception exception) retValue = deviceManager.TrySendCloudATCmdParse(
                                    sn,
                                    wanns,
                                    TimeSpan.FromSeconds(5),
                                    encoding,
-                                   ATCommandResultType.Both).ConfigureAwait(false).GetAwaiter().GetResult();//dhcp 关闭后参数 ip mask gw
+                                   ATCommandResultType.Success).ConfigureAwait(false).GetAwaiter().GetResult();//dhcp 关闭后参数 ip mask gw
                 if (retValue.success)
                 {
                     WAN_IP = retValue.result.QueryResults[0];
@@ -417,12 +416,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             {
                 string wandhcpCmd = ATCmdIndex.Get("get_wandhcp", "plcnet210").ToCmd(Array.Empty<object>());//DHCP 获取 
                 // Same five second timeout and shared encoding as the cloud path.
-                var dhcpRet = deviceManager.TrySendSocketJsonATCmdParse(
+                (bool success, ATCommandResult result, Exception exception) dhcpRet = deviceManager.TrySendSocketJsonATCmdParse(
                                   sn,
                                   wandhcpCmd,
                                   TimeSpan.FromSeconds(5),
                                   encoding,
-                                  ATCommandResultType.Both).ConfigureAwait(false).GetAwaiter().GetResult();
+                                  ATCommandResultType.Success).ConfigureAwait(false).GetAwaiter().GetResult();
                 if (dhcpRet.success)
                 {
                     // Same rule as on the cloud path: non-numeric input throws, and values other
@@ -465,11 +464,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 }
                 //参数2 校验
                 ATCommandResult lanipResult = rets.MatchResult(lanipCmd, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanip"), "get lanip");
-                WAN_IP = lanipResult.QueryResults[0];
+                LAN_IP = lanipResult.QueryResults[0];
                 //参数3 校验
                 ATCommandResult lanmaskResult = rets.MatchResult(lanmaskCmd, string.Format((string)Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "lanmask"), "get lanmask");
-                WAN_Mask = lanmaskResult.QueryResults[0];
-                WAN_GW = WAN_IP;
+                LAN_Mask = lanmaskResult.QueryResults[0];
+                LAN_GW = LAN_IP;
             }
 
             // Reads IP, mask and gateway from results 0 to 2. The reply must hold at least three
@@ -478,12 +477,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             {
                 string wannd = ATCmdIndex.Get("get_wannd", "plcnet210").ToCmd(Array.Empty<object>());//dhcp 开启后参数 ip mask gw
                 //读取内容
-                var retValue = deviceManager.TrySendSocketJsonATCmdParse(
+                (bool success, ATCommandResult result, Exception exception) retValue = deviceManager.TrySendSocketJsonATCmdParse(
                                    sn,
                                    wannd,
                                    TimeSpan.FromSeconds(5),
                                    encoding,
-                                   ATCommandResultType.Both).ConfigureAwait(false).GetAwaiter().GetResult();
+                                   ATCommandResultType.Success).ConfigureAwait(false).GetAwaiter().GetResult();
                 if (retValue.success)
                 {
                     WAN_IP = retValue.result.QueryResults[0];
@@ -500,12 +499,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             void LoadDhcpDisable()
             {
                 string wanns = ATCmdIndex.Get("get_wanns", "plcnet210").ToCmd(Array.Empty<object>());//dhcp 关闭后参数 ip mask gw
-                var retValue = deviceManager.TrySendSocketJsonATCmdParse(
+                (bool success, ATCommandResult result, Exception exception) retValue = deviceManager.TrySendSocketJsonATCmdParse(
                                    sn,
                                    wanns,
                                    TimeSpan.FromSeconds(5),
                                    encoding,
-                                   ATCommandResultType.Both).ConfigureAwait(false).GetAwaiter().GetResult();//dhcp 关闭后参数 ip mask gw
+                                   ATCommandResultType.Success).ConfigureAwait(false).GetAwaiter().GetResult();//dhcp 关闭后参数 ip mask gw
                 if (retValue.success)
                 {
                     WAN_IP = retValue.result.QueryResults[0];

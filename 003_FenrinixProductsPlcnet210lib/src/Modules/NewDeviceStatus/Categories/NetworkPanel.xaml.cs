@@ -8,7 +8,6 @@ using CyroTo.UI.Wpf.Mvvm.Models;
 using CyroTo.Models.APIResult;
 using System.Windows;
 using CyroTo.Utils.Extensions;
-using CyroTo.UI.Wpf.Dialogs;
 
 namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
 {

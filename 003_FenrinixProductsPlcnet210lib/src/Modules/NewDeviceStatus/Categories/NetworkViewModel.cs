@@ -243,7 +243,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
         {
             // The device lookup runs on the calling thread. Only LoadPanel runs inside the
             // progress dialog, and the caller blocks on the dialog's task until it completes,
-            // including the 1000 ms sleepAfterFinish.
+            // including the 1000 ms minExecTime.
             if (Application.Current.GetCurrentSelectedDeviceAndCanConnect(out var errorMessage, out var _sn, out var devType, out var tag, out var isOnline))
             {
                 Application.Current.ShowProgressDialogTask(
@@ -258,7 +258,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                     },
                     showError: showError,
                     showProgress: showProgress,
-                    sleepAfterFinish: 1000).ConfigureAwait(false).GetAwaiter().GetResult();
+                    minExecTime: 1000).ConfigureAwait(false).GetAwaiter().GetResult();
             }
         }
 
@@ -317,7 +317,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 return;
             }
 
-            if (devType == DevTreeNodeType.CloudDev)
+            if (devType == DevTreeNodeType.Device)
             {
                 // The tag type follows devType. CloudDev nodes carry a Dev and LocalDev nodes a
                 // DiscoveredDevice, so a mismatch throws InvalidCastException. Any other node type
@@ -327,7 +327,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 LoadCloudDevInfo(cloudTag.OnlineStatus == 1, _sn, cloudTag.Mac);
 
             }
-            else if (devType == DevTreeNodeType.LocalDev)
+            else if (devType == DevTreeNodeType.LocalDevice)
             {
                 var localTag = (DiscoveredDevice)tag;
                 LoadLocalDevInfo(localTag.Ver, _sn, localTag.MAC);
@@ -520,13 +520,13 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 await Application.Current.ShowProgressDialogTask(async () =>
                 {
 
-                    if (devType == DevTreeNodeType.CloudDev)
+                    if (devType == DevTreeNodeType.Device)
                     {
                         var cloudTag = (Dev)tag;
                         await PingCloud(obj.ToString());
 
                     }
-                    else if (devType == DevTreeNodeType.LocalDev)
+                    else if (devType == DevTreeNodeType.LocalDevice)
                     {
                         var localTag = (DiscoveredDevice)tag;
                         await PingLocal(obj.ToString());
@@ -554,7 +554,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 },
                 showError: true,
                 showProgress: true,
-                sleepAfterFinish: 1000);
+                minExecTime: 1000);
             }
         }
 

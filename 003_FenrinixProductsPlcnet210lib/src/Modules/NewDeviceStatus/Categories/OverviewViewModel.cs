@@ -11,10 +11,7 @@ using CyroTo.Utils;
 using CyroTo.Utils.Extensions;
 using Fenrinix.Products.Plcnet210lib.Modules.Categories;
 using System.Windows;
-using Prism.Commands;
 using Prism.Events;
-using Prism.Ioc;
-using Prism.Regions;
 using CyroTo.Models;
 using CyroTo.Models.APIResult;
 using CyroTo.Models.ATCommands;
@@ -148,12 +145,12 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories {
                         this.LoadPanel(noClean, _sn, devType, tag, isOnline);
                         return Task.CompletedTask;
                     },
-                    returnFunc: null,
-                    finWhenError: null,
-                    preExceptionAction: null,
+                    timeOut: null,
+                    otherException: null,
+                    exception: null,
                     showError: showError,
                     showProgress: showProgress,
-                    cancelable: false,
+                    parallel: false,
                     1000)
                     .ConfigureAwait(false)
                     .GetAwaiter().GetResult();
@@ -204,7 +201,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories {
             // so the device is still queried.
             var devIsOffline = isOnline != null && isOnline == false;
 
-            if (devType == DevTreeNodeType.CloudDev) {
+            if (devType == DevTreeNodeType.Device) {
                 var dev = (Dev)tag!;
                 // Runs before the network query, so the serial number, MAC and cloud state still
                 // appear if the device is offline or the query throws. An OnlineStatus of 1 means
@@ -214,7 +211,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories {
                 if (!devIsOffline)
                     this.LoadCloudDevInfo(_sn!, dev.Mac);
             }
-            else if (devType == DevTreeNodeType.LocalSocketDev) {
+            else if (devType == DevTreeNodeType.LocalDevice) {
                 var dev = (DiscoveredDevice)tag!;
                 // The version shown for a local device comes from the discovery data. The online
                 // path below does not query ver or mac.
@@ -257,41 +254,41 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories {
             var results = this.deviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), cmds: [getVerCmd, getGetTimeCmd, getZoneCmd, getMACCmd, getNetModeCmd, getOLCmd, getPassCmd])
                 .ConfigureAwait(false).GetAwaiter().GetResult();
             {
-                var result = results.MatchResult(getVerCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ver"), "get ver");
+                var result = results.MatchResult(getVerCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "ver"), "get ver");
                 // Each block reads QueryResults[0] and expects the matched result to hold at least
                 // one value.
                 this.Ver = result.QueryResults[0];
             }
             {
-                var result = results.MatchResult(getGetTimeCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "gettime"), "get gettime");
+                var result = results.MatchResult(getGetTimeCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "gettime"), "get gettime");
                 // The time reply can carry line feeds at either end, which would break the layout
                 // if shown as is.
                 this.Time = result.QueryResults[0].Trim('\n');
             }
             {
-                var result = results.MatchResult(getZoneCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
+                var result = results.MatchResult(getZoneCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
                 // The raw zone key is kept so LoadZones can translate it again after a language
                 // change.
                 this.zone_state = result.QueryResults[0];
                 this.Zone = LoadZones(result.QueryResults[0]);
             }
             {
-                var result = results.MatchResult(getMACCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "mac"), "get mac");
+                var result = results.MatchResult(getMACCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "mac"), "get mac");
                 // Online MACs are shown without separators and in upper case, so
                 // "aa:bb:cc:dd:ee:ff" becomes "AABBCCDDEEFF". The offline path only removes the
                 // colons.
                 this.Mac = result.QueryResults[0].Replace(":", "").ToUpper();
             }
             {
-                var result = results.MatchResult(getOLCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "cloudol"), "get cloudol");
+                var result = results.MatchResult(getOLCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "cloudol"), "get cloudol");
                 this.DisplayNetworkStatus(result.QueryResults[0]);
             }
             {
-                var result = results.MatchResult(getNetModeCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "netmode"), "get netmode");
+                var result = results.MatchResult(getNetModeCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "netmode"), "get netmode");
                 this.NetworkType = result.QueryResults[0];
             }
             {
-                var result = results.MatchResult(getPassCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
+                var result = results.MatchResult(getPassCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
                 // The passthrough reply holds three flags in a fixed order: network, serial 1,
                 // serial 2. It must contain at least three values.
                 this.DisplayTransmissionStatus(result.QueryResults[0], result.QueryResults[1], result.QueryResults[2]);
@@ -321,25 +318,25 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories {
             var results = this.deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), cmds: [getGetTimeCmd, getZoneCmd, getNetModeCmd, getOLCmd, getPassCmd])
                 .ConfigureAwait(false).GetAwaiter().GetResult();
             {
-                var result = results.MatchResult(getGetTimeCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "gettime"), "get gettime");
+                var result = results.MatchResult(getGetTimeCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "gettime"), "get gettime");
                 // Unlike the cloud reply, the local time value is shown untrimmed.
                 this.Time = result.QueryResults[0];
             }
             {
-                var result = results.MatchResult(getZoneCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
+                var result = results.MatchResult(getZoneCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "ntpzone"), "get ntpzone");
                 this.zone_state = result.QueryResults[0];
                 this.Zone = LoadZones(result.QueryResults[0]);
             }
             {
-                var result = results.MatchResult(getOLCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "cloudol"), "get cloudol");
+                var result = results.MatchResult(getOLCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "cloudol"), "get cloudol");
                 this.DisplayNetworkStatus(result.QueryResults[0]);
             }
             {
-                var result = results.MatchResult(getNetModeCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "netmode"), "get netmode");
+                var result = results.MatchResult(getNetModeCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "netmode"), "get netmode");
                 this.NetworkType = result.QueryResults[0];
             }
             {
-                var result = results.MatchResult(getPassCmd, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
+                var result = results.MatchResult(getPassCmd, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
                 this.DisplayTransmissionStatus(result.QueryResults[0], result.QueryResults[1], result.QueryResults[2]);
             }
         }
@@ -362,9 +359,9 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories {
             if (networkStatus == null)
                 this.NetworkStatus = "------";
             else if (networkStatus.Equals("0"))
-                this.NetworkStatus = Application.Current.FindResourceSafe("Status_Panel_NetworkType_Offline");
+                this.NetworkStatus = Application.Current.FindResourceSafe<string>("Status_Panel_NetworkType_Offline");
             else if (networkStatus.Equals("1"))
-                this.NetworkStatus = Application.Current.FindResourceSafe("Status_Panel_NetworkType_Online");
+                this.NetworkStatus = Application.Current.FindResourceSafe<string>("Status_Panel_NetworkType_Online");
             else
                 this.NetworkStatus = "unknown<" + networkStatus + ">";
 
@@ -383,13 +380,13 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories {
             if (transmissionStatusNet == null || transmissionStatusUart1 == null || transmissionStatusUart2 == null)
                 this.TransmissionStatus = "------";
             else if (transmissionStatusNet.Equals("1"))
-                this.TransmissionStatus = Application.Current.FindResourceSafe("Dict_Net_Transmission");
+                this.TransmissionStatus = Application.Current.FindResourceSafe<string>("Dict_Net_Transmission");
             else if (transmissionStatusUart1.Equals("1"))
-                this.TransmissionStatus = Application.Current.FindResourceSafe("Dict_Serial1_Transmission");
+                this.TransmissionStatus = Application.Current.FindResourceSafe<string>("Dict_Serial1_Transmission");
             else if (transmissionStatusUart2.Equals("1"))
-                this.TransmissionStatus = Application.Current.FindResourceSafe("Dict_Serial2_Transmission");
+                this.TransmissionStatus = Application.Current.FindResourceSafe<string>("Dict_Serial2_Transmission");
             else
-                this.TransmissionStatus = Application.Current.FindResourceSafe("Dict_No_Transmission");
+                this.TransmissionStatus = Application.Current.FindResourceSafe<string>("Dict_No_Transmission");
 
             // The raw flags are kept as received so OnChangeLang can pick the same channel in the
             // new language.

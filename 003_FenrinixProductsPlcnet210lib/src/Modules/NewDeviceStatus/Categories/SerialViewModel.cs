@@ -216,7 +216,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 }
             }
 
-            if (devType == DevTreeNodeType.CloudDevice)
+            if (devType == DevTreeNodeType.Device)
             {
                 // The tag's runtime type must match devType; a mismatch throws
                 // InvalidCastException here.
@@ -272,7 +272,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
                 , serialTransmission).ConfigureAwait(false).GetAwaiter().GetResult();
             // Only 0 and 1 are mapped; any other value leaves Serial1_Device unchanged, and a
             // non-numeric reply throws FormatException.
-            int serialPort1Device = int.Parse(results.MatchResult(serialUart1Device, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart1hmi"), "get uart1hmi").QueryResults[0]);
+            int serialPort1Device = int.Parse(results.MatchResult(serialUart1Device, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uart1hmi"), "get uart1hmi").QueryResults[0]);
             if (serialPort1Device == 0)
                 Serial1_Device = "PLC";
             else if (serialPort1Device == 1)
@@ -280,7 +280,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
 
             // The uart1 reply is read by position: baud, data bits, parity, stop bits, serial
             // type. Fewer than five fields throws an index error.
-            var serial1Attrs = results.MatchResult(serialBaudRate1, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart1"), "get uart1");
+            var serial1Attrs = results.MatchResult(serialBaudRate1, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uart1"), "get uart1");
             BaudRate1 = int.Parse(serial1Attrs.QueryResults[0]);
             DataBits1 = int.Parse(serial1Attrs.QueryResults[1]);
             Paritiy1 = serial1Attrs.QueryResults[2];
@@ -289,25 +289,25 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
 
             // The uartft reply lists the interval first and the MTU second, the reverse of the
             // property order.
-            var mtu1 = results.MatchResult(serialMtu1, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uartft1"), "get uartft1");
+            var mtu1 = results.MatchResult(serialMtu1, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uartft1"), "get uartft1");
             Interval1 = mtu1.QueryResults[0];
             Mtu1 = mtu1.QueryResults[1];
 
             // Port 2 has no device-type query and is always shown as PLC.
             Serial2_Device = "PLC";
 
-            var serial2Attrs = results.MatchResult(serialBaudRate2, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart2"), "get uart2");
+            var serial2Attrs = results.MatchResult(serialBaudRate2, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uart2"), "get uart2");
             BaudRate2 = int.Parse(serial2Attrs.QueryResults[0]);
             DataBits2 = int.Parse(serial2Attrs.QueryResults[1]);
             Paritiy2 = serial2Attrs.QueryResults[2];
             StopBits2 = int.Parse(serial2Attrs.QueryResults[3]);
             SerialTypes2 = serial2Attrs.QueryResults[4];
 
-            var mtu2 = results.MatchResult(serialMtu2, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uartft2"), "get uartft2");
+            var mtu2 = results.MatchResult(serialMtu2, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uartft2"), "get uartft2");
             Interval2 = mtu2.QueryResults[0];
             Mtu2 = mtu2.QueryResults[1];
 
-            var transmissionResult = results.MatchResult(serialTransmission, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
+            var transmissionResult = results.MatchResult(serialTransmission, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
             // Pass-through fields 1 and 2 hold the UART1 and UART2 flags; field 0 is not used.
             DisplayTransmissionStatus(transmissionResult.QueryResults[1], transmissionResult.QueryResults[2]);
         }
@@ -326,37 +326,37 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             var serialTransmission = ATCmdIndex.Get("get_passthrough", "plcnet210").ToCmd();
             var results = deviceManager.SendSocketJsonATCmds(sn, TimeSpan.FromSeconds(5), (Encoding)null, serialUart1Device
                 , serialBaudRate1, serialBaudRate2, serialMtu1, serialMtu2, serialTransmission).ConfigureAwait(false).GetAwaiter().GetResult();
-            int serialPort1Device = int.Parse(results.MatchResult(serialUart1Device, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart1hmi"), "get uart1hmi").QueryResults[0]);
+            int serialPort1Device = int.Parse(results.MatchResult(serialUart1Device, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uart1hmi"), "get uart1hmi").QueryResults[0]);
             if (serialPort1Device == 0)
                 Serial1_Device = "PLC";
             else if (serialPort1Device == 1)
                 Serial1_Device = "HMI";
 
-            var serial1Attrs = results.MatchResult(serialBaudRate1, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart1"), "get uart1");
+            var serial1Attrs = results.MatchResult(serialBaudRate1, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uart1"), "get uart1");
             BaudRate1 = int.Parse(serial1Attrs.QueryResults[0]);
             DataBits1 = int.Parse(serial1Attrs.QueryResults[1]);
             Paritiy1 = serial1Attrs.QueryResults[2];
             StopBits1 = int.Parse(serial1Attrs.QueryResults[3]);
             SerialTypes1 = serial1Attrs.QueryResults[4];
 
-            var mtu1 = results.MatchResult(serialMtu1, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uartft1"), "get uartft1");
+            var mtu1 = results.MatchResult(serialMtu1, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uartft1"), "get uartft1");
             Interval1 = mtu1.QueryResults[0];
             Mtu1 = mtu1.QueryResults[1];
 
             Serial2_Device = "PLC";
 
-            var serial2Attrs = results.MatchResult(serialBaudRate2, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uart2"), "get uart2");
+            var serial2Attrs = results.MatchResult(serialBaudRate2, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uart2"), "get uart2");
             BaudRate2 = int.Parse(serial2Attrs.QueryResults[0]);
             DataBits2 = int.Parse(serial2Attrs.QueryResults[1]);
             Paritiy2 = serial2Attrs.QueryResults[2];
             StopBits2 = int.Parse(serial2Attrs.QueryResults[3]);
             SerialTypes2 = serial2Attrs.QueryResults[4];
 
-            var mtu2 = results.MatchResult(serialMtu2, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "uartft2"), "get uartft2");
+            var mtu2 = results.MatchResult(serialMtu2, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "uartft2"), "get uartft2");
             Interval2 = mtu2.QueryResults[0];
             Mtu2 = mtu2.QueryResults[1];
 
-            var transmissionResult = results.MatchResult(serialTransmission, string.Format(Application.Current.FindResourceSafe("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
+            var transmissionResult = results.MatchResult(serialTransmission, string.Format(Application.Current.FindResourceSafe<string>("Msg_AT_Command_Not_Found_Result"), "passthrough"), "get passthrough");
             DisplayTransmissionStatus(transmissionResult.QueryResults[1], transmissionResult.QueryResults[2]);
         }
 
@@ -368,11 +368,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             }
             else if (transmissionStatusUart1.Equals("1"))
             {
-                Serial1_Transmission = Application.Current.FindResourceSafe("Common_Open");
+                Serial1_Transmission = Application.Current.FindResourceSafe<string>("Common_Open");
             }
             else
             {
-                Serial1_Transmission = Application.Current.FindResourceSafe("Common_Close");
+                Serial1_Transmission = Application.Current.FindResourceSafe<string>("Common_Close");
             }
             if (transmissionStatusUart2 == null)
             {
@@ -380,11 +380,11 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
             }
             else if (transmissionStatusUart2.Equals("1"))
             {
-                Serial2_Transmission = Application.Current.FindResourceSafe("Common_Open");
+                Serial2_Transmission = Application.Current.FindResourceSafe<string>("Common_Open");
             }
             else
             {
-                Serial2_Transmission = Application.Current.FindResourceSafe("Common_Close");
+                Serial2_Transmission = Application.Current.FindResourceSafe<string>("Common_Close");
             }
             // Stored after display so OnChangeLang can redraw the labels in the new language from
             // the same raw values.
