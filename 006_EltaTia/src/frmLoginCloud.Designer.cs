@@ -35,7 +35,7 @@ namespace EltaTia
                 {
                     this.cmbUserName.Text = loginParam.Item2;
                     this.txtPwd.Text = loginParam.Item3;
-                    baseLogin.LoginCloud(new q<string, string>(loginParam.Item2, loginParam.Item3));
+                    baseLogin.LoginCloud(new { name = loginParam.Item2, pwd = loginParam.Item3 });
                 }
                 return;
             }

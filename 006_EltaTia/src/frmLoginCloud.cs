@@ -1,5 +1,3 @@
-using Common.DTO.Enum;
-using Common.Utils;
 using System;
 using System.ComponentModel;
 using System.Drawing;

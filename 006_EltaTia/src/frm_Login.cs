@@ -114,7 +114,7 @@ namespace EltaTia
 
                         if (login != null)
                         {
-                            login.Login(new Tuple<string, string>(loginParam.Item2, loginParam.Item3));
+                            login.Login(new { name = loginParam.Item2, token = loginParam.Item3 });
                         }
 
                         // FindString returns -1 when there is no match, and -1 clears the
@@ -249,7 +249,7 @@ namespace EltaTia
 
             if (login != null)
             {
-                login.Login();
+                login.Login(null);
             }
         }
 

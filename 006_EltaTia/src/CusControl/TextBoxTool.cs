@@ -141,7 +141,14 @@ namespace EltaTia.CusControl
             COMBOBOXINFO mci = new COMBOBOXINFO();
             // Windows rejects the call unless cbSize holds the struct's byte size.
             mci.cbSize = Marshal.SizeOf(mci);//这里只是告诉程序我们的结构体在内存大小是多少
-            GetComboBoxInfo(control.Handle, ref mci);
+            try
+            {
+                GetComboBoxInfo(control.Handle, ref mci);
+            }
+            catch (EntryPointNotFoundException)
+            {
+                // Mono's user32 has no GetComboBoxInfo: there the combo box gets no cue banner.
+            }
             return mci;
         }
         /// <summary>

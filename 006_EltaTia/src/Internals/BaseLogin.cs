@@ -430,13 +430,13 @@ namespace EltaTia.Internals
             Thread.Sleep(2000);
             if (loginForm != null)
             {
-                // DialogResult is set on this worker thread. Close goes through BeginInvoke
-                // because the form belongs to the UI thread, and it is skipped if the handle was
-                // never created.
-                loginForm.DialogResult = DialogResult.OK;
+                // DialogResult is set on this worker thread, after ErrorFlag: under Mono setting it
+                // closes the modal form at once. Close goes through BeginInvoke because the form
+                // belongs to the UI thread, and it is skipped if the handle was never created.
                 if (loginForm.IsHandleCreated)
                 {
                     loginForm.ErrorFlag = false;
+                    loginForm.DialogResult = DialogResult.OK;
                     loginForm.BeginInvoke(new Action(delegate ()
                     {
                         loginForm.Close();
@@ -445,10 +445,10 @@ namespace EltaTia.Internals
             }
             else
             {
-                frmLoginCloud.DialogResult = DialogResult.OK;
                 if (frmLoginCloud.IsHandleCreated)
                 {
                     frmLoginCloud.ErrorFlag = false;
+                    frmLoginCloud.DialogResult = DialogResult.OK;
                     frmLoginCloud.BeginInvoke(new Action(delegate ()
                     {
                         frmLoginCloud.Close();

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using EltaTia.Devices.Models;
-using EltaTia.Helpers;
 
 namespace EltaTia.Utils
 {

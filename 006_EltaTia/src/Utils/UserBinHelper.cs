@@ -55,11 +55,9 @@ namespace EltaTia.Utils
                     user.Password = "";
                 }
 
-                // Removes an entry keyed by the bare user name, not by the
-                // "{loginType}_{userName}" key used below.
-                if(users!=null && users.ContainsKey(user.Username))
+                if(users!=null && users.ContainsKey(GenKey(user.Username, loginType)))
                 {
-                    users.Remove(user.Username);
+                    users.Remove(GenKey(user.Username, loginType));
                 }
 
                 if (users.ContainsKey(GenKey(user.Username,loginType)))

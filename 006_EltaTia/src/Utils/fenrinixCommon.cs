@@ -860,7 +860,7 @@ namespace EltaTia.Utils
             ISet<string> set = new HashSet<string>();
             for (int i = 0; i < dataPointInfos.Count; i++)
             {
-                string tempTagName = lisDpInfo[i].DevName + "." + lisDpInfo[i].SlaveName + "." + lisDpInfo[i].DpName;
+                string tempTagName = dataPointInfos[i].DevName + "." + dataPointInfos[i].SlaveName + "." + dataPointInfos[i].DpName;
 
                 if (!set.Add(tempTagName))
                 {
@@ -1019,16 +1019,13 @@ namespace EltaTia.Utils
                 }
                 ParseDataPoint(getDataPointInfoByDeviceResult);
 
-                // DeviceSN_HisAddress is read from MqttUrl and later becomes the MQTT entry.
-                // DeviceSN_MqttAddress is read from HisUrl and becomes the history entry. The
-                // names are the reverse of their use.
-                var DeviceSN_HisAddress = LocalIpPortConfig.MqttUrl;
-                var DeviceSN_MqttAddress = LocalIpPortConfig.HisUrl;
+                var DeviceSN_MqttAddress = LocalIpPortConfig.MqttUrl;
+                var DeviceSN_HisAddress = LocalIpPortConfig.HisUrl;
 
                 // The hub is asked for server addresses only when either configured URL is empty.
                 // When both are set, one MQTT entry and one history entry each cover every device
                 // id.
-                if (string.IsNullOrEmpty(DeviceSN_HisAddress) || string.IsNullOrEmpty(DeviceSN_MqttAddress))
+                if (string.IsNullOrEmpty(DeviceSN_MqttAddress) || string.IsNullOrEmpty(DeviceSN_HisAddress))
                 {
                     GetDevServerAddrResult[] getMqttDevServerAddrs = hubAPI.GetDevServerAddr(deviceids.ToArray(), HubGetDevServerAddrQueryFlag.Mqtt);
                     if (lisMqttDevid.Count > 0)
@@ -1057,8 +1054,8 @@ namespace EltaTia.Utils
                     }
                     // The MQTT URL goes through Uri, which normalises it and throws on a malformed
                     // address. The history URL is stored as given.
-                    lisMqttDevid.Add(new DevIdAndUrl(new Uri(DeviceSN_HisAddress).ToString(), deviceids));
-                    lisHisDevid.Add(new DevIdAndUrl(DeviceSN_MqttAddress, deviceids));
+                    lisMqttDevid.Add(new DevIdAndUrl(new Uri(DeviceSN_MqttAddress).ToString(), deviceids));
+                    lisHisDevid.Add(new DevIdAndUrl(DeviceSN_HisAddress, deviceids));
                 }
                 int mqttDevSNId = 0;
                 int hisIdLisDevIndex = 0;

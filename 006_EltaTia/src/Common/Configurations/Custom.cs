@@ -1,5 +1,3 @@
-using Common.Utils;
-
 namespace Common.Configurations
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using EltaTia.Devices.Utils;
 
 namespace EltaTia.Devices.Models
 {

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System.Collections.Generic;
-using EltaTia.Devices.Utils;
 
 namespace EltaTia.Models.APIResult
 {

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using System;
-using EltaTia.Devices.Utils;
 
 namespace EltaTia.Models.APIResult
 {

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using EltaTia.Devices.Utils;
 
 namespace EltaTia.Models.APIResult
 {
