@@ -188,7 +188,14 @@ public static class UdpGateway
                 var text = Encoding.UTF8.GetString(data);
                 byte[] reply;
                 if (text == gw.State.GetValueOrDefault("SEARCHKEY"))
+                {
+                    foreach (var other in store.Seed.Gateways.Where(g => g.Lan && g != gw)) // every LAN gateway answers a search
+                    {
+                        reply = Encoding.UTF8.GetBytes($"{bind},{other.Mac},{other.Name},{other.Version},{other.Sn}");
+                        udp.Send(reply, reply.Length, from);
+                    }
                     reply = Encoding.UTF8.GetBytes($"{bind},{gw.Mac},{gw.Name},{gw.Version},{gw.Sn}");
+                }
                 else if (text.StartsWith("AT", StringComparison.OrdinalIgnoreCase))
                     reply = [0, 0, .. Encoding.UTF8.GetBytes(gw.At(text))];
                 else

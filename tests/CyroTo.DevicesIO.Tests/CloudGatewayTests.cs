@@ -74,13 +74,13 @@ namespace CyroTo.DevicesIO.Tests
             events.GetEvent<DeviceStatusChangedEvent>().Subscribe(handler);
             try
             {
-                host.StandInPost($"/standin/gateway/{OfflineDev}/online?value=1");
+                host.Cloud.Post($"/standin/gateway/{OfflineDev}/online?value=1");
                 Assert.Equal(DeviceMqttMessageStatus.Online, (await Within(seen)).Status);
             }
             finally
             {
                 events.GetEvent<DeviceStatusChangedEvent>().Unsubscribe(handler);
-                host.StandInPost($"/standin/gateway/{OfflineDev}/online?value=0");
+                host.Cloud.Post($"/standin/gateway/{OfflineDev}/online?value=0");
             }
         }
 
@@ -99,7 +99,7 @@ namespace CyroTo.DevicesIO.Tests
             try
             {
                 var clientId = "APP:" + host.Container.Resolve<IMqttManager>().AppTag + "alice";
-                host.StandInPost("/standin/mqtt/kick?clientId=" + Uri.EscapeDataString(clientId));
+                host.Cloud.Post("/standin/mqtt/kick?clientId=" + Uri.EscapeDataString(clientId));
                 await Within(dropped);
                 await Within(back);
                 Assert.Contains("+WFMODE:STA", await dm.SendCloudA_ATCmd(Dev, "AT+WFMODE?", Timeout));

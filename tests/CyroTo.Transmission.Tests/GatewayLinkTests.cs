@@ -10,7 +10,11 @@ using CyroTo.Usbip.Utils;
 using CyroTo.VirtualPcap.Utils;
 using CyroTo.VirtualPort;
 using CyroTo.VirtualPort.Abstractions;
+using Newtonsoft.Json.Linq;
+using Tests.Shared;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace CyroTo.Transmission.Tests
 {
@@ -18,20 +22,24 @@ namespace CyroTo.Transmission.Tests
     /// The MQTT side of the transmission jobs against a simulated gateway, through the services as app.cs
     /// registers them. (The virtual COM port itself is hosted on the WPF dispatcher, which does not run here.)
     /// </summary>
-    public class GatewayLinkTests : IClassFixture<StandIn>
+    public class GatewayLinkTests : IClassFixture<GatewayLinkTests.SignedInApp>
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
-        private readonly StandIn standIn;
+        private readonly SignedInApp app;
 
-        public GatewayLinkTests(StandIn standIn) => this.standIn = standIn;
+        public GatewayLinkTests(SignedInApp app) => this.app = app;
+
+        public sealed class SignedInApp : SignedIn
+        {
+            public SignedInApp() : base(h => h.RegisterTranManagement(), StandIn.Gateway510) { }
+        }
 
         [Fact]
         public async Task Serial_link_enters_mode_carries_bytes_syncs_and_exits()
         {
-            var host = standIn.SignIn(h => h.RegisterTranManagement());
-            var tran = host.Resolve<IVirtualTranManager>();
-            var mqtt = host.Resolve<IMqttManager>();
-            var sn = StandIn.Gateway;
+            var tran = app.Host.Resolve<IVirtualTranManager>();
+            var mqtt = app.Host.Resolve<IMqttManager>();
+            var sn = StandIn.Gateway510;
             var received = new BlockingCollection<byte[]>();
             Assert.True(await tran.SendCloudChangeMode(sn, Timeout));
             // As VPLinker does: what the gateway's serial line sends comes in on the transmission topic.
@@ -43,7 +51,7 @@ namespace CyroTo.Transmission.Tests
             Assert.True(await tran.SyncSerialParam(sn, Timeout, 9600, Enum.GetName(typeof(Parity), 2).ToUpper(), 8, 1));
             Assert.True(await tran.ToDeviceRenewal(sn, Timeout, 600));
             Assert.True(await tran.ExitExclusiveMode(sn, Timeout));
-            var state = standIn.GatewayState(sn);
+            var state = JObject.Parse(app.Cloud.Get("/standin/gateway/" + sn));
             Assert.Equal("[9600,\"EVEN\",8,1]", state["serialParams"].ToString(Newtonsoft.Json.Formatting.None));
             Assert.False((bool)state["serialMode"]);
             await mqtt.UnSubscribeTopic(sn + "_VPLinker", sn, MqttFunc.Transmission, MqttDirection.Up);
@@ -52,8 +60,8 @@ namespace CyroTo.Transmission.Tests
         [Fact]
         public async Task Usb_devices_are_listed_bound_and_unbound()
         {
-            var mqtt = standIn.SignIn(h => { }).Resolve<IMqttManager>();
-            var sn = StandIn.Gateway;
+            var mqtt = app.Host.Resolve<IMqttManager>();
+            var sn = StandIn.Gateway510;
 
             var mac = await mqtt.PublishU_MacCommand(sn, Timeout, (600, "null", null, 0));
             Assert.Equal("192.168.100.1", mac.InnerIpAddr);
@@ -69,12 +77,12 @@ namespace CyroTo.Transmission.Tests
         [Fact]
         public async Task Adapter_link_gets_broker_and_address_renews_and_closes()
         {
-            var mqtt = standIn.SignIn(h => { }).Resolve<IMqttManager>();
-            var sn = StandIn.Gateway;
+            var mqtt = app.Host.Resolve<IMqttManager>();
+            var sn = StandIn.Gateway510;
 
             var (code, maddr) = await mqtt.PublishA_MaddrCommand(sn, Timeout);
             Assert.Equal(0, code);
-            Assert.Equal(standIn.MqttPort, maddr.Mport);
+            Assert.Equal(app.Cloud.MqttPort, maddr.Mport);
             var mac = await mqtt.PublishA_MacCommand(sn, Timeout, (600, maddr.Iptype, maddr.Mipaddr, maddr.Mport));
             Assert.Equal("192.168.100.2", mac.Ipaddr);
             Assert.Equal("255.255.255.0", mac.Netmask);

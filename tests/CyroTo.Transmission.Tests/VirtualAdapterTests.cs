@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Threading;
 using CyroTo.Configurations;
 using CyroTo.DependencyInjection;
@@ -14,6 +12,7 @@ using CyroTo.VirtualPcap.VirtualPcap.VirtualPcapCapture;
 using PacketDotNet;
 using SharpPcap;
 using SharpPcap.LibPcap;
+using Tests.Shared;
 using Xunit;
 
 namespace CyroTo.Transmission.Tests
@@ -25,24 +24,23 @@ namespace CyroTo.Transmission.Tests
     /// </summary>
     public class VirtualAdapterTests : IDisposable
     {
-        private readonly string ns = "cvtrans" + Process.GetCurrentProcess().Id;
+        private readonly NetNs ns = new NetNs();
 
         public VirtualAdapterTests()
         {
-            Ip($"netns add {ns}");
-            Ip($"netns exec {ns} ip link add vboxnet0 type veth peer name vpeer0");
-            Ip($"netns exec {ns} ip link set vboxnet0 up");
-            Ip($"netns exec {ns} ip link set vpeer0 up");
+            ns.Exec("link add vboxnet0 type veth peer name vpeer0");
+            ns.Exec("link set vboxnet0 up");
+            ns.Exec("link set vpeer0 up");
         }
 
-        public void Dispose() => Ip($"netns del {ns}");
+        public void Dispose() => ns.Dispose();
 
         [Fact]
         public void Adapter_frames_are_captured_and_gateway_frames_injected()
         {
-            InNamespace(() =>
+            ns.Run(() =>
             {
-                var manager = TestHost.Build(h => VirtualPcap.VirtualPcap.AutofacContainerHostExtension.RegisterVirtualManagement(h))
+                var manager = App.Build(null, h => VirtualPcap.VirtualPcap.AutofacContainerHostExtension.RegisterVirtualManagement(h))
                     .Resolve<IVirtualPcapManager>();
                 Assert.True(manager.StartPcapCapture("SN-VA", "10.11.12.1", "255.255.255.0"));
                 Assert.Contains(NetworkInterface.GetAllNetworkInterfaces().First(i => i.Name == "vboxnet0").GetIPProperties().UnicastAddresses,
@@ -94,39 +92,5 @@ namespace CyroTo.Transmission.Tests
             }
             return false;
         }
-
-        private void InNamespace(Action action)
-        {
-            Exception error = null;
-            var t = new Thread(() =>
-            {
-                try
-                {
-                    var fd = open("/var/run/netns/" + ns, 0);
-                    Assert.True(fd >= 0 && setns(fd, 0x40000000) == 0, "setns failed");
-                    action();
-                }
-                catch (Exception ex)
-                {
-                    error = ex;
-                }
-            });
-            t.Start();
-            t.Join();
-            if (error != null) throw new Exception("in namespace", error);
-        }
-
-        private static void Ip(string args)
-        {
-            using (var p = Process.Start(new ProcessStartInfo("ip", args) { UseShellExecute = false, RedirectStandardError = true }))
-            {
-                var err = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, $"ip {args}: {err}");
-            }
-        }
-
-        [DllImport("libc")] private static extern int open(string path, int flags);
-        [DllImport("libc")] private static extern int setns(int fd, int nstype);
     }
 }

@@ -20,11 +20,11 @@ namespace EltaTia.Tests
     /// <summary>
     /// EltaTia's jobs against the cloud stand-in (accounts, gateways and data points of its seed.json).
     /// </summary>
-    public class EltaTiaJobs : IClassFixture<StandIn>
+    public class EltaTiaJobs : IClassFixture<EltaTiaCloud>
     {
-        private readonly StandIn cloud;
+        private readonly EltaTiaCloud cloud;
 
-        public EltaTiaJobs(StandIn cloud) => this.cloud = cloud;
+        public EltaTiaJobs(EltaTiaCloud cloud) => this.cloud = cloud;
 
         /// <summary>A typed password as BaseLogin sends it.</summary>
         private static string Md5(string pwd) => fenrinixCommon.MD5Encrypt(pwd).ToLower();
@@ -122,10 +122,10 @@ namespace EltaTia.Tests
 
             var power = fenrinixCommon.lisTagInfo.Single(t => t.TagName == "PLC-210-B.Meter.Power");
             cloud.Post("/standin/gateway/01401400000002/data?id=5101&value=7.25");
-            Assert.True(StandIn.Until(() => 7.25f.Equals(OPClib.Tags[power.TagHandle].Value), 10));
+            Assert.True(EltaTiaCloud.Until(() => 7.25f.Equals(OPClib.Tags[power.TagHandle].Value), 10));
 
             cloud.Post("/standin/gateway/01401400000002/online?value=0");
-            Assert.True(StandIn.Until(() => OPClib.Tags[power.TagHandle].Quality == 8, 10));
+            Assert.True(EltaTiaCloud.Until(() => OPClib.Tags[power.TagHandle].Quality == 8, 10));
             Assert.Equal(TagQuality.BadNotConnected, power.TagQuality);
             cloud.Post("/standin/gateway/01401400000002/online?value=1");
         }
@@ -148,7 +148,7 @@ namespace EltaTia.Tests
             var first = Process.Start(new ProcessStartInfo("xvfb-run", $"-a mono \"{exe}\" 1 ccuser cc-pass") { UseShellExecute = false, WorkingDirectory = work });
             try
             {
-                Assert.True(StandIn.Until(() => cloud.Output.Any(l => l.Contains("user ccuser: accepted")), 90));
+                Assert.True(EltaTiaCloud.Until(() => cloud.Output.Any(l => l.Contains("user ccuser: accepted")), 90));
 
                 var second = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, WorkingDirectory = work });
                 Assert.True(second.WaitForExit(20000));

@@ -7,23 +7,35 @@ using CyroTo.Abstractions;
 using CyroTo.Models.ATCommands;
 using CyroTo.Utils.Extensions;
 using Fenrinix.Products.Plcnet310lib;
+using Tests.Shared;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Plcnet310.Tests
 {
+    /// <summary>
+    /// The stand-in and an app signed in to it, linked to one simulated gateway. The plug-in index is composed
+    /// over 004 alone, and the plug-in's command classes are loaded as an assembly.
+    /// </summary>
+    public sealed class App310 : SignedIn
+    {
+        public App310() : base(h => h.UseProducts(), StandIn.Gateway510) => _ = typeof(Plcnet310Product).Assembly;
+    }
+
     /// <summary>
     /// The Plcnet310 jobs against a simulated gateway over the cloud. The view models' device
     /// methods run here where they do without WPF (writes, export, eject); their reads format
     /// their messages and labels through WPF's Application, which does not run here, so those
     /// are sent as the view models send them: one batch of the part's "plcnet310" commands.
     /// </summary>
-    public class Plcnet310JobTests : IClassFixture<StandIn>
+    public class Plcnet310JobTests : IClassFixture<App310>
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
-        private const string Sn = StandIn.Gateway;
-        private readonly StandIn standIn;
+        private const string Sn = StandIn.Gateway510;
+        private readonly App310 standIn;
 
-        public Plcnet310JobTests(StandIn standIn) => this.standIn = standIn;
+        public Plcnet310JobTests(App310 standIn) => this.standIn = standIn;
 
         private object ViewModel(string type) =>
             Activator.CreateInstance(typeof(Plcnet310Product).Assembly.GetType("Fenrinix.Products.Plcnet310lib.Modules." + type, true), standIn.DeviceManager, standIn.Logger);

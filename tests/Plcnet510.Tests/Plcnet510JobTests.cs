@@ -6,21 +6,30 @@ using CyroTo.MEF.Abstractions;
 using CyroTo.Models.ATCommands;
 using CyroTo.Utils.Extensions;
 using Fenrinix.Products.Plcnet510lib;
+using Tests.Shared;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Plcnet510.Tests
 {
+    /// <summary>The stand-in and an app signed in to it, the plug-in index over this part, linked to the Plcnet510 gateway.</summary>
+    public sealed class App510 : SignedIn
+    {
+        public App510() : base(h => h.UseProducts(typeof(Plcnet510Product)), StandIn.Gateway510) { }
+    }
+
     /// <summary>
     /// The part's own code where it runs without WPF: the MEF export that CalleVia matches by serial
     /// prefix, and the view models' device methods (their commands and dialogs need WPF's Application,
     /// which does not run here), against a simulated Plcnet510 gateway over the cloud.
     /// </summary>
-    public class Plcnet510JobTests : IClassFixture<StandIn>
+    public class Plcnet510JobTests : IClassFixture<App510>
     {
-        private const string Sn = StandIn.Gateway;
-        private readonly StandIn standIn;
+        private const string Sn = StandIn.Gateway510;
+        private readonly App510 standIn;
 
-        public Plcnet510JobTests(StandIn standIn) => this.standIn = standIn;
+        public Plcnet510JobTests(App510 standIn) => this.standIn = standIn;
 
         private object ViewModel(string type, params object[] args) =>
             Activator.CreateInstance(typeof(Plcnet510Product).Assembly.GetType("Fenrinix.Products.Plcnet510lib.Modules." + type, true), args);

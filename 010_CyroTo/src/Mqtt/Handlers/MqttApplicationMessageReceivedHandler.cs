@@ -7,7 +7,7 @@ namespace CyroTo.Mqtt.Handlers;
 
 public class MqttApplicationMessageReceivedHandler : IMqttApplicationMessageReceivedHandler
 {
-    public EventHandler<MqttApplicationMessageReceivedEventArgs> @event;
+    public event EventHandler<MqttApplicationMessageReceivedEventArgs> @event;
 
     public Task HandleApplicationMessageReceivedAsync(MqttApplicationMessageReceivedEventArgs e)
     {

@@ -1,0 +1,80 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autofac;
+using CyroTo.Abstractions;
+using CyroTo.Authorization;
+using CyroTo.DependencyInjection;
+using CyroTo.DevicesIO.DependencyInjection;
+using CyroTo.MEF.Abstractions;
+
+namespace Tests.Shared
+{
+    /// <summary>Test helper: the program's container, registered as 005's app.cs registers it, against the stand-in.</summary>
+    public static class App
+    {
+        /// <summary>
+        /// Builds the container in a fresh work folder made the current directory (the config files are read from
+        /// there, as the program reads them beside itself), with config/urls.json pointing at the stand-in.
+        /// </summary>
+        public static AutofacContainerHost Build(StandIn cloud, Action<AutofacContainerHost> register = null)
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "cvtests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "config"));
+            File.WriteAllText(Path.Combine(dir, "config", "config.json"), "{\"Lang\":\"en\"}");
+            if (cloud != null)
+                File.WriteAllText(Path.Combine(dir, "config", "urls.json"), $"{{\"CloudAPI\":\"{cloud.Http}\",\"CertAPI\":\"{cloud.Http}\",\"HubAPI\":\"{cloud.Http}\"}}");
+            Environment.CurrentDirectory = dir;
+            var host = new AutofacContainerHost().RegisterDefault();
+            host.RegisterUserManagement();
+            host.RegisterDeviceManagement();
+            host.RegisterMQTTManagement((c, o) => o.AppNameForAppTag = "CalleVia");
+            host.RegisterLocalDeviceManagement();
+            register?.Invoke(host);
+            host.Build();
+            return host;
+        }
+
+        /// <summary>Builds the container, signs in as alice and links the gateways over MQTT.</summary>
+        public static AutofacContainerHost SignIn(this StandIn cloud, Action<AutofacContainerHost> register, params string[] gateways)
+        {
+            var host = Build(cloud, register);
+            var user = host.Resolve<LoginHelper>().LoginAsync(LoginType.EmailOrPhone, "alice", "alice-pass").GetAwaiter().GetResult();
+            host.Resolve<IUserManager>().AddLoggedUser(user);
+            var mqtt = host.Resolve<IMqttManager>();
+            mqtt.RegisterDevices(gateways).GetAwaiter().GetResult();
+            StandIn.Until(() => gateways.All(mqtt.CheckIsConnected), 10);
+            return host;
+        }
+
+        /// <summary>
+        /// The plug-in index over the given product parts. UsePlugInLib composes whole assemblies, which Mono
+        /// cannot do for WPF ones; the index is composed here from the same parts it finds in the program.
+        /// </summary>
+        public static void UseProducts(this AutofacContainerHost host, params Type[] products) =>
+            host.Register(b => b.RegisterInstance(new System.Composition.Hosting.ContainerConfiguration()
+                .WithParts(products.Concat(new[] { typeof(PluginIndex) })).CreateContainer().GetExport<IPluginIndex>()).As<IPluginIndex>());
+    }
+
+    /// <summary>A class fixture: the stand-in and one app signed in to it, linked to the given gateways.</summary>
+    public abstract class SignedIn : IDisposable
+    {
+        public readonly StandIn Cloud = new StandIn();
+        public readonly AutofacContainerHost Host;
+        public IDeviceManager DeviceManager => Host.Resolve<IDeviceManager>();
+        public ISimpleLogger Logger => Host.Resolve<ISimpleLogger>();
+        public IPluginIndex PluginIndex => Host.Resolve<IPluginIndex>();
+
+        protected SignedIn(Action<AutofacContainerHost> register, params string[] gateways)
+        {
+            try { Host = Cloud.SignIn(register, gateways); }
+            catch { Cloud.Dispose(); throw; }
+        }
+
+        public void Dispose()
+        {
+            Host.Stop();
+            Cloud.Dispose();
+        }
+    }
+}
