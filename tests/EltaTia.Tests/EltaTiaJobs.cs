@@ -145,30 +145,36 @@ namespace EltaTia.Tests
             string exe = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "EltaTia.exe");
             // Under Mono the start-up .vbs is written to the working folder.
             string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "eltatia-tests")).FullName;
-            var first = Process.Start(new ProcessStartInfo("xvfb-run", $"-a mono \"{exe}\" 1 ccuser cc-pass") { UseShellExecute = false, WorkingDirectory = work });
-            try
+            string token = new CertAPI().LoginByPasswordToMp("alice", Md5("alice-pass")).UTtoken;
+            // 1: cloud user with its password (frmLoginCloud); 0: cert account with its token (frm_Login).
+            foreach (var (args, signedIn) in new[] { ("1 ccuser cc-pass", "user ccuser: accepted"), ($"0 alice {token}", "user alice: accepted") })
             {
-                Assert.True(EltaTiaCloud.Until(() => cloud.Output.Any(l => l.Contains("user ccuser: accepted")), 90));
-
-                var second = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, WorkingDirectory = work });
-                Assert.True(second.WaitForExit(20000));
-                Assert.Equal(0, second.ExitCode);
-
-                using (var pipe = new NamedPipeClientStream(".", "OpcOperationPipe", PipeDirection.InOut))
+                int seen = cloud.Output.Count;
+                var first = Process.Start(new ProcessStartInfo("xvfb-run", $"-a mono \"{exe}\" {args}") { UseShellExecute = false, WorkingDirectory = work });
+                try
                 {
-                    pipe.Connect(5000);
-                    pipe.Write(new byte[] { 0, 1 }, 0, 2);
-                    var reply = new byte[2];
-                    Assert.Equal(2, pipe.Read(reply, 0, 2));
-                    Assert.Equal(new byte[] { 0, 0 }, reply);
+                    Assert.True(EltaTiaCloud.Until(() => cloud.Output.Skip(seen).Any(l => l.Contains(signedIn)), 90));
+
+                    var second = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, WorkingDirectory = work });
+                    Assert.True(second.WaitForExit(20000));
+                    Assert.Equal(0, second.ExitCode);
+
+                    using (var pipe = new NamedPipeClientStream(".", "OpcOperationPipe", PipeDirection.InOut))
+                    {
+                        pipe.Connect(5000);
+                        pipe.Write(new byte[] { 0, 1 }, 0, 2);
+                        var reply = new byte[2];
+                        Assert.Equal(2, pipe.Read(reply, 0, 2));
+                        Assert.Equal(new byte[] { 0, 0 }, reply);
+                    }
+                    Assert.True(first.WaitForExit(20000));
                 }
-                Assert.True(first.WaitForExit(20000));
-            }
-            finally
-            {
-                if (!first.HasExited)
+                finally
                 {
-                    first.Kill();
+                    if (!first.HasExited)
+                    {
+                        first.Kill();
+                    }
                 }
             }
         }

@@ -44,6 +44,15 @@ namespace Plcnet510.Tests
             return r.MatchResult(cmd, "no reply", name).QueryResults;
         }
 
+        /// <summary>Sets the view model's fields as the panel would and runs its cloud write (or other device action).</summary>
+        private async Task Write(string type, string method, params (string, object)[] fields)
+        {
+            var vm = ViewModel("NewDeviceSetting.Categories." + type, standIn.DeviceManager, standIn.Logger);
+            foreach (var (p, v) in fields)
+                vm.GetType().GetProperty(p).SetValue(vm, v);
+            await (Task)Call(vm, method, Sn, "");
+        }
+
         [Fact]
         public void A_Plcnet510_serial_prefix_selects_this_part()
         {
@@ -66,6 +75,57 @@ namespace Plcnet510.Tests
             Assert.Equal(new[] { "1" }, await Get("get_uart1hmi"));
             Assert.Equal(new[] { "19200", "7", "EVEN", "2", "RS232" }, await Get("get_uart1"));
             Assert.Equal(new[] { "100", "512" }, await Get("get_uartft1"));
+        }
+
+        [Fact]
+        public async Task Lte_and_wifi_settings_are_written_and_read_back()
+        {
+            await Write("LTE_WIFIViewModel", "WriteCloudDevInfo", ("LTEEnable", true), ("APNEnable", true), ("Ap", "cmiot"), ("UserName", "u1"), ("Password", "p1"), ("LteAuth", 2),
+                ("WifiEnable", true), ("Wifi_Mode", "wwan"), ("Wifi_SSID", "Plant"), ("Wifi_Pwd", "pw123456"), ("WifiDhcp", 0),
+                ("Wifi_IP", "192.168.8.20"), ("Wifi_Mask", "255.255.255.0"), ("Wifi_GW", "192.168.8.1"), ("Wifi_DNS", "192.168.8.1"));
+
+            Assert.Equal(new[] { "1", "cmiot", "u1", "p1", "2" }, await Get("get_apn"));
+            Assert.Equal(new[] { "wwan" }, await Get("get_wfmode"));
+            Assert.Equal(new[] { "Plant", "pw123456" }, await Get("get_wsta"));
+            Assert.Equal(new[] { "0" }, await Get("get_wifidhcp"));
+            Assert.Equal(new[] { "192.168.8.20", "255.255.255.0", "192.168.8.1", "192.168.8.1" }, await Get("get_wifins"));
+        }
+
+        [Fact]
+        public async Task Private_cloud_is_switched_on_with_its_server()
+        {
+            await Write("CloudViewModel", "WriteCloudDevInfo", ("FenrinixPrivate", true), ("Host", "hub.plant.example"), ("Port", "7200"));
+
+            Assert.Equal(new[] { "ON" }, await Get("get_privhuben"));
+            Assert.Equal(new[] { "hub.plant.example", "7200" }, await Get("get_privhub"));
+        }
+
+        [Fact]
+        public async Task Wan_lan_and_link_priority_are_written_and_read_back()
+        {
+            await Write("WanViewModel", "WriteCloudDevInfo", ("WAN_Mode", "wan"), ("Dhcp", 0), ("WAN_IP", "10.1.0.5"), ("WAN_Mask", "255.255.0.0"), ("WAN_GW", "10.1.0.1"),
+                ("WAN_DNS1", "10.1.0.2"), ("WAN_DNS2", "10.1.0.3"));
+            await Write("LanViewModel", "WriteCloudDevInfo", ("LAN_IP", "192.168.5.1"), ("LAN_Mask", "255.255.255.0"), ("DNS1", "192.168.5.2"), ("DNS2", "192.168.5.3"), ("LAN_DHCP", 0));
+            await Write("BaseNetworkViewModel", "WriteCloudDevInfo", ("Priority", 5));
+
+            Assert.Equal(new[] { "0" }, await Get("get_wandhcp"));
+            Assert.Equal(new[] { "10.1.0.5", "255.255.0.0", "10.1.0.1" }, await Get("get_wanns"));
+            Assert.Equal(new[] { "10.1.0.2", "10.1.0.3" }, await Get("get_dnss"));
+            Assert.Equal(new[] { "192.168.5.1" }, await Get("get_lanip"));
+            Assert.Equal(new[] { "192.168.5.2", "192.168.5.3" }, await Get("get_dhcpddns"));
+            Assert.Equal(new[] { "0" }, await Get("get_dhcpen"));
+            Assert.Equal(new[] { "LTE>WAN>WIFI" }, await Get("get_netlevel"));
+        }
+
+        [Fact]
+        public async Task Gps_mode_is_written_and_usb_export_is_started()
+        {
+            await Write("GPSViewModel", "WriteCloudDevInfo", ("SelectedMode", 3));
+            await Write("USBViewModel", "ExportCloudDevInfo");
+
+            Assert.Equal(new[] { "L" }, await Get("get_positioning"));
+            var r = await standIn.DeviceManager.SendCloudA_ATCmds(Sn, TimeSpan.FromSeconds(5), null, "AT+USBEXP");
+            Assert.Equal(new[] { "1" }, r.MatchResult("AT+USBEXP", "no reply", "usbexp").QueryResults);
         }
     }
 }

@@ -1078,8 +1078,8 @@ namespace CalleVia.ViewModels
         }
         /// <summary>
         /// Only a connected remote Dev or a local device can be exported. A null connection state
-        /// is allowed through. Export is delegated to the view model of the second tab in the
-        /// matched plugin's list, which is assumed to implement IExportable.
+        /// is allowed through. Export is delegated to the tab of the matched plugin whose view
+        /// model implements IExportable (its settings page).
         /// </summary>
         public async Task<IDictionary<string, object>> Export()
         {
@@ -1105,12 +1105,12 @@ namespace CalleVia.ViewModels
                     throw new NotSupportedException();
             }
             var tlist = MatchPlugin(selectedSn, ver, out _, out _);
-            return await Application.Current.Invoke(() => (tlist[1].Content as UserControl).DataContext as IExportable).Export();
+            return await Application.Current.Invoke(() => tlist.Select(t => (t.Content as UserControl).DataContext).OfType<IExportable>().First()).Export();
         }
 
         /// <summary>
         /// The same selection and connection rules as Export apply, and the dictionary is passed to
-        /// the view model of the second tab.
+        /// the same exportable tab.
         /// </summary>
         public async Task Import(IDictionary<string, object> dict)
         {
@@ -1136,7 +1136,7 @@ namespace CalleVia.ViewModels
                     throw new NotSupportedException();
             }
             var tlist = MatchPlugin(selectedSn, ver, out _, out _);
-            await Application.Current.Invoke(() => (tlist[1].Content as UserControl).DataContext as IExportable).Import(dict);
+            await Application.Current.Invoke(() => tlist.Select(t => (t.Content as UserControl).DataContext).OfType<IExportable>().First()).Import(dict);
         }
     }
 }

@@ -166,10 +166,9 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
                 _ => throw new NotSupportedException(),
             };
             var match = MatchPlugin(sn, ver, out var name, out var isNewLoaded);
-            // match[1] is the second tab of the matched plugin; export goes through that page's
-            // view model, so the plugin must have at least two tabs and that view model must
-            // implement IExportable.
-            return await current.Invoke(() => (IExportable)((UserControl)((ContentControl)match[1]).Content).DataContext).Export();
+            // Export goes through the view model of the matched plugin's tab that implements
+            // IExportable (its settings page).
+            return await current.Invoke(() => match.Select(t => ((UserControl)t.Content).DataContext).OfType<IExportable>().First()).Export();
         }
         throw new Exception(current.FindResourceSafe<string>(nameof(Resources.Msg_Device_Must_Online)));
     }
@@ -186,8 +185,8 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
                 _ => throw new NotSupportedException(),
             };
             var match = MatchPlugin(sn, ver, out var name, out var isNewLoaded);
-            // Import uses the same second-tab view model as Export.
-            await current.Invoke(() => (IExportable)((UserControl)((ContentControl)match[1]).Content).DataContext).Import(dict);
+            // Import uses the same exportable tab as Export.
+            await current.Invoke(() => match.Select(t => ((UserControl)t.Content).DataContext).OfType<IExportable>().First()).Import(dict);
             return;
         }
         throw new Exception(current.FindResourceSafe<string>(nameof(Resources.Msg_Device_Must_Online)));

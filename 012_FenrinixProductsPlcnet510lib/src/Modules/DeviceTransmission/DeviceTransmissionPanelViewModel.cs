@@ -2303,7 +2303,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         }
                         catch (Exception ex)
                         {
-                            logger.Warning("VP: PublishTaskMServer failed.", GetLogGroup(), ex);
+                            logger.Warning("VA: PublishTaskMServer failed.", GetLogGroup(), ex);
                             Thread.Sleep(RESEND_INTERVAL_MS);
                         }
 
@@ -3086,7 +3086,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 }
                 catch (Exception ex)
                 {
-                    this.logger.Error("VPLinker Close failed!", ex, LOG_GROUP);
+                    this.logger.Error("VULinker Close failed!", ex, LOG_GROUP);
                     if (throwError && isThrow)
                     {
                         throw;
@@ -3204,7 +3204,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 }
                 catch (Exception ex)
                 {
-                    this.logger.Error("VPLinker detach failed!", ex, LOG_GROUP);
+                    this.logger.Error("VULinker detach failed!", ex, LOG_GROUP);
                     if (throwError && isThrow)
                     {
                         throw;

@@ -33,5 +33,11 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
         {
             return new[] { new ResourceDictionary { Source = new Uri($"/Fenrinix.Products.Plcnet510lib;component/Resources/Language/{lang.ToLower()}.xaml", UriKind.Relative) } };
         }
+
+        private void ComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            // Kept from reaching the settings tab control as its own selection change.
+            e.Handled = true;
+        }
     }
 }
