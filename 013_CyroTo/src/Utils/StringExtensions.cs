@@ -1,15 +1,8 @@
-using CyroTo.Exceptions;
-
 namespace CyroTo.Utils
 {
     public static class StringExtensions
     {
         public static string FormatTo(this string format, params object[] args) => string.Format(format, args);
-
-        /// <summary>
-        /// The value as Int32; throws an exception with errorMessage when it is not one.
-        /// </summary>
-        public static int CheckInt32(this string value, string errorMessage) => ThrowHelper.CheckInt32(value, errorMessage);
 
         /// <summary>
         /// As TextUtil.TryFriendlyMacAddress, with the bytes joined by separator.

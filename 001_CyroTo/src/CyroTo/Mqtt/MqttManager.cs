@@ -193,7 +193,7 @@ namespace CyroTo.Mqtt
                 logger.AddSensitive(item.Key);
                 var apiTuple = (item.Key, item.Value.ToArray());
                 // 预连接MQTT
-                tasksInit.Add(InitMqtt(apiTuple).ContinueWith(SubscribeDefaultTopic(apiTuple)));
+                tasksInit.Add(InitMqtt(apiTuple).ContinueWith(SubscribeDefaultTopic(apiTuple)).Unwrap());
                 foreach (var deviceId in apiTuple.Item2)
                 {
                     // If a device appears under several URLs, the last one processed wins.

@@ -12,11 +12,6 @@ namespace CyroTo.Models.ATCommands
     public class ATCommandResult
     {
         /// <summary>
-        /// The command the reply belongs to, as sent.
-        /// </summary>
-        public string Cmd { get; private set; }
-
-        /// <summary>
         /// The reply text as received.
         /// </summary>
         public string Raw { get; private set; }
@@ -44,7 +39,7 @@ namespace CyroTo.Models.ATCommands
             if (cmd is null) throw new ArgumentNullException(nameof(cmd));
             if (result is null) throw new ArgumentNullException(nameof(result));
 
-            var r = new ATCommandResult { Cmd = cmd, Raw = result, CmdName = GetCmdName(cmd) };
+            var r = new ATCommandResult { Raw = result, CmdName = GetCmdName(cmd) };
             var lines = SplitLines(result);
             var last = lines.LastOrDefault();
             if (last != null && last.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase))
@@ -100,7 +95,6 @@ namespace CyroTo.Models.ATCommands
 
             return new ATCommandResult
             {
-                Cmd = cmd,
                 Raw = result,
                 CmdName = GetCmdName(cmd),
                 Type = ATCommandResultType.Raw,
