@@ -272,7 +272,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
     {
         var a1 = ATCmdIndex.Get("set_positioning", "plcnet210").ToCmd(this.ConvertToPositioning(this.selectedMode));
         // The parsed reply is discarded, so success depends only on the call not throwing.
-        // StartsWith selects how the reply is matched.
+        // OK is the reply type expected.
         _ = await this.deviceManager.SendCloudATCmdParse(sn, a1, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.OK);
     }
 
@@ -383,7 +383,7 @@ internal class GPSViewModel : BaseViewModel, ICategoryViewModel, IExportable
                     var dev = (DiscoveredDevice)tag!;
                     await this.WriteLocalDevInfo(sn!, dev.MAC!);
                 }
-                // Any node type other than Device or DirectDevice returns here without writing
+                // Any node type other than Device or LocalDevice returns here without writing
                 // anything.
                 return;
             }

@@ -319,7 +319,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus.Categories
 
             if (devType == DevTreeNodeType.Device)
             {
-                // The tag type follows devType. CloudDev nodes carry a Dev and LocalDev nodes a
+                // The tag type follows devType. Device nodes carry a Dev and LocalDevice nodes a
                 // DiscoveredDevice, so a mismatch throws InvalidCastException. Any other node type
                 // leaves the panel cleared.
                 var cloudTag = (Dev)tag;
