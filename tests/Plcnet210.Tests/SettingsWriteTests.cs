@@ -1,8 +1,5 @@
 using System;
-using System.Reflection;
 using System.Threading.Tasks;
-using CyroTo.Models.ATCommands;
-using CyroTo.Utils.Extensions;
 using Fenrinix.Products.Plcnet210lib;
 using Tests.Shared;
 using Xunit;
@@ -29,21 +26,10 @@ namespace Plcnet210.Tests
         public SettingsWriteTests(App210 app) => this.app = app;
 
         /// <summary>Sets the card's properties in order, as the panel would, and runs its cloud write.</summary>
-        private async Task Write(string card, params (string, object)[] fields)
-        {
-            var type = typeof(Plcnet210Product).Assembly.GetType("Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories." + card, true);
-            var vm = Activator.CreateInstance(type, app.DeviceManager, app.Logger);
-            foreach (var (p, v) in fields)
-                type.GetProperty(p).SetValue(vm, v);
-            await (Task)type.GetMethod("WriteCloudDevInfo", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(vm, new object[] { Sn, "" });
-        }
+        private Task Write(string card, params (string, object)[] fields) =>
+            SignedIn.Call(app.ViewModel(typeof(Plcnet210Product), "NewDeviceSetting.Categories." + card, fields), "WriteCloudDevInfo", Sn);
 
-        private async Task<string[]> Get(string name)
-        {
-            var cmd = ATCmdIndex.Get(name, "plcnet210").ToCmd();
-            var r = await app.DeviceManager.SendCloudA_ATCmds(Sn, TimeSpan.FromSeconds(5), null, cmd);
-            return r.MatchResult(cmd, "no reply", name).QueryResults;
-        }
+        private async Task<string[]> Get(string name) => (await app.Read(Sn, "plcnet210", name))[0];
 
         [Fact]
         public async Task UplinkPriority_WanFirstIsWritten()

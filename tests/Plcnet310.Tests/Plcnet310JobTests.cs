@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using CyroTo.Abstractions;
@@ -37,31 +36,20 @@ namespace Plcnet310.Tests
 
         public Plcnet310JobTests(App310 standIn) => this.standIn = standIn;
 
-        private object ViewModel(string type) =>
-            Activator.CreateInstance(typeof(Plcnet310Product).Assembly.GetType("Fenrinix.Products.Plcnet310lib.Modules." + type, true), standIn.DeviceManager, standIn.Logger);
-
-        private static Task Call(object vm, string method, params object[] args) =>
-            (Task)vm.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(vm, args);
+        private object ViewModel(string type, params (string, object)[] fields) => standIn.ViewModel(typeof(Plcnet310Product), type, fields);
 
         private static string Cmd(string name) => ATCmdIndex.Get(name, "plcnet310").ToCmd();
 
-        // As the view models read: one batch, each reply picked out by its command text.
-        private async Task<string[][]> Read(params string[] names)
-        {
-            var cmds = names.Select(Cmd).ToArray();
-            var results = await standIn.DeviceManager.SendCloudA_ATCmds(Sn, Timeout, null, cmds);
-            return cmds.Select(c => results.MatchResult(c, "no reply to " + c, c).QueryResults).ToArray();
-        }
+        private Task<string[][]> Read(params string[] names) => standIn.Read(Sn, "plcnet310", names);
 
         [Fact]
         public async Task Lan_settings_are_written_and_read_back()
         {
-            var vm = ViewModel("NewDeviceSetting.Categories.LanViewModel");
-            foreach (var (p, v) in new (string, object)[] { ("LAN_IP", "192.168.8.1"), ("LAN_Mask", "255.255.0.0"), ("DNS1", "1.1.1.1"), ("DNS2", "8.8.4.4"), ("LAN_DHCP", 0) })
-                vm.GetType().GetProperty(p).SetValue(vm, v);
+            var vm = ViewModel("NewDeviceSetting.Categories.LanViewModel",
+                ("LAN_IP", "192.168.8.1"), ("LAN_Mask", "255.255.0.0"), ("DNS1", "1.1.1.1"), ("DNS2", "8.8.4.4"), ("LAN_DHCP", 0));
 
             // What Write and Import send after Verify.
-            await Call(vm, "WriteCloudDevInfo", Sn, "");
+            await SignedIn.Call(vm, "WriteCloudDevInfo", Sn);
 
             // What Read and Export read back.
             var r = await Read("get_dhcpen", "get_lanip", "get_lanmask", "get_dhcpddns");
@@ -77,8 +65,8 @@ namespace Plcnet310.Tests
             Assert.Equal(new[] { "1", "0" }, (await Read("get_usbexpstat"))[0]);
 
             var vm = ViewModel("NewDeviceSetting.Categories.USBViewModel");
-            await Call(vm, "ExportCloudDevInfo", Sn, "");
-            await Call(vm, "PullCloudDevInfo", Sn, "");
+            await SignedIn.Call(vm, "ExportCloudDevInfo", Sn);
+            await SignedIn.Call(vm, "PullCloudDevInfo", Sn);
 
             Assert.Equal("1", (await standIn.DeviceManager.SendCloudATCmdParse(Sn, "AT+USBEXP", Timeout)).QueryResults[0]);
             Assert.Equal("1", (await standIn.DeviceManager.SendCloudATCmdParse(Sn, "AT+SELFEXITUSB", Timeout)).QueryResults[0]);

@@ -1,9 +1,7 @@
 using System;
-using System.Reflection;
 using System.Threading.Tasks;
 using CyroTo.Abstractions;
 using CyroTo.MEF.Abstractions;
-using CyroTo.Models.ATCommands;
 using CyroTo.Utils.Extensions;
 using Fenrinix.Products.Plcnet510lib;
 using Tests.Shared;
@@ -31,27 +29,11 @@ namespace Plcnet510.Tests
 
         public Plcnet510JobTests(App510 standIn) => this.standIn = standIn;
 
-        private object ViewModel(string type, params object[] args) =>
-            Activator.CreateInstance(typeof(Plcnet510Product).Assembly.GetType("Fenrinix.Products.Plcnet510lib.Modules." + type, true), args);
-
-        private static object Call(object vm, string method, params object[] args) =>
-            vm.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(vm, args);
-
-        private async Task<string[]> Get(string name)
-        {
-            var cmd = ATCmdIndex.Get(name, "plcnet510").ToCmd();
-            var r = await standIn.DeviceManager.SendCloudA_ATCmds(Sn, TimeSpan.FromSeconds(5), null, cmd);
-            return r.MatchResult(cmd, "no reply", name).QueryResults;
-        }
+        private async Task<string[]> Get(string name) => (await standIn.Read(Sn, "plcnet510", name))[0];
 
         /// <summary>Sets the view model's fields as the panel would and runs its cloud write (or other device action).</summary>
-        private async Task Write(string type, string method, params (string, object)[] fields)
-        {
-            var vm = ViewModel("NewDeviceSetting.Categories." + type, standIn.DeviceManager, standIn.Logger);
-            foreach (var (p, v) in fields)
-                vm.GetType().GetProperty(p).SetValue(vm, v);
-            await (Task)Call(vm, method, Sn, "");
-        }
+        private Task Write(string type, string method, params (string, object)[] fields) =>
+            SignedIn.Call(standIn.ViewModel(typeof(Plcnet510Product), "NewDeviceSetting.Categories." + type, fields), method, Sn);
 
         [Fact]
         public void A_Plcnet510_serial_prefix_selects_this_part()
@@ -64,13 +46,9 @@ namespace Plcnet510.Tests
         [Fact]
         public async Task Serial_settings_are_written_and_read_back()
         {
-            var vm = ViewModel("NewDeviceSetting.Categories.SerialViewModel", standIn.DeviceManager, standIn.Logger);
-            foreach (var (p, v) in new (string, object)[] {
+            await Write("SerialViewModel", "WriteCloudDevInfo",
                 ("Serial1_Device", 1), ("BaudRate1", 19200), ("DataBits1", 7), ("Paritiy1", "EVEN"), ("StopBits1", 2), ("SerialTypes1", "RS232"), ("Interval1", "100"), ("Mtu1", "512"),
-                ("BaudRate2", 9600), ("DataBits2", 8), ("Paritiy2", "NONE"), ("StopBits2", 1), ("SerialTypes2", "RS485"), ("Interval2", "50"), ("Mtu2", "1024") })
-                vm.GetType().GetProperty(p).SetValue(vm, v);
-
-            await (Task)Call(vm, "WriteCloudDevInfo", Sn, "");
+                ("BaudRate2", 9600), ("DataBits2", 8), ("Paritiy2", "NONE"), ("StopBits2", 1), ("SerialTypes2", "RS485"), ("Interval2", "50"), ("Mtu2", "1024"));
 
             Assert.Equal(new[] { "1" }, await Get("get_uart1hmi"));
             Assert.Equal(new[] { "19200", "7", "EVEN", "2", "RS232" }, await Get("get_uart1"));

@@ -1,12 +1,16 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
 using Autofac;
 using CyroTo.Abstractions;
 using CyroTo.Authorization;
 using CyroTo.DependencyInjection;
 using CyroTo.DevicesIO.DependencyInjection;
 using CyroTo.MEF.Abstractions;
+using CyroTo.Models.ATCommands;
+using CyroTo.Utils.Extensions;
 
 namespace Tests.Shared
 {
@@ -69,6 +73,27 @@ namespace Tests.Shared
         {
             try { Host = Cloud.SignIn(register, gateways); }
             catch { Cloud.Dispose(); throw; }
+        }
+
+        /// <summary>A view model of a product part (namespace below its Modules), made as the part makes it, with its fields set as the panel would.</summary>
+        public object ViewModel(Type product, string name, params (string, object)[] fields)
+        {
+            var vm = Activator.CreateInstance(product.Assembly.GetType(product.Namespace + ".Modules." + name, true), DeviceManager, Logger);
+            foreach (var (p, v) in fields)
+                vm.GetType().GetProperty(p).SetValue(vm, v);
+            return vm;
+        }
+
+        /// <summary>Runs one of a view model's device methods (sn, mac), as its command does after the checks that need WPF.</summary>
+        public static Task Call(object vm, string method, string sn) =>
+            (Task)vm.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(vm, new object[] { sn, "" });
+
+        /// <summary>As the view models read: the part's (target's) commands in one batch, each reply picked out by its command text.</summary>
+        public async Task<string[][]> Read(string sn, string target, params string[] names)
+        {
+            var cmds = names.Select(n => ATCmdIndex.Get(n, target).ToCmd()).ToArray();
+            var results = await DeviceManager.SendCloudA_ATCmds(sn, TimeSpan.FromSeconds(5), null, cmds);
+            return cmds.Select(c => results.MatchResult(c, "no reply to " + c, c).QueryResults).ToArray();
         }
 
         public void Dispose()
