@@ -70,20 +70,7 @@ namespace CyroTo.Models.ATCommands
         }
 
         public static bool TryParseATResult(string cmd, string result, ATCommandResultType expect, out ATCommandResult r, out Exception e)
-        {
-            try
-            {
-                r = ParseATResult(cmd, result, expect);
-                e = null;
-                return true;
-            }
-            catch (Exception ex)
-            {
-                r = null;
-                e = ex;
-                return false;
-            }
-        }
+            => Try(() => ParseATResult(cmd, result, expect), out r, out e);
 
         /// <summary>
         /// Keeps the reply as it is (Type Raw): QueryResults holds its non-empty lines.
@@ -103,10 +90,13 @@ namespace CyroTo.Models.ATCommands
         }
 
         public static bool TryParseATResultToRaw(string cmd, string result, out ATCommandResult r, out Exception e)
+            => Try(() => ParseATResultToRaw(cmd, result), out r, out e);
+
+        private static bool Try(Func<ATCommandResult> parse, out ATCommandResult r, out Exception e)
         {
             try
             {
-                r = ParseATResultToRaw(cmd, result);
+                r = parse();
                 e = null;
                 return true;
             }
