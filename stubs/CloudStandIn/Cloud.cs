@@ -77,7 +77,7 @@ public static class Cloud
         // ---- devices
         object Dev(Gateway g) => new { devid = g.Devid, groupId = g.GroupId, sn = g.Sn, groupName = store.GroupName(g), mac = g.Mac, name = g.Name, onlineStatus = g.Online, deviceStatus = new { version = g.Version } };
         IEnumerable<object> Virtuals(IEnumerable<Gateway> gws) => gws.SelectMany(g => g.Virtual.Select(v =>
-            new { devid = g.Devid + v, groupId = g.GroupId, sn = g.Devid.Length < 20 ? g.Devid : g.Devid[..20], groupName = store.GroupName(g), mac = g.Mac, name = g.Name + v, onlineStatus = g.Online, deviceStatus = new { version = g.Version } }));
+            new { devid = g.Devid + v, groupId = g.GroupId, sn = g.Sn, groupName = store.GroupName(g), mac = g.Mac, name = g.Name + v, onlineStatus = g.Online, deviceStatus = new { version = g.Version } }));
         IEnumerable<Gateway> Seek(Account a, JsonObject b)
         {
             var seek = Str(b["seek"]);
@@ -146,10 +146,10 @@ public static class Cloud
             var sn = fields.GetValueOrDefault("sn");
             if (string.IsNullOrEmpty(sn)) return Fail(1, "sn is required");
             if (store.FindGateway(sn) != null) return Fail(1, "device already exists");
-            var gw = new Gateway { Devid = sn.PadLeft(20, '0'), Sn = sn, Mac = fields.GetValueOrDefault("deviceId"), Name = Str(party["name"]) ?? sn, ProjectId = p.Id, GroupId = groupId };
+            var gw = new Gateway { Sn = sn, Mac = fields.GetValueOrDefault("deviceId"), Name = Str(party["name"]) ?? sn, ProjectId = p.Id, GroupId = groupId };
             gw.Init(store.Seed.DefaultSettings);
             store.Seed.Gateways = [.. store.Seed.Gateways, gw]; // copy on write: readers keep their list
-            Console.WriteLine($"[standin] device {sn} added to project {p.Id} as {gw.Devid}");
+            Console.WriteLine($"[standin] device {sn} added to project {p.Id}");
             return Ok(null);
         });
 

@@ -15,8 +15,9 @@ public class Gateway
     const string OK = "\r\nOK\r\n", ERROR = "\r\nERROR\r\n";
     static readonly JsonSerializerOptions Plain = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
-    public string Devid { get; set; }
+    /// <summary>One id, as the program reads it: 20 characters beginning with the product prefix.</summary>
     public string Sn { get; set; }
+    public string Devid => Sn;
     public string Mac { get; set; }
     public string Name { get; set; }
     public string Version { get; set; } = "1.0.0";

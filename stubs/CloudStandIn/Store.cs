@@ -126,10 +126,10 @@ public class Store
 
     public IEnumerable<Account> OwnersOf(Gateway g) => Seed.Accounts.Where(a => a.Projects.Contains(g.ProjectId));
 
-    /// <summary>A gateway by its device id, serial number, or a virtual device id (devid + "-2", "-U1"...).</summary>
+    /// <summary>A gateway by its id, or a virtual device id (id + "-2", "-U1"...).</summary>
     public Gateway FindGateway(string id) => id == null ? null :
-        Seed.Gateways.FirstOrDefault(g => g.Devid == id || g.Sn == id) ??
-        Seed.Gateways.FirstOrDefault(g => id.StartsWith(g.Devid + "-"));
+        Seed.Gateways.FirstOrDefault(g => g.Sn == id) ??
+        Seed.Gateways.FirstOrDefault(g => id.StartsWith(g.Sn + "-"));
 
     public Project FindProject(long id) => Seed.Projects.FirstOrDefault(p => p.Id == id);
 

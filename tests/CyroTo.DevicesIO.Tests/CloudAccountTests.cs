@@ -58,7 +58,7 @@ namespace CyroTo.DevicesIO.Tests
 
             var token = await Get<CCLoginAPI>().RefreshToken(user.UToken, true);
             Assert.NotEqual(user.UToken, token);
-            Assert.Contains((await Get<CloudAPI>().GetAllDevsAsync(token)).Dev, d => d.Sn == "01401000000001");
+            Assert.Contains((await Get<CloudAPI>().GetAllDevsAsync(token)).Dev, d => d.Sn == "01401000000000000001");
         }
 
         [Fact]
@@ -70,7 +70,7 @@ namespace CyroTo.DevicesIO.Tests
 
             var old = await dm.LoadDev();
             Assert.Equal(3, old.Dev.Count);
-            Assert.Contains(old.VirtuaDevices, d => d.Devid == "00000001401000000001-U1" && d.SnGroup == "00000001401000000001");
+            Assert.Contains(old.VirtuaDevices, d => d.Devid == "01401000000000000001-U1" && d.SnGroup == "01401000000000000001");
 
             var projects = (await cloud.GetAllProjectsAndGroupsAsync(token)).MergeGroupToList();
             var cell = projects.List.Single(p => p.Id == 1).GroupList.Single(g => g.Title == "Cell 1");
@@ -78,20 +78,20 @@ namespace CyroTo.DevicesIO.Tests
             Assert.Equal(new long[] { 11, 12, 13 }, (await cloud.GetDevGroupsAsync(token, 1)).GroupList.Select(g => g.Id).OrderBy(i => i));
             Assert.Equal(new[] { "Modbus RTU", "Modbus TCP" }, (await cloud.GetAllDeviceTempl(token, 1)).List.Select(t => t.TemplateName));
 
-            Assert.True(await dm.AddDevice(token, 1, 101, "AC:12:34:56:78:09", "01401000000009", 13, "New 510", true));
+            Assert.True(await dm.AddDevice(token, 1, 101, "AC:12:34:56:78:09", "01401000000000000009", 13, "New 510", true));
             var now = await dm.LoadDevNew();
-            Assert.Contains(now.List, d => d.Sn == "01401000000009" && d.GroupName == "Line 2");
-            Assert.Contains(now.VirtuaDevices, d => d.Devid == "00000001401000000001-2");
+            Assert.Contains(now.List, d => d.Sn == "01401000000000000009" && d.GroupName == "Line 2");
+            Assert.Contains(now.VirtuaDevices, d => d.Devid == "01401000000000000001-2");
             Assert.Equal(new long[] { 1, 2 }, now.ProjectsTree.Children.Select(p => p.Id));
         }
 
         [Fact]
         public async Task HubGivesTheBrokerOfKnownGateways()
         {
-            var servers = await Get<HubAPI>().GetDevServerAddr(new[] { "00000001401000000001", "00000001401400000002", "99999999999999999999" }, HubGetDevServerAddrQueryFlag.Mqtt);
+            var servers = await Get<HubAPI>().GetDevServerAddr(new[] { "01401000000000000001", "01401400000000000002", "99999999999999999999" }, HubGetDevServerAddrQueryFlag.Mqtt);
             var server = Assert.Single(servers);
             Assert.Equal("tcp://127.0.0.1:" + host.Cloud.MqttPort, server.Url);
-            Assert.Equal(new[] { "00000001401000000001", "00000001401400000002" }, server.DeviceNos);
+            Assert.Equal(new[] { "01401000000000000001", "01401400000000000002" }, server.DeviceNos);
         }
     }
 }

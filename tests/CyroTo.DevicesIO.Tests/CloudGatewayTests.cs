@@ -17,7 +17,7 @@ namespace CyroTo.DevicesIO.Tests
     [Collection("host")]
     public class CloudGatewayTests
     {
-        const string Dev = "00000001401400000002", OfflineDev = "00000001401100000003";
+        const string Dev = "01401400000000000002", OfflineDev = "01401100000000000003";
         static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
         static Task registered;
         readonly Host host;

@@ -16,7 +16,7 @@ namespace CyroTo.DevicesIO.Tests
     [Collection("host")]
     public class LanGatewayTests
     {
-        const string Sn = "01401000000001";
+        const string Sn = "01401000000000000001";
         static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
         readonly Host host;
 

@@ -31,7 +31,7 @@ namespace CyroTo.Transmission.Tests
 
         public sealed class SignedInApp : SignedIn
         {
-            public SignedInApp() : base(h => h.RegisterTranManagement(), StandIn.Gateway510) { }
+            public SignedInApp() : base(h => { h.RegisterTranManagement(); h.UseProducts(); }, StandIn.Gateway510) { }
         }
 
         [Fact]
@@ -39,7 +39,7 @@ namespace CyroTo.Transmission.Tests
         {
             var tran = app.Host.Resolve<IVirtualTranManager>();
             var mqtt = app.Host.Resolve<IMqttManager>();
-            var sn = StandIn.Gateway510;
+            var sn = app.Sn;
             var received = new BlockingCollection<byte[]>();
             Assert.True(await tran.SendCloudChangeMode(sn, Timeout));
             // As VPLinker does: what the gateway's serial line sends comes in on the transmission topic.
@@ -61,7 +61,7 @@ namespace CyroTo.Transmission.Tests
         public async Task Usb_devices_are_listed_bound_and_unbound()
         {
             var mqtt = app.Host.Resolve<IMqttManager>();
-            var sn = StandIn.Gateway510;
+            var sn = app.Sn;
 
             var mac = await mqtt.PublishU_MacCommand(sn, Timeout, (600, "null", null, 0));
             Assert.Equal("192.168.100.1", mac.InnerIpAddr);
@@ -78,7 +78,7 @@ namespace CyroTo.Transmission.Tests
         public async Task Adapter_link_gets_broker_and_address_renews_and_closes()
         {
             var mqtt = app.Host.Resolve<IMqttManager>();
-            var sn = StandIn.Gateway510;
+            var sn = app.Sn;
 
             var (code, maddr) = await mqtt.PublishA_MaddrCommand(sn, Timeout);
             Assert.Equal(0, code);

@@ -121,13 +121,13 @@ namespace EltaTia.Tests
             Assert.Contains(MqttManager.lisconnectedMqtt, c => c.clientId == "APP:abc123alice");
 
             var power = fenrinixCommon.lisTagInfo.Single(t => t.TagName == "PLC-210-B.Meter.Power");
-            cloud.Post("/standin/gateway/01401400000002/data?id=5101&value=7.25");
+            cloud.Post("/standin/gateway/01401400000000000002/data?id=5101&value=7.25");
             Assert.True(EltaTiaCloud.Until(() => 7.25f.Equals(OPClib.Tags[power.TagHandle].Value), 10));
 
-            cloud.Post("/standin/gateway/01401400000002/online?value=0");
+            cloud.Post("/standin/gateway/01401400000000000002/online?value=0");
             Assert.True(EltaTiaCloud.Until(() => OPClib.Tags[power.TagHandle].Quality == 8, 10));
             Assert.Equal(TagQuality.BadNotConnected, power.TagQuality);
-            cloud.Post("/standin/gateway/01401400000002/online?value=1");
+            cloud.Post("/standin/gateway/01401400000000000002/online?value=1");
         }
 
         [Fact]

@@ -24,11 +24,11 @@ namespace Plcnet210.Tests
             // The host composes the whole assembly; here only the two parts, since composing every
             // type of a WPF assembly needs WPF.
             var index = ComposePluginIndex();
-            index.MatchPlugin("01401400000002", out var name);
+            index.MatchPlugin("01401400000000000002", out var name);
             Assert.Equal("Plcnet210", name);
-            index.MatchPlugin("01402100000009", out name);
+            index.MatchPlugin("01402100000000000009", out name);
             Assert.Equal("Plcnet210", name);
-            Assert.Null(index.MatchPlugin("01401000000001", out name));
+            Assert.Null(index.MatchPlugin("01401000000000000001", out name));
         }
 
         internal static IPluginIndex ComposePluginIndex()
@@ -43,7 +43,7 @@ namespace Plcnet210.Tests
         {
             using (var cloud = new StandIn())
             {
-                var host = cloud.SignIn(h => h.UseProducts(typeof(Plcnet210Product)), StandIn.Gateway210);
+                var host = cloud.SignIn(h => h.UseProducts(typeof(Plcnet210Product)), StandIn.Gateway210, out var sn);
                 var dm = host.Resolve<IDeviceManager>();
 
                 var vmType = typeof(Plcnet210Product).Assembly.GetType("Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories.SerialViewModel");
@@ -53,9 +53,9 @@ namespace Plcnet210.Tests
 
                 // The write step of SerialViewModel.Write, after Verify and the device selection.
                 var write = vmType.GetMethod("WriteCloudDevInfo", BindingFlags.NonPublic | BindingFlags.Instance);
-                await (Task)write.Invoke(vm, new object[] { StandIn.Gateway210, "AC:12:34:56:78:02" });
+                await (Task)write.Invoke(vm, new object[] { sn, "AC:12:34:56:78:02" });
 
-                var state = cloud.Get("/standin/gateway/" + StandIn.Gateway210);
+                var state = cloud.Get("/standin/gateway/" + sn);
                 Assert.Contains("\"UART1HMI\":\"1\"", state);
                 Assert.Contains("\"UART1\":\"19200,8,EVEN,1,RS232\"", state);
                 Assert.Contains("\"UARTFT1\":\"20,512\"", state);

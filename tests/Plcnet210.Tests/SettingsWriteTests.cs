@@ -20,10 +20,11 @@ namespace Plcnet210.Tests
     /// </summary>
     public class SettingsWriteTests : IClassFixture<App210>
     {
-        private const string Sn = StandIn.Gateway210;
         private readonly App210 app;
 
         public SettingsWriteTests(App210 app) => this.app = app;
+
+        private string Sn => app.Sn;
 
         /// <summary>Sets the card's properties in order, as the panel would, and runs its cloud write.</summary>
         private Task Write(string card, params (string, object)[] fields) =>

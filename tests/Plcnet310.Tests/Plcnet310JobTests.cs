@@ -31,10 +31,11 @@ namespace Plcnet310.Tests
     public class Plcnet310JobTests : IClassFixture<App310>
     {
         private static readonly TimeSpan Timeout = TimeSpan.FromSeconds(5);
-        private const string Sn = StandIn.Gateway510;
         private readonly App310 standIn;
 
         public Plcnet310JobTests(App310 standIn) => this.standIn = standIn;
+
+        private string Sn => standIn.Sn;
 
         private object ViewModel(string type, params (string, object)[] fields) => standIn.ViewModel(typeof(Plcnet310Product), type, fields);
 

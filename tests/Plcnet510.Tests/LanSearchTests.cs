@@ -55,7 +55,7 @@ namespace Plcnet510.Tests
             await search;
 
             var device = Assert.Single(found);
-            Assert.Equal("01401000000001", device.Sn);
+            Assert.Equal("01401000000000000001", device.Sn);
             Assert.Equal(IPAddress.Parse("10.77.0.2"), device.IP);
             Assert.Contains(gateways.Output, l => l.Contains("UDP 10.77.0.1:8001 answered"));
         }

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using CyroTo.Abstractions;
 using CyroTo.MEF.Abstractions;
@@ -24,10 +26,11 @@ namespace Plcnet510.Tests
     /// </summary>
     public class Plcnet510JobTests : IClassFixture<App510>
     {
-        private const string Sn = StandIn.Gateway510;
         private readonly App510 standIn;
 
         public Plcnet510JobTests(App510 standIn) => this.standIn = standIn;
+
+        private string Sn => standIn.Sn;
 
         private async Task<string[]> Get(string name) => (await standIn.Read(Sn, "plcnet510", name))[0];
 
@@ -36,11 +39,17 @@ namespace Plcnet510.Tests
             SignedIn.Call(standIn.ViewModel(typeof(Plcnet510Product), "NewDeviceSetting.Categories." + type, fields), method, Sn);
 
         [Fact]
-        public void A_Plcnet510_serial_prefix_selects_this_part()
+        public async Task A_Plcnet510_of_the_cloud_list_and_its_virtual_devices_select_this_part()
         {
-            Assert.NotNull(standIn.PluginIndex.MatchPlugin("01401000000001", out var name));
+            Assert.NotNull(standIn.PluginIndex.MatchPlugin(Sn, out var name));
             Assert.Equal("Plcnet510", name);
-            Assert.Null(standIn.PluginIndex.MatchPlugin("01401400000002", out _));
+            // As MainWindowViewModel keeps the list: entries whose Sn a plug-in matches; virtual devices join by SnGroup.
+            var list = await standIn.DeviceManager.LoadDevNew();
+            var gateway = list.List.Single(d => d.Sn == Sn);
+            Assert.Equal(2, list.VirtuaDevices.Count(j => j.Sn == gateway.SnGroup));
+            var kept = list.AllDevs.Where(i => standIn.PluginIndex.MatchPlugin(i.Sn, out _) != null).Select(i => i.Devid).ToList();
+            Assert.Superset(new HashSet<string> { gateway.Devid, gateway.Devid + "-2", gateway.Devid + "-U1" }, new HashSet<string>(kept));
+            Assert.DoesNotContain(list.List.Single(d => d.Name == StandIn.Gateway210).Devid, kept);
         }
 
         [Fact]

@@ -39,15 +39,20 @@ namespace Tests.Shared
             return host;
         }
 
-        /// <summary>Builds the container, signs in as alice and links the gateways over MQTT.</summary>
-        public static AutofacContainerHost SignIn(this StandIn cloud, Action<AutofacContainerHost> register, params string[] gateways)
+        /// <summary>
+        /// Builds the container, signs in as alice and links the named gateway over MQTT as the device tree does: its
+        /// entry of the cloud list (LoadDevNew) registered by Devid. Gives the entry's Sn, the id the panels send to.
+        /// </summary>
+        public static AutofacContainerHost SignIn(this StandIn cloud, Action<AutofacContainerHost> register, string gateway, out string sn)
         {
             var host = Build(cloud, register);
             var user = host.Resolve<LoginHelper>().LoginAsync(LoginType.EmailOrPhone, "alice", "alice-pass").GetAwaiter().GetResult();
             host.Resolve<IUserManager>().AddLoggedUser(user);
+            var entry = host.Resolve<IDeviceManager>().LoadDevNew().GetAwaiter().GetResult().List.Single(d => d.Name == gateway);
             var mqtt = host.Resolve<IMqttManager>();
-            mqtt.RegisterDevices(gateways).GetAwaiter().GetResult();
-            StandIn.Until(() => gateways.All(mqtt.CheckIsConnected), 10);
+            mqtt.RegisterDevices(new[] { entry.Devid }).GetAwaiter().GetResult();
+            StandIn.Until(() => mqtt.CheckIsConnected(entry.Devid), 10);
+            sn = entry.Sn;
             return host;
         }
 
@@ -60,18 +65,20 @@ namespace Tests.Shared
                 .WithParts(products.Concat(new[] { typeof(PluginIndex) })).CreateContainer().GetExport<IPluginIndex>()).As<IPluginIndex>());
     }
 
-    /// <summary>A class fixture: the stand-in and one app signed in to it, linked to the given gateways.</summary>
+    /// <summary>A class fixture: the stand-in and one app signed in to it, linked to the named gateway.</summary>
     public abstract class SignedIn : IDisposable
     {
         public readonly StandIn Cloud = new StandIn();
         public readonly AutofacContainerHost Host;
+        /// <summary>The gateway's Sn in the cloud list.</summary>
+        public readonly string Sn;
         public IDeviceManager DeviceManager => Host.Resolve<IDeviceManager>();
         public ISimpleLogger Logger => Host.Resolve<ISimpleLogger>();
         public IPluginIndex PluginIndex => Host.Resolve<IPluginIndex>();
 
-        protected SignedIn(Action<AutofacContainerHost> register, params string[] gateways)
+        protected SignedIn(Action<AutofacContainerHost> register, string gateway)
         {
-            try { Host = Cloud.SignIn(register, gateways); }
+            try { Host = Cloud.SignIn(register, gateway, out Sn); }
             catch { Cloud.Dispose(); throw; }
         }
 

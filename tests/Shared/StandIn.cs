@@ -17,7 +17,8 @@ namespace Tests.Shared
     /// </summary>
     public class StandIn : IDisposable
     {
-        public const string Gateway510 = "00000001401000000001", Gateway210 = "00000001401400000002";
+        /// <summary>Names of seed gateways: the tests take their ids from the cloud list, as the device tree does.</summary>
+        public const string Gateway510 = "PLC-510-A", Gateway210 = "PLC-210-B";
         public static readonly string Root = FindRoot();
         public int HttpPort { get; private set; }
         public int MqttPort { get; private set; }
