@@ -2,6 +2,8 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using MahApps.Metro.Controls;
+using CyroTo.UI.Wpf;
+using CalleVia.Controls;
 using CalleVia.ViewModels;
 
 namespace CalleVia
@@ -49,6 +51,11 @@ namespace CalleVia
                 SetPassword(pb_EmailPhone_Pwd, ViewModel.EmailPhone_Pwd);
             else if (e.PropertyName == nameof(LoginViewModel.UserName_Pwd))
                 SetPassword(pb_UserName_Pwd, ViewModel.UserName_Pwd);
+        }
+
+        private void btnSetting_Click(object sender, RoutedEventArgs e)
+        {
+            Application.Current.OpenNewWindowDialog<SettingByLoginWindow, SettingByLoginWindowViewModel>(out _);
         }
 
         private static void SetPassword(PasswordBox box, string password)

@@ -30,7 +30,8 @@ namespace CyroTo.DevicesIO.Tests
             var result = await host.Container.Resolve<UpdateServiceAPI>().CheckUpdate(config.ApiPath, "v1.0.0");
             Assert.Equal("9.9.9", result.VersionNum);
             Assert.True(UpdateServiceAPI.CheckVersionNewer(result.VersionNum, "1.0.0"));
-            Assert.True(UpdateServiceAPI.CheckIfDownload(result.Advice, result.VersionNum, "1.0.0"));
+            // The seed's advice is "normal", not forced: the start-up check asks the user before downloading.
+            Assert.False(UpdateServiceAPI.CheckIfDownload(result.Advice, result.VersionNum, "1.0.0"));
 
             var progress = new List<long>();
             var file = await UpdateServiceAPI.DownloadFileFtp(new Uri(result.Path), credential: config.Credential, login: config.FtpUser, passwd: config.FtpPwd, progressAction: p => progress.Add(p));

@@ -12,7 +12,6 @@ namespace CalleVia.Controls
         /// </summary>
         public SettingByLoginWindow()
         {
-            // Loads the XAML layout, which currently holds only an empty grid.
             InitializeComponent(); 
         }
     }
