@@ -1837,6 +1837,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission
 
                     try
                     {
+                        deviceManager.UnSubscribeTopic($"{sn}_VALinker", sn, MqttFunc.MAC, MqttDirection.Up);
                         mqttManager.OnConnected -= Main_Mqtt_client_MqttClientConnected;
                     }
                     catch (Exception ex)

@@ -107,28 +107,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting
         {
             if (first)
             {
-                // Tabs come only from categories registered for the "DeviceSetting" module; if no
-                // categories are found, the collection stays empty and the load and deactivate
-                // steps return early.
-                Categories = new ObservableCollection<TabItem>(categoryIndex.GetCategoryItems("DeviceSetting").Select(i =>
-                {
-                    var tabItem = new MahApps.Metro.Controls.MetroTabItem
-                    {
-                        Content = i.Panel,
-                        Tag = i
-                    };
-                    // If no resource matches the header key, the raw key is shown as the header; a
-                    // resource reference lets the header follow later language changes.
-                    if (Application.Current.TryFindResourceSafe(i.HeaderResourceKey, out _))
-                    {
-                        tabItem.SetResourceReference(HeaderedContentControl.HeaderProperty, i.HeaderResourceKey);
-                    }
-                    else
-                    {
-                        tabItem.Header = i.HeaderResourceKey;
-                    }
-                    return tabItem;
-                }));
+                BuildCategories();
 
                 // Both handlers run on a background thread, so the view model is reached through
                 // Application.Current.Invoke before the tab's Tag is read.
@@ -163,6 +142,36 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting
                     return;
                 }
             }
+        }
+
+        /// <summary>
+        /// Builds the tabs from the category index: Loaded calls it, and Export and Import do while
+        /// the tabs were never built.
+        /// </summary>
+        private void BuildCategories()
+        {
+            // Tabs come only from categories registered for the "DeviceSetting" module; if no
+            // categories are found, the collection stays empty and the load and deactivate
+            // steps return early.
+            Categories = new ObservableCollection<TabItem>(categoryIndex.GetCategoryItems("DeviceSetting").Select(i =>
+            {
+                var tabItem = new MahApps.Metro.Controls.MetroTabItem
+                {
+                    Content = i.Panel,
+                    Tag = i
+                };
+                // If no resource matches the header key, the raw key is shown as the header; a
+                // resource reference lets the header follow later language changes.
+                if (Application.Current.TryFindResourceSafe(i.HeaderResourceKey, out _))
+                {
+                    tabItem.SetResourceReference(HeaderedContentControl.HeaderProperty, i.HeaderResourceKey);
+                }
+                else
+                {
+                    tabItem.Header = i.HeaderResourceKey;
+                }
+                return tabItem;
+            }));
         }
 
         private void OnTabSelected(SelectedTabChangeEventArgs e)
@@ -310,6 +319,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting
         public async Task<IDictionary<string, object>> Export()
         {
             var dict = new Dictionary<string, object>();
+            if (categories.Count == 0) Application.Current.Invoke(BuildCategories);
             foreach (var item in categories)
             {
                 // Item.Content is read through dynamic, so any panel exposing DataContext works;
@@ -331,6 +341,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting
 
         public async Task Import(IDictionary<string, object> dict)
         {
+            if (categories.Count == 0) Application.Current.Invoke(BuildCategories);
             foreach (var item in categories)
             {
                 var viewModel = Application.Current.Invoke(() => (item.Content as dynamic)?.DataContext) as IExportable;

@@ -94,38 +94,19 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting
             // the tab set is fixed at first load.
             if (first)
             {
-                // 初始化Tab
-                Categories = new ObservableCollection<TabItem>(
-                    categoryIndex.GetCategoryItems("DeviceSetting")
-                        .Select(i =>
-                        {
-                            MetroTabItem tab = new MetroTabItem()
-                            {
-                                Content = i.Panel,
-                                Tag = i
-                            };
-                            // When the header key is a known resource, the header binds to it and
-                            // follows language changes; otherwise the raw key is shown as the
-                            // header text.
-                            if (Application.Current.TryFindResourceSafe(i.HeaderResourceKey, out object _))
-                                tab.SetResourceReference(HeaderedContentControl.HeaderProperty, i.HeaderResourceKey);
-                            else
-                                tab.Header = i.HeaderResourceKey;
-                            return tab;
-                        })
-                    );
+                BuildCategories();
 
                 // Passing true keeps a strong reference to the handler, so these subscriptions
                 // stay alive until Dispose unsubscribes them.
                 eventAggregator.GetEvent<SelectedDeviceChangeEvent>().Subscribe(
                     OnSelectedDevice,
-                    ThreadOption.UIThread,
+                    ThreadOption.BackgroundThread,
                     true,
                     v => v.PluginName.Equals("Plcnet510"));
 
                 eventAggregator.GetEvent<SelectedTabChangeEvent>().Subscribe(
                     OnTabSelected,
-                    ThreadOption.UIThread,
+                    ThreadOption.BackgroundThread,
                     true);
                 first = false;
                 // If the selected tab id cannot be read, selected keeps its initial false, and
@@ -140,6 +121,34 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting
                     Task.Run(() => LoadCurrentCategory());
                 }
             }
+        }
+
+        /// <summary>
+        ///  Builds the tabs from the category index: Loaded calls it, and Export and Import do
+        ///  while the tabs were never built.
+        /// </summary>
+        private void BuildCategories()
+        {
+            // 初始化Tab
+            Categories = new ObservableCollection<TabItem>(
+                categoryIndex.GetCategoryItems("DeviceSetting")
+                    .Select(i =>
+                    {
+                        MetroTabItem tab = new MetroTabItem()
+                        {
+                            Content = i.Panel,
+                            Tag = i
+                        };
+                        // When the header key is a known resource, the header binds to it and
+                        // follows language changes; otherwise the raw key is shown as the
+                        // header text.
+                        if (Application.Current.TryFindResourceSafe(i.HeaderResourceKey, out object _))
+                            tab.SetResourceReference(HeaderedContentControl.HeaderProperty, i.HeaderResourceKey);
+                        else
+                            tab.Header = i.HeaderResourceKey;
+                        return tab;
+                    })
+                );
         }
 
         /// <summary>
@@ -295,6 +304,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting
         public async Task<IDictionary<string, object>> Export()
         {
             Dictionary<string, object> dict = new Dictionary<string, object>();
+            if (categories.Count == 0) Application.Current.Invoke(BuildCategories);
             foreach(TabItem c in categories)
             {
                 // Content is read dynamically, so any panel with a DataContext works; sections
@@ -313,6 +323,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting
             /// <returns></returns>
         public async Task Import(IDictionary<string, object> dict)
         {
+            if (categories.Count == 0) Application.Current.Invoke(BuildCategories);
             foreach (TabItem c in categories)
             {
                 // Every exportable section gets the whole dictionary and picks out its own keys,
