@@ -34,7 +34,7 @@ namespace Plcnet210.Tests
         [Fact]
         public async Task Closing_the_serial_link_drops_the_adapter_topic_handler()
         {
-            const string sn = StandIn.Gateway210;
+            var sn = app.Sn;
             var mqtt = app.Host.Resolve<IMqttManager>();
             int received = 0;
             await mqtt.SubscribeTopic(sn + "_VALinker", sn, MqttFunc.MAC, MqttDirection.Up, mqtt.AppTag, _ => Interlocked.Increment(ref received));
