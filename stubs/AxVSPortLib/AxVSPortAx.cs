@@ -2,7 +2,9 @@
 // driver (a Windows device driver that can't be had here). Only the members and events CyroTo.VirtualPort and
 // the product parts use. A port is a pseudo-terminal: CreatePort("COM5") makes a pty whose far end is linked at
 // <temp>/vsport/COM5, so any serial program can open it. Bytes that program writes raise OnRxChar and are read
-// with ReadArray; bytes given to WriteArray come out of the far end. Only OnRxChar is raised here.
+// with ReadArray; bytes given to WriteArray come out of the far end. Raised here: OnRxChar, and OnBaudRate then
+// OnLineControl (Windows codes: parity 0-4 none/odd/even/mark/space, stop bits 0 = one, 2 = two) when that program
+// changes the line settings (e.g. stty -F <link> 9600 cstopb); a Linux pty keeps no word length or parity (8, none).
 using System;
 using System.Collections.Concurrent;
 using System.ComponentModel;
@@ -59,6 +61,11 @@ namespace AxVSPortLib
         {
             port = p;
             p.Received = n => OnRxChar?.Invoke(this, new _IVSPortAxEvents_OnRxCharEvent(n));
+            p.LineChanged = l =>
+            {
+                OnBaudRate?.Invoke(this, new _IVSPortAxEvents_OnBaudRateEvent { baudrate = l.baud });
+                OnLineControl?.Invoke(this, new _IVSPortAxEvents_OnLineControlEvent { wordLength = l.wordLength, parity = l.parity, stopBits = l.stopBits });
+            };
         }
 
         public void SetStrictBaudrate(bool strict) { }
@@ -82,12 +89,16 @@ namespace AxVSPortLib
         class PtyPort
         {
             const int O_RDWR = 2, O_NOCTTY = 0x100;
+            const uint TCGETS2 = 0x802C542A;
+            const int CSTOPB = 0x40, PARENB = 0x100, PARODD = 0x200, CMSPAR = 0x40000000;
             readonly int master, slave;
             readonly string link;
             readonly MemoryStream rx = new MemoryStream();
             volatile bool running = true;
             internal readonly string Name;
             internal Action<int> Received;
+            internal Action<(int baud, int wordLength, int parity, int stopBits)> LineChanged;
+            (int baud, int wordLength, int parity, int stopBits) line;
 
             internal PtyPort(string name)
             {
@@ -102,6 +113,7 @@ namespace AxVSPortLib
                 Directory.CreateDirectory(Path.GetDirectoryName(link));
                 File.Delete(link);
                 symlink(slavePath, link);
+                line = Line();
                 new Thread(ReadLoop) { IsBackground = true, Name = "vsport " + name }.Start();
             }
 
@@ -111,6 +123,8 @@ namespace AxVSPortLib
                 var pfd = new int[2];
                 while (running)
                 {
+                    var now = Line();
+                    if (now != line) LineChanged?.Invoke(line = now);
                     pfd[0] = master; pfd[1] = 1; // POLLIN
                     if (poll(pfd, 1, 200) <= 0) continue;
                     var n = read(master, buf, (IntPtr)buf.Length).ToInt32();
@@ -122,6 +136,16 @@ namespace AxVSPortLib
                     }
                     Received?.Invoke(n);
                 }
+            }
+
+            /// <summary>The line settings of the far end (the slave's termios, with its baud rate as a number).</summary>
+            (int, int, int, int) Line()
+            {
+                var t = new byte[44]; // struct termios2
+                if (ioctl(slave, TCGETS2, t) != 0) return line; // closed
+                int c = BitConverter.ToInt32(t, 8);
+                int parity = (c & PARENB) == 0 ? 0 : ((c & CMSPAR) != 0 ? 3 : 1) + ((c & PARODD) != 0 ? 0 : 1);
+                return (BitConverter.ToInt32(t, 40), 5 + (c >> 4 & 3), parity, (c & CSTOPB) != 0 ? 2 : 0);
             }
 
             internal byte[] Read(int count)
@@ -160,6 +184,7 @@ namespace AxVSPortLib
             [DllImport("libc")] static extern int tcgetattr(int fd, byte[] tio);
             [DllImport("libc")] static extern int tcsetattr(int fd, int when, byte[] tio);
             [DllImport("libc")] static extern void cfmakeraw(byte[] tio);
+            [DllImport("libc")] static extern int ioctl(int fd, ulong request, byte[] arg);
             [DllImport("libc")] static extern int symlink(string target, string link);
             [DllImport("libc")] static extern int poll(int[] fds, int nfds, int timeout);
             [DllImport("libc", SetLastError = true)] static extern IntPtr read(int fd, byte[] buf, IntPtr count);

@@ -3,7 +3,6 @@
 // (/history/lastDatapoint) and update server (/update/operates/getParam), answering from the Store.
 // Replies use the {status, info, data} envelope with status 0 for success (hub: {code, devServer}).
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.WebUtilities;
 
 namespace CloudStandIn;
 
@@ -13,9 +12,7 @@ public static class Cloud
     {
         var text = await new StreamReader(r.Body).ReadToEndAsync();
         try { if (JsonNode.Parse(text) is JsonObject o) return o; } catch (System.Text.Json.JsonException) { }
-        var form = new JsonObject(); // the old form-encoded calls
-        foreach (var kv in QueryHelpers.ParseQuery(text)) form[kv.Key] = kv.Value.ToString();
-        return form;
+        return new JsonObject();
     }
 
     static IResult Ok(object data, string info = "success") => Results.Json(new { status = 0, info, data });
@@ -52,7 +49,7 @@ public static class Cloud
         app.MapPost("/api/Login/loginByPasswordToMp", async (HttpRequest r) =>
         {
             var b = await Body(r);
-            var acc = store.FindCert(Str(b["username"] ?? b["account"]));
+            var acc = store.FindCert(Str(b["username"]));
             return acc != null && Store.PasswordMatches(acc, Str(b["password"])) ? Ok(CertUser(acc)) : Fail(1, "wrong account or password");
         });
         app.MapPost("/api/Login/loginByVercodeToMp", async (HttpRequest r) =>

@@ -81,9 +81,9 @@ public class Store
 
     public static string Md5(string s) => Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(s)));
 
-    /// <summary>A password as sent: raw, or its MD5 in either case.</summary>
+    /// <summary>A password as sent: its MD5, in either case.</summary>
     public static bool PasswordMatches(Account a, string sent) =>
-        sent != null && (sent == a.Password || sent.Equals(Md5(a.Password), StringComparison.OrdinalIgnoreCase));
+        Md5(a.Password).Equals(sent, StringComparison.OrdinalIgnoreCase);
 
     public Account FindCert(string user) => Seed.Accounts.FirstOrDefault(a => !a.CloudUser && user != null &&
         (a.Name == user || a.Tel == user || a.Email.Equals(user, StringComparison.OrdinalIgnoreCase)));

@@ -55,9 +55,11 @@ namespace EltaTia.Utils
                     user.Password = "";
                 }
 
-                if(users!=null && users.ContainsKey(GenKey(user.Username, loginType)))
+                // Removes an entry keyed by the bare user name, not by the
+                // "{loginType}_{userName}" key used below.
+                if(users!=null && users.ContainsKey(user.Username))
                 {
-                    users.Remove(GenKey(user.Username, loginType));
+                    users.Remove(user.Username);
                 }
 
                 if (users.ContainsKey(GenKey(user.Username,loginType)))

@@ -28,7 +28,7 @@ namespace uPLibrary.Networking.M2Mqtt
             }
             this.brokerHostName = brokerHostName;
             this.brokerPort = brokerPort;
-            wire.MessageReceived += (topic, payload, qos) => MqttMsgPublishReceived?.Invoke(this, new MqttMsgPublishEventArgs(topic, payload));
+            wire.MessageReceived += (topic, payload) => MqttMsgPublishReceived?.Invoke(this, new MqttMsgPublishEventArgs(topic, payload));
             wire.Closed += (wasConnected, cause) =>
             {
                 if (wasConnected)
@@ -77,7 +77,7 @@ namespace uPLibrary.Networking.M2Mqtt
         public ushort Publish(string topic, byte[] message)
         {
             var id = wire.NextPacketId();
-            wire.PublishAsync(id, topic, message, 0, false).ContinueWith(t =>
+            wire.PublishAsync(topic, message, false).ContinueWith(t =>
             {
                 if (t.Status == TaskStatus.RanToCompletion)
                 {

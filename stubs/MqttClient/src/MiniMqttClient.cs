@@ -1,6 +1,6 @@
 // Stand-in: the one small MQTT 3.1.1 client (TCP) under the MQTTnet 3.x and M2Mqtt stand-ins.
-// CONNECT (client id, credentials, clean session, keep-alive), SUBSCRIBE, UNSUBSCRIBE, PUBLISH QoS 0/1,
-// receiving QoS 0/1/2, PINGREQ keep-alive, DISCONNECT; a dropped connection is reported through Closed.
+// CONNECT (client id, credentials, clean session, keep-alive), SUBSCRIBE, UNSUBSCRIBE, PUBLISH and receiving
+// QoS 0 (the only QoS the project uses), PINGREQ keep-alive, DISCONNECT; a dropped connection is reported through Closed.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -30,8 +30,8 @@ namespace Stubs.MqttClient
         /// <summary>How long to wait for the broker's reply to a packet.</summary>
         public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(10);
 
-        /// <summary>An application message came in: topic, payload, QoS. Raised in arrival order, off the reading thread.</summary>
-        public event Action<string, byte[], byte> MessageReceived;
+        /// <summary>An application message came in: topic, payload. Raised in arrival order, off the reading thread.</summary>
+        public event Action<string, byte[]> MessageReceived;
 
         /// <summary>The connection (or a connect attempt) ended: whether it had been accepted, and the cause (null when asked for).</summary>
         public event Action<bool, Exception> Closed;
@@ -125,20 +125,10 @@ namespace Stubs.MqttClient
             return Request(s, id, Packet(0xA2, U16(id), topics.SelectMany(Str).ToArray()), cancellationToken, r => r);
         }
 
-        /// <summary>Publishes with QoS 0 (sent) or QoS 1 (waits for PUBACK); <paramref name="id"/> is used for QoS 1.</summary>
-        public Task PublishAsync(ushort id, string topic, byte[] payload, byte qos, bool retain, CancellationToken cancellationToken = default)
+        /// <summary>Publishes with QoS 0: done once sent.</summary>
+        public Task PublishAsync(string topic, byte[] payload, bool retain, CancellationToken cancellationToken = default)
         {
-            var s = Current();
-            var header = (byte)(0x30 | (qos << 1) | (retain ? 1 : 0));
-            switch (qos)
-            {
-                case 0:
-                    return Send(s, Packet(header, Str(topic), payload), cancellationToken);
-                case 1:
-                    return Request(s, id, Packet(header, Str(topic), U16(id), payload), cancellationToken, r => r);
-                default:
-                    throw new NotSupportedException("Publishing with QoS " + qos + " is not supported.");
-            }
+            return Send(Current(), Packet((byte)(0x30 | (retain ? 1 : 0)), Str(topic), payload), cancellationToken);
         }
 
         public Task PingAsync(CancellationToken cancellationToken = default)
@@ -269,7 +259,7 @@ namespace Stubs.MqttClient
                     } while ((one[0] & 0x80) != 0);
                     var body = new byte[length];
                     await ReadExactly(s, body).ConfigureAwait(false);
-                    Handle(s, header, body);
+                    Handle(header, body);
                 }
             }
             catch (Exception ex)
@@ -278,41 +268,24 @@ namespace Stubs.MqttClient
             }
         }
 
-        private void Handle(NetworkStream s, byte header, byte[] body)
+        private void Handle(byte header, byte[] body)
         {
             switch (header >> 4)
             {
                 case 2: // CONNACK
                     connAck?.TrySetResult(body);
                     break;
-                case 3: // PUBLISH
-                    int qos = (header >> 1) & 3;
+                case 3: // PUBLISH (QoS 0: no packet id)
                     int topicLength = body[0] << 8 | body[1];
                     var topic = Encoding.UTF8.GetString(body, 2, topicLength);
-                    int at = 2 + topicLength;
-                    ushort id = 0;
-                    if (qos > 0)
-                    {
-                        id = (ushort)(body[at] << 8 | body[at + 1]);
-                        at += 2;
-                    }
-                    var payload = new byte[body.Length - at];
-                    Buffer.BlockCopy(body, at, payload, 0, payload.Length);
+                    var payload = new byte[body.Length - 2 - topicLength];
+                    Buffer.BlockCopy(body, 2 + topicLength, payload, 0, payload.Length);
                     var handler = MessageReceived;
                     if (handler != null)
                     {
-                        dispatch = dispatch.ContinueWith(_ => handler(topic, payload, (byte)qos), TaskScheduler.Default);
-                    }
-                    if (qos > 0)
-                    {
-                        // QoS 1: PUBACK; QoS 2: PUBREC (the message is handed on at once, PUBREL is answered with PUBCOMP).
-                        _ = Send(s, Packet((byte)(qos == 1 ? 0x40 : 0x50), U16(id)), CancellationToken.None);
+                        dispatch = dispatch.ContinueWith(_ => handler(topic, payload), TaskScheduler.Default);
                     }
                     break;
-                case 6: // PUBREL
-                    _ = Send(s, Packet(0x70, body.Take(2).ToArray()), CancellationToken.None);
-                    break;
-                case 4: // PUBACK
                 case 9: // SUBACK
                 case 11: // UNSUBACK
                     if (pending.TryGetValue((ushort)(body[0] << 8 | body[1]), out var tcs))

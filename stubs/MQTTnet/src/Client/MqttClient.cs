@@ -73,8 +73,7 @@ namespace MQTTnet.Client
         {
             await Wrap(async () =>
             {
-                await wire.PublishAsync(wire.NextPacketId(), applicationMessage.Topic, applicationMessage.Payload ?? new byte[0],
-                    (byte)applicationMessage.QualityOfServiceLevel, false, cancellationToken).ConfigureAwait(false);
+                await wire.PublishAsync(applicationMessage.Topic, applicationMessage.Payload ?? new byte[0], false, cancellationToken).ConfigureAwait(false);
                 return 0;
             }).ConfigureAwait(false);
             return new MqttClientPublishResult();
@@ -108,14 +107,13 @@ namespace MQTTnet.Client
             wire.Dispose();
         }
 
-        private void OnMessageReceived(string topic, byte[] payload, byte qos)
+        private void OnMessageReceived(string topic, byte[] payload)
         {
             var handler = ApplicationMessageReceivedHandler;
             handler?.HandleApplicationMessageReceivedAsync(new MqttApplicationMessageReceivedEventArgs(new MqttApplicationMessage
             {
                 Topic = topic,
-                Payload = payload,
-                QualityOfServiceLevel = (Protocol.MqttQualityOfServiceLevel)qos
+                Payload = payload
             })).GetAwaiter().GetResult();
         }
 
