@@ -1,5 +1,5 @@
 // Stand-in for the vendor cloud's MQTT broker (not the product), on MQTTnet.Server: it signs app clients in
-// ("t:<token>" or "p:<password or its MD5>"), hands requests on device topics /<f>/<devId>/<appTag>/<u|d>
+// ("t:<token>" or "p:<MD5 of the password>"), hands requests on device topics /<f>/<devId>/<appTag>/<u|d>
 // to the simulated gateways and sends their replies straight to the requesting client (the cloud subscribes
 // the client itself), and publishes /app/status/<account>/u and /app/data/<dev>/u.
 using System.Buffers;
