@@ -17,7 +17,16 @@ namespace Plcnet210.Tests
     /// <summary>The stand-in and an app signed in to it with the transmission services, linked to the Plcnet210 gateway.</summary>
     public sealed class App210Tran : SignedIn
     {
+        /// <summary>The transmission tab's serial link, a private class of its view model.</summary>
+        public static readonly Type LinkerType = typeof(Plcnet210Product).Assembly.GetType("Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission.DeviceTransmissionPanelViewModel+VPLinker", true);
+
         public App210Tran() : base(h => { h.UseProducts(typeof(Plcnet210Product)); h.RegisterTranManagement(); }, StandIn.Gateway210) { }
+
+        /// <summary>A serial link to this gateway on the given port, with the services the tab hands it.</summary>
+        public object Linker(string com, bool syncBaudRate) => Activator.CreateInstance(LinkerType, BindingFlags.Instance | BindingFlags.NonPublic, null,
+            new object[] { com, Sn, syncBaudRate, false, Host.Resolve<IVirtualTranManager>(), Logger, DeviceManager, Host.Resolve<IMqttManager>(), new PackageConfig(false, 0, 0) }, null);
+
+        public static Task Close(object linker) => (Task)LinkerType.GetMethod("Close").Invoke(linker, new object[] { false });
     }
 
     /// <summary>
@@ -41,10 +50,7 @@ namespace Plcnet210.Tests
             Assert.True(await mqtt.PublishA_MacRenewalCommand(sn, Timeout, 600));
             Assert.True(StandIn.Until(() => received > 0, 5));
 
-            var type = typeof(Plcnet210Product).Assembly.GetType("Fenrinix.Products.Plcnet210lib.Modules.DeviceTransmission.DeviceTransmissionPanelViewModel+VPLinker", true);
-            var linker = Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.NonPublic, null,
-                new object[] { "COM9", sn, false, false, app.Host.Resolve<IVirtualTranManager>(), app.Logger, app.DeviceManager, mqtt, new PackageConfig(false, 0, 0) }, null);
-            await (Task)type.GetMethod("Close").Invoke(linker, new object[] { false });
+            await App210Tran.Close(app.Linker("COM9", false));
 
             // The gateway still answers on the adapter topic, but nothing of the closed link hears it.
             Interlocked.Exchange(ref received, 0);
