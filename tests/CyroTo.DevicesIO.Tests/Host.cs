@@ -41,7 +41,7 @@ namespace CyroTo.DevicesIO.Tests
                 $"{{\"en\":true,\"api\":\"{Cloud.Http}\",\"credential\":true,\"ftpuser\":\"{FtpUser}\",\"ftppwd\":\"{FtpPwd}\"}}");
             Directory.CreateDirectory(Path.Combine(WorkDir, "ftp"));
             ftp = Process.Start(new ProcessStartInfo("/usr/bin/python3",
-                $"\"{Path.Combine(StandIn.Root, "tests", "CyroTo.DevicesIO.Tests", "ftpserver.py")}\" 127.0.0.1 {FtpPort} \"{Path.Combine(WorkDir, "ftp")}\" {FtpUser} {FtpPwd}")
+                $"\"{Path.Combine(StandIn.Root, "stubs", "UpdateFtpServer", "ftpserver.py")}\" 127.0.0.1 {FtpPort} \"{Path.Combine(WorkDir, "ftp")}\" {FtpUser} {FtpPwd}")
             { UseShellExecute = false });
             StandIn.Until(() =>
             {

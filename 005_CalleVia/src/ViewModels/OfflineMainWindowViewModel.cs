@@ -28,6 +28,7 @@ using CyroTo.UI.Wpf.Mvvm.Models;
 using CyroTo.UI.Wpf.Mvvm.ViewModels;
 using CyroTo.Utils;
 using CalleVia.Controls.Dialogs;
+using CalleVia.Events;
 using static CyroTo.UI.Wpf.Mvvm.ViewModels.BaseMainWindowViewModel;
 using CyroTo.UI.Abstractions;
 using HeaderedControlHelper = CyroTo.UI.Wpf.Controls.HeaderedControlHelper;
@@ -100,6 +101,7 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
         this.pluginIndex = pluginIndex ?? throw new ArgumentNullException(nameof(pluginIndex));
         this.eventAggregator.GetEvent<SettingChangedEvent>().Subscribe(SettingChanged, ThreadOption.BackgroundThread);
         this.eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Subscribe(LeftTreeEnableSwitch, ThreadOption.BackgroundThread);
+        this.eventAggregator.GetEvent<ManualRefreshEvent>().Subscribe(ManualRefresh, ThreadOption.BackgroundThread);
 
         // The default plugin's tabs are built eagerly so the window has pages before any device is
         // selected.
@@ -382,6 +384,10 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
         }
         Application.Current.Invoke(() => LeftTreeEnable = !leftTreeEnable);
     }
+    private void ManualRefresh() {
+        MetroTabItem tab = tabs![currentPanelIndex];
+        Application.Current.Invoke(() => tab.Content as ILoad)?.LoadPanel();
+    }
 
     /// <summary>
     /// Runs once per discovered device; the lock keeps the lookup and the add atomic, so a device
@@ -424,6 +430,7 @@ public class OfflineMainWindowViewModel : BaseMainWindowViewModel, IExportable {
             if (disposing) {
                 eventAggregator.GetEvent<SettingChangedEvent>().Unsubscribe(SettingChanged);
                 eventAggregator.GetEvent<LeftTreeEnableSwitchEvent>().Unsubscribe(LeftTreeEnableSwitch);
+                eventAggregator.GetEvent<ManualRefreshEvent>().Unsubscribe(ManualRefresh);
 
                 // Every cached plugin page is disposed, not just the visible ones, since tabsDict
                 // holds all pages built so far.

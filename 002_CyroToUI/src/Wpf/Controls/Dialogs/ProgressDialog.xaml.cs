@@ -9,7 +9,7 @@ namespace CyroTo.UI.Wpf.Controls.Dialogs
 	public partial class ProgressDialog : BasePopupControl
 	{
 		/// <summary>
-		/// Adds nothing to BasePopupControl; its markup holds only an empty grid.
+		/// Adds nothing to BasePopupControl; its markup holds only an indeterminate progress bar.
 		/// </summary>
 		public ProgressDialog()
 		{

@@ -1,6 +1,6 @@
-# Update-file FTP server for these tests and README's Start: Debian's python3-pyftpdlib, answering SIZE before a
-# TYPE I too, because FtpWebRequest (Mono's, and .NET's) sends SIZE without switching to binary first (pyftpdlib
-# refuses SIZE in ASCII).
+# Stand-in for the update FTP server (where the cloud's update check points CalleVia and EltaTia): Debian's
+# python3-pyftpdlib, answering SIZE before a TYPE I too, because FtpWebRequest (Mono's, and .NET's) sends SIZE without
+# switching to binary first (pyftpdlib refuses SIZE in ASCII).
 # Args: host port root user password
 import sys
 from pyftpdlib.authorizers import DummyAuthorizer
