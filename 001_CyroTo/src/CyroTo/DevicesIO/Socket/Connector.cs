@@ -57,26 +57,35 @@ namespace CyroTo.DevicesIO.Socket
             {
                 // Polls Available rather than blocking, so cancellation is seen within about 100
                 // ms.
-                while (socket.Available > 0)
+                try
                 {
-                    // Rented at the size of all queued bytes, which is at least the size of the
-                    // next datagram.
-                    var recvBuf = ArrayPool<byte>.Shared.Rent(socket.Available);
-                    var recv = socket.ReceiveFrom(recvBuf, ref ipep);
-                    try
+                    while (socket.IsBound && socket.Available > 0)
                     {
-                        // The payload is copied out before the pooled buffer is returned, so
-                        // handlers may keep the array.
-                        this.OnReceived?.Invoke(this, new UdpRecvEventArgs(ipep, recvBuf.AsSpan().Slice(0,recv).ToArray()));
+                        // Rented at the size of all queued bytes, which is at least the size of the
+                        // next datagram.
+                        var recvBuf = ArrayPool<byte>.Shared.Rent(socket.Available);
+                        var recv = socket.ReceiveFrom(recvBuf, ref ipep);
+                        try
+                        {
+                            // The payload is copied out before the pooled buffer is returned, so
+                            // handlers may keep the array.
+                            this.OnReceived?.Invoke(this, new UdpRecvEventArgs(ipep, recvBuf.AsSpan().Slice(0,recv).ToArray()));
+                        }
+                        catch (Exception ex)
+                        {
+                            this.logger.Error($"fire UdpRecvEvent failed!", ex, LOG_GROUP);
+                        }
+                        finally
+                        {
+                            ArrayPool<byte>.Shared.Return(recvBuf);
+                        }
                     }
-                    catch (Exception ex)
-                    {
-                        this.logger.Error($"fire UdpRecvEvent failed!", ex, LOG_GROUP);
-                    }
-                    finally
-                    {
-                        ArrayPool<byte>.Shared.Return(recvBuf);
-                    }
+                }
+                catch (Exception ex)
+                {
+                    if (cts.IsCancellationRequested)
+                        break;
+                    this.logger.Error($"udp receive failed!", ex, LOG_GROUP);
                 }
                 // A 100 ms polling interval sets the worst-case reply latency added by this loop.
                 await Task.Delay(100);
