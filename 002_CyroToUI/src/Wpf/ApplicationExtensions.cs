@@ -123,15 +123,19 @@ namespace CyroTo.UI.Wpf
             // isCancel is false and both tuple items are null, so callers must check for that.
             if (GlobalHelper.Default.SetSwitch(dialogSwitch))
             {
-                var (window, vm) = CreateWindowAndVM<TWindow, TViewModel>(app, winParameters, vmParameters);
+                try
+                {
+                    var (window, vm) = CreateWindowAndVM<TWindow, TViewModel>(app, winParameters, vmParameters);
 
-                isCancel = window.ShowDialog();
+                    isCancel = window.ShowDialog();
 
-                // Reached only after ShowDialog returns; if resolving or showing throws, the
-                // switch is never closed and later calls with the same name keep returning nulls.
-                GlobalHelper.Default.CloseSwitch(dialogSwitch);
-
-                return (window, vm);
+                    return (window, vm);
+                }
+                finally
+                {
+                    // Closed in finally, so the switch is released even if resolving or showing throws.
+                    GlobalHelper.Default.CloseSwitch(dialogSwitch);
+                }
             }
             else
             {
@@ -298,13 +302,13 @@ namespace CyroTo.UI.Wpf
             ProgressDialog pd = null;
             string errorMessage = default;
             Exception ex = null;
+            // The "load" switch allows one such task at a time; a second call returns at once
+            // without running func or reporting anything.
+            if (GlobalHelper.Default.SetSwitch("load") == false)
+                return;
+
             try
             {
-                // The "load" switch allows one such task at a time; a second call returns at once
-                // without running func or reporting anything.
-                if (GlobalHelper.Default.SetSwitch("load") == false)
-                    return;
-
                 // The progress dialog is shown only while APP_ACTIVE is set, so pd may stay null
                 // even when showProgress is true.
                 if (GlobalHelper.Default.CheckSwitch("APP_ACTIVE") && showProgress)
