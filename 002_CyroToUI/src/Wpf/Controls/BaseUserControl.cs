@@ -1,5 +1,6 @@
 using Prism.Events;
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,6 +13,8 @@ namespace CyroTo.UI.Wpf.Controls
     public class BaseUserControl : BaseThemeControl, ILoad
     {
         private readonly ConfigHelper configHelper;
+        private readonly List<ResourceDictionary> addedDictionaries = new List<ResourceDictionary>();
+        private static ResourceDictionary appLangDictionary;
 
         public BaseUserControl()
         {
@@ -58,13 +61,26 @@ namespace CyroTo.UI.Wpf.Controls
             {
                 Source = new Uri("pack://application:,,,/CyroTo.UI;component/Wpf/Resources/Language/" + lang.ToLower() + ".xaml", UriKind.Absolute)
             };
+            foreach (var old in addedDictionaries)
+            {
+                Resources.MergedDictionaries.Remove(old);
+                Application.Current.Resources.MergedDictionaries.Remove(old);
+            }
+            addedDictionaries.Clear();
+            if (appLangDictionary != null)
+            {
+                Application.Current.Resources.MergedDictionaries.Remove(appLangDictionary);
+            }
+            appLangDictionary = res;
             Resources.MergedDictionaries.Add(res);
             Application.Current.Resources.MergedDictionaries.Add(res);
+            addedDictionaries.Add(res);
             var relus = LangSettingChanged(lang);
             foreach (var rt in relus)
             {
                 Resources.MergedDictionaries.Add(rt);
                 Application.Current.Resources.MergedDictionaries.Add(rt);
+                addedDictionaries.Add(rt);
             }
 
             // Only the current thread's UI culture changes; other threads keep theirs.
