@@ -159,6 +159,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 if (devType == DevTreeNodeType.Device)
                 {
                     this.CreateLoadTaskCompletionSource();
+                    var loadTask = this.loadTaskCompletionSource.Task;
                     this.DisplayPlaceHolderInfo(-3);
                     Application.Current.ShowWhenThrowError(() =>
                     {
@@ -166,7 +167,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
                         // Blocks this background thread until the browser reports a load or the
                         // two-minute cancel fires.
-                        this.loadTaskCompletionSource.Task.GetAwaiter().GetResult();
+                        loadTask.GetAwaiter().GetResult();
                     }, () =>
                     {
                         // Runs after the load ends; it sets status 200 even when
@@ -196,6 +197,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
                 if (devType == DevTreeNodeType.Device)
                 {
                     this.CreateLoadTaskCompletionSource();
+                    var loadTask = this.loadTaskCompletionSource.Task;
                     this.DisplayPlaceHolderInfo(-3);
                     await Application.Current.ShowProgressDialogTask(() =>
                     {
@@ -203,7 +205,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
 
                         // The progress dialog waits on the pending task, so it stays open until
                         // the page reports a load or the timeout cancels it.
-                        return this.loadTaskCompletionSource.Task;
+                        return loadTask;
                     }, () =>
                     {
                         this.DisplayPlaceHolderInfo(200);

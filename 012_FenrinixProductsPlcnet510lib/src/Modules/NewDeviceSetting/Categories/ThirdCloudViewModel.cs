@@ -166,6 +166,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 {
                     //属于加载云端数据。
                     this.CreateLoadTaskCompletionSource();
+                    var loadTask = this.loadTaskCompletionSource.Task;
                     // -3 clears the placeholder text while loading, with the browser still hidden.
                     this.DisplayPlaceHolderInfo(-3);
 
@@ -176,7 +177,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
 
                         // Waits until OnBrowserLoadedEvent completes the source or the two-minute
                         // cancel fires; a cancel surfaces as an exception here.
-                        this.loadTaskCompletionSource.Task.GetAwaiter().GetResult();
+                        loadTask.GetAwaiter().GetResult();
                     },
                     () =>
                     {
@@ -212,13 +213,14 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
                 {
                     //属于加载云端数据。
                     this.CreateLoadTaskCompletionSource();
+                    var loadTask = this.loadTaskCompletionSource.Task;
                     this.DisplayPlaceHolderInfo(-3);
 
                     await Application.Current.ShowProgressDialogTask(() =>
                     {
                         this.LoadPanel(_sn, devType, tag, isOnline);
 
-                        return this.loadTaskCompletionSource.Task;
+                        return loadTask;
                     }, () =>
                     {
                         //页面加载完成
