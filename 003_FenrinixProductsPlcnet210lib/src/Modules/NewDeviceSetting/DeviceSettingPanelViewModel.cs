@@ -218,8 +218,8 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting
         private void CategorySelectedChanged(object e)
         {
             var args = ((SelectionChangedEventArgs)e);
-            // AddedItems[0] throws if the selection change added nothing.
-            if (args.AddedItems[0] is TabItem)
+            // Selection changes that added nothing are skipped.
+            if (args.AddedItems.Count > 0 && args.AddedItems[0] is TabItem)
             {
                 logger.Verbose("CategorySelectedChanged");
                 // At this point the index already points at the newly selected tab, so "oldTab"
