@@ -227,7 +227,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceStatus
             SelectionChangedEventArgs args = (SelectionChangedEventArgs)e;
             // Selection changes that bubble up from nested controls carry no TabItem, so they are
             // marked handled and ignored.
-            if (args.AddedItems[0] is not TabItem)
+            if (args.AddedItems.Count == 0 || args.AddedItems[0] is not TabItem)
             {
                 args.Handled = true;
                 return;
