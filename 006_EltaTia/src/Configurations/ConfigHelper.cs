@@ -182,11 +182,12 @@ namespace EltaTia.Configurations
                 var path = Path.Combine(Application.StartupPath, CONFIG_DIR, CONFIG_CONFIG_PATH);
                 if (!File.Exists(path))
                 {
-                    // Creates an empty file, which deserializes to null, so a first run gives a
-                    // null config and the Save methods would fail on it.
+                    // Creates an empty file, which deserializes to null; a default config is
+                    // used in that case.
                     File.Create(path).Dispose();
                 }
-                var _Config = JsonConvert.DeserializeObject<InternalConfig>(File.ReadAllText(path));
+                var _Config = JsonConvert.DeserializeObject<InternalConfig>(File.ReadAllText(path))
+                    ?? new InternalConfig();
                 return _Config;
             });
         }
