@@ -9,18 +9,25 @@ namespace EltaTia.CusControl
     /// </summary>
     class DataGridViewForWs : DataGridView
     {
+        private bool paintRetried;
+
         protected override void OnPaint(PaintEventArgs e)
         {
             try
             {
                 base.OnPaint(e);
+                paintRetried = false;
             }
             catch (Exception ex)
             {
                 fenrinixCommon.logInfosQueue.Add(new LogInfo(Serilog.Events.LogEventLevel.Error, "DataGridViewForWs----", ex));
-                // Asks for another paint after a failed one; if the error repeats every time, the
-                // control keeps repainting and logging.
-                Invalidate();
+                // Asks for one more paint after a failed one; if that paint fails too, no further
+                // repaint is requested until a paint succeeds.
+                if (!paintRetried)
+                {
+                    paintRetried = true;
+                    Invalidate();
+                }
             }
         }
     }
