@@ -30,6 +30,8 @@ namespace EltaTia.CusControl
         /// <returns></returns>
         [DllImport("user32.dll", EntryPoint = "SendMessage")]
         private static extern bool SendMessage(IntPtr hwnd, int msg, int wParam, StringBuilder lParam);
+        [DllImport("user32.dll", EntryPoint = "SendMessage", CharSet = CharSet.Unicode)]
+        private static extern IntPtr SendMessage(IntPtr hwnd, int msg, StringBuilder wParam, IntPtr lParam);
         /// <summary>
         /// 获取ComboBox信息
         /// </summary>
@@ -60,10 +62,9 @@ namespace EltaTia.CusControl
             public RECT rcItem; // 区域
             public RECT rcButton; // 按钮
             /// <summary>
-            /// Native state word held in an IntPtr; on 32-bit the sizes agree, on 64-bit it is
-            /// widened to 8 bytes.
+            /// Native state word, a 32-bit DWORD on every platform.
             /// </summary>
-            public IntPtr stateButton; // 按钮句柄
+            public Int32 stateButton; // 按钮句柄
             public IntPtr hwndCombo; // 父句柄
             public IntPtr hwndItem; // 编辑框句柄 
             public IntPtr hwndList; // 下拉框句柄
@@ -107,8 +108,8 @@ namespace EltaTia.CusControl
         /// <param name="textBox"></param>
         public static void ClearWatermark(this ComboBox textBox)
         {
-            // Sent to the combo handle, not to its inner edit window as SetWatermark does.
-            SendMessage(textBox.Handle, EM_SETCUEBANNER, 0, String.Empty);
+            // Sent to the combo's inner edit window, as SetWatermark does.
+            SendMessage(GetComboBoxInfo(textBox).hwndItem, EM_SETCUEBANNER, 0, String.Empty);
         }
 
         /// <summary>
@@ -165,11 +166,11 @@ namespace EltaTia.CusControl
                 COMBOBOXINFO mci = new COMBOBOXINFO();
                 mci.cbSize = Marshal.SizeOf(mci);//这里只是告诉程序我们的结构体在内存大小是多少
                 GetComboBoxInfo(control.Handle, ref mci);
-                SendMessage(mci.hwndItem, EM_GETCUEBANNER, 0, sb);
+                SendMessage(mci.hwndItem, EM_GETCUEBANNER, sb, (IntPtr)sb.Capacity);
             }
             else
             {
-                SendMessage(control.Handle, EM_GETCUEBANNER, 0, sb);
+                SendMessage(control.Handle, EM_GETCUEBANNER, sb, (IntPtr)sb.Capacity);
             }
             return sb.ToString();
         }
