@@ -128,6 +128,13 @@ namespace EltaTia.Tests
             Assert.True(EltaTiaCloud.Until(() => OPClib.Tags[power.TagHandle].Quality == 8, 10));
             Assert.Equal(TagQuality.BadNotConnected, power.TagQuality);
             cloud.Post("/standin/gateway/01401400000000000002/online?value=1");
+
+            // A dropped broker connection is made again by the next InitMqtt, which frmMain's GetApi runs.
+            cloud.Post("/standin/mqtt/kick?clientId=" + System.Uri.EscapeDataString("APP:abc123alice"));
+            Assert.True(EltaTiaCloud.Until(() => !MqttManager.mqttClients.Values.Single().mqttClient.IsConnected, 10));
+            MqttManager.InitMqtt(fenrinixCommon.lisMqttDevid[0], GlobalHelper.userName, GlobalHelper.PwdOrToken, "abc123", new CloudAPI());
+            cloud.Post("/standin/gateway/01401400000000000002/data?id=5101&value=8.5");
+            Assert.True(EltaTiaCloud.Until(() => 8.5f.Equals(OPClib.Tags[power.TagHandle].Value), 10));
         }
 
         [Fact]

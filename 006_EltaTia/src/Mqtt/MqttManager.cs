@@ -49,7 +49,7 @@ namespace EltaTia.Mqtt
                 {
                     fenrinixCommon.logInfosQueue.Add(new LogInfo(LogEventLevel.Error, "RefreshToken_Exception:", ex));
                 }
-                MqttClientWrapper client = mqttClients.AddOrUpdate(devIdAndUrl.Url, k => new MqttClientWrapper(new Uri(devIdAndUrl.Url), usrname, pwd, appTag), (k, v) => v);
+                MqttClientWrapper client = mqttClients.AddOrUpdate(devIdAndUrl.Url, k => new MqttClientWrapper(new Uri(devIdAndUrl.Url), usrname, pwd, appTag), (k, v) => (v.mqttClient != null && v.mqttClient.IsConnected) ? v : new MqttClientWrapper(new Uri(devIdAndUrl.Url), usrname, pwd, appTag));
                 if (client.mqttClient == null) { return; }
                 if (!client.mqttClient.IsConnected)
                 {
