@@ -74,7 +74,10 @@ namespace EltaTia.Utils
                     case LogEventLevel.Error:
                         this.Error(logInfo.LogMessage, logInfo.Ex, "DefaultError");
                         break;
-                    // Fatal and any other level are dropped without being logged.
+                    case LogEventLevel.Fatal:
+                        this.Fatal(logInfo.LogMessage, logInfo.Ex, "DefaultFatal");
+                        break;
+                    // Any other level is dropped without being logged.
                     default:
                         break;
                 }
