@@ -142,9 +142,9 @@ namespace EltaTia.Utils
 
         public User ReadUser(string userName, LoginType loginType)
         {
-            // Throws if ReadUsers returned null for an unreadable file; an unknown user gives
+            // Gives null if ReadUsers returned null for an unreadable file; an unknown user gives
             // null.
-            return ReadUsers().FirstOrDefault(i => i.Key.Equals(GenKey(userName,loginType))).Value;
+            return ReadUsers()?.FirstOrDefault(i => i.Key.Equals(GenKey(userName,loginType))).Value;
         }
 
         /// <summary>
