@@ -52,7 +52,7 @@ namespace EltaTia
             }
             if (cmbUserName.Items.Count > 0)
             {
-                int index = cmbUserName.FindString(config.LastUser);
+                int index = cmbUserName.FindStringExact(config.LastUser);
                 if (index >= 0)
                 {
                     cmbUserName.SelectedIndex = index;
@@ -81,8 +81,8 @@ namespace EltaTia
             chbRemPwd.Checked = rempwd;
             if (isauto && lastuser != "" && cmbUserName.Items.Count > 0)
             {
-                cmbUserName.SelectedIndex = cmbUserName.FindString(lastuser);
-                if (cmbUserName.FindString(lastuser) < 0)
+                cmbUserName.SelectedIndex = cmbUserName.FindStringExact(lastuser);
+                if (cmbUserName.FindStringExact(lastuser) < 0)
                 {
                     cmbUserName.Text = lastuser;
                 }

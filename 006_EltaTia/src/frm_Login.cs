@@ -147,7 +147,7 @@ namespace EltaTia
 
                 if (cmbCertPhoneEmail.Items.Count > 0)
                 {
-                    int index = cmbCertPhoneEmail.FindString(config.LastUser);
+                    int index = cmbCertPhoneEmail.FindStringExact(config.LastUser);
                     if (index >= 0)
                     {
                         cmbCertPhoneEmail.SelectedIndex = index;
@@ -190,8 +190,8 @@ namespace EltaTia
                 // button, with null sender and args.
                 if (isAuto && lastUser != "" && cmbCertPhoneEmail.Items.Count > 0)
                 {
-                    cmbCertPhoneEmail.SelectedIndex = cmbCertPhoneEmail.FindString(lastUser);
-                    if (cmbCertPhoneEmail.FindString(lastUser) < 0) cmbCertPhoneEmail.Text = lastUser;
+                    cmbCertPhoneEmail.SelectedIndex = cmbCertPhoneEmail.FindStringExact(lastUser);
+                    if (cmbCertPhoneEmail.FindStringExact(lastUser) < 0) cmbCertPhoneEmail.Text = lastUser;
 
                     fenrinixCommon.logInfosQueue.Add(new LogInfo(Serilog.Events.LogEventLevel.Information, $"autoLogin!{lastUser}"));
 
