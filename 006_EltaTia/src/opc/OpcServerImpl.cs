@@ -485,7 +485,10 @@ namespace EltaTia.opc
                 // The shared instance is added to the list and then replaced by a new object. This
                 // is needed because the queued entry is the same object reference. Without the new
                 // object, the next write would overwrite queued entries.
-                fenrinixCommon.lisscadaReturnDatas.Add(fenrinixCommon.scadaReturnData);
+                lock (locker)
+                {
+                    fenrinixCommon.lisscadaReturnDatas.Add(fenrinixCommon.scadaReturnData);
+                }
                 fenrinixCommon.scadaReturnData = new scadaReturnData();
 
             }
@@ -510,15 +513,18 @@ namespace EltaTia.opc
                 }
                 else { }
                 List< scadaReturnData> lssrd = new List<scadaReturnData>();
-                for (int i = 0; i < counts; i++)
+                lock (locker)
                 {
-                    // Guards against the list shrinking while entries are being taken from it.
-                    if (fenrinixCommon.lisscadaReturnDatas.Count == 0)
+                    for (int i = 0; i < counts; i++)
                     {
-                        break;
+                        // Guards against the list shrinking while entries are being taken from it.
+                        if (fenrinixCommon.lisscadaReturnDatas.Count == 0)
+                        {
+                            break;
+                        }
+                        lssrd.Add(fenrinixCommon.lisscadaReturnDatas[0]);
+                        fenrinixCommon.lisscadaReturnDatas.RemoveAt(0);
                     }
-                    lssrd.Add(fenrinixCommon.lisscadaReturnDatas[0]);
-                    fenrinixCommon.lisscadaReturnDatas.RemoveAt(0);
                 }
                 // With nothing queued, the run ends here, and the finally block still re-arms the
                 // timer.
