@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Threading;
 using CyroTo.Abstractions;
 using CyroTo.Utils;
 
@@ -206,6 +207,14 @@ namespace CyroTo.Usbip.Internal
             var _kvp = attachProcesses.FirstOrDefault(i => i.Value.Equals(process));
             if (_kvp.Value != null)
             {
+                // An exit within 3 seconds, the time AttachDevice waits, is a failed attach: the
+                // restart waits that long, so an unreachable remote is not retried in a tight loop.
+                if ((process.ExitTime - process.StartTime).TotalMilliseconds < 3000)
+                {
+                    Thread.Sleep(3000);
+                    if (!attachProcesses.TryGetValue(_kvp.Key, out var current) || current != process)
+                        return;
+                }
                 RunAttachProcess(_kvp.Key, process.StartInfo.FileName, process.StartInfo.Arguments, true);
             }
         }
