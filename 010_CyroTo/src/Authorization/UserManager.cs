@@ -49,6 +49,7 @@ namespace CyroTo.Authorization
         public void Logout()
         {
             GetCurrentUser(currentUserId)?.Deactive();
+            currentUserId = default;
         }
 
         /// <summary>
@@ -219,7 +220,7 @@ namespace CyroTo.Authorization
                     if (tickDelta >= REFRESH_TOKEN_INTERVAL)
                     {
                         logger.Verbose("refresh token", LOG_GROUP);
-                        while (true)
+                        while (!refreshTokenCTS.IsCancellationRequested)
                         {
                             try
                             {
