@@ -259,7 +259,7 @@ namespace CyroTo.CloudAPIs
                 request.AddHeader("Content-Type", "application/json");
                 request.AddJsonBody(new { lang = (int)await GetApiLang(), token });
             }, 3);
-            if (jsonRet["status"].Value<int>() == 200)
+            if (jsonRet["status"].Value<int>() == 0)
             {
                 return true;
             }
