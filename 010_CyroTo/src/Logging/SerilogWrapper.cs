@@ -121,7 +121,7 @@ namespace CyroTo.Logging
                 }
                 else
                 {
-                    sensitive.Add(uri.Host);
+                    if (!string.IsNullOrEmpty(uri.Host)) sensitive.Add(uri.Host);
                     IEnumerable<int> ports2 = defaultPorts;
                     if (uri.Port != -1) ports2 = new int[] { uri.Port };
                     foreach (var port in ports2) sensitive.Add($"{uri.Host}:{port}");
@@ -133,7 +133,7 @@ namespace CyroTo.Logging
             }
 
             // Added after the URI forms, so a string that fails to parse is still masked verbatim.
-            sensitive.Add(constent);
+            if (!string.IsNullOrEmpty(constent)) sensitive.Add(constent);
         }
 
         public void Verbose(string message, string group = "DefaultVerbose") => logger.ForContext("group", group).Verbose(ToSensitive(message));
