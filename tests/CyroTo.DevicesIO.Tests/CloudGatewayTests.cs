@@ -109,5 +109,15 @@ namespace CyroTo.DevicesIO.Tests
                 events.GetEvent<MqttConnectStatusChangedEvent>().Unsubscribe(handler);
             }
         }
+
+        [Fact]
+        public async Task BrokerRefusingTheSignInLeavesTheClientUnavailable()
+        {
+            var client = new CyroTo.Mqtt.MqttClientWrapper("test", new Uri("tcp://127.0.0.1:" + host.Cloud.MqttPort), "alice", "p:wrong",
+                "APP:refused", host.Container.Resolve<ISimpleLogger>(), default, host.Container.Resolve<CyroTo.Configurations.ConfigHelper>(), null);
+            await client.Start();
+            Assert.False(client.IsAvailable);
+            client.Stop();
+        }
     }
 }

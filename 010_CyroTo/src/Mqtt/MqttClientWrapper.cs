@@ -341,7 +341,7 @@ public class MqttClientWrapper
                 {
                     return t.Result;
                 }
-                return default;
+                return t.GetAwaiter().GetResult();
             }).ContinueWith(t =>
             {
                 Thread.SpinWait(2000);
