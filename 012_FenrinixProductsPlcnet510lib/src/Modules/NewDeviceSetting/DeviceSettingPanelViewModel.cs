@@ -190,9 +190,9 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting
         private void CategorySelectedChanged(object e)
         {
             SelectionChangedEventArgs ee = (SelectionChangedEventArgs)e;
-            // Only the first added item is checked, so a selection event with no added items would
-            // throw here.
-            if (ee.AddedItems[0] is TabItem)
+            // Only the first added item is checked; a selection event with no added items is
+            // skipped.
+            if (ee.AddedItems.Count > 0 && ee.AddedItems[0] is TabItem)
             {
                 logger.Verbose(nameof(CategorySelectedChanged));
                 // RemovedItems is empty on the first selection, so there may be no previous
