@@ -184,7 +184,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceStatus
         private void CategorySelectedChanged(object e)
         {
             var arg = (SelectionChangedEventArgs)e;
-            if (arg.AddedItems[0] is TabItem)
+            if (arg.AddedItems.Count != 0 && arg.AddedItems[0] is TabItem)
             {
                 logger.Verbose($"CategorySelectedChanged");
                 var oldTab = arg.RemovedItems.Count != 0 ? (TabItem)arg.RemovedItems[0] : null;
