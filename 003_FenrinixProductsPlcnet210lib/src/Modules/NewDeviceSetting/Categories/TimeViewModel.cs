@@ -105,9 +105,8 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.NewDeviceSetting.Categories
         #region ICategoryViewModel Implementation
         void ICategoryViewModel.Load(bool noClean, bool showError, bool showProgress)
         {
-            // Blocks the caller until the read finishes. ConfigureAwait(false) lets the
-            // continuation resume off the captured context, so a UI-thread caller does not wait on
-            // work that needs that same thread. The three flags are not used here.
+            // Blocks the caller until the read finishes, so callers run it off the UI thread, which
+            // Read's progress dialog needs. The three flags are not used here.
             Read(null).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 

@@ -64,8 +64,8 @@ namespace Fenrinix.Products.Plcnet310lib.Modules.NewDeviceSetting.Categories
         public ICommand WriteCommand => new AsyncCommand<object>(Write);
         void ICategoryViewModel.Load(bool noClean, bool showError, bool showProgress)
         {
-                // Blocks the caller until the read finishes; ConfigureAwait(false) lets the
-                // continuation run off the UI thread so this wait does not stall on it.
+                // Blocks the caller until the read finishes, so callers run it off the UI thread,
+                // which Read's progress dialog needs.
                 Read(null).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 

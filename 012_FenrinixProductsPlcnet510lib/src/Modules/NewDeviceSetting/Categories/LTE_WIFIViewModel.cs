@@ -84,9 +84,8 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.NewDeviceSetting.Categories
 
         void ICategoryViewModel.Load(bool noClean, bool showError, bool showProgress)
         {
-            // Blocks the caller until the read completes. ConfigureAwait(false) lets the
-            // continuation run off the calling thread, so waiting here does not need that thread
-            // to be free.
+            // Blocks the caller until the read completes, so callers run it off the UI thread,
+            // which Read's progress dialog needs.
             Read(null).ConfigureAwait(false).GetAwaiter().GetResult();        
         }
 
