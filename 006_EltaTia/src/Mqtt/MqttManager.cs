@@ -49,7 +49,8 @@ namespace EltaTia.Mqtt
                 {
                     fenrinixCommon.logInfosQueue.Add(new LogInfo(LogEventLevel.Error, "RefreshToken_Exception:", ex));
                 }
-                MqttClientWrapper client = mqttClients.AddOrUpdate(devIdAndUrl.Url, k => new MqttClientWrapper(new Uri(devIdAndUrl.Url), usrname, pwd, appTag), (k, v) => (v.mqttClient != null && v.mqttClient.IsConnected) ? v : new MqttClientWrapper(new Uri(devIdAndUrl.Url), usrname, pwd, appTag));
+                Func<string, MqttClientWrapper> connect = k => new MqttClientWrapper(new Uri(k), usrname, pwd, appTag);
+                MqttClientWrapper client = mqttClients.AddOrUpdate(devIdAndUrl.Url, connect, (k, v) => (v.mqttClient != null && v.mqttClient.IsConnected) ? v : connect(k));
                 if (client.mqttClient == null) { return; }
                 if (!client.mqttClient.IsConnected)
                 {
