@@ -660,10 +660,9 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             atCmd = ATCmdIndex.Get("get_dhcpen", "plcnet210").ToCmd();
             PublishSendLog(title, "get_dhcpen", atCmd, dialogLogEvent);
             var lanDhcpenResult = await deviceManager.SendCloudATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
-            // The device flag is inverted for the UI: a nonzero answer gives LanMode 0, zero gives
-            // LanMode 1. Write sends LanMode itself, not the inverse, and Write sends LAN IP and
-            // mask only when LanMode is 0.
-            LanMode = int.Parse(lanDhcpenResult.QueryResults[0]) != 0 ? 0 : 1;
+            // LanMode is the device flag as read, 0 static and 1 DHCP. Write sends it back as it is,
+            // and sends LAN IP and mask only when LanMode is 0.
+            LanMode = int.Parse(lanDhcpenResult.QueryResults[0]);
             PublishRecvLog(title, "get_dhcpen", lanDhcpenResult, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("get_lanip", "plcnet210").ToCmd();
@@ -803,7 +802,7 @@ namespace Fenrinix.Products.Plcnet210lib.Modules.DeviceSetting
             atCmd = ATCmdIndex.Get("get_dhcpen", "plcnet210").ToCmd();
             PublishSendLog(title, "get_dhcpen", atCmd, dialogLogEvent);
             var lanDhcpenResult = await deviceManager.SendSocketATCmdParse(devSn, atCmd, TimeSpan.FromSeconds(5), encoding, ATCommandResultType.Query);
-            LanMode = int.Parse(lanDhcpenResult.QueryResults[0]) != 0 ? 0 : 1;
+            LanMode = int.Parse(lanDhcpenResult.QueryResults[0]);
             PublishRecvLog(title, "get_dhcpen", lanDhcpenResult, dialogLogEvent);
 
             atCmd = ATCmdIndex.Get("get_lanip", "plcnet210").ToCmd();

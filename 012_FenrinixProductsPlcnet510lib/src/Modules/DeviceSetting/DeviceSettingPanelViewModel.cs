@@ -206,9 +206,8 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
         }
 
         /// <summary>
-        /// Read turns the device's dhcpen flag around: a reply of 0 gives 1 and any other number
-        /// gives 0. Write sends this value unchanged to set_dhcpen and sends the static LAN address
-        /// only when it is 0.
+        /// The device's dhcpen flag as read: 0 is static and 1 is DHCP. Write sends it unchanged to
+        /// set_dhcpen and sends the static LAN address only when it is 0.
         /// </summary>
         public int LanMode {
             get => lanMode;
@@ -624,9 +623,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var atResult = await deviceManager.SendCloudATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
                     encoding, ATCommandResultType.Query);
 
-                // The device flag is turned around here, e.g. a reply of 0 gives LanMode 1 and a
-                // reply of 1 gives LanMode 0.
-                LanMode = int.Parse(atResult.QueryResults[0]) == 0 ? 1 : 0;
+                LanMode = int.Parse(atResult.QueryResults[0]);
                 PublishRecvLog(title, "get_dhcpen", atResult, dialogLogEvent);
             }
             {
@@ -803,7 +800,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceSetting {
                 var atResult = await deviceManager.SendSocketATCmdParse(devSn, cmd, TimeSpan.FromSeconds(5),
                     encoding, ATCommandResultType.Query);
 
-                LanMode = int.Parse(atResult.QueryResults[0]) == 0 ? 1 : 0;
+                LanMode = int.Parse(atResult.QueryResults[0]);
                 PublishRecvLog(title, "get_dhcpen", atResult, dialogLogEvent);
             }
             {
