@@ -1385,7 +1385,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                     // row showing its previous state.
                     if (usbDevice.IsAttached)
                     {
-                        await this.vULinker.Detach(usbDevice.Device.BusId, false);
+                        await this.vULinker.Detach(usbDevice.Device.BusId, true);
                         DetachUI(usbDevice);
                     }
                     else
@@ -3158,8 +3158,9 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
             }
 
             /// <summary>
-            /// Detaches locally, then unbinds on the gateway unless fast is set. The bus id is
-            /// removed from the list in finally, even if a step failed.
+            /// Detaches locally, then unbinds on the gateway unless fast is set. A failed step is
+            /// logged, and rethrown when throwError is set. The bus id is removed from the list in
+            /// finally, even if a step failed.
             /// </summary>
             private async Task DetachCore(string busId, bool fast = false, bool throwError = true)
             {
@@ -3178,6 +3179,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                     }
                     catch (Exception ex)
                     {
+                        isThrow = true;
                         exceptions.Add(new Exception("Some error happend when DetachDevice " + busId, ex));
                     }
 
@@ -3189,6 +3191,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         }
                         catch (Exception ex)
                         {
+                            isThrow = true;
                             exceptions.Add(new Exception("Some error happend when publish detach command <" + busId + ">", ex));
                         }
                     }
