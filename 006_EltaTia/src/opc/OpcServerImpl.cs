@@ -154,8 +154,8 @@ namespace EltaTia.opc
 
         /// <summary>
         /// Runs on the OPC library's callback. ResultCode is set to 0 up front, so early returns
-        /// and caught exceptions still report that value to the client. The command is not sent
-        /// from here. It is appended to lisscadaReturnDatas and published later by DataReport.
+        /// report that value to the client; a caught exception reports E_FAIL. The command is not
+        /// sent from here. It is appended to lisscadaReturnDatas and published later by DataReport.
         /// </summary>
         public void MyWriteCallback(uint hItem, ref object Value, ref uint ResultCode)
         {
@@ -179,7 +179,7 @@ namespace EltaTia.opc
                 fenrinixCommon.logInfosQueue.Add(new LogInfo(Serilog.Events.LogEventLevel.Information, string.Format("MyWriteCallback--{0}:{1}:{2}", hItem.ToString(), dpid, Value.ToString())));
 
                 // If no data point matches, dpi is null. The next line then throws, and the catch
-                // below only logs it.
+                // below logs it and fails the write.
                 DataPointInfo dpi = fenrinixCommon.lisDpInfo.Find(tx=>tx.DpId==dpid);
 
                 //查找datapointid所属的deviceid;
@@ -494,6 +494,7 @@ namespace EltaTia.opc
             }
             catch (Exception exception1)
             {
+                ResultCode = 0x80004005; // E_FAIL
                 fenrinixCommon.logInfosQueue.Add(new LogInfo(Serilog.Events.LogEventLevel.Error, "MyWriteCallback", exception1));
             }
         }
