@@ -21,9 +21,10 @@ namespace EltaTia
         public const string PIPE_NAME = "OpcOperationPipe";
 
         /// <summary>
-        /// args from CalleVia: "&lt;loggedType&gt; &lt;account&gt; &lt;password|token&gt;", 0 = cert account with
-        /// its token (frm_Login), 1 = cloud user with its password (frmLoginCloud). Started by hand
-        /// (no args), the form of the last sign-in (config LastLoginType) is shown.
+        /// args from CalleVia: "&lt;loggedType&gt; &lt;account&gt;", 0 = cert account with its token
+        /// (frm_Login), 1 = cloud user with its password (frmLoginCloud); the password or token comes
+        /// as the first line of standard input, or as a third argument. Started by hand (no args),
+        /// the form of the last sign-in (config LastLoginType) is shown.
         /// </summary>
         [STAThread]
         static void Main(string[] args)
@@ -40,7 +41,7 @@ namespace EltaTia
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);
-                var loginParam = args.Length > 1 ? Tuple.Create(int.Parse(args[0]), args[1], args.Length > 2 ? args[2] : "") : null;
+                var loginParam = args.Length > 1 ? Tuple.Create(int.Parse(args[0]), args[1], args.Length > 2 ? args[2] : Console.In.ReadLine() ?? "") : null;
                 int loginType = loginParam?.Item1 ?? (new ConfigHelper().GetConfigCoreAsync().LastLoginType == "1" ? 1 : 0);
                 Form login = loginType == 1 ? (Form)new frmLoginCloud(loginParam) : new frm_Login(loginParam);
                 if (login.ShowDialog() == DialogResult.OK)

@@ -154,10 +154,13 @@ namespace EltaTia.Tests
             string work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "eltatia-tests")).FullName;
             string token = new CertAPI().LoginByPasswordToMp("alice", Md5("alice-pass")).UTtoken;
             // 1: cloud user with its password (frmLoginCloud); 0: cert account with its token (frm_Login).
-            foreach (var (args, signedIn) in new[] { ("1 ccuser cc-pass", "user ccuser: accepted"), ($"0 alice {token}", "user alice: accepted") })
+            // As CalleVia starts it, the password or token comes on standard input.
+            foreach (var (args, secret, signedIn) in new[] { ("1 ccuser", "cc-pass", "user ccuser: accepted"), ("0 alice", token, "user alice: accepted") })
             {
                 int seen = cloud.Output.Count;
-                var first = Process.Start(new ProcessStartInfo("xvfb-run", $"-a mono \"{exe}\" {args}") { UseShellExecute = false, WorkingDirectory = work });
+                var first = Process.Start(new ProcessStartInfo("xvfb-run", $"-a mono \"{exe}\" {args}") { UseShellExecute = false, RedirectStandardInput = true, WorkingDirectory = work });
+                first.StandardInput.WriteLine(secret);
+                first.StandardInput.Close();
                 try
                 {
                     Assert.True(EltaTiaCloud.Until(() => cloud.Output.Skip(seen).Any(l => l.Contains(signedIn)), 90));

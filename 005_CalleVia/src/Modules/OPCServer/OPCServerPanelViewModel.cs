@@ -89,16 +89,19 @@ namespace CalleVia.Modules.OPCServer
                 }
                 else
                 {
+                    // The password or token goes on standard input, where other processes can't read it.
                     string token = userManager.CurrentUser.LoggedType switch
                     {
                         LoggedType.CloudConfiguration =>
-                                   $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account} {userManager.CurrentUser.Password}",
+                                   userManager.CurrentUser.Password,
                         _ =>
-                                   $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account} {userManager.CurrentUser.UToken}",
+                                   userManager.CurrentUser.UToken,
 
                     };
 
-                    opcClassicProcess = Process.Start(Path.Combine("opcserver86", "EltaTia.exe"), token);
+                    opcClassicProcess = Process.Start(new ProcessStartInfo(Path.Combine("opcserver86", "EltaTia.exe"), $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account}") { UseShellExecute = false, RedirectStandardInput = true });
+                    opcClassicProcess.StandardInput.WriteLine(token);
+                    opcClassicProcess.StandardInput.Close();
                 }
                 opcClassicProcess.EnableRaisingEvents = true;
                 opcClassicProcess.Exited += OpcClassicProcess_Exited;
