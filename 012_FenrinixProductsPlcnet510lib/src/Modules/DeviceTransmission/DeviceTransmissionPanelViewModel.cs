@@ -3164,7 +3164,6 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
             /// </summary>
             private async Task DetachCore(string busId, bool fast = false, bool throwError = true)
             {
-                bool isThrow = false;
                 List<Exception> exs = new List<Exception>();
                 exs = await Task.Run(async () =>
                 {
@@ -3179,7 +3178,6 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                     }
                     catch (Exception ex)
                     {
-                        isThrow = true;
                         exceptions.Add(new Exception("Some error happend when DetachDevice " + busId, ex));
                     }
 
@@ -3191,7 +3189,6 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                         }
                         catch (Exception ex)
                         {
-                            isThrow = true;
                             exceptions.Add(new Exception("Some error happend when publish detach command <" + busId + ">", ex));
                         }
                     }
@@ -3208,7 +3205,7 @@ namespace Fenrinix.Products.Plcnet510lib.Modules.DeviceTransmission
                 catch (Exception ex)
                 {
                     this.logger.Error("VULinker detach failed!", ex, LOG_GROUP);
-                    if (throwError && isThrow)
+                    if (throwError)
                     {
                         throw;
                     }
