@@ -103,6 +103,18 @@ namespace CalleVia.Utils
         }
 
 
+        /// <summary>
+        /// Starts EltaTia with "&lt;loggedType&gt; &lt;account&gt;" as its arguments and writes the password
+        /// or token to its standard input, where other processes can't read it.
+        /// </summary>
+        public static Process StartOpcClassic(string exePath, string args, string secret)
+        {
+            var process = Process.Start(new ProcessStartInfo(exePath, args) { UseShellExecute = false, RedirectStandardInput = true });
+            process.StandardInput.WriteLine(secret);
+            process.StandardInput.Close();
+            return process;
+        }
+
         public static bool CheckIsOpcClassicRun()
         {
             using Mutex mutex = new Mutex(true, "EltaTia", out bool newMutex);

@@ -210,15 +210,12 @@ namespace CalleVia.Modules.LeftUnder
                 }
                 else
                 {
-                    // The password or token goes on standard input, where other processes can't read it.
                     var tokenArg = userManager.CurrentUser.LoggedType == LoggedType.CloudConfiguration ? userManager.CurrentUser.RawPassword :
                                             userManager.CurrentUser.UToken;
 
                     SetAutoStart(@"opcserver86", true);
 
-                    opcClassicProcess = Process.Start(new ProcessStartInfo(Path.Combine("opcserver86", $"{OPC_EXE_NAME}.exe"), $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account}") { UseShellExecute = false, RedirectStandardInput = true });
-                    opcClassicProcess.StandardInput.WriteLine(tokenArg);
-                    opcClassicProcess.StandardInput.Close();
+                    opcClassicProcess = OpcHelper.StartOpcClassic(Path.Combine("opcserver86", $"{OPC_EXE_NAME}.exe"), $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account}", tokenArg);
                 }
 
                 opcClassicProcess.EnableRaisingEvents = true;

@@ -10,6 +10,7 @@ using System.Windows.Media;
 
 using CyroTo.Abstractions;
 using CyroTo.UI.Wpf;
+using CalleVia.Utils;
 
 namespace CalleVia.Modules.OPCServer
 {
@@ -89,7 +90,6 @@ namespace CalleVia.Modules.OPCServer
                 }
                 else
                 {
-                    // The password or token goes on standard input, where other processes can't read it.
                     string token = userManager.CurrentUser.LoggedType switch
                     {
                         LoggedType.CloudConfiguration =>
@@ -99,9 +99,7 @@ namespace CalleVia.Modules.OPCServer
 
                     };
 
-                    opcClassicProcess = Process.Start(new ProcessStartInfo(Path.Combine("opcserver86", "EltaTia.exe"), $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account}") { UseShellExecute = false, RedirectStandardInput = true });
-                    opcClassicProcess.StandardInput.WriteLine(token);
-                    opcClassicProcess.StandardInput.Close();
+                    opcClassicProcess = OpcHelper.StartOpcClassic(Path.Combine("opcserver86", "EltaTia.exe"), $"{(int)userManager.CurrentUser.LoggedType} {userManager.CurrentUser.Account}", token);
                 }
                 opcClassicProcess.EnableRaisingEvents = true;
                 opcClassicProcess.Exited += OpcClassicProcess_Exited;
